@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+using SmartBrowse.UI.ViewModels.Settings.Sections;
+
+namespace SmartBrowse.UI.Views.Shared;
+
+public partial class AppearanceSettings : System.Windows.Controls.UserControl
+{
+    public AppearanceSettings()
+    {
+        // The data context is inherited from the host.
+        InitializeComponent();
+    }
+}

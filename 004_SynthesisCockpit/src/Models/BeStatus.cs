@@ -1,0 +1,12 @@
+namespace SynthesisCockpit.Models;
+
+/// <summary>
+/// Status of a reservation on the BE side.
+/// </summary>
+public enum BeStatus
+{
+    Active,
+    Modified,
+    Deleted,
+    New
+}

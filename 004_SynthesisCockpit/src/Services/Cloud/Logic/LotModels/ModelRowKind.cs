@@ -1,0 +1,10 @@
+namespace SynthesisCockpit.Services.Cloud.Logic.LotModels;
+
+/// <summary>
+/// Published models are distinct from untracked ones.
+/// </summary>
+public enum ModelRowKind
+{
+    Published,
+    Untracked
+}
