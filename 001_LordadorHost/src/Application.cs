@@ -21,7 +21,7 @@ namespace Lordador.Host
 
         public Result OnShutdown(UIControlledApplication application)
         {
-            // Only the Library module is stopped, since it is the only module Run starts.
+            // Stops every module Run started.
             return HostBootstrap.Stop(application);
         }
     }

@@ -41,6 +41,8 @@ namespace Lordador.Host
                 try { InitSharedAuth(); } catch { }
 
                 TryModule("Library", () => StartLibraryModule(app));
+                if (ShipFlags.ShowSynthesis) TryModule("Synthesis", () => StartSynthesisModule(app));
+                if (ShipFlags.ShowProduction) TryModule("Production", () => StartProductionModule(app));
                 // Must follow the Library module: the Account panel is built by it and is silently
                 // skipped when the Library failed to start.
                 TryModule(Text("Ribbon_Panel_Account", "Account"), () => CreateAccountPanel(app));
@@ -67,6 +69,8 @@ namespace Lordador.Host
         [MethodImpl(MethodImplOptions.NoInlining)]
         internal static UIResult Stop(UIControlledApplication app)
         {
+            if (ShipFlags.ShowProduction) TryModule("Production", () => StopProductionModule(app));
+            if (ShipFlags.ShowSynthesis) TryModule("Synthesis", () => StopSynthesisModule(app));
             TryModule("Library", () => StopLibraryModule(app));
             return UIResult.Succeeded;
         }

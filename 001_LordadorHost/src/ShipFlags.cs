@@ -5,10 +5,10 @@ namespace Lordador.Host
     internal static class ShipFlags
     {
         /// <summary>
-        /// Compile-time constants: with both false, Run never starts the Synthesis or Production
-        /// modules.
+        /// Compile-time constants: Run starts the Synthesis and Production modules only while
+        /// these are true.
         /// </summary>
-        public const bool ShowSynthesis = false;
-        public const bool ShowProduction = false;
+        public const bool ShowSynthesis = true;
+        public const bool ShowProduction = true;
     }
 }

@@ -253,12 +253,18 @@ public sealed class LordadorModule
             // Auto-detect the project from the opened model when none is loaded yet.
             try
             {
-                // Detection only logs the project; it is not loaded until its .opn is opened.
+                // A detected project is opened from its .opn (local mode): the user's membership
+                // is read from the file, then the model goes to the panel (or waits for it).
                 if (!SessionContext.HasProject
                     && DalrebexProjectService.Instance.TryDetectProjectFromRvt(doc, out var detectedProject))
                 {
-                    LogService.Info("Projet ELTELOR détecté '{Name}' — en attente d'ouverture du .opn.",
+                    LogService.Info("Projet ELTELOR détecté '{Name}' — ouverture du .opn.",
                         detectedProject?.Name);
+                    var opnModel = OpnService.Load(DalrebexProjectService.OpnPathFor(doc));
+                    SessionContext.InitializeProject(detectedProject);
+                    var member = SentinelIdentityService.MapToMember(opnModel, currentUser, doc);
+                    if (member != null) SessionContext.ApplyProjectMembership(member);
+                    PostLocalModel(opnModel, isRO, reason);
                 }
             }
             catch (Exception ex)
@@ -301,7 +307,7 @@ public sealed class LordadorModule
 
             // isRO and reason are captured before dispatch so the UI gets values computed on the
             // Revit thread.
-            RevitContextService.WpfDispatch.BeginInvoke(() =>
+            PostToPanel(() =>
             {
                 MainViewModel.Instance?.UpdateReadOnlyState(isRO, reason);
                 MainViewModel.Instance?.RefreshReservations();
@@ -342,6 +348,36 @@ public sealed class LordadorModule
     }
 
     /// <summary>
+    /// Posts a panel update to the WPF dispatcher. NoInlining, like WireMessageDialog, keeps the
+    /// dispatcher from being resolved in the event handlers, so a failure to reach it is logged
+    /// here and the handler's remaining steps still run.
+    /// </summary>
+    static void PostToPanel(Action update)
+    {
+        try { PostToPanelCore(update); }
+        catch (Exception ex) { LogService.Warning("Panel update not posted: {Message}", ex.Message); }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(
+        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void PostToPanelCore(Action update) => RevitContextService.WpfDispatch.BeginInvoke(update);
+
+    /// <summary>
+    /// A local model goes to the open panel, or waits as the pending model for the next one.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(
+        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void PostLocalModel(OpeningModel model, bool isRO, string reason)
+    {
+        if (MainViewModel.Instance == null)
+        {
+            MainViewModel.SetPendingModel(model, isRO, reason);
+            return;
+        }
+        PostToPanel(() => MainViewModel.Instance?.LoadModel(model, isRO));
+    }
+
+    /// <summary>
     /// Blocks synchronize-with-central for users who can neither write the .opn nor hold the BE
     /// role.
     /// </summary>
@@ -368,7 +404,7 @@ public sealed class LordadorModule
                     PermissionServiceFacade.Instance != null ? "non-SYN" : "inconnu");
             }
 
-            RevitContextService.WpfDispatch.BeginInvoke(() =>
+            PostToPanel(() =>
             {
                 MessageDialog.Warning(LocalizationService.GetString("Msg_SyncBlockedBody"),
                     LocalizationService.GetString("Msg_SyncBlockedTitle"));
@@ -379,6 +415,7 @@ public sealed class LordadorModule
             LogService.Error(ex, "OnDocumentSynchronizingWithCentral failed");
         }
     }
+
 
     /// <summary>
     /// Returns PathName when set, otherwise the central model path for workshared documents, and
@@ -467,9 +504,9 @@ public sealed class LordadorModule
                     // Without a resolved .opn path, new requests stay registered in memory only.
                     if (!string.IsNullOrEmpty(opnPath))
                     {
-                        OpnService.Save(opnPath, model, suppressLogEntry: false);
+                        OpnService.Save(opnPath, model);
                     }
-                    RevitContextService.WpfDispatch.BeginInvoke(() =>
+                    PostToPanel(() =>
                     {
                         MainViewModel.Instance?.RequestsVM?.Refresh();
                     });
@@ -482,7 +519,7 @@ public sealed class LordadorModule
             // The context is reset after sync because worksets and ownership may have changed.
             PermissionServiceFacade.Instance?.SetContext(doc);
 
-            RevitContextService.WpfDispatch.BeginInvoke(() =>
+            PostToPanel(() =>
             {
                 MainViewModel.Instance?.RefreshReservations();
             });
@@ -519,8 +556,8 @@ public sealed class LordadorModule
     static void ApplySynthesisTokens()
     {
         ThemeManager.SetTokenSources(
-            darkUri:  "/SynthesisCockpit;component/Resources/Tokens.Synthesis.Dark.xaml",
-            lightUri: "/SynthesisCockpit;component/Resources/Tokens.Synthesis.Light.xaml");
+            darkPackUri:  "/SynthesisCockpit;component/Resources/Tokens.Synthesis.Dark.xaml",
+            lightPackUri: "/SynthesisCockpit;component/Resources/Tokens.Synthesis.Light.xaml");
     }
 
     /// <summary>
@@ -636,7 +673,8 @@ public sealed class LordadorModule
             app.ControlledApplication.DocumentSynchronizedWithCentral       -= OnDocumentSynchronizedWithCentral;
             app.ControlledApplication.DocumentChanged           -= OnDocumentChangedSentinel;
 
-            MainPanel.CloseInstance();
+            try { ClosePanel(); }
+            catch (Exception ex) { LogService.Warning("Main panel close failed: {Message}", ex.Message); }
             RevitContextService.Dispose();
             OpnService.ReleaseLock();
             LogService.Info("Synthesis Cockpit shutdown.");
@@ -648,6 +686,11 @@ public sealed class LordadorModule
         }
     }
     
+    /// <summary>NoInlining, like WireMessageDialog: the panel type is resolved only here.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(
+        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void ClosePanel() => MainPanel.CloseInstance();
+
     // ── CreateRibbon ──────────────────────────────────────────────────────────
 
     public void CreateRibbon(UIControlledApplication app, string tabName)
@@ -676,11 +719,27 @@ public sealed class LordadorModule
             typeof(OpenPanelCommand).FullName)
         { AvailabilityClassName = typeof(OpenPanelCommandAvailability).FullName };
         openBtnData.ToolTip = tooltip;
+        // Like WireMessageDialog, the images sit in their own NoInlining method so a failure to
+        // load them leaves the button without icons instead of without the button.
+        try { SetRibbonImages(openBtnData); }
+        catch (Exception ex) { LogService.Warning("Ribbon icons not loaded: {Message}", ex.Message); }
+        panel.AddItem(openBtnData);
+
+        // The two administrative commands: project initialisation and legacy reservation migration.
+        panel.AddItem(new PushButtonData("InitializeProject", "Initialiser le projet",
+            System.Reflection.Assembly.GetExecutingAssembly().Location, typeof(InitializeProjectCommand).FullName));
+        panel.AddItem(new PushButtonData("MigrateLegacyReservations", "Migrer les réservations",
+            System.Reflection.Assembly.GetExecutingAssembly().Location, typeof(MigrateLegacyReservationsCommand).FullName));
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(
+        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static void SetRibbonImages(PushButtonData openBtnData)
+    {
         openBtnData.Image = new System.Windows.Media.Imaging.BitmapImage(
             new Uri("pack://application:,,,/SynthesisCockpit;component/Resources/Icons/RibbonIcon16.png"));
         openBtnData.LargeImage = new System.Windows.Media.Imaging.BitmapImage(
             new Uri("pack://application:,,,/SynthesisCockpit;component/Resources/Icons/RibbonIcon32.png"));
-        panel.AddItem(openBtnData);
     }
 
     private static bool ValidateLicense() => true;

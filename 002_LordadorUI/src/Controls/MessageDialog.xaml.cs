@@ -166,7 +166,8 @@ namespace Lordador.UI.Controls
             switch (severity)
             {
                 case MessageSeverity.Warning:  glyph = "!"; accentKey = "WarningBrush"; tintKey = "WarnSoftBrush";   break;
-                case MessageSeverity.Error:    glyph = "!"; accentKey = "DangerBrush";  tintKey = "DangerSoftBrush"; break;
+                case MessageSeverity.Error:
+                case MessageSeverity.Danger:   glyph = "!"; accentKey = "DangerBrush";  tintKey = "DangerSoftBrush"; break;
                 case MessageSeverity.Question: glyph = "?"; accentKey = "TealBrush";    tintKey = "TealSoftBrush";   break;
                 default:                       glyph = "i"; accentKey = "TealBrush";    tintKey = "TealSoftBrush";   break;
             }

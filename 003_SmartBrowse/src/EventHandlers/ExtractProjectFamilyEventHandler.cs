@@ -15,7 +15,7 @@ namespace SmartBrowse.EventHandlers
 {
     /// <summary>
     /// Round-trip an ALREADY-LOADED family out of a source .rvt: EditFamily → LoadFamily into the
-    /// active project (ToProject), or SaveAs to a .rfa on disk (ToDisk; ToEdit = ToDisk + close Smart
+    /// active project (ToProject), or SaveAs to a .rfa on disk (ToLibrary; ToEdit = ToLibrary + close Smart
     /// Browse + open &amp; activate the file). Source is always closed without saving.
     /// </summary>
     public sealed class ExtractProjectFamilyEventHandler
@@ -32,7 +32,7 @@ namespace SmartBrowse.EventHandlers
         {
             // SAFETY: main-thread only (RevitEventHandlerBase marshals onto the Revit main thread).
             var target = app.ActiveUIDocument?.Document;
-            // Only ToProject needs an open non-family document; ToDisk and ToEdit run without one.
+            // Only ToProject needs an open non-family document; ToLibrary and ToEdit run without one.
             if (request.Mode == ExtractMode.ToProject && (target == null || target.IsFamilyDocument))
                 return Fail(ExtractStatus.NoActiveProject, "No active project document.");
 
@@ -79,7 +79,7 @@ namespace SmartBrowse.EventHandlers
                     return new ProjectFamilyExtractResult { Success = true, Status = ExtractStatus.Ok, TypeId = FirstSymbolId(loaded) };
                 }
 
-                // ToDisk / ToEdit: SaveAs the family doc to a .rfa on disk, then close the source without saving.
+                // ToLibrary / ToEdit: SaveAs the family doc to a .rfa on disk, then close the source without saving.
                 Directory.CreateDirectory(request.DestinationFolder);
                 // The file name comes straight from the family name, so a name with characters
                 // illegal in file names fails at SaveAs.

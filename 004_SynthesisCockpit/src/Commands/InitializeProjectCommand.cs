@@ -81,7 +81,7 @@ public class InitializeProjectCommand : IExternalCommand
                     RevitDocumentTitle   = doc.Title,
                     RevitDocumentUniqueId = doc.ProjectInformation?.UniqueId,
                     RevitFilename        = Path.GetFileName(doc.PathName),
-                });
+                }, licenseKey: null);
                 persistence.SaveToCentral(opnPath, opn, opn.Reservations);
                 LogService.Info("InitializeProjectCommand: .opn central créé — {Path}", opnPath);
             }

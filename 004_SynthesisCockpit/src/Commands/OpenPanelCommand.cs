@@ -19,7 +19,7 @@ public class OpenPanelCommand : IExternalCommand
         try
         {
             // Revit's main window handle is passed so the panel can be attached to Revit.
-            MainPanel.ShowOrToggle(RevitContextService.MainWindowHandle);
+            ShowPanel();
             return Result.Succeeded;
         }
         catch (Exception ex)
@@ -29,4 +29,9 @@ public class OpenPanelCommand : IExternalCommand
             return Result.Failed;
         }
     }
+
+    /// <summary>NoInlining: the panel's WPF types are resolved here, inside Execute's try.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(
+        System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShowPanel() => MainPanel.ShowOrToggle(RevitContextService.MainWindowHandle);
 }

@@ -51,7 +51,7 @@ namespace SynthesisCockpit.Events
                 {
                     // Deletions need no document read, so they go straight to the WPF thread and
                     // are not held behind the Revit-thread round trip below.
-                    RevitContextService.WpfDispatch.BeginInvoke(() =>
+                    RevitContextService.PostToWpf(() =>
                     {
                         try
                         {
@@ -74,7 +74,7 @@ namespace SynthesisCockpit.Events
 
                 // The hop through the WPF dispatcher lets the event return first; the document is
                 // read later, on the Revit thread, through the external event.
-                RevitContextService.WpfDispatch.BeginInvoke(() =>
+                RevitContextService.PostToWpf(() =>
                 {
                     try
                     {
@@ -157,7 +157,7 @@ namespace SynthesisCockpit.Events
                             if (!addedEntries.Any() && !updatedEntries.Any()) return;
 
                             // Appliquer le delta à l'Observable collection sur le thread WPF
-                            RevitContextService.WpfDispatch.BeginInvoke(() =>
+                            RevitContextService.PostToWpf(() =>
                             {
                                 try
                                 {
@@ -208,7 +208,7 @@ namespace SynthesisCockpit.Events
                 var levelName = e.CurrentActiveView?.GenLevel?.Name;
                 if (levelName != null)
                 {
-                    RevitContextService.WpfDispatch.BeginInvoke(() =>
+                    RevitContextService.PostToWpf(() =>
                     {
                         MainViewModel.Instance?.FilterByLevel(levelName);
                     });
@@ -221,7 +221,7 @@ namespace SynthesisCockpit.Events
 
             try
             {
-                RevitContextService.WpfDispatch.BeginInvoke(() =>
+                RevitContextService.PostToWpf(() =>
                 {
                     MainViewModel.Instance?.ReservationListVM?.InvalidateSelectionPresence();
                 });
@@ -236,7 +236,7 @@ namespace SynthesisCockpit.Events
                 // The key is computed now, on the event's thread, because the view may no longer
                 // be active when the dispatch runs.
                 var docKey = Services.FamilyPreviewReader.KeyFor(e.CurrentActiveView?.Document);
-                RevitContextService.WpfDispatch.BeginInvoke(() =>
+                RevitContextService.PostToWpf(() =>
                 {
                     MainViewModel.Instance?.SettingsVM?.NotifyActiveDocument(docKey);
                 });

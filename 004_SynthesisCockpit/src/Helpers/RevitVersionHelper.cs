@@ -10,12 +10,12 @@ namespace SynthesisCockpit.Helpers;
 public static class RevitVersionHelper
 {
     /// <summary>Retourne la valeur entière d'un ElementId (compatible 2024/2025).</summary>
-    public static long GetId(ElementId id) => id.Value;
+    public static long GetId(this ElementId id) => id.Value;
 
     /// <summary>Crée un ElementId à partir d'un long (compatible 2024/2025).</summary>
-    public static ElementId MakeId(long value) => new ElementId(value);
+    public static ElementId MakeId(this long value) => new ElementId(value);
 
     /// <summary>Vérifie si un ElementId est valide (non null et différent de InvalidElementId).</summary>
-    public static bool IsValidId(ElementId id) =>
+    public static bool IsValidId(this ElementId id) =>
         id != null && id != ElementId.InvalidElementId;
 }

@@ -74,7 +74,7 @@ namespace SynthesisCockpit.Services
                 }
 
                 // ── Scan complet document ─────────────────────────────
-                var live = RevitReadService.ScanDocument(doc, isRestful: false);
+                var live = RevitReadService.ScanDocument(doc, resolveHostNames: false);
 
                 // ── Écriture aiSol dans Revit ─────────────────────────
                 if (SynthesisCockpit.Services.Permissions.PermissionServiceFacade.Instance?.CanWriteOpn() ?? false)
@@ -404,7 +404,7 @@ namespace SynthesisCockpit.Services
 
             try
             {
-                var live = RevitReadService.ScanDocument(doc, isRestful: false);
+                var live = RevitReadService.ScanDocument(doc, resolveHostNames: false);
                 int orphanCount = 0;
                 int divergenceCount = 0;
 

@@ -55,8 +55,9 @@ namespace SynthesisCockpit.Services
         public static void Initialize()
         {
             // Initialize must run on the WPF thread, because the dispatcher captured here is where
-            // every result callback is posted.
-            _wpfDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+            // every result callback is posted. Without WPF the Revit events are still created.
+            try { CaptureDispatcher(); }
+            catch (Exception ex) { LogService.Warning("RevitContextService: no WPF dispatcher ({Message})", ex.Message); }
 
             _selectionHandler = new SelectionEventHandler();
             _selectionEvent   = ExternalEvent.Create(_selectionHandler);
@@ -66,6 +67,19 @@ namespace SynthesisCockpit.Services
 
             LogService.Info("RevitContextService initialized (selection + write events).");
         }
+
+        /// <summary>
+        /// Posts a callback to the WPF thread. NoInlining keeps the dispatcher type out of the
+        /// Revit event handlers that call it, so without WPF the failure lands in their catch.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(
+            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public static void PostToWpf(Action action) => WpfDispatch.BeginInvoke(action);
+
+        [System.Runtime.CompilerServices.MethodImpl(
+            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void CaptureDispatcher() =>
+            _wpfDispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
 
         public static void Dispose()
         {

@@ -272,7 +272,7 @@ namespace SynthesisCockpit.ViewModels
         {
             try
             {
-                var dlg = new CompromisedResolutionDialog();
+                var dlg = new RejectionCommentDialog();
                 // A cancelled dialog or a blank comment leaves the model compromised; resolution
                 // always needs a written justification.
                 if (dlg.ShowDialog() != true || string.IsNullOrWhiteSpace(dlg.Comment))

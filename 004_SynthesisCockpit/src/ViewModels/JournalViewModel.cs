@@ -12,6 +12,7 @@ using SynthesisCockpit.Services;
 using SynthesisCockpit.Services.Cloud;
 using SynthesisCockpit.Views;
 using LocalizationService = Lordador.UI.Helpers.LocalizationService;
+using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 
 namespace SynthesisCockpit.ViewModels
 {
@@ -514,7 +515,7 @@ namespace SynthesisCockpit.ViewModels
         private JournalEventRow BuildRow(ScEvent ev)
         {
             var resolved = ActorLabel.Resolve(ev.ActorId, _actors, CloudServices.Auth?.CurrentUser?.Id);
-            string actorName = EventTypeLabelConverter.ActorText(resolved.Kind, resolved.Name);
+            string actorName = EventTypeLabelConverter.ActorText(resolved.Kind, resolved.Text);
             string outcome = EventPayload.DecisionOutcome(ev.Type, ev.Payload);
 
             // Мета строки: участник · роль (заглавными) · время.
@@ -537,7 +538,7 @@ namespace SynthesisCockpit.ViewModels
 
             // Инициалы — по имени участника; для своих событий — по имени из карты
             // участников, если оно там есть. Неизвестный участник — «?».
-            string initialsName = resolved.Name;
+            string initialsName = resolved.Text;
             // For the current user the resolved name may be a self label, so initials prefer the
             // real name from the actor map when it has one.
             if (resolved.Kind == ActorLabelKind.Me && !string.IsNullOrEmpty(ev.ActorId)

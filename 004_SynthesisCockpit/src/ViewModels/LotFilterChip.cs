@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using SynthesisCockpit.Helpers;
+using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 
 namespace SynthesisCockpit.ViewModels
 {

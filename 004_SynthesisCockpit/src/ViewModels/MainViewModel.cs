@@ -25,7 +25,7 @@ namespace SynthesisCockpit.ViewModels;
 
 public class MainViewModel : ViewModelBase
 {
-    // Static fields for communication between CockpitCommand and startup screen
+    // Static fields for communication between the document-opened path and startup screen
     private static OpeningModel? _pendingModel;
     private static bool _pendingReadOnly;
     private static string? _pendingReadOnlyMessage;
@@ -413,6 +413,8 @@ public class MainViewModel : ViewModelBase
     public System.Windows.Input.ICommand SynchronizeCommand { get; }
     public System.Windows.Input.ICommand ToggleBellCommand { get; }
     public System.Windows.Input.ICommand ToggleAccountCommand { get; }
+    public System.Windows.Input.ICommand OpenModelsCommand { get; }
+    public System.Windows.Input.ICommand OpenWorksetMigrationCommand { get; }
 
     public MainViewModel()
     {
@@ -421,6 +423,11 @@ public class MainViewModel : ViewModelBase
         Instance = this;
 
         NavigateCommand = new RelayCommand<string>(NavigateTo);
+        OpenModelsCommand = new RelayCommand(ProjectModelsWindow.ShowOrActivate, () => HasProject && CloudSession.IsCloudProject);
+        // The workset migration wizard works on a local project's .opn.
+        OpenWorksetMigrationCommand = new RelayCommand(OpenWorksetMigration,
+            () => HasProject && !CloudSession.IsCloudProject && !string.IsNullOrEmpty(OpnService.CurrentPath)
+                  && (Services.Permissions.PermissionServiceFacade.Instance?.CanMigrate() ?? false));
         // Refresh = re-load the project from the cloud on demand.
         RefreshProjectCommand = new RelayCommand(RefreshProject, () => HasProject && CloudSession.IsCloudProject && !SynchronizeService.IsSyncing);
         ConnectCommand = new RelayCommand(OnConnect);
@@ -998,6 +1005,14 @@ public class MainViewModel : ViewModelBase
     /// <summary>
     /// Refresh the reservation list and the dashboard from the in-memory model.
     /// </summary>
+    private void OpenWorksetMigration()
+    {
+        var opnPath = OpnService.CurrentPath;
+        var vm = new WorksetMigrationViewModel(null, CurrentModel, opnPath, EltelorProjectConfig.LoadFrom(opnPath).WorksetName);
+        new Views.WorksetMigration.WorksetMigrationDialog { DataContext = vm, Owner = MainPanel.Current }.ShowDialog();
+        RefreshReservations();
+    }
+
     public void RefreshReservations()
     {
         try

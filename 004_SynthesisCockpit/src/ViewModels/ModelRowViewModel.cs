@@ -5,6 +5,7 @@ using System.Windows.Media;
 using Lordador.UI.Helpers;
 using SynthesisCockpit.Helpers;
 using SynthesisCockpit.Services.Cloud.Logic.LotModels;
+using SynthesisCockpit.Services.Cloud.Logic;
 
 namespace SynthesisCockpit.ViewModels
 {

@@ -329,7 +329,7 @@ namespace SynthesisCockpit.ViewModels
                             Code = lot.Code ?? string.Empty,
                             Name = lot.Name ?? string.Empty,
                             ColorHex = lot.Color,
-                            DotBrushKind = string.IsNullOrEmpty(lot.Color) ? CardStateKind.Missing : CardStateKind.Available
+                            DotBrushKind = string.IsNullOrEmpty(lot.Color) ? CardStateKind.Neutral : CardStateKind.Active
                         });
                     }
                     // The count is the number of lots actually added, so null entries skipped
@@ -382,7 +382,7 @@ namespace SynthesisCockpit.ViewModels
             try
             {
                 res = await CloudServices.Api
-                    .ListProjectEventsAsync(projectId, default(int?), default(System.Threading.CancellationToken))
+                    .ListProjectEventsAsync(projectId, null, default(System.Threading.CancellationToken))
                     .ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -482,7 +482,7 @@ namespace SynthesisCockpit.ViewModels
     }
 
     /// <summary>Chip d'un membre du projet (initiales, pinceau et image éventuelle).</summary>
-    public sealed class ProjectMemberChipViewModel : SynthesisCockpit.Helpers.ViewModelBase
+    public sealed class ProjectMemberChipViewModel : Lordador.UI.Helpers.ViewModelBase
     {
         private ImageSource _image;
         public string UserId { get; set; }
@@ -500,7 +500,7 @@ namespace SynthesisCockpit.ViewModels
 
     /// <summary>Entrée d'un membre en cours de saisie ; convertie en <see cref="UserProfile"/>
     /// par <see cref="ToUserProfile"/>.</summary>
-    public class ProjectMemberEntry : SynthesisCockpit.Helpers.ViewModelBase
+    public class ProjectMemberEntry : Lordador.UI.Helpers.ViewModelBase
     {
         public static string[] AvailableRoles { get; } = new[] { "SYN", "CET", "STR", "MOE", "SITE" };
 

@@ -1,6 +1,7 @@
 using System.Windows.Media;
 using SynthesisCockpit.Helpers;
 using SynthesisCockpit.Models;
+using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 using SynthesisCockpit.ViewModels.Discussion;
 
 namespace SynthesisCockpit.ViewModels;

@@ -155,7 +155,7 @@ public class SiteChecksViewModel : ViewModelBase
     {
         if (string.IsNullOrEmpty(c?.CheckedBy)) return null;
         var resolved = ActorLabel.Resolve(c.CheckedBy, _actors, CloudServices.Auth?.CurrentUser?.Id);
-        return EventTypeLabelConverter.ActorText(resolved.Kind, resolved.DisplayName);
+        return EventTypeLabelConverter.ActorText(resolved.Kind, resolved.Text);
     }
 
     /// <summary>Retry after a cloud failure without a tab switch — but only while there is no valid
@@ -389,7 +389,7 @@ public class SiteChecksViewModel : ViewModelBase
         if (!string.IsNullOrEmpty(c.CheckedBy))
         {
             var resolved = ActorLabel.Resolve(c.CheckedBy, _actors, CloudServices.Auth?.CurrentUser?.Id);
-            actor = EventTypeLabelConverter.ActorText(resolved.Kind, resolved.DisplayName);
+            actor = EventTypeLabelConverter.ActorText(resolved.Kind, resolved.Text);
         }
         return new SiteCheckRow
         {

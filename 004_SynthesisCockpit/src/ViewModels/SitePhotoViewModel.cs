@@ -1,5 +1,6 @@
 using System.Windows.Media;
 using SynthesisCockpit.Helpers;
+using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 
 namespace SynthesisCockpit.ViewModels
 {

@@ -19,7 +19,7 @@ namespace SynthesisCockpit.ViewModels
     /// Revit work runs on the Revit thread, and every state change is marshalled back to the WPF
     /// dispatcher.
     /// </summary>
-    public class WorksetMigrationViewModel : Helpers.ViewModelBase
+    public class WorksetMigrationViewModel : ViewModelBase
     {
         private readonly global::Autodesk.Revit.DB.Document _doc;
         private readonly OpeningModel _opnModel;

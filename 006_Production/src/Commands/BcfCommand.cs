@@ -20,6 +20,7 @@ public class BcfCommand : IExternalCommand
         try
         {
             // The main window handle is passed so the screen can be owned by the Revit window.
+            Production.Services.Revit.RevitViewpointService.SeedActiveDocument(commandData.Application);
             Production.UI.Views.Showcase.ProductionEntry.Request(
                 commandData.Application.MainWindowHandle,
                 ProductionEntryPoint.Bcf);

@@ -16,6 +16,7 @@ public class PointageCommand : IExternalCommand
         try
         {
             // Same path as BcfCommand, except that it opens on the check-in screen.
+            Production.Services.Revit.RevitViewpointService.SeedActiveDocument(commandData.Application);
             Production.UI.Views.Showcase.ProductionEntry.Request(
                 commandData.Application.MainWindowHandle,
                 ProductionEntryPoint.CheckIn);

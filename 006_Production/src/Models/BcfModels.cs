@@ -79,13 +79,13 @@ namespace Production.Models
         /// Keys name localized resources; an unmatched status shows the Open label rather than
         /// failing the lookup.
         /// </summary>
-        public static string LabelKey(BcfTopicStatus status) =>
+        public static string LabelKey(this BcfTopicStatus status) =>
             status == BcfTopicStatus.InProgress ? "Bcf_Status_InProgress"
             : status == BcfTopicStatus.Solved ? "Bcf_Status_Solved"
             : status == BcfTopicStatus.Closed ? "Bcf_Status_Closed"
             : "Bcf_Status_Open";
 
-        public static string LabelKey(BcfPriority priority) =>
+        public static string LabelKey(this BcfPriority priority) =>
             priority == BcfPriority.Critical ? "Bcf_Prio_Critical"
             : priority == BcfPriority.Major ? "Bcf_Prio_Major"
             : priority == BcfPriority.Minor ? "Bcf_Prio_Minor"

@@ -104,7 +104,7 @@ public sealed class ProjectFamiliesCacheStore : IProjectFamiliesCacheStore
             var cache = LoadLocked();
             if (!cache.Projects.TryGetValue(path, out var cp))
                 return ProjectCacheStatus.NotScanned;
-            return IsFreshLocked(cp, path, out _) ? ProjectCacheStatus.Cached : ProjectCacheStatus.Stale;
+            return IsFreshLocked(cp, path, out _) ? ProjectCacheStatus.Fresh : ProjectCacheStatus.Stale;
         }
     }
 

@@ -4,8 +4,6 @@ using Serilog;
 
 namespace SmartBrowse.Services.Updates;
 
-public enum UpdateChannel { Site, Store }
-
 /// <summary>
 /// Pure version/channel math. Channel-aware: site reads releaseNotesUrl,
 /// store reads store.* — the wrong-channel URL key resolves to nothing.

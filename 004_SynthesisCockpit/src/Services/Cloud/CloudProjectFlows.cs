@@ -65,6 +65,7 @@ namespace SynthesisCockpit.Services.Cloud
                 var request = new CreateProjectRequest
                 {
                     Name = dialog.ProjectBlock?.Name ?? string.Empty,
+                    Code = dialog.ProjectBlock?.Code,
                     OpnPath = dialog.SavePath,
                     WorksetName = dialog.WorksetName ?? "ELTELOR_OPENINGS",
                     SynCompany = dialog.ProjectBlock?.SynCompany,

@@ -42,9 +42,9 @@ namespace SynthesisCockpit.Services.Cloud
             LastError = null;
             FailedLots = new System.Collections.Generic.List<string>();
 
-            // The project is created with the name only. Users, paths and workset in the request
-            // are not sent here.
-            var created = await CloudServices.Api.CreateProjectAsync(request.Name).ConfigureAwait(false);
+            // The project is created with its name and code. Users, paths and workset in the
+            // request are not sent here.
+            var created = await CloudServices.Api.CreateProjectAsync(request.Name, request.Code).ConfigureAwait(false);
             if (!created.Ok)
             {
                 LastError = created.Error;

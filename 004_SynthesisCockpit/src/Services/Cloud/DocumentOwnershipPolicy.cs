@@ -64,7 +64,7 @@ namespace SynthesisCockpit.Services.Cloud
 
     internal sealed class OwnershipDecision
     {
-        public OwnershipDecision(DocumentAccess access, string ownerLot, bool isInferred, string persistSource)
+        public OwnershipDecision(DocumentAccess access, string ownerLot = null, bool isInferred = false, string persistSource = null)
         { Access = access; OwnerLot = ownerLot; IsInferred = isInferred; PersistSource = persistSource; }
         public DocumentAccess Access { get; }
         public string OwnerLot { get; }

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Nice3point.Revit.Toolkit.ExternalCommands;
 using Serilog;
 
 namespace SynthesisCockpit.Services.Cloud;

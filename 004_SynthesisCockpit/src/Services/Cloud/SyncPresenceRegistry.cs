@@ -5,9 +5,6 @@ using System.Security.Cryptography;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using SynthesisCockpit.Commands;
-using Lordador.Auth.Supabase.Interop;
-using Lordador.Auth.Supabase.OAuth;
-using Lordador.Auth.Supabase.Services;
 
 namespace SynthesisCockpit.Services.Cloud;
 

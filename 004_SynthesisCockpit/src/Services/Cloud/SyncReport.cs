@@ -30,7 +30,7 @@ namespace SynthesisCockpit.Services.Cloud
         public bool NothingHappened { get { return !BlockedByDuplicates && PushedTotal == 0
             && Rejected.Count == 0 && ExcludedBadFamily.Count == 0 && AlteredFamily.Count == 0
             && Notes.Count == 0 && ModelReminder == null; } }
-        public List<(string, string)> Rejected = new List<(string, string)>();
+        public List<(string Label, string Error)> Rejected = new List<(string Label, string Error)>();
         public List<string> ExcludedBadFamily = new List<string>();
         public List<string> AlteredFamily = new List<string>();
         public List<string> Notes = new List<string>();

@@ -1117,7 +1117,7 @@ namespace SynthesisCockpit.Services.Cloud
             string error = null;
             try
             {
-                var add = await CloudServices.Api.AddLotAsync(projectId, SynLotCode, LocalizationService.GetString("Sync_SynLotName")).ConfigureAwait(false);
+                var add = await CloudServices.Api.AddLotAsync(projectId, SynLotCode, LocalizationService.GetString("Sync_SynLotName"), null).ConfigureAwait(false);
                 if (!add.Ok && add.Error != "lot_exists_or_failed") error = add.Error;
             }
             catch (Exception ex) { LogService.Error(ex, "Synchronize: création du lot {Lot} en échec", SynLotCode); error = "network"; }

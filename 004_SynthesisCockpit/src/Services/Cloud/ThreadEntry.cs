@@ -4,20 +4,8 @@ using Newtonsoft.Json.Linq;
 
 namespace SynthesisCockpit.Services.Cloud
 {
-    /// <summary>Variante d&#x27;une entr&#233;e du fil local d&#x27;une r&#233;servation.</summary>
-    public enum ThreadEntryKind
-    {
-        /// <summary>Commentaire normal.</summary>
-        Comment,
-        /// <summary>Note inline.</summary>
-        Note,
-        /// <summary>Ligne syst&#232;me gris&#233;e.</summary>
-        SystemLine
-    }
-
     /// <summary>
-    /// Entr&#233;e pr&#233;par&#233;e du fil local : commentaire direct, note inline ou
-    /// ligne syst&#232;me. Donn&#233;es pures (pas de WPF), d&#233;rivables des
+    /// Entr&#233;e pr&#233;par&#233;e du fil local : message ou &#233;v&#233;nement. Donn&#233;es pures (pas de WPF), d&#233;rivables des
     /// &#233;v&#233;nements d&#233;cod&#233;s.
     /// </summary>
     public sealed class ThreadEntry
@@ -26,9 +14,9 @@ namespace SynthesisCockpit.Services.Cloud
         public ThreadEntryKind Kind;
         public string Text;
         /// <summary>
-        /// Not meaningful for SystemLine entries.
+        /// Not meaningful for Event entries.
         /// </summary>
-        public bool IsMine; // n/a sur SystemLine
+        public bool IsMine; // n/a sur Event
         /// <summary>
         /// Marks where a date separator goes before this entry.
         /// </summary>

@@ -82,9 +82,9 @@ internal static class FreshnessComparer
                                         StringComparison.OrdinalIgnoreCase);
 
         // Origin drift has to exceed 5 mm on a single axis; for example a 4 mm shift on each of
-        // the three axes is still Ok.
+        // the three axes is still a Match.
         var diverges = r.MaxAxisDeviationMm > OriginToleranceMm || r.DimsChanged || r.ShapeChanged;
-        r.State = diverges ? FreshnessState.Divergent : FreshnessState.Ok;
+        r.State = diverges ? FreshnessState.Divergent : FreshnessState.Match;
         r.Direction = Direction(r, diverges);
         return r;
     }

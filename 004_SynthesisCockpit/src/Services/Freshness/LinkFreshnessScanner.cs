@@ -158,7 +158,7 @@ namespace SynthesisCockpit.Services.Freshness
             try
             {
                 // A later entry with the same Uid replaces the earlier one within a document.
-                foreach (var e in RevitReadService.ScanDocument(doc, withCost: false))
+                foreach (var e in RevitReadService.ScanDocument(doc, resolveHostNames: false))
                     if (e != null && !string.IsNullOrEmpty(e.Uid)) idx.ByUid[e.Uid] = e;
             }
             catch (Exception ex)

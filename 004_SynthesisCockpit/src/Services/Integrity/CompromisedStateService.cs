@@ -81,7 +81,7 @@ namespace SynthesisCockpit.Services.Integrity
             {
                 // Role and comment are checked before anything changes; a rejected call leaves
                 // write protection and state untouched.
-                if (Services.Authority.RoleResolver.Resolve() != Models.UserRole.Syndic)
+                if (Services.Authority.RoleResolver.Resolve() != Models.ProjectRole.SYN)
                     throw new InvalidOperationException("Only SYN can acknowledge a critical integrity incident.");
 
                 if (string.IsNullOrWhiteSpace(comment))

@@ -28,7 +28,7 @@ public static class OrphanQuarantineService
 
             // Only the SYN role may move elements; every other role is refused with a warning and
             // nothing changes.
-            if (RoleResolver.Resolve() != PluginRole.Syn)
+            if (RoleResolver.Resolve() != ProjectRole.SYN)
             {
                 LogService.Warning("OrphanQuarantineService: action refusée — rôle non-SYN.");
                 return 0;

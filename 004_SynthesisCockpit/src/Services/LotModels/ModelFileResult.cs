@@ -28,6 +28,6 @@ internal sealed class ModelFileResult
     public long   BytesWritten { get; set; }
 
     public bool Succeeded =>
-        Outcome == SwapOutcome.SwappedExisting ||
+        Outcome == SwapOutcome.Swapped ||
         Outcome == SwapOutcome.Created;
 }

@@ -142,7 +142,7 @@ namespace SynthesisCockpit.Services.LotModels
             // skipped entirely.
             if (lotByUid == null || lotByUid.Count == 0) return lots.ToList();
 
-            var found = RevitReadService.ScanDocument(linkDoc, includeParameters: false);
+            var found = RevitReadService.ScanDocument(linkDoc, resolveHostNames: false);
             foreach (var e in found)
             {
                 // Elements without a uid cannot be matched to a lot; lot codes are de-duplicated

@@ -7,7 +7,7 @@ namespace SynthesisCockpit.ViewModels.Discussion
     /// Avatar d'un membre — initiales + couleur dérivée d'une clé (par défaut le nom),
     /// et photo facultative via <see cref="Image"/>.
     /// </summary>
-    public sealed class AvatarViewModel : SynthesisCockpit.Helpers.ViewModelBase
+    public sealed class AvatarViewModel : Lordador.UI.Helpers.ViewModelBase
     {
         private ImageSource? _image;
 

@@ -89,8 +89,8 @@ internal static class ProductionServices
         services.AddSingleton<Services.Data.Supabase.SqmRestClient>(sp =>
             new Services.Data.Supabase.SqmRestClient(
                 sp.GetRequiredService<ISupabaseAuthService>(),
-                "https://sqm-backend.example",
-                "<SUPABASE_PUBLISHABLE_KEY>"));
+                ProductionBackend.Url,
+                ProductionBackend.PublishableKey));
         services.AddSingleton<Services.Data.CheckInSchema.CheckInSchemaCache>(_ =>
             new Services.Data.CheckInSchema.CheckInSchemaCache());
         services.AddSingleton(sp => new CheckInImageUploader(

@@ -180,7 +180,7 @@ internal static class ImportRowCodec
 }
 
 /// <summary>What an existing row yields: its own id and the parent it was left under.</summary>
-internal sealed class ImportExistingRow
+public sealed class ImportExistingRow
 {
     public Guid Id { get; init; }
     public Guid ParentId { get; init; }

@@ -34,7 +34,7 @@ internal static class SessionWriteVerdicts
         // Non-2xx statuses go to the shared reader, so the codes below are only read from 2xx
         // bodies.
         if (status is < 200 or >= 300)
-            return PostgrestVerdict.Read<BcfSession>(status, body);
+            return PostgrestVerdict.Read<BcfSession>(status, body, null);
 
         if (body is null)
             return new DataResult<BcfSession>.Failed("bad_response", "réponse vide");

@@ -101,7 +101,7 @@ public sealed class SupabaseBcfTopicSource : IBcfTopicSource
         // A missing topic is raised as a NotFound read exception, not returned as null.
         if (row is null)
             throw new SupabaseReadException(SupabaseReadExceptionKind.NotFound,
-                "GetTopicDetailAsync: sujet introuvable", null);
+                "GetTopicDetailAsync: sujet introuvable");
 
         // Les libellés se reportent depuis le catalogue de l'organisation du sujet. L'id du projet est
         // INCONNU à cette lecture : il est posé plus haut par l'appelant.

@@ -49,7 +49,7 @@ public abstract record DataResult<T>
     public sealed record Offline : DataResult<T>;
 
     /// <summary>Reached the well and it refused or errored.</summary>
-    public sealed record Failed(string Code, string Detail) : DataResult<T>;
+    public sealed record Failed(string Code, string Detail = "") : DataResult<T>;
 
     /// <summary>
     /// Answered from cache rather than the well. Distinct from <see cref="Offline"/> so a caller can show a

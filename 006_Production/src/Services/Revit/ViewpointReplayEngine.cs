@@ -600,9 +600,9 @@ namespace Production.Services.Revit
             var outcome = ClippingBoxReplay.Resolve(
                 planes, () => ModelExtentReader.Read(view.Document), out SectionBoxExtent box);
 
-            // An Applied outcome that Revit then refuses gets the "unusable" note, not the "not a
+            // A Built outcome that Revit then refuses gets the "unusable" note, not the "not a
             // box" note.
-            if (outcome == ClippingBoxOutcome.Applied && TrySetSectionBox(view, box))
+            if (outcome == ClippingBoxOutcome.Built && TrySetSectionBox(view, box))
             {
                 notes.Add(ShowNote.Of("Bcf_ShowNoteClippingBox", planes.Length));
                 stateChanged = true;

@@ -21,6 +21,9 @@ namespace Production.UI.Controls
         Right,
     }
 
+    /// <summary>Handler of <see cref="FieldOverlay.OpenRequestedEvent"/>.</summary>
+    public delegate void FieldOverlayEventHandler(object sender, FieldOverlayEventArgs e);
+
     /// <summary>Raised on a field block when its anchor asks for its overlay.</summary>
     public sealed class FieldOverlayEventArgs : RoutedEventArgs
     {

@@ -1,4 +1,3 @@
-using Nice3point.Revit.Toolkit.External;
 using SmartBrowse.Models;
 using SmartBrowse.Models.Enums;
 using SmartBrowse.Services.Revit;

@@ -1,3 +1,4 @@
+using SmartBrowse.Models;
 using SmartBrowse.Models.Cloud;
 using SmartBrowse.UI.Logic.Cloud;
 

@@ -2,14 +2,6 @@ using SmartBrowse.Models.Cloud;
 
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>How the manufacturer tiles are ordered (VESUVIUS-S11 §3).</summary>
-public enum ManufacturerSort
-{
-    MostFollowed,
-    TopRated,
-    MostDownloaded,
-}
-
 /// <summary>Pure aggregations behind the VESUVIUS-S10 redesign: the browse chip counts and
 /// dominant-category chips, the manufacturer header stats, and the manufacturer list sorts
 /// (S11 §3). Everything is computed client-side from the loaded catalogue and editorial list, so

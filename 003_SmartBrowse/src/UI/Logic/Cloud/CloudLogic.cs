@@ -2,16 +2,7 @@ using SmartBrowse.Models.Cloud;
 
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>
-/// Explicit values keep the numbers stable wherever they are stored or compared.
-/// </summary>
-public enum AccountBlockKind { Team = 0, Projects = 1, NoAccess = 2 }
-
 public enum AfterDownloadMode { Load = 0, Save = 1 }
-
-public enum AgoUnit { Now = 0, Minutes = 1, Hours = 2, Days = 3, Weeks = 4, Date = 5 }
-
-public enum CancelSubmissionOutcome { DeletesFamily = 0, RevertsToRejected = 1, KeepsLiveVersion = 2 }
 
 /// <summary>
 /// Lifecycle of a contribution, from an interrupted upload to published.

@@ -117,7 +117,7 @@ public static class CommunityPublishFlow
         }
 
         // The local copy does not match what was claimed — whatever the server says, the claim is no longer true. Nothing already uploaded can be recovered against a hash that no longer matches.
-        if (outcome.LocalFileCheck != ResumeCheck.Match)
+        if (outcome.LocalFileCheck != ResumeCheck.Ok)
         {
             return UploadNextStep.CancelAndRestart;
         }

@@ -111,15 +111,15 @@ public static class ContributionClassifier
         else
             primary = ContributionState.Published;
 
-        // A refusal under a removed parent sits in the Rejected group but
+        // A refusal under an approved parent sits in the Rejected group but
         // its action controls act on the underlying state.
         ContributionState? underlying = null;
-        // Only an update refusal on an approved contribution gets an underlying state; withdrawn
-        // means withdraw, otherwise delete is assumed.
+        // Only an update refusal on an approved contribution gets an underlying state: the
+        // withdrawn parent, otherwise the live one.
         if (primary == ContributionState.UpdateRejected && c.Status == "approved")
             underlying = c.WithdrawnAt.HasValue
-                ? ContributionState.ParentRemovedByWithdraw
-                : ContributionState.ParentRemovedByDelete;
+                ? ContributionState.Withdrawn
+                : ContributionState.Published;
 
         // An initial refusal is always To do; other refusals are To do until their reason was
         // opened, and a null set counts nothing as opened.

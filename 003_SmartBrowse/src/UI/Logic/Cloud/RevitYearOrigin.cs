@@ -36,4 +36,10 @@ public enum RevitYearOrigin
     /// What the uploader typed themselves.
     /// </summary>
     Declared = 5,
+
+    /// <summary>
+    /// Prefilled from what the opener already knew: the family's recorded version, else the
+    /// running Revit.
+    /// </summary>
+    Preferences = 6,
 }

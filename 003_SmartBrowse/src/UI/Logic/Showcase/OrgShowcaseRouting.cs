@@ -2,30 +2,6 @@ using Lordador.Licensing.Core;
 
 namespace SmartBrowse.UI.Logic.Showcase
 {
-    /// <summary>What the Organisation door does with this user.</summary>
-    public enum OrgEntryAction
-    {
-        /// <summary>Unlocked and signed in → enter directly.</summary>
-        DirectEntry,
-        /// <summary>Unlocked but not signed in → enter and authenticate on the way.</summary>
-        ProceedAuthenticating,
-        /// <summary>Access suspended → show the suspended notice instead of the showcase.</summary>
-        ShowSuspendedNotice,
-        /// <summary>Still locked → show the showcase.</summary>
-        ShowShowcase
-    }
-
-    /// <summary>The showcase's own in-place state.</summary>
-    public enum OrgShowcaseState
-    {
-        /// <summary>Nobody signed in yet.</summary>
-        NotSignedIn,
-        /// <summary>The last check could not be performed.</summary>
-        Unverified,
-        /// <summary>Signed in, but the account does not own a qualifying product.</summary>
-        NotEntitled
-    }
-
     /// <summary>
     /// Outcome of the door: the action to take, plus the showcase state, which matters only when
     /// Action is ShowShowcase.
@@ -56,8 +32,8 @@ namespace SmartBrowse.UI.Logic.Showcase
             if (!locked)
                 // Unlocked: signed-in users enter directly, others authenticate on the way in.
                 return new OrgEntryDecision(signedIn
-                    ? OrgEntryAction.DirectEntry
-                    : OrgEntryAction.ProceedAuthenticating, OrgShowcaseState.Unverified);
+                    ? OrgEntryAction.OpenWindow
+                    : OrgEntryAction.SignInThenOpen, OrgShowcaseState.Unverified);
             // Suspension is checked before sign-in, so a suspended user sees the notice whether
             // signed in or not.
             if (suspended) return new OrgEntryDecision(OrgEntryAction.ShowSuspendedNotice, OrgShowcaseState.Unverified);
@@ -66,7 +42,7 @@ namespace SmartBrowse.UI.Logic.Showcase
             // A signed-in user counts as not entitled unless the last check could not be run.
             return new OrgEntryDecision(OrgEntryAction.ShowShowcase,
                 lastVerdict == OrgEntitlementVerdict.Unverified
-                    ? OrgShowcaseState.Unverified : OrgShowcaseState.NotEntitled);
+                    ? OrgShowcaseState.Unverified : OrgShowcaseState.NoSeat);
         }
     }
 }

@@ -220,7 +220,7 @@ public partial class AccountWindowViewModel : ShellViewModelBase
             if (string.IsNullOrEmpty(userId) || client is null)
                 return;
 
-            var result = await client.GetAsync(userId);
+            var result = await client.GetAsync(userId, null);
             // The overview may have been reset while the profile was fetched; checking the
             // generation here keeps the previous user's cover off the header.
             if (generation != _overviewGeneration || !result.Ok || string.IsNullOrEmpty(result.Value?.CoverUrl))

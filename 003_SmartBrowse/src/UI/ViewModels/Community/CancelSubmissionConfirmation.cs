@@ -23,7 +23,7 @@ public static class CancelSubmissionConfirmation
         // revert wording.
         switch (CancelSubmissionWording.Resolve(contribution))
         {
-            case CancelSubmissionOutcome.DiscardsSubmission:
+            case CancelSubmissionOutcome.DeletesFamily:
                 body = CloudText.LF("Comm_Manage_Confirm_CancelSubmissionBodyDelete", name);
                 title = CloudText.L("Comm_Manage_Confirm_CancelSubmissionTitle");
                 confirm = CloudText.L("Comm_Manage_Action_CancelSubmission");

@@ -101,10 +101,10 @@ public sealed partial class CommunityBrowseViewModel : ObservableObject
         Images = images ?? throw new ArgumentNullException(nameof(images));
 
         // Render work is posted at Background priority on the UI dispatcher, so paging into
-        // Results stays off the input path. The first page is 30 cards, then 60 per ShowMore.
+        // Results stays off the input path. Cards are appended 30 at a time, 60 per page.
         void Marshal(Action onUi) => _dispatcher.InvokeAsync(onUi, DispatcherPriority.Background);
         _results = new CardRenderPipeline<CloudFamilyItemViewModel>(
-            Results, Marshal, LoadThumbs, firstPage: 30, pageSize: 60);
+            Results, Marshal, LoadThumbs, batchSize: 30, pageSize: 60);
         _results.StateChanged += () =>
         {
             OnPropertyChanged(nameof(HasMoreResults));

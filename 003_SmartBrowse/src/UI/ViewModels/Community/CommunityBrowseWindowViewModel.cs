@@ -112,7 +112,7 @@ public sealed partial class CommunityBrowseWindowViewModel : ShellViewModelBase
     {
         // Browse and its detail share one image loader. Manage gets its own loader, so the two
         // sections keep separate loads.
-        var images = new CloudImageLoader(_dispatcher, degreeOfParallelism: 4);
+        var images = new CloudImageLoader(_dispatcher, maxParallel: 4);
         var detail = new CloudFamilyDetailViewModel(detailClient, socialClient, images)
         {
             RunningYear = () => RevitYear.Normalize(Infrastructure.RevitContext.VersionNumber),
@@ -145,7 +145,7 @@ public sealed partial class CommunityBrowseWindowViewModel : ShellViewModelBase
         Settings.ShowModerationChanged += _moderationChangedHandler;
 
         // My Contributions (submissions list).
-        var manageImages = new CloudImageLoader(_dispatcher, degreeOfParallelism: 4);
+        var manageImages = new CloudImageLoader(_dispatcher, maxParallel: 4);
         Manage = new CommunityManageViewModel(contributionsClient, manageImages)
         {
             CurrentUserId = CurrentSignedInUserId(),
@@ -253,11 +253,6 @@ public sealed partial class CommunityBrowseWindowViewModel : ShellViewModelBase
         }
         catch (System.Exception ex) { Log.Error(ex, "Community: reload after publish failed"); }
     }
-
-    private const string SectionDashboard = "dashboard";
-    private const string SectionBrowse = "browse";
-    private const string SectionManage = "manage";
-    private const string SectionSettings = "settings";
 
     /// <summary>Eyebrow over the Browse content bar (Community: family catalog).</summary>
     public override string BrowserTitle => L("Comm_Title");

@@ -534,8 +534,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             var confirmed = MessageDialog.ConfirmDefaultNo(
                 CloudText.LF("Comm_Manage_Confirm_WithdrawBody", name),
                 CloudText.L("Comm_Manage_Confirm_WithdrawTitle"),
-                yesLabel: CloudText.L("Action_Remove"),
-                noLabel: CloudText.L("Dialog_No"),
+                affirmativeText: CloudText.L("Action_Remove"),
+                negativeText: CloudText.L("Dialog_No"),
                 severity: MessageSeverity.Warning);
             if (!confirmed) return;
             // The confirmation is modal, so the family is checked again after it closes. Nothing
@@ -564,8 +564,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             var confirmed = MessageDialog.ConfirmDefaultNo(
                 CloudText.LF(neverPublished ? "Comm_Manage_Confirm_DeleteBodyNeverOnline" : "Comm_Manage_Confirm_DeleteBody", name),
                 CloudText.L("Comm_Manage_Confirm_DeleteTitle"),
-                yesLabel: CloudText.L("Action_Delete"),
-                noLabel: CloudText.L("Dialog_No"),
+                affirmativeText: CloudText.L("Action_Delete"),
+                negativeText: CloudText.L("Dialog_No"),
                 severity: MessageSeverity.Warning);
             if (!confirmed) return;
             if (!IsFamilyStillDisplayed(familyId))
@@ -591,8 +591,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             var confirmed = MessageDialog.ConfirmDefaultNo(
                 CloudText.LF("Comm_Manage_Confirm_DeletePermanentlyBody", name),
                 CloudText.L("Comm_Manage_Confirm_DeletePermanentlyTitle"),
-                yesLabel: CloudText.L("Comm_Manage_Action_DeletePermanently"),
-                noLabel: CloudText.L("Dialog_No"),
+                affirmativeText: CloudText.L("Comm_Manage_Action_DeletePermanently"),
+                negativeText: CloudText.L("Dialog_No"),
                 severity: MessageSeverity.Warning);
             if (!confirmed) return;
             if (!IsFamilyStillDisplayed(familyId))
@@ -643,8 +643,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
                     ? CloudText.LF("Comm_Manage_Confirm_CancelSubmissionBodyDelete", name)
                     : CloudText.LF("Comm_Manage_Confirm_CancelSubmissionBodyRevert", name),
                 CloudText.L("Comm_Manage_Confirm_CancelSubmissionTitle"),
-                yesLabel: CloudText.L("Comm_Manage_Action_CancelSubmission"),
-                noLabel: CloudText.L("Dialog_No"),
+                affirmativeText: CloudText.L("Comm_Manage_Action_CancelSubmission"),
+                negativeText: CloudText.L("Dialog_No"),
                 severity: MessageSeverity.Warning);
             if (!confirmed) return;
             if (!IsSubmissionStillDisplayed(submissionId))
@@ -667,8 +667,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             var confirmed = MessageDialog.ConfirmDefaultNo(
                 CloudText.L("Comm_Manage_Confirm_CancelUpdateBody"),
                 CloudText.L("Comm_Manage_Confirm_CancelUpdateTitle"),
-                yesLabel: CloudText.L("Comm_Manage_Action_CancelUpdate"),
-                noLabel: CloudText.L("Dialog_No"),
+                affirmativeText: CloudText.L("Comm_Manage_Action_CancelUpdate"),
+                negativeText: CloudText.L("Dialog_No"),
                 severity: MessageSeverity.Warning);
             if (!confirmed) return;
             if (!IsSubmissionStillDisplayed(submissionId))

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using Lordador.UI.ViewModels;
 
 namespace SmartBrowse.UI.ViewModels.Community;
 

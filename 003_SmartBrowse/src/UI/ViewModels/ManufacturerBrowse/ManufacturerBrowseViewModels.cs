@@ -269,13 +269,6 @@ public sealed partial class ManufacturerProfileViewModel : ObservableObject
     }
 }
 
-/// <summary>The two profile views: Families and About.</summary>
-public enum ProfileTab
-{
-    Families,
-    About,
-}
-
 /// <summary>
 /// Manufacturers in-panel Settings section. Each toggle persists its preference and raises its change event.
 /// </summary>

@@ -104,7 +104,7 @@ public sealed class ManufacturerBrowseWindowViewModel : ShellViewModelBase
         // This replaces the placeholder feed attached by the chained ctor. Notifications then
         // points only at the api-backed feed.
         AttachNotifications(new CloudNotificationsViewModel(
-            () => _api.GetCloudNotificationsAsync("manufacturer"),
+            () => _api.GetCloudNotificationsAsync("manufacturer", false),
             () => _api.MarkManufacturerNotificationsSeenAsync("manufacturer"),
             NavigateNotification,
             "manufacturer"));

@@ -9,7 +9,6 @@ using System.Windows.Media.Imaging;
 using Lordador.UI.Helpers;
 using Serilog;
 using SmartBrowse.Models;
-using SmartBrowse.UI.Models;
 using SmartBrowse.UI.ViewModels.Common;
 using SmartBrowse.UI.ViewModels.DalrebexBrowse;
 

@@ -494,7 +494,7 @@ public partial class OrganisationBrowseWindowViewModel : ShellViewModelBase
             DownloadStatus = string.Format(LocalizationService.GetString("MfgW_Downloading"), name);
             var url = await _api.GetDownloadUrlAsync(id).ConfigureAwait(true);
             var file = await _cache.EnsureCachedAsync(id, url).ConfigureAwait(true);
-            var result = await _load.LoadFamilyAsync(new FamilyLoadRequest(file, false, DisplayName: name))
+            var result = await _load.LoadFamilyAsync(new FamilyLoadRequest(file, false, familyName: name))
                 .ConfigureAwait(true);
 
             if (result is { Success: true })

@@ -221,8 +221,8 @@ public partial class CommunityBrowseWindow : BrowserWindowBase
             // auth may be null; ShowSignIn still receives it, and signed-in state is only applied
             // after the null and IsAuthenticated checks.
             var auth = ServiceLocator.GetServiceOrDefault<Lordador.Auth.Supabase.ISupabaseAuthService>();
-            // quitOnClose false: dismissing the sign-in window just returns here.
-            SmartBrowse.Services.Auth.InteractiveAuth.ShowSignIn(auth, this, quitOnClose: false);
+            // Dismissing the sign-in window just returns here.
+            SmartBrowse.Services.Auth.InteractiveAuth.ShowSignIn(auth, this);
             // Checked after the sign-in window returns; a cancelled or failed sign-in leaves the
             // view model unchanged.
             if (auth is not null && auth.IsAuthenticated)

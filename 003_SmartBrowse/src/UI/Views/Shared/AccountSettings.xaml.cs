@@ -6,7 +6,6 @@ using Serilog;
 using SmartBrowse.Infrastructure.DI;
 using SmartBrowse.Services.Auth;
 using SmartBrowse.Services.Cloud;
-using SmartBrowse.UI.ViewModels.Settings.Sections;
 using SmartBrowse.UI.ViewModels.Common;
 using SmartBrowse.UI.ViewModels.Shared.Cloud;
 

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using SmartBrowse.UI.ViewModels.Settings.Sections;
 
 namespace SmartBrowse.UI.Views.Shared;
 

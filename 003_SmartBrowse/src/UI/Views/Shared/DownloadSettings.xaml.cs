@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using SmartBrowse.UI.ViewModels.Settings.Sections;
 using SmartBrowse.UI.ViewModels.Shared.Cloud;
 
 namespace SmartBrowse.UI.Views.Shared;

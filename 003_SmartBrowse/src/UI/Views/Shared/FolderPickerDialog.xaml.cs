@@ -1,6 +1,5 @@
 using System.Windows;
 using Lordador.UI.Helpers;
-using Lordador.UI.Windows;
 
 namespace SmartBrowse.UI.Views.Shared;
 

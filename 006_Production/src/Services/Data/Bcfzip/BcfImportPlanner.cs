@@ -398,7 +398,7 @@ public static class BcfImportPlanner
 
         private static bool IsTooLarge(BcfArchiveImage image) =>
             image.DeclaredBytes > 67108864L ||
-            (image.Kind == ImageKind.Tga && image.DeclaredBytes > 20971520L);
+            (image.Kind == BcfImageKind.Tga && image.DeclaredBytes > 20971520L);
 
         /// <summary>Records, without deciding anything.</summary>
         public void Compare(BcfArchiveTopic theirs, ImportKnownTopic ours)

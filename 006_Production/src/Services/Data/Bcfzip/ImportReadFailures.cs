@@ -1,5 +1,4 @@
 using System.Globalization;
-using Production.Resources.Strings;
 
 namespace Production.Services.Data.Bcfzip;
 

@@ -13,7 +13,7 @@ public static class PngHeader
         width = 0;
         height = 0;
         if (bytes == null || bytes.Length < HeaderBytes) return false;
-        if (ImageSniff.KindOf(bytes) != ImageKind.Png) return false;
+        if (ImageSniff.KindOf(bytes) != BcfImageKind.Png) return false;
         // A first chunk whose type is not IHDR, or whose length is not 13, or with a zero or
         // out-of-range side, is not read.
         if (bytes[8] != 0 || bytes[9] != 0 || bytes[10] != 0 || bytes[11] != 13) return false;

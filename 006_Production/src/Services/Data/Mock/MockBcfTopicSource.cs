@@ -117,8 +117,8 @@ public sealed class MockBcfTopicSource : IBcfTopicSource
         // Title and type are carried over from the current row; this path only changes status,
         // priority, assignee and due date.
         var updated = current.With(patch.TopicStatus, patch.Priority, current.Title, current.TopicType,
-            assignedTo: patch.AssignedTo, dueDate: patch.DueDate, now: now,
-            actor: _data.CurrentMember.UserId)
+            assignedTo: patch.AssignedTo, dueDate: patch.DueDate, updatedAt: now,
+            updatedBy: _data.CurrentMember.UserId)
             .WithUpdatedAtToken(MockData.UpdatedAtTokenFor(now));
         _data.Topics[idx] = updated;
 

@@ -82,6 +82,11 @@ namespace Production.Services.Data.Supabase
             return AuthenticatedSendAsync(HttpMethod.Get, path, null, exactCount, ct);
         }
 
+        /// <summary>Any PostgREST call under /rest/v1/{pathAndQuery}, with an optional Prefer and Range
+        /// header; the BCF tables go through here.</summary>
+        public Task<RestResponse> SendAsync(HttpMethod method, string pathAndQuery, JToken body, bool exactCount, string prefer, string range, CancellationToken ct)
+            => AuthenticatedSendAsync(method, "/rest/v1/" + pathAndQuery, body == null ? null : JsonHygiene.WithoutNul(body), exactCount, ct, prefer, range);
+
         /// <summary>POST /functions/v1/{slug}.</summary>
         public Task<RestResponse> FunctionAsync(string slug, JObject body, CancellationToken ct)
             => AuthenticatedSendAsync(HttpMethod.Post, "/functions/v1/" + slug, CleanBody(body), exactCount: false, ct);
@@ -124,7 +129,7 @@ namespace Production.Services.Data.Supabase
         private static JObject CleanBody(JObject body)
             => (JObject)JsonHygiene.WithoutNul(body ?? new JObject());
 
-        private async Task<RestResponse> AuthenticatedSendAsync(HttpMethod method, string path, JObject body, bool exactCount, CancellationToken ct)
+        private async Task<RestResponse> AuthenticatedSendAsync(HttpMethod method, string path, JToken body, bool exactCount, CancellationToken ct, string prefer = null, string range = null)
         {
             string token;
             try { token = await _auth.GetAccessTokenAsync(ct).ConfigureAwait(false); }
@@ -142,7 +147,7 @@ namespace Production.Services.Data.Supabase
                 return new RestResponse(401, null, null, offline: false, error: "not_authenticated");
             }
 
-            RestResponse first = await SendOnceAsync(method, path, body, token, exactCount, ct).ConfigureAwait(false);
+            RestResponse first = await SendOnceAsync(method, path, body, token, exactCount, ct, prefer, range).ConfigureAwait(false);
             // Any status other than 401, including 403, is returned without a refresh.
             if (first.Status != 401) return first;
 
@@ -164,10 +169,10 @@ namespace Production.Services.Data.Supabase
             }
             // The second send is final: a repeated 401 is returned as it is, without another
             // refresh.
-            return await SendOnceAsync(method, path, body, token, exactCount, ct).ConfigureAwait(false);
+            return await SendOnceAsync(method, path, body, token, exactCount, ct, prefer, range).ConfigureAwait(false);
         }
 
-        private async Task<RestResponse> SendOnceAsync(HttpMethod method, string path, JObject body, string token, bool exactCount, CancellationToken ct)
+        private async Task<RestResponse> SendOnceAsync(HttpMethod method, string path, JToken body, string token, bool exactCount, CancellationToken ct, string prefer, string range)
         {
             using (var cts = CancellationTokenSource.CreateLinkedTokenSource(ct))
             {
@@ -181,6 +186,8 @@ namespace Production.Services.Data.Supabase
                         // Only with this header does PostgREST send a numeric total in
                         // Content-Range.
                         if (exactCount) req.Headers.TryAddWithoutValidation("Prefer", "count=exact");
+                        if (prefer != null) req.Headers.TryAddWithoutValidation("Prefer", prefer);
+                        if (range != null) { req.Headers.TryAddWithoutValidation("Range-Unit", "items"); req.Headers.TryAddWithoutValidation("Range", range); }
                         if (body != null)
                             req.Content = new StringContent(body.ToString(Formatting.None),
                                 System.Text.Encoding.UTF8, "application/json");

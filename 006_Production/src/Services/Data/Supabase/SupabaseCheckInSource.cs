@@ -9,7 +9,6 @@ using Lordador.Auth.Supabase;
 using Production.Models;
 using Production.Services.Data.CheckInAttachments;
 using Production.Services.Data.CheckInSchema;
-using Production.Services.Http;
 using Serilog;
 
 namespace Production.Services.Data.Supabase;
@@ -146,7 +145,7 @@ internal sealed class SupabaseCheckInSource : ICheckInSource
                      "&select=hours";
         // A 2xx with an empty array is a real answer and yields Count 0, Hours 0, unlike the null
         // returned for offline or denial.
-        var response = await _rest.SelectAsync("sqm_checkin", filter, detailFilter: false, ct).ConfigureAwait(false);
+        var response = await _rest.SelectAsync("sqm_checkin", filter, exactCount: false, ct).ConfigureAwait(false);
         if (response.Offline || response.Status < 200 || response.Status >= 300)
             return null;            // couldn't reach, or a denial: hide the block
         if (response.Body is not Newtonsoft.Json.Linq.JArray array)

@@ -40,9 +40,9 @@ namespace Production.Services.Data.Supabase
 
         private async Task<ProductionAccessKind> RunAsync(CancellationToken ct, bool allowRetry)
         {
-            // Signed out → not pinned. No user but a restorable session is Unverified — locked, recoverable.
+            // Signed out → not signed in. No user but a restorable session is Unverified — locked, recoverable.
             if (!_auth.IsAuthenticated)
-                return _auth.HasPersistedSession ? ProductionAccessKind.Unverified : ProductionAccessKind.NotPinned;
+                return _auth.HasPersistedSession ? ProductionAccessKind.Unverified : ProductionAccessKind.NotSignedIn;
 
             string user = _auth.CurrentUser?.Id;
             if (_memory.IsGranted(user))

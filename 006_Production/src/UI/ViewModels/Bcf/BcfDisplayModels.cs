@@ -22,7 +22,7 @@ public sealed class MessageItemViewModel
 {
     public string AuthorName    { get; init; } = string.Empty;
     public string? AuthorRole   { get; init; }       // gip/developer/admin/null
-    public AvatarViewModel AuthorAvatar { get; init; } = AvatarViewModel.Empty;
+    public AvatarViewModel AuthorAvatar { get; init; } = new(string.Empty, string.Empty);
     public string TimeLabel     { get; init; } = string.Empty; // "2h ago"
     public string? Body         { get; init; }
     public bool IsMine          { get; init; }

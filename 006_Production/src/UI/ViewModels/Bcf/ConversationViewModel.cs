@@ -485,7 +485,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         {
             // The panel is notified only when the removal reports success.
             if (await _viewpointPanel!.RemoveCoreAsync(
-                    pending.TopicId, orgId, pending.Guid, deleteRemote: true))
+                    pending.TopicId, orgId, pending.Guid, quiet: true))
             {
                 _viewpointPanel.NotifyViewpointsChanged();
             }
@@ -512,7 +512,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         if (_topic == null || _topic.Id != row.TopicId)
         {
             // Le sujet a changé pendant l'opération : la vue créée est supprimée.
-            _viewpointPanel.RemoveCoreAsync(row.TopicId, orgId, row.Guid, deleteRemote: true);
+            _viewpointPanel.RemoveCoreAsync(row.TopicId, orgId, row.Guid, quiet: true);
             return;
         }
         // Any previous pending attachment is discarded before the new one takes the slot, so one
@@ -785,7 +785,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         });
         if (bytes == null) return false;
 
-        var vm = new AnnotationViewModel(bytes, tempPath: null, title, isReadOnly: true);
+        var vm = new AnnotationViewModel(bytes, layer: null, title, isReadOnly: true);
         // An image that cannot be decoded gives no window. The view model is detached because it
         // is not shown.
         if (vm.Image == null) // octets accessibles mais image illisible (format non reconnu)

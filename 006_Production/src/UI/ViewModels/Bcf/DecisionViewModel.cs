@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lordador.UI.Controls;
 using Lordador.UI.Helpers;
-using Lordador.UI.ViewModels;
 using Production.Models;
 using Production.Services;
 using Production.Services.Data;

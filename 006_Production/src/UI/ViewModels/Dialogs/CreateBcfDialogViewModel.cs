@@ -346,7 +346,7 @@ namespace Production.UI.ViewModels.Dialogs
                     // true here, so the check ignores it.
                     if (!CanChooseFileIgnoringReading()) return;
                     ClearImportFile();
-                    ImportFileError = (read.Failure ?? new UiLine("Import_ErrFile")).Format(L);
+                    ImportFileError = (read.FailureLine ?? new UiLine("Import_ErrFile")).Format(L);
                     return;
                 }
                 // This is the same recheck for a successful read: a file that finished reading

@@ -156,8 +156,8 @@ public sealed partial class CreateTopicDialogViewModel : ObservableObject
                 AvatarPhotoLoader.Load(
                     candidate.AvatarUrl,
                     _ui,
-                    alive: () => true,
-                    apply: img => option.Image = img);
+                    stillValid: () => true,
+                    setImage: img => option.Image = img);
             }
         }
 
@@ -186,8 +186,8 @@ public sealed partial class CreateTopicDialogViewModel : ObservableObject
                 AvatarPhotoLoader.Load(
                     author.AvatarUrl,
                     _ui,
-                    alive: () => true,
-                    apply: img => row.Image = img);
+                    stillValid: () => true,
+                    setImage: img => row.Image = img);
             }
         }
 

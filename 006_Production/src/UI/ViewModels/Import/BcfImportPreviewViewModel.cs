@@ -96,11 +96,11 @@ internal sealed partial class BcfImportPreviewViewModel : ObservableObject
             var choices = ChoicesOf(row.Field);
             rows.Add(new MappingRowViewModel(
                 row,
-                label: L(ImportRunRules.FieldLabelKey(row.Field)),
+                fieldLabel: L(ImportRunRules.FieldLabelKey(row.Field)),
                 fileLabel: ImportRunRules.FileLabel(row, L),
                 choices,
-                chosen: ImportRunRules.Chosen(choices, row.TargetKey),
-                onChosen: OnChosen));
+                selected: ImportRunRules.Chosen(choices, row.TargetKey),
+                chosen: OnChosen));
         }
 
         MappingRows = rows;

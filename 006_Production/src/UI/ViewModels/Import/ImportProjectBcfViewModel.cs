@@ -25,6 +25,15 @@ internal sealed class ImportRequest
     public Guid UserId { get; init; }
 }
 
+/// <summary>Whether the import ran to its end (even a stopped run) or never started writing.</summary>
+internal enum ImportOutcomeKind
+{
+    /// <summary>Left before the run: the preview was cancelled, access was refused or the plan failed.</summary>
+    Abandoned,
+    /// <summary>The run took place and produced a report.</summary>
+    Finished,
+}
+
 /// <summary>What a finished import did, handed back to the dialog layer along with the report.</summary>
 internal sealed class ImportOutcome
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Lordador.UI.Localization;
 using Production.Models;
 using Production.Services.Data;
 using Production.Services.Data.Supabase;
@@ -715,17 +714,17 @@ public sealed partial class ProjectsViewModel : SectionViewModelBase
         var age = _clock.Now - p.UpdatedAt;
 
         return new ProjectRowViewModel(p, isChild, hasChildren,
-            sessionCount: bcfs.Count,
-            topicsTotal: addedTotal,
-            topicsOpen: addedOpen,
+            bcfCount: bcfs.Count,
+            totalTopics: addedTotal,
+            openTopics: addedOpen,
             hasTopicCounts: aggregated,
-            participants: avatars,
+            teamAvatars: avatars,
             lastActivityLabel: hasLastModification ? RelativeTime.Label(age) : string.Empty,
-            isVeryRecent: hasLastModification && age < TimeSpan.FromMinutes(30),
-            metaLabel: metaLabel,
-            activeLabel: LF("Proj_BcfCount", bcfs.Count),
-            topicsAddedLabel: aggregated ? $"{addedTotal}/{addedOpen}" : string.Empty,
-            statusRule: ProjectStatusRule.ForRow(_statusDefs, p, children));
+            isHot: hasLastModification && age < TimeSpan.FromMinutes(30),
+            metaLine: metaLabel,
+            bcfCountLabel: LF("Proj_BcfCount", bcfs.Count),
+            topicsLabel: aggregated ? $"{addedTotal}/{addedOpen}" : string.Empty,
+            status: ProjectStatusRule.ForRow(_statusDefs, p, children));
     }
 
     /// <summary>The selected project's BCF sessions, newest activity first (null sorts last), name as tie-breaker.</summary>
@@ -769,13 +768,13 @@ public sealed partial class ProjectsViewModel : SectionViewModelBase
 
             Sessions.Add(new BcfSessionCardViewModel(
                 s,
-                statusLabel: L(s.Status == SqmStatus.Active ? "Proj_SessionActive" : "Proj_SessionArchived"),
+                statusLabel: L(s.Status == BcfSessionStatus.Active ? "Proj_SessionActive" : "Proj_SessionArchived"),
                 topicsLabel: hasCounts ? LF("Proj_TopicsCount", s.TopicsTotal!.Value) : string.Empty,
                 openLabel: hasCounts ? LF("Proj_OpenCount", s.TopicsOpen!.Value) : string.Empty,
-                lastActivityLabel: s.LastActivityAt.HasValue
+                updatedLabel: s.LastActivityAt.HasValue
                     ? RelativeTime.Label(_clock.Now - s.LastActivityAt.Value)
                     : string.Empty,
-                participants: avatars));
+                participantAvatars: avatars));
         }
 
         SessionCountLabel = Sessions.Count.ToString();

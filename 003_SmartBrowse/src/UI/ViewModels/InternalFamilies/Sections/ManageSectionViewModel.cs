@@ -16,7 +16,7 @@ namespace SmartBrowse.UI.ViewModels.InternalFamilies.Sections;
 /// Management actions offered on the Management screen: reloading the loaded families from a
 /// library folder (reported back via <see cref="DataChanged"/>) and exporting the inventory workbook.
 /// </summary>
-public class ManageSectionViewModel : LocalizedSectionViewModel
+public partial class ManageSectionViewModel : LocalizedSectionViewModel
 {
     private const string ActionReload = "reload";
     private const string ActionExport = "export";

@@ -6,7 +6,6 @@ using SmartBrowse.Infrastructure.DI;
 using SmartBrowse.Models;
 using SmartBrowse.Models.Cloud;
 using SmartBrowse.Services.Cloud;
-using SmartBrowse.Services.FamilyBrowse;
 using SmartBrowse.Services.Load;
 using SmartBrowse.Services.DalrebexBrowse;
 using SmartBrowse.UI.Logic.Cloud;

@@ -491,7 +491,7 @@ namespace SmartBrowse.UI.ViewModels.Shared.Cloud
                 // Logged rather than swallowed, so a dead endpoint can be told apart from one
                 // that simply sent nothing.
                 Log.Warning(ex, "Detail load failed for {Id}", familyId);
-                return CloudResult<FamilyDetail>.Fail("network");
+                return CloudResult<FamilyDetail>.Fail("network", 0);
             }
         }
 

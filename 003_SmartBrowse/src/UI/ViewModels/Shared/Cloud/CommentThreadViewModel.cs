@@ -644,7 +644,7 @@ public sealed partial class CommentThreadViewModel : ObservableObject
 
             SetBusy(id, true);
             ErrorText = string.Empty;
-            var result = await _social.ReportCommentAsync(id);
+            var result = await _social.ReportCommentAsync(id, string.Empty);
             // Failure text is shown only if the family is still current; the success dialog is
             // shown either way, as the report went through.
             if (!result.Ok)

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Serilog;
-using SmartBrowse.UI.Support;
 using SmartBrowse.UI.ViewModels.Shared.Cloud;
 
 namespace SmartBrowse.UI.Views.Shared.Cloud;

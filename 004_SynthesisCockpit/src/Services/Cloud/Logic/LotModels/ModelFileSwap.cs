@@ -57,8 +57,8 @@ public static class ModelFileSwap
                 DeleteQuiet(tempPath);
                 return SwapOutcome.Failed;
             }
-            // Replaced means an old copy now sits at backupPath; Installed means there was none.
-            return movedOld ? SwapOutcome.Replaced : SwapOutcome.Installed;
+            // Swapped means an old copy now sits at backupPath; Created means there was none.
+            return movedOld ? SwapOutcome.Swapped : SwapOutcome.Created;
         }
         catch (Exception ex) { error = ex.Message; DeleteQuiet(tempPath); return SwapOutcome.Failed; }
     }

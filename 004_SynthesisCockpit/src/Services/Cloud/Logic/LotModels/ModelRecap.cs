@@ -50,9 +50,9 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
         public void AddFileResult(string subject, SwapOutcome outcome, bool manifestSaved,
             string error, string detail)
         {
-            // Only Created and Replaced count as success; every other outcome, including ones
+            // Only Created and Swapped count as success; every other outcome, including ones
             // added later, is recorded as a failure.
-            if (outcome == SwapOutcome.Created || outcome == SwapOutcome.Replaced)
+            if (outcome == SwapOutcome.Created || outcome == SwapOutcome.Swapped)
             {
                 if (outcome == SwapOutcome.Created) Downloaded++; else Updated++;
                 // An unsaved manifest adds a note but leaves the success counted.
@@ -65,7 +65,7 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
         public void AddLinked() => Linked++;
         public void AddReplaced() => Replaced++;
 
-        public void AddFailure(string subject, string code, string detail)
+        public void AddFailure(string subject, string code, string detail = null)
         {
             Failed++;
             // An unknown code falls back to the generic key and passes the raw code as its single

@@ -84,7 +84,7 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
         /// supplies the "—" for those.
         /// </summary>
         public static string LocalLiteral(ModelRow row) =>
-            row != null && row.Kind == ModelRowKind.Model && row.Local == LocalCopyState.Known && row.LocalVersionNo.HasValue
+            row != null && row.Kind == ModelRowKind.Published && row.Local == LocalCopyState.Known && row.LocalVersionNo.HasValue
                 ? VersionNumber(row.LocalVersionNo.Value)
                 : null;
 
@@ -92,7 +92,7 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
         /// a number is shown (or when the row has no local column at all, e.g. untracked).</summary>
         public static string LocalKey(ModelRow row)
         {
-            if (row == null || row.Kind != ModelRowKind.Model) return null;
+            if (row == null || row.Kind != ModelRowKind.Published) return null;
             switch (row.Local)
             {
                 case LocalCopyState.Absent:  return LocalAbsent;
@@ -134,7 +134,7 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
 
             // Reality before metadata: an unloaded LINK is a blocking state, not a
             // modifier — the user must see "Unload".
-            if (row.LinkUnloaded && row.Kind == ModelRowKind.Model && row.Link == LinkState.Linked)
+            if (row.LinkUnloaded && row.Kind == ModelRowKind.Published && row.Link == LinkState.Linked)
             {
                 reasons.Add(new TextPart(StateLinkUnloaded));
                 return reasons;

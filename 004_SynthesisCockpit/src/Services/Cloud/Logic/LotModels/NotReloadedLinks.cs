@@ -78,7 +78,7 @@ namespace SynthesisCockpit.Services.Cloud.Logic.LotModels
             {
                 // Only Linked model rows are overridden; unlinked or untracked rows keep their
                 // computed light.
-                if (row != null && row.Kind == ModelRowKind.Model && row.Link == LinkState.Linked
+                if (row != null && row.Kind == ModelRowKind.Published && row.Link == LinkState.Linked
                     && row.Model?.Id != null && isNotReloaded(row.Model.Id))
                 {
                     row.NotReloaded = true;
