@@ -126,7 +126,7 @@ namespace Lordador.Host
             // One shared auth instance and one session location for the whole suite.
             SharedAuth.Initialize(new SupabaseAuthOptions
             {
-                Url = "https://YOUR_PROJECT_ID.supabase.co",
+                Url = CloudEndpoint.Resolve("https://YOUR_PROJECT_ID.supabase.co"),
                 PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY",
                 SessionFilePath = SharedAuth.SuiteSessionFilePath
             });

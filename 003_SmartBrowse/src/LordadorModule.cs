@@ -49,7 +49,6 @@ public sealed class LordadorModule
 
     private static readonly HttpClient ConfigHttp = new HttpClient();
 
-    private UIControlledApplication? _app;
     private bool _initFailed;
     private ServiceProvider? _provider;
     private LoadedFamilyCacheService? _cache;
@@ -61,7 +60,6 @@ public sealed class LordadorModule
 
     public void Initialize(UIControlledApplication app)
     {
-        _app = app;
         try
         {
             try

@@ -416,7 +416,6 @@ public sealed class LordadorModule
         }
     }
 
-
     /// <summary>
     /// Returns PathName when set, otherwise the central model path for workshared documents, and
     /// null when neither is available or conversion throws.

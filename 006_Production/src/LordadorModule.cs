@@ -190,6 +190,8 @@ public sealed class LordadorModule
     private static void WireMessageDialog()
     {
         MessageDialog.UiDispatcher = RevitBridge.WpfDispatch;
+        // Resolved when a dialog opens, so it sits over whichever Production window is current.
+        MessageDialog.OwnerResolver = ProductionEntry.CurrentWindow;
         MessageDialog.DefaultTitle = "Lordador Production";
     }
 

@@ -89,6 +89,7 @@ public static class Program
             }
         }
 
+        output.WriteLine("[Revit] ApplicationInitialized");
         app.RaiseApplicationInitialized();
         ExternalEvent.RunPending(uiApp);
         PrintRibbon(output, uiCtl);

@@ -15,7 +15,6 @@ public sealed class DuplicateTypeResult
 {
     public long   NewTypeId   { get; set; }
     public string NewTypeName { get; set; } = string.Empty;
-    public string Error       { get; set; } = string.Empty;
 }
 
 /// <summary>
@@ -31,12 +30,11 @@ public sealed class DuplicateTypeEventHandler
     protected override DuplicateTypeResult ExecuteCore(UIApplication app, DuplicateTypeRequest req)
     {
         var uidoc = app.ActiveUIDocument;
-        if (uidoc is null)
-            return new DuplicateTypeResult { Error = LocalizationService.GetString("Lib_Err_NoActiveDocument") };
+        if (uidoc is null) return new DuplicateTypeResult();
 
         var doc = uidoc.Document;
         if (doc.GetElement(new ElementId(req.TypeId)) is not FamilySymbol symbol)
-            return new DuplicateTypeResult { Error = LocalizationService.GetString("Lib_Err_FamilyNotInDocument") };
+            return new DuplicateTypeResult();
 
         var taken = new HashSet<string>(
             symbol.Family.GetFamilySymbolIds().Select(id => doc.GetElement(id)?.Name ?? string.Empty),
@@ -54,7 +52,8 @@ public sealed class DuplicateTypeEventHandler
         catch (Exception ex)
         {
             tx.RollBack();
-            return new DuplicateTypeResult { Error = ex.Message };
+            Serilog.Log.Warning(ex, "DuplicateType: {Type} could not be duplicated", symbol.Name);
+            return new DuplicateTypeResult();
         }
     }
 

@@ -2,11 +2,9 @@ using SmartBrowse.Models.Enums;
 
 namespace SmartBrowse.Models;
 
-/// <summary>Scope of a cloud family, as the browse-families call names it.</summary>
+/// <summary>Scope of a cloud family; the organisation library lists private families.</summary>
 public enum CloudScope
 {
-    Community,
-    Manufacturer,
     Private
 }
 

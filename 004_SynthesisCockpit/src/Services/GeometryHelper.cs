@@ -3,8 +3,6 @@ namespace SynthesisCockpit.Services;
 /// <summary>Conversions from and to Revit's internal unit, the foot.</summary>
 public static class GeometryHelper
 {
-    public const double FeetPerMetre = 1.0 / 0.3048;
-
     public static double FeetToM(double feet) => feet * 0.3048;
     public static double FeetToCm(double feet) => feet * 30.48;
     public static double MToFeet(double metres) => metres / 0.3048;

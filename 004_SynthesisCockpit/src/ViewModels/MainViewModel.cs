@@ -414,7 +414,6 @@ public class MainViewModel : ViewModelBase
     public System.Windows.Input.ICommand ToggleBellCommand { get; }
     public System.Windows.Input.ICommand ToggleAccountCommand { get; }
     public System.Windows.Input.ICommand OpenModelsCommand { get; }
-    public System.Windows.Input.ICommand OpenWorksetMigrationCommand { get; }
 
     public MainViewModel()
     {
@@ -424,10 +423,6 @@ public class MainViewModel : ViewModelBase
 
         NavigateCommand = new RelayCommand<string>(NavigateTo);
         OpenModelsCommand = new RelayCommand(ProjectModelsWindow.ShowOrActivate, () => HasProject && CloudSession.IsCloudProject);
-        // The workset migration wizard works on a local project's .opn.
-        OpenWorksetMigrationCommand = new RelayCommand(OpenWorksetMigration,
-            () => HasProject && !CloudSession.IsCloudProject && !string.IsNullOrEmpty(OpnService.CurrentPath)
-                  && (Services.Permissions.PermissionServiceFacade.Instance?.CanMigrate() ?? false));
         // Refresh = re-load the project from the cloud on demand.
         RefreshProjectCommand = new RelayCommand(RefreshProject, () => HasProject && CloudSession.IsCloudProject && !SynchronizeService.IsSyncing);
         ConnectCommand = new RelayCommand(OnConnect);
@@ -493,7 +488,7 @@ public class MainViewModel : ViewModelBase
         // project load.
         RefreshAvatarAsync();
 
-        // Charger le modèle en attente si CockpitCommand en a sauvegardé un
+        // Charger le modèle en attente si l'ouverture du document en a sauvegardé un
         OpeningModel? pendingModel;
         bool pendingReadOnly;
         string? pendingReadOnlyMessage;
@@ -1005,14 +1000,6 @@ public class MainViewModel : ViewModelBase
     /// <summary>
     /// Refresh the reservation list and the dashboard from the in-memory model.
     /// </summary>
-    private void OpenWorksetMigration()
-    {
-        var opnPath = OpnService.CurrentPath;
-        var vm = new WorksetMigrationViewModel(null, CurrentModel, opnPath, EltelorProjectConfig.LoadFrom(opnPath).WorksetName);
-        new Views.WorksetMigration.WorksetMigrationDialog { DataContext = vm, Owner = MainPanel.Current }.ShowDialog();
-        RefreshReservations();
-    }
-
     public void RefreshReservations()
     {
         try

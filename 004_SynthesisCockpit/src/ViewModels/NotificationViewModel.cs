@@ -42,8 +42,7 @@ namespace SynthesisCockpit.ViewModels
         }
 
         private int _bellCount;
-        public int BellCount { get => _bellCount; private set { Set(ref _bellCount, value); OnPropertyChanged(nameof(HasBell)); } }
-        public bool HasBell => _bellCount > 0;
+        public int BellCount { get => _bellCount; private set => Set(ref _bellCount, value); }
         public bool IsEmpty => Items.Count == 0;
 
         public void Load(OpeningModel model)

@@ -1,34 +1,93 @@
+using System.Diagnostics;
 using Autodesk.Revit.UI;
+using CloudStandIn;
+using Lordador.Auth.Supabase;
 
 namespace Lordador.Tests.Host;
 
 /// <summary>The start as Revit does it: the stand-in Revit program reads Lordador.addin, loads
 /// Lordador.Host.dll, calls OnStartup, raises ApplicationInitialized, prints the ribbon and calls
-/// OnShutdown. WPF is absent here, so a module whose ribbon code touches WPF is reported as
-/// failed by name; any other failure fails the test.</summary>
+/// OnShutdown. Each of the three modules must have started and put its buttons on the tab. With
+/// LORDADOR_CLOUD_URL pointing at the cloud stand-in, every request the start sends (its background
+/// update check included) goes to that stand-in and to no other host.</summary>
+[Collection("Cloud")]
 public class StartTests
 {
     [Fact]
-    public void OnStartup_BuildsTheTabAndEveryModuleStartsOrFailsOnlyForWpf()
+    public async Task OnStartup_BuildsTheTabWithEveryModulesPanel_AndCallsOnlyTheConfiguredCloud()
     {
-        var manifest = Path.Combine(AppContext.BaseDirectory, "Lordador.addin");
-        var output = new StringWriter();
-        int shownBefore = TaskDialog.Shown.Count;
-
-        int exit = RevitHost.Program.Run(manifest, null, null, "Project1", output);
-
-        var text = output.ToString();
-        Assert.Equal(0, exit);
-        Assert.Contains("Lordador.OnStartup -> Succeeded", text);
-        Assert.Contains("[Ribbon] Tab 'Lordador'", text);
-        Assert.Contains("Lordador.OnShutdown -> Succeeded", text);
-        foreach (var module in new[] { "Library", "Synthesis", "Production" })
+        string? oldUrl = Environment.GetEnvironmentVariable(CloudEndpoint.VariableName), oldConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        string scratch = Directory.CreateTempSubdirectory("host-appdata-").FullName;
+        await using var cloud = await CloudStandInServer.StartAsync();
+        using var sent = new SentRequests();
+        //NEG
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", scratch);   // no stored session, settings or logs of the real user
+        try
         {
-            var failure = TaskDialog.Shown.Skip(shownBefore)
-                .FirstOrDefault(d => d.MainInstruction.Contains($"The {module} module could not start"));
-            if (failure != null)
-                Assert.Matches(@"FileNotFoundException: Could not load file or assembly '(Presentation|WindowsBase|System\.Xaml)", failure.MainInstruction);
+            var manifest = Path.Combine(AppContext.BaseDirectory, "Lordador.addin");
+            var output = new StringWriter();
+            int shownBefore = TaskDialog.Shown.Count;
+
+            int exit = RevitHost.Program.Run(manifest, null, null, "Project1", output);
+
+            var text = output.ToString();
+            Assert.Equal(0, exit);
+            Assert.Contains("Lordador.OnStartup -> Succeeded", text);
+            Assert.Contains("[Ribbon] Tab 'Lordador'", text);
+            foreach (var module in new[] { "SmartBrowse", "SynthesisCockpit", "Production" })
+                Assert.Contains($" -> {module}.Commands.", text);
+            Assert.DoesNotContain(TaskDialog.Shown.Skip(shownBefore), d => d.MainInstruction.Contains("could not start"));
+            Assert.Contains("Lordador.OnShutdown -> Succeeded", text);
+
+            // The Library's update check runs in the background after the start returns.
+            for (int i = 0; i < 100 && !sent.Uris.Any(u => u.AbsolutePath == "/functions/v1/app-config"); i++) await Task.Delay(100);
+            Assert.Contains(sent.Uris, u => u.AbsolutePath == "/functions/v1/app-config");
+            Assert.All(sent.Uris, u => Assert.Equal(new Uri(cloud.BaseUrl).Authority, u.Authority));
         }
-        Assert.Matches(@"\[Ribbon\]   Panel '", text);
+        finally
+        {
+            Environment.SetEnvironmentVariable(CloudEndpoint.VariableName, oldUrl);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", oldConfig);
+            try { Directory.Delete(scratch, recursive: true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>Every HttpClient request sent from this test's flow (and the tasks it starts), read
+    /// from .NET's own HttpClient diagnostics.</summary>
+    private sealed class SentRequests : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object?>>, IDisposable
+    {
+        private static readonly AsyncLocal<SentRequests?> Current = new();
+        private readonly List<IDisposable> _subscriptions = new();
+        private readonly List<Uri> _uris = new();
+
+        public SentRequests()
+        {
+            Current.Value = this;
+            var all = DiagnosticListener.AllListeners.Subscribe(this);
+            lock (_subscriptions) _subscriptions.Add(all);
+        }
+
+        public Uri[] Uris { get { lock (_uris) return _uris.ToArray(); } }
+
+        public void OnNext(DiagnosticListener listener)
+        {
+            if (listener.Name == "HttpHandlerDiagnosticListener") lock (_subscriptions) _subscriptions.Add(listener.Subscribe(this));
+        }
+
+        public void OnNext(KeyValuePair<string, object?> e)
+        {
+            if (e.Key == "System.Net.Http.HttpRequestOut.Start" && Current.Value == this
+                && e.Value?.GetType().GetProperty("Request")?.GetValue(e.Value) is HttpRequestMessage { RequestUri: { } uri })
+                lock (_uris) _uris.Add(uri);
+        }
+
+        public void OnCompleted() { }
+        public void OnError(Exception error) { }
+
+        public void Dispose()
+        {
+            Current.Value = null;
+            lock (_subscriptions) _subscriptions.ForEach(s => s.Dispose());
+        }
     }
 }

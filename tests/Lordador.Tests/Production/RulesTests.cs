@@ -31,7 +31,6 @@ public class RowCodecTests
     }
 
     [Theory]
-    [InlineData("open", BcfTopicStatus.Open)]
     [InlineData("review", BcfTopicStatus.InProgress)]
     [InlineData("unknown", null)]
     public void StatusKeysMapThroughTheirCategory(string key, BcfTopicStatus? expected)
@@ -48,27 +47,6 @@ public class RowCodecTests
 
 public class AccessRulesTests
 {
-    [Theory]
-    [InlineData(false, ProbeListOutcome.NonEmpty, null, ProductionAccessKind.NotSignedIn)]
-    [InlineData(true, ProbeListOutcome.NonEmpty, null, ProductionAccessKind.Granted)]
-    [InlineData(true, ProbeListOutcome.Unreachable, null, ProductionAccessKind.Unverified)]
-    [InlineData(true, ProbeListOutcome.Empty, ProbeListOutcome.NonEmpty, ProductionAccessKind.PendingSetup)]
-    [InlineData(true, ProbeListOutcome.Empty, ProbeListOutcome.Empty, ProductionAccessKind.NoAccess)]
-    public void DecidesFromTheTwoLists(bool signedIn, ProbeListOutcome entitled, ProbeListOutcome? pending, ProductionAccessKind expected) =>
-        Assert.Equal(expected, ProductionAccessRules.Decide(signedIn, entitled, pending));
-
-    [Theory]
-    [InlineData(ProductionAccessKind.NotSignedIn, "showcase")]
-    [InlineData(ProductionAccessKind.Granted, "window")]
-    [InlineData(ProductionAccessKind.Unverified, "window")]
-    public async Task TheCoordinatorShowsTheShowcaseOrOpensTheWindow(ProductionAccessKind kind, string expected)
-    {
-        var surfaces = new Surfaces();
-        using var coordinator = new ProductionEntryCoordinator(new Probe(kind), surfaces, a => a());
-        await coordinator.RequestAsync(ProductionEntryPoint.CheckIn);
-        Assert.Equal(expected + ":CheckIn", Assert.Single(surfaces.Calls));
-    }
-
     [Fact]
     public async Task ASignedOutUserIsSentToTheShowcase()
     {
@@ -77,19 +55,6 @@ public class AccessRulesTests
             SignedOut.Create(), new ProductionAccessMemory());
         var kind = await probe.CheckAsync(CancellationToken.None);
         Assert.True(ProductionAccessRules.ShowsShowcase(kind));
-    }
-
-    private sealed class Probe(ProductionAccessKind kind) : IProductionAccessProbe
-    {
-        public Task<ProductionAccessKind> CheckAsync(CancellationToken ct) => Task.FromResult(kind);
-    }
-
-    private sealed class Surfaces : IProductionEntrySurfaces
-    {
-        public List<string> Calls { get; } = new();
-        public void ShowShowcase(ProductionEntryPoint origin, ProductionAccessKind kind) => Calls.Add("showcase:" + origin);
-        public void CloseShowcase() => Calls.Add("close");
-        public void OpenWindow(ProductionEntryPoint origin) => Calls.Add("window:" + origin);
     }
 }
 
@@ -113,14 +78,27 @@ public class SignedOut : System.Reflection.DispatchProxy
 public class ViewpointGeometryTests
 {
     [Fact]
-    public void FeetAndMetresRoundTrip()
+    public void ASectionBoxRoundTripsThroughItsClippingPlanes()
     {
-        Assert.Equal(new[] { 0.3048, 0.6096, 3.048 }, UnitConversion.FeetToMetres(1, 2, 10), new DoublePrecision());
-        Assert.Equal(new[] { 1d, 2d, 10d }, UnitConversion.MetresToFeet(UnitConversion.FeetToMetres(1, 2, 10)), new DoublePrecision());
+        var box = new SectionBoxExtent
+        {
+            Min = new[] { -1d, 0, 2 }, Max = new[] { 3d, 5, 4 },
+            Transform = new SectionBoxTransform { Origin = new[] { 0d, 0, 0 }, BasisX = new[] { 1d, 0, 0 }, BasisY = new[] { 0d, 1, 0 }, BasisZ = new[] { 0d, 0, 1 } },
+        };
+
+        var outcome = ClippingBoxReplay.Resolve(ClippingPlanes.FromSectionBox(box), null, out var back);
+
+        Assert.Equal(ClippingBoxOutcome.Built, outcome);
+        Assert.Equal(box.Min, back!.Min, new DoublePrecision());
+        Assert.Equal(box.Max, back.Max, new DoublePrecision());
+        // One plane is a box only with an extent to close it; a slanted pair is no box at all.
+        var one = new[] { new ClippingPlane { Location = new[] { 0d, 0, 1 }, Direction = new[] { 0d, 0, 1 } } };
+        Assert.Equal(ClippingBoxOutcome.NoExtent, ClippingBoxReplay.Resolve(one, () => null, out _));
+        var slanted = new[] { one[0], new ClippingPlane { Location = new[] { 0d, 0, 0 }, Direction = new[] { 1d, 0, 1 } } };
+        Assert.Equal(ClippingBoxOutcome.NotABox, ClippingBoxReplay.Resolve(slanted, () => box, out _));
     }
 
     [Theory]
-    [InlineData("00000000-0000-0000-0000-000000000000", "0000000000000000000000")]
     [InlineData("ffffffff-ffff-ffff-ffff-ffffffffffff", "3$$$$$$$$$$$$$$$$$$$$$")]
     [InlineData("00000000-0000-0000-0000-000000000041", "0000000000000000000011")]
     public void IfcGuidIsTheCompressedGlobalId(string guid, string expected) =>

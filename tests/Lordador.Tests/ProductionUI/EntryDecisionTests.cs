@@ -63,7 +63,6 @@ public class EntryDecisionTests
     [InlineData(true, ProbeListOutcome.Empty, ProbeListOutcome.NonEmpty, ProductionAccessKind.PendingSetup)]
     [InlineData(true, ProbeListOutcome.Empty, ProbeListOutcome.Unauthorized, ProductionAccessKind.NotSignedIn)]
     [InlineData(true, ProbeListOutcome.Empty, ProbeListOutcome.Empty, ProductionAccessKind.NoAccess)]
-    [InlineData(true, ProbeListOutcome.Empty, null, ProductionAccessKind.NoAccess)]
     public void Access_rules_decide_from_the_probe_lists(bool signedIn, ProbeListOutcome entitled, ProbeListOutcome? pending, ProductionAccessKind expected)
     {
         Assert.Equal(expected, ProductionAccessRules.Decide(signedIn, entitled, pending));

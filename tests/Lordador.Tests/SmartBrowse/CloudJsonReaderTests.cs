@@ -3,41 +3,33 @@ using SmartBrowse.UI.Data.Cloud;
 
 namespace Lordador.Tests.SmartBrowse;
 
-/// <summary>The family-detail and creator-profile replies, read into the cloud models.</summary>
+/// <summary>
+/// The family-detail and creator-profile replies, read into the cloud models (what the readers
+/// do beyond SmartBrowseUI/CloudJsonTests: documents, years, comment scrubbing, profiles).
+/// </summary>
 public sealed class CloudJsonReaderTests
 {
     [Fact]
-    public void Family_detail_reads_gallery_documents_versions_and_the_comment_thread()
+    public void Family_detail_reads_documents_revit_years_and_scrubs_the_comment_thread()
     {
         var o = JObject.Parse("""
         {
           "family": { "id": "f1", "name": "Valve" },
-          "gallery": [ { "id": "g1", "label": "Front", "url": "https://cdn/x.png" }, { "id": "g2", "label": "No url" } ],
           "documents": [ { "id": "d1", "kind": "datasheet", "title": "Data", "fileName": "d.pdf", "sizeBytes": 2048, "url": "https://cdn/d.pdf" } ],
-          "versions": [
-            { "id": "v1", "version": "1.0", "versionNumber": 1, "revitVersion": "Autodesk Revit 2023", "createdAt": "2024-01-01T00:00:00Z" },
-            { "id": "v2", "version": "1.1", "versionNumber": 2, "revitVersion": "2024", "current": true, "createdAt": "2024-06-01T00:00:00Z" }
-          ],
+          "versions": [ { "id": "v1", "versionNumber": 1, "revitVersion": "Autodesk Revit 2023", "createdAt": "2024-01-01T00:00:00Z" } ],
           "comments": { "items": [
-            { "id": "c1", "userId": "u1", "body": "Works", "helpfulCount": 2,
+            { "id": "c1", "userId": "u1", "body": "Works",
               "replies": [ { "id": "r1", "parentId": "zz", "userId": "u2", "body": "Agreed", "replies": [ { "id": "deep" } ] } ] },
             { "id": "c2", "userId": "u3", "body": "secret", "deleted": true, "isMine": true }
-          ] },
-          "actors": { "u1": { "name": "Sam", "avatarUrl": "https://cdn/s.png" } }
+          ] }
         }
         """);
 
         var d = CloudJson.ParseFamilyDetail(o);
 
-        var g = Assert.Single(d.Gallery);
-        Assert.Equal(("g1", "Front", "https://cdn/x.png"), (g.Id, g.Label, g.Url));
         Assert.Equal(2048L, Assert.Single(d.Documents).SizeBytes);
-        Assert.Equal(new[] { "v2", "v1" }, d.Versions.Select(v => v.Id));      // newest first
-        Assert.Equal(new[] { "2024", "2023" }, d.Versions.Select(v => v.RevitVersion));
-        Assert.True(d.Versions[0].Current);
-
-        var c1 = d.Comments.Items.Single(c => c.Id == "c1");
-        var reply = Assert.Single(c1.Replies);
+        Assert.Equal("2023", Assert.Single(d.Versions).RevitVersion);
+        var reply = Assert.Single(d.Comments.Items.Single(c => c.Id == "c1").Replies);
         Assert.Equal("c1", reply.ParentId);     // replies hang under their comment, one level deep
         Assert.Empty(reply.Replies);
         var c2 = d.Comments.Items.Single(c => c.Id == "c2");

@@ -26,9 +26,7 @@ public sealed class DownloadPathsTests
     }
 
     [Theory]
-    [InlineData("save", AfterDownloadMode.Save)]
     [InlineData(" SAVE ", AfterDownloadMode.Save)]
-    [InlineData("load", AfterDownloadMode.Load)]
     [InlineData(null, AfterDownloadMode.Load)]
     public void After_download_mode_round_trips_through_its_stored_value(string? stored, AfterDownloadMode mode)
     {

@@ -20,8 +20,8 @@ public sealed class InventoryExportTests
         new InventoryExportService().ExportAssets(assets, path);
 
         using var wb = new XLWorkbook(path);
-        // The families sheet is the one whose header starts with the source column.
-        var ws = wb.Worksheets.Single(w => w.LastRowUsed()!.RowNumber() == 3 && w.Cell(2, 3).GetString() == "Door Single");
+        var ws = Assert.Single(wb.Worksheets);   // no chart renderer: no dashboard sheet
+        Assert.Equal(3, ws.LastRowUsed()!.RowNumber());
         Assert.Equal(new[] { "Office", "Doors", "Door Single" },
             new[] { ws.Cell(2, 1).GetString(), ws.Cell(2, 2).GetString(), ws.Cell(2, 3).GetString() });
         Assert.Equal(1.5, ws.Cell(2, 4).GetDouble());

@@ -47,8 +47,8 @@ public sealed class ModuleStartTests : IDisposable
             var license = ServiceLocator.GetService<ILicenseService>();
             Assert.Equal(Edition.Free, license.CurrentEdition);
             var access = ServiceLocator.GetService<BrowserAccessService>();
-            Assert.True(access.IsLocked(BrowserId.CommunityBrowse));
-            Assert.True(access.IsLocked(BrowserId.OrgBrowse));
+            foreach (var restricted in new[] { BrowserId.AssetBrowser, BrowserId.CommunityBrowse, BrowserId.OrgBrowse })
+                Assert.True(access.IsLocked(restricted));
             Assert.False(license.IsModuleEntitled("smartbrowse.team_governance"));
             Assert.False(access.IsLocked(BrowserId.InternalFamilies));
 

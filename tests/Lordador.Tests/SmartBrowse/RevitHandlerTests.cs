@@ -106,7 +106,7 @@ public sealed class RevitHandlerTests
     }
 
     [Fact]
-    public async Task Load_places_the_family_and_an_overwrite_refused_by_the_user_is_a_cancel()
+    public async Task A_downloaded_file_loads_under_its_family_name_and_a_refused_overwrite_is_a_cancel()
     {
         var s = new RevitSession();
         var dir = Directory.CreateTempSubdirectory("sb-load-").FullName;

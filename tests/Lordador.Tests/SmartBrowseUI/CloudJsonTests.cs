@@ -111,4 +111,77 @@ public class CloudJsonTests
         Assert.True(lib.Members[1].Pending);
         Assert.Null(a.Products[1].OrgId);
     }
+
+    [Fact]
+    public void Manufacturer_rows_group_into_brands_and_the_directory_adds_brands_without_families()
+    {
+        var root = JObject.Parse("""
+        { "families": [
+            { "id": "f1", "name": "Lamp", "manufacturerId": "m1", "manufacturerName": "Acme", "collectionId": "c1", "downloads": 4 },
+            { "id": "f2", "name": "Spot", "manufacturerId": "m1", "collectionId": "gone", "downloads": 6 },
+            { "id": "f3", "name": "Tap", "manufacturerId": "m2", "manufacturerName": "Beta" },
+            { "id": "f4", "name": "Orphan" } ],
+          "collections": [ { "id": "c1", "manufacturerId": "m1", "name": "Lights", "count": 99 } ] }
+        """);
+
+        var rows = CloudJson.GroupManufacturers(root, Array.Empty<string>());
+
+        Assert.Equal(new[] { "m1", "m2" }, rows.Select(m => m.Id));
+        var acme = rows[0];
+        Assert.Equal(("Acme", 10), (acme.Families[1].ManufacturerName, acme.DownloadsTotal));
+        Assert.Equal(("Lights", ""), (acme.Families[0].CollectionName, acme.Families[1].CollectionName));
+        Assert.Equal(1, Assert.Single(acme.Collections).Count);   // recounted from the rows received
+
+        var merged = CloudJson.MergeBrandDirectory(rows, JArray.Parse("""
+            [ { "id": "m3", "name": "Zeta", "followerCount": 7 }, { "id": "m1", "name": "Acme Ltd", "following": false }, { "id": "m1" } ]
+            """));
+
+        Assert.Equal(new[] { "m1", "m3" }, merged.Select(m => m.Id));   // m2 is not in the directory, m1 listed once
+        Assert.Equal(("Acme Ltd", 2), (merged[0].Name, merged[0].Families.Count));
+        Assert.Empty(merged[1].Families);
+        Assert.Equal(7, merged[1].Followers);
+    }
+
+    [Fact]
+    public void Contributions_list_is_read_and_classified_with_the_to_do_first()
+    {
+        var list = CloudJson.ParseContributions(JObject.Parse("""
+        { "families": [
+            { "id": "live", "status": "approved", "updatedAt": "2024-05-01T00:00:00Z", "downloadsCount": 12,
+              "latestVersion": { "number": 3, "revitVersion": "2024" },
+              "submissions": [ { "id": "s1", "kind": "initial", "status": "approved" } ] },
+            { "id": "refused", "status": "rejected", "updatedAt": "2024-01-01T00:00:00Z",
+              "submissions": [ { "id": "s2", "kind": "initial", "status": "rejected", "reasonCode": "not_purged" } ] },
+            "not an object" ] }
+        """));
+
+        var views = ContributionClassifier.ClassifyAll(list, null);
+
+        Assert.Equal(new[] { "refused", "live" }, views.Select(v => v.Model.Id));
+        Assert.Equal((ContributionState.InitialRejected, true, "not_purged"),
+            (views[0].Primary, views[0].IsToDo, views[0].RejectedSubmission!.ReasonCode));
+        Assert.Equal((ContributionState.Published, 12L, 3), (views[1].Primary, views[1].Model.DownloadsCount, views[1].Model.LatestVersion!.Number));
+        Assert.Equal(1, ContributionClassifier.ToDoCount(views));
+    }
+
+    [Fact]
+    public void Community_stats_read_kpis_series_and_both_kinds_of_feedback()
+    {
+        var s = CloudJson.ParseCommunityStats(JObject.Parse("""
+        { "period": "7d", "bucket": "day", "kpis": { "downloads": 9, "downloadsPrev": null, "ratingAverage": 4.2 },
+          "series": [ { "date": "2024-05-01", "count": 4 }, { "date": "2024-05-02" } ],
+          "myByRevitVersion": [ { "version": "2024", "count": 3 } ],
+          "recentFeedback": [
+            { "type": "rating", "familyId": "f1", "stars": 4, "body": "ignored" },
+            { "type": "comment", "familyId": "f2", "commentId": "c1", "body": "Great", "stars": 5 } ],
+          "unanswered": { "count": 1, "items": [ { "familyId": "f2", "commentId": "c1" } ] } }
+        """));
+
+        Assert.Equal((9L, 0L), (s.Kpis.Downloads, s.Kpis.DownloadsPrev));
+        Assert.Equal(new[] { 4L, 0L }, s.Series.Select(p => p.Count));
+        Assert.Equal("2024", Assert.Single(s.MyByRevitVersion).Version);
+        Assert.Equal(((int?)4, (string?)null), (s.RecentFeedback[0].Stars, s.RecentFeedback[0].Body));
+        Assert.Equal(((int?)null, (string?)"Great"), (s.RecentFeedback[1].Stars, s.RecentFeedback[1].Body));
+        Assert.Equal("c1", Assert.Single(s.Unanswered.Items).CommentId);
+    }
 }

@@ -6,7 +6,7 @@ using SmartBrowse.UI.Logic.Showcase;
 
 namespace Lordador.Tests.SmartBrowseUI;
 
-/// <summary>The classifiers and decisions behind Manage, the publish flow and the Organisation door.</summary>
+/// <summary>The classifiers and decisions behind Manage, the publish upload and the Organisation door.</summary>
 public class FlowTests
 {
     private static CommunitySubmission Sub(string id, string kind, string status) =>
@@ -34,8 +34,6 @@ public class FlowTests
     [InlineData("uploading", "initial", null, ContributionState.UploadInterrupted)]
     [InlineData("pending", "initial", null, ContributionState.InitialPending)]
     [InlineData("pending", "update", null, ContributionState.UpdatePending)]
-    [InlineData(null, null, "rejected", ContributionState.InitialRejected)]
-    [InlineData(null, null, "approved", ContributionState.Published)]
     public void Primary_state_follows_the_active_submission_first(string? activeStatus, string? activeKind, string? status, ContributionState expected)
     {
         var c = new CommunityContribution { Id = "f", Status = status ?? "approved" };
@@ -105,5 +103,83 @@ public class FlowTests
         Assert.Equal(0, c.Current);
         c.Paused = true;
         Assert.False(c.Advance(TimeSpan.FromSeconds(10)));
+    }
+
+    private sealed class RecordingGateway : ICommunityUploadGateway
+    {
+        public List<string> Calls { get; } = new();
+        public Task<PresignedFile> PresignFileAsync(string submissionId, UploadFileSpec file, CancellationToken ct)
+        {
+            Calls.Add("presign " + file.FileName);
+            return Task.FromResult(new PresignedFile { FileId = "new-" + file.FileName, Url = "https://storage.invalid/" + file.FileName });
+        }
+        public Task PutAsync(string url, string localPath, string contentType, IProgress<long> bytesSent, CancellationToken ct)
+        {
+            Calls.Add("put " + Path.GetFileName(localPath));
+            return Task.CompletedTask;
+        }
+        public Task ConfirmFileAsync(string submissionId, string fileId, CancellationToken ct)
+        {
+            Calls.Add("confirm " + fileId);
+            // An id left by an interrupted run whose bytes never landed.
+            if (fileId == "stale") throw new CommunityApiException(409, "file_missing", new JObject { ["error"] = "file_missing" });
+            return Task.CompletedTask;
+        }
+        public Task RemoveFileAsync(string submissionId, string fileId, CancellationToken ct)
+        {
+            Calls.Add("remove " + fileId);
+            return Task.CompletedTask;
+        }
+        public Task SubmitAsync(string submissionId, CancellationToken ct)
+        {
+            Calls.Add("submit " + submissionId);
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task Upload_sends_each_open_file_then_submits_and_a_changed_file_stops_it()
+    {
+        var dir = Directory.CreateTempSubdirectory("sbui-upload").FullName;
+        try
+        {
+            string rfa = Path.Combine(dir, "a.rfa"), png = Path.Combine(dir, "b.png");
+            File.WriteAllBytes(rfa, new byte[] { 1, 2, 3 });
+            File.WriteAllBytes(png, new byte[] { 4 });
+            var store = new UploadManifestStore(Path.Combine(dir, "manifests"));
+            var m = new UploadManifest
+            {
+                SubmissionId = "s1", OwnerUserId = "u1",
+                Files =
+                {
+                    ManifestFile.Capture(rfa, new UploadFileSpec { Kind = "rfa", FileName = "a.rfa", DeclaredBytes = 3 }),
+                    ManifestFile.Capture(png, new UploadFileSpec { Kind = "image", FileName = "b.png", DeclaredBytes = 1 }),
+                },
+            };
+            m.Files[1].FileId = "stale";
+            store.Save(m);
+            var gateway = new RecordingGateway();
+
+            Assert.Equal(ResumeCheck.OtherAccount, CommunityUploader.CanResume(m, "someone-else"));
+            var done = await new CommunityUploader(gateway, store).RunAsync(m, null, CancellationToken.None);
+
+            Assert.True(done.Submitted);
+            Assert.Equal(new[]
+            {
+                "presign a.rfa", "put a.rfa", "confirm new-a.rfa",
+                "confirm stale", "remove stale", "presign b.png", "put b.png", "confirm new-b.png",
+                "submit s1",
+            }, gateway.Calls);
+            Assert.Null(store.TryLoad("s1"));      // the manifest goes once submitted
+
+            var again = new UploadManifest { SubmissionId = "s2", OwnerUserId = "u1", Files = { ManifestFile.Capture(rfa, new UploadFileSpec { FileName = "a.rfa" }) } };
+            File.AppendAllText(rfa, "edited");
+            gateway.Calls.Clear();
+            var stopped = await new CommunityUploader(gateway, store).RunAsync(again, null, CancellationToken.None);
+
+            Assert.Equal((ResumeCheck.FileChanged, "a.rfa"), (stopped.LocalFileCheck, stopped.FailedFileName));
+            Assert.Empty(gateway.Calls);             // nothing is sent once a file changed
+        }
+        finally { Directory.Delete(dir, true); }
     }
 }

@@ -8,6 +8,7 @@ public class NotificationsViewModelTests
 {
     private static CloudNotificationFeed Feed() => new()
     {
+        TotalUnreadCount = 5,
         CreatorFamilyCount = 2,
         Events =
         {
@@ -31,15 +32,15 @@ public class NotificationsViewModelTests
         vm.FeedApplied += () => applied++;
 
         await vm.LoadBadgeAsync();
-        Assert.Equal(2, vm.UnreadCount);                 // the manufacturer reply belongs to the other window
+        Assert.Equal(5, vm.UnreadCount);                 // the server's total, not a recount of the rows
+        Assert.Equal(2, vm.Items.Count);                 // the manufacturer reply belongs to the other window
         Assert.Equal(2, vm.CreatorFamiliesCount);
         Assert.Equal(1, applied);
 
         await vm.ToggleCommand.ExecuteAsync(null);
         Assert.True(vm.IsPanelOpen);
         Assert.Equal((2, 1), (loads, seen));
-        Assert.Equal(0, vm.UnreadCount);
-        Assert.Equal(2, vm.Items.Count);
+        Assert.Equal(0, vm.UnreadCount);                 // seen: the badge clears, the rows stay
 
         vm.OpenCommand.Execute(vm.Items[0]);
         Assert.False(vm.IsPanelOpen);

@@ -22,7 +22,7 @@ namespace Lordador.Tests.Synthesis
         [InlineData("syn", null, ProjectRole.SYN)]
         [InlineData("str", null, ProjectRole.STR)]
         [InlineData("be", "CVC", ProjectRole.BE)]
-        public void Cloud_membership_decides_the_role_and_lot(string role, string lot, ProjectRole expected)
+        public void Cloud_membership_decides_the_role_and_lot(string role, string? lot, ProjectRole expected)
         {
             CloudSession.Set("p1", role, lot);
 
@@ -77,7 +77,7 @@ namespace Lordador.Tests.Synthesis
         [InlineData(true, true, false, false, ModelRowRules.SkipLinksUnknown)]
         [InlineData(true, true, true, true, ModelRowRules.SkipBlocked)]
         [InlineData(true, true, true, false, null)]
-        public void Link_needs_folder_document_known_links_and_no_write_lock(bool folder, bool doc, bool links, bool blocked, string reason)
+        public void Link_needs_folder_document_known_links_and_no_write_lock(bool folder, bool doc, bool links, bool blocked, string? reason)
         {
             var row = Published("a", 2, 2);
             var ctx = new ModelActionContext { FolderUsable = folder, HasDocument = doc, LinksKnown = links, WritesBlocked = blocked };

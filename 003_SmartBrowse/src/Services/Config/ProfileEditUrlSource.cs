@@ -29,7 +29,7 @@ internal static class ProfileEditUrlSource
                 string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty)
             { ProfileEditUrl = string.Empty };
             // TrimEnd keeps the path from gaining a double slash when the base ends with one.
-            string url   = "https://project-ref.supabase.example".TrimEnd('/') + "/functions/v1";
+            string url   = Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://project-ref.supabase.example").TrimEnd('/') + "/functions/v1";
             var    provider = new SupabaseAboutInfoProvider(Http, url, "YOUR_SUPABASE_ANON_KEY", fallback);
             var    info = await provider.GetAsync().ConfigureAwait(false);
             // Trimmed so whitespace-only values count as empty to callers.

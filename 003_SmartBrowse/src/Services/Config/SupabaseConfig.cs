@@ -5,7 +5,7 @@ namespace SmartBrowse.Services.Config;
 /// <summary>SmartBrowse's wiring of the suite Supabase project. The publishable key is public.</summary>
 internal static class SupabaseConfig
 {
-    public const string Url = "https://suite-project.example";
+    public static string Url => Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://suite-project.example");
     public const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
 
     /// <summary>

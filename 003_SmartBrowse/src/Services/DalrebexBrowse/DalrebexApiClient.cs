@@ -24,7 +24,7 @@ public sealed class DalrebexApiClient : IDalrebexApiClient
     /// All edge-function and publish calls build their endpoint from this base; trailing slashes
     /// are trimmed before the path is appended.
     /// </summary>
-    private const string SupabaseUrl = "https://your-project.supabase.example";
+    private static string SupabaseUrl => Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://your-project.supabase.example");
     /// <summary>
     /// Sent as the apikey header on every edge-function call, alongside the user's bearer token.
     /// </summary>

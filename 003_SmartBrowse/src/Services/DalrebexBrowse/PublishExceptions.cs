@@ -14,13 +14,8 @@ public sealed class PublishQuotaExceededException : Exception
 /// <summary>The requested version of a family does not exist (download-family answered version_not_found).</summary>
 public sealed class VersionNotFoundException : Exception
 {
-    public string FamilyId { get; }
-    public string? VersionId { get; }
-
     public VersionNotFoundException(string familyId, string? versionId)
         : base($"Version '{versionId}' of family '{familyId}' was not found.")
     {
-        FamilyId = familyId;
-        VersionId = versionId;
     }
 }

@@ -10,11 +10,13 @@ namespace SmartBrowse.Services.Licensing;
 /// </summary>
 public sealed class BrowserAccessService
 {
-    /// <summary>Browsers the module opens without a licence check; the Free floor lists their slugs.</summary>
-    public static readonly IReadOnlyList<BrowserId> FreeBrowsers = new[]
+    /// <summary>
+    /// Browsers the Free floor lists. Asset Browser, Community and Organisation are the restricted
+    /// ones (they have an upgrade pitch), so they are not free.
+    /// </summary>
+    private static readonly IReadOnlyList<BrowserId> FreeBrowsers = new[]
     {
         BrowserId.InternalFamilies,
-        BrowserId.AssetBrowser,
         BrowserId.ProjectFamilies,
         BrowserId.ManufacturerBrowse
     };
@@ -29,7 +31,7 @@ public sealed class BrowserAccessService
     public bool IsLocked(BrowserId browser) => !_license.IsModuleEntitled(SlugFor(browser));
 
     /// <summary>Module slug of a browser; the organisation library is the team-governance module.</summary>
-    public static string SlugFor(BrowserId browser) => browser switch
+    private static string SlugFor(BrowserId browser) => browser switch
     {
         BrowserId.InternalFamilies => "smartbrowse.internal_families",
         BrowserId.AssetBrowser => "smartbrowse.asset_browser",

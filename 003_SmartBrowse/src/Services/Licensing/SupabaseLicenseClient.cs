@@ -60,7 +60,7 @@ namespace SmartBrowse.Services.Licensing
 
             // Function name is appended under /functions/v1/, e.g. "org-entitlement" posts to
             // .../functions/v1/org-entitlement.
-            string url = "https://licensing-backend.example".TrimEnd('/') + "/functions/v1/" + fn;
+            string url = Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://licensing-backend.example").TrimEnd('/') + "/functions/v1/" + fn;
             using var req = new HttpRequestMessage(HttpMethod.Post, url);
             req.Headers.Add("apikey", "YOUR_SUPABASE_PUBLISHABLE_KEY");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);

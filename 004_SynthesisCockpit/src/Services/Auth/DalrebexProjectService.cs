@@ -17,9 +17,22 @@ public sealed class DalrebexProjectService : IDalrebexProjectService
 {
     public static DalrebexProjectService Instance { get; } = new DalrebexProjectService();
 
-    private readonly List<DalrebexProject> _known = new();
+    private List<DalrebexProject> _known = new();
 
-    private DalrebexProjectService() { }
+    /// <summary>The projects known from earlier sessions (<see cref="SaveProjectCache"/>).</summary>
+    private static string CacheFile => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        "Lordador", "SynthesisCockpit", "projects.json");
+
+    private DalrebexProjectService()
+    {
+        try
+        {
+            if (File.Exists(CacheFile))
+                _known = JsonConvert.DeserializeObject<List<DalrebexProject>>(File.ReadAllText(CacheFile)) ?? new();
+        }
+        catch (Exception ex) { LogService.Warning("Project cache not read: {Message}", ex.Message); }
+    }
 
     public List<DalrebexProject> GetUserProjects() => new List<DalrebexProject>(_known);
 
@@ -80,7 +93,15 @@ public sealed class DalrebexProjectService : IDalrebexProjectService
         return true;
     }
 
-    public void SaveProjectCache() { }
+    public void SaveProjectCache()
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(CacheFile)!);
+            File.WriteAllText(CacheFile, JsonConvert.SerializeObject(_known, Formatting.Indented));
+        }
+        catch (Exception ex) { LogService.Warning("Project cache not saved: {Message}", ex.Message); }
+    }
 
     private void Remember(DalrebexProject p)
     {

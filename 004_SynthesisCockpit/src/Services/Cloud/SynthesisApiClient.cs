@@ -47,7 +47,7 @@ internal sealed partial class SynthesisApiClient
         }
 
         // TrimEnd ensures exactly one slash before "/functions/v1/".
-        string baseUrl = "https://synthesis-backend.example".TrimEnd('/');
+        string baseUrl = Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://synthesis-backend.example").TrimEnd('/');
         string url = baseUrl + "/functions/v1/" + fn;
         try
         {

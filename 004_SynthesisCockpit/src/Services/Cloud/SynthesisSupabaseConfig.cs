@@ -9,7 +9,7 @@ internal static class SynthesisSupabaseConfig
     /// The add-in signs in against this project; the session file is shared with the rest of the
     /// suite through BuildOptions.
     /// </summary>
-    public const string Url = "https://synthesis-backend.example";
+    public static string Url => Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://synthesis-backend.example");
     public const string PublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
 
     /// <summary>Web app root.</summary>

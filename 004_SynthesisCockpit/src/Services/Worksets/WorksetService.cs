@@ -21,8 +21,6 @@ public class WorksetService : IWorksetService
         _worksetName = string.IsNullOrWhiteSpace(worksetName) ? DefaultWorksetName : worksetName;
     }
 
-    public string WorksetName => _worksetName;
-
     public WorksetId GetOrCreateReservationWorkset(Document doc)
     {
         var existing = Find(doc);

@@ -42,7 +42,7 @@ public sealed class R2ViewpointBlobStore : IViewpointBlobStore, IBcfAttachmentRe
     private const string PngContentType = "image/png";
 
     /// <summary>Projet Supabase qui héberge les Edge Functions.</summary>
-    private const string SupabaseUrl = "https://supabase-project.example";
+    private static string SupabaseUrl => Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://supabase-project.example");
 
     private const string SupabaseAnonKey = "<SUPABASE_PUBLISHABLE_KEY>";
 

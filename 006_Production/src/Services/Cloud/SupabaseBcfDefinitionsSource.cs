@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Production.Models;
 using Production.Services.Data;
+using Lordador.UI.Helpers;
 
 namespace Production.Services.Cloud;
 

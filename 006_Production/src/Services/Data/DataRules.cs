@@ -73,35 +73,3 @@ public static class AccountChangeDecision
         return c.Length == 0 ? AccountChangeAction.Purge : AccountChangeAction.PurgeAndReload;
     }
 }
-
-/// <summary>
-/// A stable brush key per category text, and a cycling one per position. The same two rules as
-/// SmartBrowse's palette (003); see the report on sharing one copy.
-/// </summary>
-public static class CategoryPalette
-{
-    private static readonly string[] Keys =
-    {
-        "LotSynBrush", "LotCvcBrush", "LotCuiBrush", "LotPlbBrush", "LotCfoBrush",
-        "TealBrush", "PurpleBrush", "OrangeBrush", "WarningBrush", "SuccessBrush",
-        "InfoBrush", "PurpleDarkBrush"
-    };
-
-    private static readonly string[] DistinctKeys =
-    {
-        "TealBrush", "PurpleBrush", "OrangeBrush", "InfoBrush", "LotPlbBrush",
-        "SuccessBrush", "WarningBrush", "LotCvcBrush", "PurpleDarkBrush", "LotCfoBrush",
-        "TealDarkBrush"
-    };
-
-    public static string BrushKeyFor(string? category)
-    {
-        if (string.IsNullOrEmpty(category)) return Keys[0];
-        // FNV-1a: string.GetHashCode() is randomised per process.
-        uint hash = 2166136261;
-        foreach (var c in category) { hash ^= c; hash *= 16777619; }
-        return Keys[(int)(hash % (uint)Keys.Length)];
-    }
-
-    public static string BrushKeyAt(int index) => DistinctKeys[Math.Max(index, 0) % DistinctKeys.Length];
-}

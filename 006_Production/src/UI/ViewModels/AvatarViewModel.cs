@@ -2,6 +2,7 @@ using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Production.Models;
 using Production.Services.Data;
+using Lordador.UI.Helpers;
 
 namespace Production.UI.ViewModels;
 

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Production.Models;
+using Lordador.UI.Helpers;
 
 namespace Production.UI.ViewModels;
 
@@ -16,7 +17,7 @@ public sealed partial class NotificationRowViewModel : ObservableObject
         // Fields are set directly so no change notifications fire before the row is bound.
         _timeLabel = timeLabel;
         _text     = Sentence(model);
-        ColourBrushKey = Production.Services.Data.CategoryPalette.BrushKeyFor(model?.ActorInitials);
+        ColourBrushKey = CategoryPalette.BrushKeyFor(model?.ActorInitials);
     }
 
     /// <summary>Rebuild the humanised sentence after a language switch - no data involved.</summary>

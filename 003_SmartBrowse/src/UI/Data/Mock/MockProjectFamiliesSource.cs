@@ -50,7 +50,7 @@ public sealed class MockProjectFamiliesSource : IProjectFamiliesSource
         var fams = await GetFamiliesAsync(projectPath, ct: ct).ConfigureAwait(false);
         // Always reports Ok with fixed versions, whatever the path; an unknown path gets the CIC
         // families.
-        return new OpenSourceProjectResult(ProjectReadOutcome.Ok, fams, "2024", "2024", null);
+        return new OpenSourceProjectResult(ProjectReadOutcome.Success, fams, "2024", "2024", null);
     }
 
     public Task RemoveProjectAsync(string projectPath, CancellationToken ct = default) => Task.CompletedTask;

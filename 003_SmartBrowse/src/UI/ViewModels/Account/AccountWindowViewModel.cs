@@ -364,7 +364,7 @@ public partial class AccountWindowViewModel : ShellViewModelBase
 
             var provider = new Services.Config.SupabaseAboutInfoProvider(
                 _aboutHttp,
-                "https://backend.example".TrimEnd('/') + "/functions/v1",
+                Lordador.Auth.Supabase.CloudEndpoint.Resolve("https://backend.example").TrimEnd('/') + "/functions/v1",
                 "<SUPABASE_PUBLISHABLE_KEY>",
                 bundled);
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Production.Models;
+using Lordador.UI.Helpers;
 
 namespace Production.Services.Data.Mock
 {

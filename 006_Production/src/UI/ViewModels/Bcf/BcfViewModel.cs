@@ -19,6 +19,7 @@ using Production.UI.ViewModels.Dialogs;
 using Production.UI.ViewModels.Import;
 using Production.UI.Views.Dialogs;
 using Serilog;
+using Lordador.UI.Helpers;
 
 namespace Production.UI.ViewModels.Bcf;
 

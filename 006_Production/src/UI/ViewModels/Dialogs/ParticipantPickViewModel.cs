@@ -5,6 +5,7 @@ using System;
 using System.Windows.Media;
 using Production.Models;
 using Production.Services.Data;
+using Lordador.UI.Helpers;
 
 /// <summary>
 /// View-model for one member chip in a participant strip. The view

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Production.Models;
 using Production.Services.Data;
+using Lordador.UI.Helpers;
 
 namespace Production.UI.ViewModels.Projects;
 

@@ -4,6 +4,7 @@ using Production.Models;
 using Production.Services.Data;
 using System.Windows;
 using System.Windows.Media;
+using Lordador.UI.Helpers;
 
 namespace Production.UI.ViewModels.Projects;
 

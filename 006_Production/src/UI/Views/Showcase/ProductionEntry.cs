@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -55,6 +56,13 @@ public static class ProductionEntry
         _window = null;
         try { window?.CloseForShutdown(); }
         catch (Exception ex) { Log.Debug(ex, "Production entry: the Production window could not be closed"); }
+    }
+
+    /// <summary>The Production window a dialog with no owner of its own sits over: the active one, else a shown one.</summary>
+    internal static Window? CurrentWindow()
+    {
+        Window?[] open = { _checkIn, _window };
+        return open.FirstOrDefault(w => w is { IsActive: true }) ?? open.FirstOrDefault(w => w is { IsVisible: true });
     }
 
     private static ProductionEntryCoordinator Create()

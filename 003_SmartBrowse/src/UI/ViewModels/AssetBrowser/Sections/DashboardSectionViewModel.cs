@@ -4,6 +4,7 @@ using SmartBrowse.Models;
 using SmartBrowse.UI.Controls;
 using SmartBrowse.UI.Helpers;
 using SmartBrowse.UI.ViewModels.Common;
+using Lordador.UI.Helpers;
 
 namespace SmartBrowse.UI.ViewModels.AssetBrowser.Sections;
 

@@ -5,6 +5,7 @@ using SmartBrowse.Models;
 using SmartBrowse.UI.ViewModels.Common;
 using System.Globalization;
 using System.Linq;
+using Lordador.UI.Helpers;
 
 
 namespace SmartBrowse.UI.ViewModels.InternalFamilies.Sections;

@@ -98,14 +98,10 @@ public sealed partial class CloudNotificationsViewModel : ObservableObject
     public void Refilter()
     {
         Items.Clear();
-        int unread = 0;
         foreach (var n in _feed.Events ?? new List<CloudNotification>())
         {
-            if (!Shows(n)) continue;
-            Items.Add(new NotificationRowViewModel(n));
-            unread += System.Math.Max(1, n.Count);
+            if (Shows(n)) Items.Add(new NotificationRowViewModel(n));
         }
-        UnreadCount = unread;
         OnPropertyChanged(nameof(IsEmpty));
     }
 
@@ -164,6 +160,8 @@ public sealed partial class CloudNotificationsViewModel : ObservableObject
     private void Apply(CloudNotificationFeed feed)
     {
         _feed = feed;
+        // The server's total is the badge number; it is not recounted from the rows.
+        UnreadCount = feed.TotalUnreadCount;
         Refilter();
         OnPropertyChanged(nameof(NewFamiliesCount));
         OnPropertyChanged(nameof(CreatorFamiliesCount));

@@ -1,6 +1,7 @@
-namespace SmartBrowse.UI.ViewModels.Common
+namespace Lordador.UI.Helpers
 {
-internal static class CategoryPalette
+/// <summary>Brush keys for categories: one palette for the Library (003) and Production (006).</summary>
+public static class CategoryPalette
 {
     private static readonly string[] Keys =
     {
