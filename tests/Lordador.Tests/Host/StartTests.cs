@@ -20,7 +20,7 @@ public class StartTests
         string scratch = Directory.CreateTempSubdirectory("host-appdata-").FullName;
         await using var cloud = await CloudStandInServer.StartAsync();
         using var sent = new SentRequests();
-        //NEG
+        Environment.SetEnvironmentVariable(CloudEndpoint.VariableName, cloud.BaseUrl);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", scratch);   // no stored session, settings or logs of the real user
         try
         {

@@ -8,6 +8,7 @@ using SmartBrowse.Infrastructure;
 using SmartBrowse.Infrastructure.DI;
 using SmartBrowse.Services.Licensing;
 using SmartBrowse.Services.Revit;
+using SmartBrowse.UI.Data;
 
 namespace Lordador.Tests.SmartBrowse;
 
@@ -58,7 +59,8 @@ public sealed class ModuleStartTests : IDisposable
             Assert.Equal("Other.rvt", RevitContext.ActiveDocumentName);
             Assert.Equal(s.App.VersionNumber, RevitContext.VersionNumber);
             s.UiApp.Activate(s.Doc);
-            var families = await ServiceLocator.GetService<IRevitFamilyService>().GetLoadedFamiliesAsync();
+            // A family in the document reaches the Internal Families data source through the dispatcher.
+            var families = await ServiceLocator.GetService<IInternalFamiliesDataSource>().GetLoadedFamiliesAsync();
             Assert.Equal(family.Id.Value, Assert.Single(families).FamilyId);
             var cache = ServiceLocator.GetService<ILoadedFamilyCacheService>();
             Assert.True(cache.IsValid);
