@@ -8,12 +8,8 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public enum LanguageType
-    {
-        Unknown = -1, English_USA = 0, German = 1, Spanish = 2, French = 3, Italian = 4, Dutch = 5,
-        Chinese_Simplified = 6, Chinese_Traditional = 7, Japanese = 8, Korean = 9, Russian = 10,
-        Czech = 11, Polish = 12, Hungarian = 13, Brazilian_Portuguese = 14, English_GB = 15,
-    }
+    /// <summary>The languages the suite's localisation tells apart.</summary>
+    public enum LanguageType { English_USA = 0, French = 3 }
 
     /// <summary>The running program, as the add-ins see it from a command or an external event.</summary>
     public partial class Application
@@ -26,11 +22,8 @@ namespace Autodesk.Revit.ApplicationServices
 
         public string VersionNumber { get; set; } = "2027";
         public string VersionName { get; set; } = "Autodesk Revit 2027";
-        public string VersionBuild { get; set; } = "27.0.0.0";
-        public string SubVersionNumber { get; set; } = "2027.0";
         public LanguageType Language { get; set; } = LanguageType.English_USA;
         public string Username { get; set; } = Environment.UserName;
-        public IReadOnlyList<Document> Documents => _documents.ToList();
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
@@ -60,14 +53,12 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         public Document NewProjectDocument(string templateFileName) => RegisterNew(new Document("Project" + (_documents.Count + 1), "", this));
-        public Document NewProjectDocument(UnitSystem unitSystem) => RegisterNew(new Document("Project" + (_documents.Count + 1), "", this));
-        public Document NewFamilyDocument(string templateFileName) => RegisterNew(new Document("Family" + (_documents.Count + 1), "", this) { IsFamilyDocument = true });
         private Document RegisterNew(Document d) { RegisterDocument(d); return d; }
 
         internal void CloseDocument(Document doc)
         {
             if (!_documents.Remove(doc)) return;
-            DocumentClosed?.Invoke(this, new DocumentClosedEventArgs(doc));
+            DocumentClosed?.Invoke(this, new DocumentClosedEventArgs());
         }
 
         /// <summary>Writes the family's part-atom XML (title, category, version) next to the caller's path.</summary>
@@ -86,15 +77,13 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>Stand-in: a synchronise with central; returns false when a listener cancelled it.</summary>
         public bool SynchronizeWithCentral(Document doc, string comment = "")
         {
-            var before = new DocumentSynchronizingWithCentralEventArgs(doc, comment);
+            var before = new DocumentSynchronizingWithCentralEventArgs();
             DocumentSynchronizingWithCentral?.Invoke(this, before);
             if (before.IsCancelled()) return false;
             DocumentSynchronizedWithCentral?.Invoke(this, new DocumentSynchronizedWithCentralEventArgs(doc));
             return true;
         }
     }
-
-    public enum UnitSystem { Imperial = 0, Metric = 1 }
 
     /// <summary>The program as an add-in sees it during OnStartup: its events are the Application's.</summary>
     public partial class ControlledApplication
@@ -103,8 +92,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal Application Application { get; }
         public string VersionNumber => Application.VersionNumber;
         public string VersionName => Application.VersionName;
-        public string VersionBuild => Application.VersionBuild;
-        public string SubVersionNumber => Application.SubVersionNumber;
         public LanguageType Language => Application.Language;
 
         public event EventHandler<ApplicationInitializedEventArgs> ApplicationInitialized
@@ -144,8 +131,6 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => _added;
         public ICollection<ElementId> GetModifiedElementIds() => _modified;
         public ICollection<ElementId> GetDeletedElementIds() => _deleted;
-        public int GetDeletedElementIdsCount() => _deleted.Count;
-        public IList<string> GetTransactionNames() => new List<string>();
     }
 
     public partial class DocumentOpenedEventArgs : RevitAPIEventArgs
@@ -154,17 +139,11 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
     }
 
-    public partial class DocumentClosedEventArgs : RevitAPIEventArgs
-    {
-        public DocumentClosedEventArgs(Document doc) { DocumentId = doc.GetHashCode(); }
-        public int DocumentId { get; }
-    }
+    public partial class DocumentClosedEventArgs : RevitAPIEventArgs { }
 
     public partial class DocumentSynchronizingWithCentralEventArgs : RevitAPIEventArgs
     {
-        public DocumentSynchronizingWithCentralEventArgs(Document doc, string comments) { Document = doc; Comments = comments; Cancellable = true; }
-        public Document Document { get; }
-        public string Comments { get; }
+        public DocumentSynchronizingWithCentralEventArgs() { Cancellable = true; }
     }
 
     public partial class DocumentSynchronizedWithCentralEventArgs : RevitAPIEventArgs
@@ -178,27 +157,17 @@ namespace Autodesk.Revit.Attributes
 {
     public enum TransactionMode { Manual = 1, ReadOnly = 2 }
     public enum RegenerationOption { Manual = 1 }
-    public enum JournalingMode { UsingCommandData = 0, NoCommandData = 1 }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) { Mode = mode; }
-        public TransactionMode Mode { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public partial class RegenerationAttribute : Attribute
     {
-        public RegenerationAttribute(RegenerationOption option) { Option = option; }
-        public RegenerationOption Option { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public partial class JournalingAttribute : Attribute
-    {
-        public JournalingAttribute(JournalingMode mode) { Mode = mode; }
-        public JournalingMode Mode { get; }
+        public RegenerationAttribute(RegenerationOption option) { }
     }
 }
 
@@ -206,14 +175,11 @@ namespace Autodesk.Revit.Exceptions
 {
     public partial class ApplicationException : System.ApplicationException
     {
-        public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
-        public ApplicationException(string message, Exception inner) : base(message, inner) { }
     }
 
     public partial class ArgumentException : ApplicationException
     {
-        public ArgumentException() { }
         public ArgumentException(string message) : base(message) { }
     }
 
@@ -224,7 +190,6 @@ namespace Autodesk.Revit.Exceptions
 
     public partial class InvalidOperationException : ApplicationException
     {
-        public InvalidOperationException() { }
         public InvalidOperationException(string message) : base(message) { }
     }
 

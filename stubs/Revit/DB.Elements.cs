@@ -13,8 +13,6 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInCategory category) { Value = (long)category; }
         public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
         public long Value { get; }
-        public int IntegerValue => (int)Value;
-        public static bool IsValidId(ElementId id) => id != null && id != InvalidElementId;
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
@@ -27,8 +25,8 @@ namespace Autodesk.Revit.DB
     /// <summary>Base of everything a Document holds. The Document gives the id when it is added.</summary>
     public partial class Element : IDisposable
     {
-        private readonly Dictionary<string, Parameter> _parameters = new(StringComparer.Ordinal);
         private readonly Dictionary<Guid, Entity> _entities = new();
+        private Parameter _partition;
         private string _name = "";
 
         public Document Document { get; internal set; }
@@ -41,23 +39,16 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public Location Location { get; set; }
-        public BoundingBoxXYZ BoundingBox { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ElementId GetTypeId() => TypeId;
-        public Parameter LookupParameter(string name) => _parameters.TryGetValue(name, out var p) ? p : null;
-        public Parameter get_Parameter(BuiltInParameter parameter) => LookupParameter(parameter.ToString());
-        public IEnumerable<Parameter> Parameters => _parameters.Values;
-        /// <summary>Stand-in: adds (or returns) the parameter an element carries.</summary>
-        public Parameter AddParameter(string name, StorageType type = StorageType.String, object value = null)
-        {
-            if (!_parameters.TryGetValue(name, out var p)) _parameters[name] = p = new Parameter(this, name, type);
-            if (value != null) p.SetValue(value);
-            return p;
-        }
-        public Parameter AddParameter(BuiltInParameter parameter, StorageType type = StorageType.String, object value = null)
-            => AddParameter(parameter.ToString(), type, value);
-        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        /// <summary>Stand-in: an element carries one parameter, its workset (ELEM_PARTITION_PARAM);
+        /// setting it moves the element to that workset.</summary>
+        public Parameter LookupParameter(string name) => null;
+        public Parameter get_Parameter(BuiltInParameter parameter) => parameter == BuiltInParameter.ELEM_PARTITION_PARAM
+            ? _partition ??= new Parameter(this, parameter.ToString(), StorageType.Integer) : null;
+        /// <summary>Stand-in: elements have no geometry.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => null;
         public Entity GetEntity(Schema schema) =>
             schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new Entity();
         public void SetEntity(Entity entity)
@@ -65,7 +56,6 @@ namespace Autodesk.Revit.DB
             if (entity?.Schema == null) throw new Exceptions.ArgumentException("The entity is not valid.");
             _entities[entity.Schema.GUID] = entity;
         }
-        public bool DeleteEntity(Schema schema) => _entities.Remove(schema.GUID);
         public void Dispose() { }
     }
 
@@ -120,23 +110,9 @@ namespace Autodesk.Revit.DB
     public abstract partial class Curve
     {
         public abstract XYZ GetEndPoint(int index);
-        public double Length => GetEndPoint(0).DistanceTo(GetEndPoint(1));
     }
 
-    public partial class Line : Curve
-    {
-        private readonly XYZ _p0, _p1;
-        private Line(XYZ p0, XYZ p1) { _p0 = p0; _p1 = p1; }
-        public static Line CreateBound(XYZ p0, XYZ p1) => new Line(p0, p1);
-        public override XYZ GetEndPoint(int index) => index == 0 ? _p0 : _p1;
-        public XYZ Direction => (_p1 - _p0).Normalize();
-    }
-
-    public partial class ProjectInfo : Element
-    {
-        public string Number { get => LookupParameter(nameof(BuiltInParameter.PROJECT_NUMBER))?.AsString() ?? ""; set => AddParameter(BuiltInParameter.PROJECT_NUMBER, StorageType.String, value); }
-        public string ClientName { get => LookupParameter(nameof(BuiltInParameter.PROJECT_CLIENT_NAME))?.AsString() ?? ""; set => AddParameter(BuiltInParameter.PROJECT_CLIENT_NAME, StorageType.String, value); }
-    }
+    public partial class ProjectInfo : Element { }
 
     public partial class FillPatternElement : Element
     {
@@ -152,50 +128,34 @@ namespace Autodesk.Revit.DB
     public partial class Category
     {
         public Category(string name, BuiltInCategory builtIn = BuiltInCategory.INVALID, CategoryType type = CategoryType.Model)
-        { Name = name; BuiltInCategory = builtIn; CategoryType = type; Id = new ElementId(builtIn); }
+        { Name = name; BuiltInCategory = builtIn; CategoryType = type; }
         public string Name { get; }
-        public ElementId Id { get; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
-        public static Category GetCategory(Document document, BuiltInCategory builtIn) =>
-            new Category(builtIn.ToString().Replace("OST_", ""), builtIn);
     }
 
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Model = 1 }
 
     public enum BuiltInCategory : long
     {
         INVALID = -1,
         OST_GenericModel = -2000151,
-        OST_Levels = -2000240,
-        OST_Grids = -2000220,
-        OST_Views = -2000279,
-        OST_Sheets = -2003100,
         OST_Walls = -2000011,
         OST_Floors = -2000032,
         OST_StructuralFraming = -2001320,
-        OST_Doors = -2000023,
-        OST_Windows = -2000014,
-        OST_Rooms = -2000160,
-        OST_ProjectBasePoint = -2001271,
-        OST_SharedBasePoint = -2001272,
-        OST_RvtLinks = -2001352,
     }
 
     public enum BuiltInParameter : long
     {
-        INVALID = -1,
         ELEM_PARTITION_PARAM = -1002067,
         INSTANCE_ELEVATION_PARAM = -1001364,
         PROJECT_NAME = -1006904,
         PROJECT_NUMBER = -1006902,
         PROJECT_CLIENT_NAME = -1006903,
         IFC_GUID = -1019001,
-        ALL_MODEL_TYPE_NAME = -1002002,
-        ALL_MODEL_FAMILY_NAME = -1002001,
     }
 
-    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+    public enum StorageType { Integer = 1, Double = 2, String = 3 }
 
     public partial class Parameter
     {
@@ -205,11 +165,8 @@ namespace Autodesk.Revit.DB
         public string Name { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; set; }
-        public bool HasValue => _value != null;
         public string AsString() => _value as string ?? (StorageType == StorageType.String ? null : _value?.ToString());
         public double AsDouble() => _value is double d ? d : 0.0;
-        public int AsInteger() => _value is int i ? i : 0;
-        public ElementId AsElementId() => _value as ElementId ?? ElementId.InvalidElementId;
         public string AsValueString() => _value is double d ? d.ToString(System.Globalization.CultureInfo.InvariantCulture) : _value?.ToString();
         public bool Set(string value) => SetValue(value);
         public bool Set(double value) => SetValue(value);
@@ -219,29 +176,15 @@ namespace Autodesk.Revit.DB
         {
             if (IsReadOnly) throw new Exceptions.InvalidOperationException("The parameter is read-only.");
             _value = value;
+            if (Name == nameof(BuiltInParameter.ELEM_PARTITION_PARAM) && value is int ws) Element.WorksetId = new WorksetId(ws);
             Element?.Document?.MarkModified(Element.Id);
             return true;
         }
     }
 
-    public partial class ElementSet : IEnumerable
-    {
-        private readonly List<Element> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public partial class ElementSet { }
 
-    public partial class CategorySet : IEnumerable
-    {
-        private readonly List<Category> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category c) { _items.Add(c); return true; }
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public partial class CategorySet { }
 
     public abstract partial class Location { }
 
@@ -262,22 +205,10 @@ namespace Autodesk.Revit.DB
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public XYZ Normalize() { var l = GetLength(); return l == 0 ? this : new XYZ(X / l, Y / l, Z / l); }
-        public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
-        public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public XYZ Multiply(double f) => this * f;
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
-        public XYZ Negate() => -this;
-        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) < 1e-9;
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double f) => new XYZ(a.X * f, a.Y * f, a.Z * f);
-        public static XYZ operator *(double f, XYZ a) => a * f;
         public static XYZ operator /(XYZ a, double f) => new XYZ(a.X / f, a.Y / f, a.Z / f);
         public override string ToString() => $"({X}, {Y}, {Z})";
     }
@@ -286,17 +217,12 @@ namespace Autodesk.Revit.DB
     {
         public static Transform Identity => new Transform();
         public Transform() { }
-        public Transform(Transform other)
-        { Origin = other.Origin; BasisX = other.BasisX; BasisY = other.BasisY; BasisZ = other.BasisZ; }
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ BasisX { get; set; } = XYZ.BasisX;
         public XYZ BasisY { get; set; } = XYZ.BasisY;
         public XYZ BasisZ { get; set; } = XYZ.BasisZ;
-        public bool IsIdentity => Origin.IsAlmostEqualTo(XYZ.Zero) && BasisX.IsAlmostEqualTo(XYZ.BasisX)
-            && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
-        public static Transform CreateTranslation(XYZ v) => new Transform { Origin = v };
         public Transform Inverse
         {
             get
@@ -312,14 +238,6 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
-        public Transform Multiply(Transform right) => new Transform
-        {
-            Origin = OfPoint(right.Origin),
-            BasisX = OfVector(right.BasisX),
-            BasisY = OfVector(right.BasisY),
-            BasisZ = OfVector(right.BasisZ),
-        };
-        public static Transform operator *(Transform a, Transform b) => a.Multiply(b);
     }
 
     public partial class BoundingBoxXYZ
@@ -327,15 +245,10 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public partial class Color
     {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
-        public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
-        public bool IsValid => true;
+        public Color(byte red, byte green, byte blue) { }
     }
 }

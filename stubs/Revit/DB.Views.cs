@@ -7,36 +7,25 @@ namespace Autodesk.Revit.DB
     public enum ViewType
     {
         Undefined = 0, FloorPlan = 1, EngineeringPlan = 115, AreaPlan = 116, CeilingPlan = 2, Elevation = 3,
-        Section = 117, Detail = 118, ThreeD = 4, Schedule = 5, DraftingView = 10, Legend = 11,
-        Report = 97, ProjectBrowser = 7, SystemBrowser = 12, CostReport = 8, LoadsReport = 9,
-        PresureLossReport = 13, PanelSchedule = 123, ColumnSchedule = 122, Walkthrough = 124,
-        Rendering = 125, DrawingSheet = 6, Internal = 214, SystemsAnalysisReport = 126,
+        Section = 117, Detail = 118, ThreeD = 4, ProjectBrowser = 7, SystemBrowser = 12, DrawingSheet = 6, Internal = 214,
     }
 
     public partial class View : Element
     {
-        private readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new();
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;
         public XYZ Origin { get; set; } = XYZ.Zero;
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
-        public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
         public Level GenLevel { get; set; }
         public BoundingBoxXYZ CropBox { get; set; } = new BoundingBoxXYZ();
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
-        /// <summary>Stand-in: the elements a temporary isolate left visible.</summary>
-        public ICollection<ElementId> TemporaryIsolated { get; private set; }
-        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) => _overrides[id] = settings;
-        public OverrideGraphicSettings GetElementOverrides(ElementId id) =>
-            _overrides.TryGetValue(id, out var s) ? s : new OverrideGraphicSettings();
-        public void IsolateElementsTemporary(ICollection<ElementId> ids) => TemporaryIsolated = ids.ToList();
-        public void DisableTemporaryViewMode(TemporaryViewMode mode) => TemporaryIsolated = null;
+        // Stand-in: there is no screen, so overrides and isolation change nothing.
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings settings) { }
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) { }
     }
-
-    public enum TemporaryViewMode { TemporaryHideIsolate = 1, RevealHiddenElements = 0 }
 
     public partial class View3D : View
     {
@@ -54,7 +43,6 @@ namespace Autodesk.Revit.DB
     public partial class ViewSheet : View
     {
         public ViewSheet() { ViewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get; set; } = "";
     }
 
     public partial class ViewOrientation3D
@@ -68,49 +56,40 @@ namespace Autodesk.Revit.DB
 
     public partial class OverrideGraphicSettings
     {
-        public Color SurfaceForegroundPatternColor { get; private set; }
-        public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
-        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
+        public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) => this;
+        public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) => this;
     }
 
     public partial class Reference
     {
         public Reference(Element element) { ElementId = element.Id; }
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;
-        public Reference CreateLinkReference(RevitLinkInstance instance) =>
-            new Reference(instance) { LinkedElementId = ElementId };
+        public Reference CreateLinkReference(RevitLinkInstance instance) => new Reference(instance);
     }
 
     // ---- locations ----
     public partial class ProjectLocation : Element
     {
         public Transform GetTotalTransform() => Transform.Identity;
-        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition(point.X, point.Y, point.Z, 0);
+        public ProjectPosition GetProjectPosition(XYZ point) => new ProjectPosition(point.X, point.Y, point.Z);
     }
 
     public partial class ProjectPosition
     {
-        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle)
-        { EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle; }
+        public ProjectPosition(double eastWest, double northSouth, double elevation)
+        { EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; }
         public double EastWest { get; }
         public double NorthSouth { get; }
         public double Elevation { get; }
-        public double Angle { get; }
     }
 
     public partial class BasePoint : Element
     {
         public XYZ Position { get; set; } = XYZ.Zero;
         public XYZ SharedPosition { get; set; } = XYZ.Zero;
-        public bool IsShared { get; set; }
         public static BasePoint GetProjectBasePoint(Document document) =>
-            document.Elements.OfType<BasePoint>().FirstOrDefault(b => !b.IsShared)
+            document.Elements.OfType<BasePoint>().FirstOrDefault()
             ?? document.AddElement(new BasePoint { Name = "Project Base Point" });
-        public static BasePoint GetSurveyPoint(Document document) =>
-            document.Elements.OfType<BasePoint>().FirstOrDefault(b => b.IsShared)
-            ?? document.AddElement(new BasePoint { Name = "Survey Point", IsShared = true });
     }
 
     // ---- links ----
@@ -118,12 +97,8 @@ namespace Autodesk.Revit.DB
     {
         public ModelPath(string path) { UserVisiblePath = path ?? ""; }
         internal string UserVisiblePath { get; }
-        public bool Empty => UserVisiblePath.Length == 0;
-        public bool ServerPath => false;
         public override string ToString() => UserVisiblePath;
     }
-
-    public partial class FilePath : ModelPath { public FilePath(string path) : base(path) { } }
 
     public static partial class ModelPathUtils
     {
@@ -136,17 +111,15 @@ namespace Autodesk.Revit.DB
         private readonly ModelPath _path;
         internal ExternalFileReference(ModelPath path) { _path = path; }
         public ModelPath GetAbsolutePath() => _path;
-        public ModelPath GetPath() => _path;
     }
 
-    public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1, LinkNotLoaded = 2, LinkOpenedInAnotherSession = 3 }
-    public enum ImportPlacement { Origin = 0, Centered = 1, Shared = 2, Site = 3 }
+    public enum LinkLoadResultType { LinkLoaded = 0, LinkNotFound = 1 }
+    public enum ImportPlacement { Origin = 0, Shared = 2 }
 
     public partial class RevitLinkOptions
     {
-        public RevitLinkOptions(bool relative) { IsRelative = relative; }
-        public RevitLinkOptions(bool relative, WorksetConfiguration config) : this(relative) { }
-        public bool IsRelative { get; }
+        public RevitLinkOptions(bool relative) { }
+        public RevitLinkOptions(bool relative, WorksetConfiguration config) { }
     }
 
     public partial class LinkLoadResult
@@ -170,7 +143,7 @@ namespace Autodesk.Revit.DB
             var type = document.AddElement(new RevitLinkType
             {
                 Name = System.IO.Path.GetFileName(file), Path = path, Loaded = true,
-                LinkDocument = new Document(System.IO.Path.GetFileNameWithoutExtension(file), file, document.Application) { IsLinked = true },
+                LinkDocument = new Document(System.IO.Path.GetFileNameWithoutExtension(file), file, document.Application),
             });
             return new LinkLoadResult { ElementId = type.Id, LoadResult = LinkLoadResultType.LinkLoaded };
         }
@@ -207,7 +180,6 @@ namespace Autodesk.Revit.DB
             return type != null && type.Loaded ? type.LinkDocument : null;
         }
         public Transform GetTotalTransform() => TotalTransform;
-        public Transform GetTransform() => TotalTransform;
     }
 
     // ---- worksets and worksharing ----
@@ -224,7 +196,7 @@ namespace Autodesk.Revit.DB
         public static bool operator !=(WorksetId a, WorksetId b) => !(a == b);
     }
 
-    public enum WorksetKind { OtherWorkset = 0, UserWorkset = 1, FamilyWorkset = 2, StandardWorkset = 3, ViewWorkset = 4 }
+    public enum WorksetKind { UserWorkset = 1 }
 
     public partial class Workset
     {
@@ -236,7 +208,6 @@ namespace Autodesk.Revit.DB
         public bool IsOpen { get; set; } = true;
         public bool IsEditable { get; set; } = true;
         public string Owner { get; set; } = "";
-        public Guid UniqueId { get; } = Guid.NewGuid();
     }
 
     public partial class Document
@@ -252,19 +223,11 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Workset> _items;
         public FilteredWorksetCollector(Document document) { _items = document.Worksets.ToList(); }
         public FilteredWorksetCollector OfKind(WorksetKind kind) { _items = _items.Where(w => w.Kind == kind); return this; }
-        public IList<Workset> ToWorksets() => _items.ToList();
         public IEnumerator<Workset> GetEnumerator() => _items.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum WorksetConfigurationOption { OpenAllWorksets = 0, CloseAllWorksets = 1, OpenLastViewed = 2 }
-
-    public partial class WorksetConfiguration
-    {
-        public WorksetConfiguration() { }
-        public WorksetConfiguration(WorksetConfigurationOption option) { Option = option; }
-        public WorksetConfigurationOption Option { get; }
-    }
+    public partial class WorksetConfiguration { }
 
     public enum CheckoutStatus { OwnedByCurrentUser = 0, OwnedByOtherUser = 1, NotOwned = 2 }
 
@@ -273,7 +236,6 @@ namespace Autodesk.Revit.DB
         public string Owner { get; internal set; } = "";
         public string LastChangedBy { get; internal set; } = "";
         public string Creator { get; internal set; } = "";
-        public string RequestedBy { get; internal set; } = "";
     }
 
     public static partial class WorksharingUtils
@@ -300,31 +262,23 @@ namespace Autodesk.Revit.DB
     }
 
     // ---- files ----
-    public partial class SaveOptions { public bool Compact { get; set; } }
-
     public partial class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
-        public bool Compact { get; set; }
-        public int MaximumBackups { get; set; } = 3;
     }
 
-    public enum DetachFromCentralOption { DoNotDetach = 0, DetachAndPreserveWorksets = 1, DetachAndDiscardWorksets = 2, ClearTransmittedSaveAsNewCentral = 3 }
+    public enum DetachFromCentralOption { DoNotDetach = 0, DetachAndPreserveWorksets = 1 }
 
     public partial class OpenOptions
     {
         public DetachFromCentralOption DetachFromCentralOption { get; set; }
         public bool Audit { get; set; }
-        public bool AllowOpeningLocalByWrongUser { get; set; }
-        public void SetOpenWorksetsConfiguration(WorksetConfiguration config) { }
     }
 
     /// <summary>Stand-in: a file's saved-in version is read from the year at the end of its name, if any.</summary>
     public partial class BasicFileInfo
     {
         public string Format { get; private set; } = "";
-        public bool IsWorkshared { get; private set; }
-        public bool IsCentral { get; private set; }
         public static BasicFileInfo Extract(string file)
         {
             if (!File.Exists(file)) throw new Exceptions.FileNotFoundException("File not found: " + file);
@@ -347,15 +301,14 @@ namespace Autodesk.Revit.DB
     }
 
     // ---- image export ----
-    public enum ExportRange { CurrentView = 0, VisibleRegionOfCurrentView = 1, SetOfViews = 2 }
-    public enum ImageFileType { BMP = 0, JPEGLossless = 1, JPEGMedium = 2, JPEGSmallest = 3, PNG = 4, TARGA = 5, TIFF = 6 }
-    public enum ImageResolution { DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3 }
-    public enum ZoomFitType { FitToPage = 0, Zoom = 1 }
-    public enum FitDirectionType { Horizontal = 0, Vertical = 1 }
+    public enum ExportRange { CurrentView = 0 }
+    public enum ImageFileType { PNG = 4 }
+    public enum ImageResolution { DPI_150 = 1 }
+    public enum ZoomFitType { FitToPage = 0 }
+    public enum FitDirectionType { Horizontal = 0 }
 
     public partial class ImageExportOptions
     {
-        private IList<ElementId> _views = new List<ElementId>();
         public string FilePath { get; set; } = "";
         public ZoomFitType ZoomType { get; set; }
         public int PixelSize { get; set; } = 512;
@@ -364,7 +317,6 @@ namespace Autodesk.Revit.DB
         public ImageFileType ShadowViewsFileType { get; set; }
         public ImageResolution ImageResolution { get; set; }
         public ExportRange ExportRange { get; set; }
-        public void SetViewsAndSheets(IList<ElementId> ids) => _views = ids;
-        public IList<ElementId> GetViewsAndSheets() => _views;
+        public void SetViewsAndSheets(IList<ElementId> ids) { }
     }
 }

@@ -31,8 +31,6 @@ namespace Autodesk.Revit.UI
     {
         public ExternalCommandData(UIApplication application) { Application = application; }
         public UIApplication Application { get; }
-        public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
-        public View View => Application?.ActiveUIDocument?.ActiveView;
     }
 
     public partial class UIApplication
@@ -47,9 +45,6 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; private set; }
         public IntPtr MainWindowHandle { get; set; } = IntPtr.Zero;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
-        public event EventHandler<IdlingEventArgs> Idling;
-        /// <summary>Stand-in: the commands posted, in order.</summary>
-        public List<RevitCommandId> PostedCommands { get; } = new();
 
         /// <summary>Stand-in: makes an (in-memory) document the active one, raising ViewActivated.</summary>
         public UIDocument Activate(Document doc)
@@ -57,10 +52,9 @@ namespace Autodesk.Revit.UI
             Application.OpenDocument(doc);
             var uidoc = _open.FirstOrDefault(u => u.Document == doc) ?? new UIDocument(doc);
             if (!_open.Contains(uidoc)) _open.Add(uidoc);
-            var previous = ActiveUIDocument?.ActiveView;
             ActiveUIDocument = uidoc;
             if (doc.ActiveView == null) doc.ActiveView = doc.AddElement(new View { Name = "Level 1", ViewType = ViewType.FloorPlan });
-            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(previous, doc.ActiveView, doc));
+            ViewActivated?.Invoke(this, new ViewActivatedEventArgs(doc.ActiveView, doc));
             return uidoc;
         }
 
@@ -73,8 +67,8 @@ namespace Autodesk.Revit.UI
             OpenAndActivateDocument(ModelPathUtils.ConvertModelPathToUserVisiblePath(path));
 
         public bool CanPostCommand(RevitCommandId id) => id != null && ActiveUIDocument != null;
-        public void PostCommand(RevitCommandId id) => PostedCommands.Add(id);
-        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
+        /// <summary>Stand-in: Revit's own commands are not part of the stand-in, so nothing runs.</summary>
+        public void PostCommand(RevitCommandId id) { }
     }
 
     public partial class UIDocument
@@ -84,14 +78,11 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public Selection.Selection Selection { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
-        public View ActiveGraphicalView => Document.ActiveView;
-        /// <summary>Stand-in: the ids the last ShowElements call was asked to show.</summary>
-        public ICollection<ElementId> ShownElements { get; private set; } = new List<ElementId>();
-        public int RefreshCount { get; private set; }
-        public void ShowElements(ICollection<ElementId> ids) => ShownElements = ids.ToList();
-        public void ShowElements(ElementId id) => ShownElements = new List<ElementId> { id };
-        public void ShowElements(Element element) => ShowElements(element.Id);
-        public void RefreshActiveView() => RefreshCount++;
+        // Stand-in: there is no screen, so showing and refreshing change nothing.
+        public void ShowElements(ICollection<ElementId> ids) { }
+        public void ShowElements(ElementId id) { }
+        public void ShowElements(Element element) { }
+        public void RefreshActiveView() { }
         /// <summary>Stand-in: places one instance of the type at the origin (Revit lets the user click, then Esc ends it).</summary>
         public void PromptForFamilyInstancePlacement(FamilySymbol symbol)
         {
@@ -115,21 +106,15 @@ namespace Autodesk.Revit.UI
         public ElementId ViewId { get; }
         public IList<XYZ> GetZoomCorners() => new List<XYZ> { _min, _max };
         public void ZoomAndCenterRectangle(XYZ corner1, XYZ corner2) { _min = corner1; _max = corner2; }
-        public void ZoomToFit() { }
-        public void Close() { }
     }
 
     public partial class RevitCommandId
     {
         private RevitCommandId(string name) { Name = name; }
         public string Name { get; }
-        public int Id => Name.GetHashCode();
         public static RevitCommandId LookupCommandId(string name) => string.IsNullOrEmpty(name) ? null : new RevitCommandId(name);
-        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId("ID_" + command);
         public override string ToString() => Name;
     }
-
-    public enum PostableCommand { TypeProperties = 1, Default3DView = 2 }
 
     // ---- external events ----
     public interface IExternalEventHandler
@@ -138,7 +123,7 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2 }
 
     /// <summary>Raise runs the handler at once (on the raising thread, one handler at a time)
     /// against UIApplication.Current; with no current application yet the call waits in a queue
@@ -196,9 +181,9 @@ namespace Autodesk.Revit.UI
 
     // ---- TaskDialog ----
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1, TaskDialogIconError = 2, TaskDialogIconInformation = 3, TaskDialogIconShield = 4 }
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Close = 32 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Yes = 6, No = 7, Close = 8 }
+    public enum TaskDialogIcon { TaskDialogIconNone = 0, TaskDialogIconWarning = 1 }
 
     /// <summary>Writes the dialog to the console, records it, and answers the default button
     /// (or the one queued in NextResults by the start program or a test).</summary>
@@ -216,14 +201,10 @@ namespace Autodesk.Revit.UI
         public string MainInstruction { get; set; } = "";
         public string MainContent { get; set; } = "";
         public string ExpandedContent { get; set; } = "";
-        public string FooterText { get; set; } = "";
-        public string VerificationText { get; set; } = "";
         public bool TitleAutoPrefix { get; set; } = true;
-        public bool AllowCancellation { get; set; } = true;
         public TaskDialogIcon MainIcon { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; } = TaskDialogCommonButtons.Close;
         public TaskDialogResult DefaultButton { get; set; } = TaskDialogResult.None;
-        public TaskDialogResult Result { get; private set; }
 
         public static TaskDialogResult Show(string title, string mainInstruction) =>
             new TaskDialog(title) { MainInstruction = mainInstruction }.Show();
@@ -234,14 +215,14 @@ namespace Autodesk.Revit.UI
 
         public TaskDialogResult Show()
         {
-            Result = NextResults.Count > 0 ? NextResults.Dequeue() : DefaultResult();
+            var result = NextResults.Count > 0 ? NextResults.Dequeue() : DefaultResult();
             lock (Shown) Shown.Add(this);
             var w = Output ?? Console.Out;
             w.WriteLine($"[TaskDialog] {Title}");
-            foreach (var part in new[] { MainInstruction, MainContent, ExpandedContent, FooterText })
+            foreach (var part in new[] { MainInstruction, MainContent, ExpandedContent })
                 if (!string.IsNullOrEmpty(part)) w.WriteLine("    " + part.Replace("\n", "\n    "));
-            w.WriteLine($"    -> {Result}");
-            return Result;
+            w.WriteLine($"    -> {result}");
+            return result;
         }
 
         private TaskDialogResult DefaultResult()
@@ -266,15 +247,12 @@ namespace Autodesk.Revit.UI
             ControlledApplication = new ControlledApplication(uiApplication.Application);
         }
         public ControlledApplication ControlledApplication { get; }
-        public IntPtr MainWindowHandle => _ui.MainWindowHandle;
         public event EventHandler<ViewActivatedEventArgs> ViewActivated
         { add => _ui.ViewActivated += value; remove => _ui.ViewActivated -= value; }
-        public event EventHandler<IdlingEventArgs> Idling
-        { add => _ui.Idling += value; remove => _ui.Idling -= value; }
 
         /// <summary>Stand-in: tab names made, in order.</summary>
         public List<string> RibbonTabs { get; } = new();
-        /// <summary>Stand-in: panels made, in order (the default Add-Ins tab has tab name "Add-Ins").</summary>
+        /// <summary>Stand-in: panels made, in order.</summary>
         public List<RibbonPanel> RibbonPanels { get; } = new();
 
         public void CreateRibbonTab(string tabName)
@@ -282,52 +260,37 @@ namespace Autodesk.Revit.UI
             if (string.IsNullOrWhiteSpace(tabName)) throw new Exceptions.ArgumentException("tabName is empty.");
             if (RibbonTabs.Contains(tabName)) throw new Exceptions.ArgumentException("A tab with this name already exists.");
             RibbonTabs.Add(tabName);
-            Windows.ComponentManager.Ribbon.Tabs.Add(new Windows.RibbonTab { Title = tabName, Id = tabName });
+            Windows.ComponentManager.Ribbon.Tabs.Add(new Windows.RibbonTab { Title = tabName });
         }
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
-            if (tabName != "Add-Ins" && !RibbonTabs.Contains(tabName)) throw new Exceptions.ArgumentException("No tab named " + tabName + ".");
+            if (!RibbonTabs.Contains(tabName)) throw new Exceptions.ArgumentException("No tab named " + tabName + ".");
             if (RibbonPanels.Any(p => p.TabName == tabName && p.Name == panelName))
                 throw new Exceptions.ArgumentException("A panel with this name already exists on the tab.");
             var panel = new RibbonPanel(tabName, panelName);
             RibbonPanels.Add(panel);
-            var tab = Windows.ComponentManager.Ribbon.FindTab(tabName);
+            var tab = Windows.ComponentManager.Ribbon.Tabs.FirstOrDefault(t => t.Title == tabName);
             tab?.Panels.Add(new Windows.RibbonPanel { Source = new Windows.RibbonPanelSource { Title = panelName } });
             return panel;
         }
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => RibbonPanels.Where(p => p.TabName == tabName).ToList();
-        public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels("Add-Ins");
     }
 
     public partial class RibbonPanel
     {
-        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; Title = name; }
+        internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; }
         public string TabName { get; }
         public string Name { get; }
-        public string Title { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
-        /// <summary>Stand-in: the items on the panel, in order (a separator is null).</summary>
+        /// <summary>Stand-in: the items on the panel, in order.</summary>
         public List<RibbonItem> Items { get; } = new();
 
         public RibbonItem AddItem(RibbonItemData data)
         {
-            if (Items.OfType<RibbonItem>().Any(i => i.Name == data.Name)) throw new Exceptions.ArgumentException("An item with this name already exists on the panel.");
-            RibbonItem item = data switch
-            {
-                PushButtonData p => new PushButton(p),
-                SplitButtonData s => new SplitButton(s),
-                PulldownButtonData d => new PulldownButton(d),
-                _ => throw new Exceptions.ArgumentException("Unsupported item data."),
-            };
+            if (Items.Any(i => i.Name == data.Name)) throw new Exceptions.ArgumentException("An item with this name already exists on the panel.");
+            RibbonItem item = data is PushButtonData p ? new PushButton(p) : throw new Exceptions.ArgumentException("Unsupported item data.");
             Items.Add(item);
             return item;
         }
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2) => new List<RibbonItem> { AddItem(item1), AddItem(item2) };
-        public IList<RibbonItem> AddStackedItems(RibbonItemData item1, RibbonItemData item2, RibbonItemData item3) => new List<RibbonItem> { AddItem(item1), AddItem(item2), AddItem(item3) };
-        public void AddSeparator() => Items.Add(null);
-        public IList<RibbonItem> GetItems() => Items.Where(i => i != null).ToList();
+        public IList<RibbonItem> GetItems() => Items.ToList();
     }
 
     public abstract partial class RibbonItemData
@@ -336,8 +299,6 @@ namespace Autodesk.Revit.UI
         public string Name { get; }
         public string Text { get; set; }
         public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public System.Windows.Media.ImageSource ToolTipImage { get; set; }
     }
 
     public partial class ButtonData : RibbonItemData
@@ -356,35 +317,14 @@ namespace Autodesk.Revit.UI
         public string AvailabilityClassName { get; set; }
     }
 
-    public partial class PulldownButtonData : ButtonData
-    {
-        public PulldownButtonData(string name, string text) : base(name, text) { }
-    }
-
-    public partial class SplitButtonData : PulldownButtonData
-    {
-        public SplitButtonData(string name, string text) : base(name, text) { }
-    }
-
     public abstract partial class RibbonItem
     {
-        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; ToolTip = data.ToolTip; LongDescription = data.LongDescription; }
+        protected RibbonItem(RibbonItemData data) { Name = data.Name; ItemText = data.Text; }
         public string Name { get; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
-    public partial class RibbonButton : RibbonItem
-    {
-        protected RibbonButton(ButtonData data) : base(data) { }
-        public System.Windows.Media.ImageSource Image { get; set; }
-        public System.Windows.Media.ImageSource LargeImage { get; set; }
-    }
-
-    public partial class PushButton : RibbonButton
+    public partial class PushButton : RibbonItem
     {
         internal PushButton(PushButtonData data) : base(data)
         { AssemblyName = data.AssemblyName; ClassName = data.ClassName; AvailabilityClassName = data.AvailabilityClassName; }
@@ -392,38 +332,15 @@ namespace Autodesk.Revit.UI
         public string ClassName { get; }
         public string AvailabilityClassName { get; set; }
     }
-
-    public partial class PulldownButton : RibbonButton
-    {
-        internal PulldownButton(PulldownButtonData data) : base(data) { }
-        public List<PushButton> Buttons { get; } = new();
-        public PushButton AddPushButton(PushButtonData data) { var b = new PushButton(data); Buttons.Add(b); return b; }
-        public void AddSeparator() { }
-        public IList<RibbonItem> GetItems() => Buttons.Cast<RibbonItem>().ToList();
-    }
-
-    public partial class SplitButton : PulldownButton
-    {
-        internal SplitButton(SplitButtonData data) : base(data) { }
-        public PushButton CurrentButton { get; set; }
-        public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-    }
 }
 
 namespace Autodesk.Revit.UI.Events
 {
     public partial class ViewActivatedEventArgs : DB.Events.RevitAPIEventArgs
     {
-        public ViewActivatedEventArgs(View previous, View current, Document document)
-        { PreviousActiveView = previous; CurrentActiveView = current; Document = document; }
-        public View PreviousActiveView { get; }
+        public ViewActivatedEventArgs(View current, Document document) { CurrentActiveView = current; Document = document; }
         public View CurrentActiveView { get; }
         public Document Document { get; }
-    }
-
-    public partial class IdlingEventArgs : DB.Events.RevitAPIEventArgs
-    {
-        public void SetRaiseWithoutDelay() { }
     }
 }
 
@@ -431,14 +348,10 @@ namespace Autodesk.Revit.UI.Selection
 {
     public partial class Selection
     {
-        private readonly Document _doc;
         private ICollection<ElementId> _ids = new List<ElementId>();
-        private IList<Reference> _references = new List<Reference>();
-        public Selection(Document document) { _doc = document; }
+        public Selection(Document document) { }
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
-        public void SetElementIds(ICollection<ElementId> ids) { _ids = ids.ToList(); _references = new List<Reference>(); }
-        public IList<Reference> GetReferences() => _references.ToList();
-        public void SetReferences(IList<Reference> references)
-        { _references = references.ToList(); _ids = references.Select(r => r.ElementId).ToList(); }
+        public void SetElementIds(ICollection<ElementId> ids) => _ids = ids.ToList();
+        public void SetReferences(IList<Reference> references) => _ids = references.Select(r => r.ElementId).ToList();
     }
 }

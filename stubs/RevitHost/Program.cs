@@ -4,7 +4,7 @@
 // ribbon it was given, runs the command of a button named with --press against an open stand-in
 // document, and calls OnShutdown. Every TaskDialog is written to the console by the stand-in.
 //
-//   RevitHost [manifest.addin] [--addin-dir <dir>] [--press <ButtonName>] [--document <title>]
+//   RevitHost [manifest.addin] [--press <ButtonName>]
 using System.Reflection;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -17,16 +17,11 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        string manifest = null, addinDir = null, press = null, docTitle = "Project1";
+        string manifest = null, press = null;
         for (int i = 0; i < args.Length; i++)
         {
-            switch (args[i])
-            {
-                case "--addin-dir": addinDir = args[++i]; break;
-                case "--press": press = args[++i]; break;
-                case "--document": docTitle = args[++i]; break;
-                default: manifest = args[i]; break;
-            }
+            if (args[i] == "--press") press = args[++i];
+            else manifest = args[i];
         }
         manifest ??= DefaultManifest();
         if (manifest == null || !File.Exists(manifest))
@@ -34,26 +29,23 @@ public static class Program
             Console.Error.WriteLine("Revit: no add-in manifest found" + (manifest == null ? "" : ": " + manifest));
             return 2;
         }
-        return Run(manifest, addinDir, press, docTitle, Console.Out);
+        return Run(manifest, press, Console.Out);
     }
 
-    /// <summary>The manifest next to the host build output, else the one in the source tree.</summary>
+    /// <summary>001's manifest as its build copies it, next to Lordador.Host.dll in the same artifacts folder.</summary>
     private static string DefaultManifest()
     {
-        var here = AppContext.BaseDirectory;
-        for (var dir = new DirectoryInfo(here); dir != null; dir = dir.Parent)
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
         {
             var built = Path.Combine(dir.FullName, "bin", "Lordador.Host", "debug", "Lordador.addin");
             if (File.Exists(built)) return built;
-            var source = Path.Combine(dir.FullName, "001_LordadorHost", "Lordador.addin");
-            if (File.Exists(source)) return source;
         }
         return null;
     }
 
     /// <summary>One Revit session: start the add-ins of the manifest, press a button, shut down.
     /// Returns 0 when every add-in started and the pressed command (if any) succeeded.</summary>
-    public static int Run(string manifestPath, string addinDir, string press, string docTitle, TextWriter output)
+    public static int Run(string manifestPath, string press, TextWriter output)
     {
         var previousOutput = TaskDialog.Output;
         var previousUi = UIApplication.Current;
@@ -69,7 +61,8 @@ public static class Program
         {
             if ((string)addin.Attribute("Type") != "Application") continue;
             var name = (string)addin.Element("Name") ?? "?";
-            var asmPath = ResolveAssemblyPath((string)addin.Element("Assembly"), manifestPath, addinDir);
+            // A relative assembly path is relative to the manifest's folder.
+            var asmPath = Path.GetFullPath((string)addin.Element("Assembly"), Path.GetDirectoryName(Path.GetFullPath(manifestPath)));
             var className = (string)addin.Element("FullClassName");
             output.WriteLine($"[Revit] Loading add-in '{name}': {className} from {asmPath}");
             try
@@ -84,76 +77,50 @@ public static class Program
             }
             catch (Exception ex)
             {
-                ReportLoadFailure(output, name, className, asmPath, ex);
+                ReportLoadFailure(name, className, asmPath, ex);
                 exit = 1;
             }
         }
 
         output.WriteLine("[Revit] ApplicationInitialized");
         app.RaiseApplicationInitialized();
-        ExternalEvent.RunPending(uiApp);
         PrintRibbon(output, uiCtl);
 
         if (press != null)
         {
-            var doc = new Document(docTitle, "");
-            uiApp.Activate(doc);
+            uiApp.Activate(new Document());
             if (Press(output, uiCtl, uiApp, press) != Result.Succeeded) exit = 1;
         }
 
         foreach (var (name, instance) in Enumerable.Reverse(started))
         {
             try { output.WriteLine($"[Revit] {name}.OnShutdown -> {instance.OnShutdown(uiCtl)}"); }
-            catch (Exception ex) { ReportLoadFailure(output, name, instance.GetType().FullName, null, ex); exit = 1; }
+            catch (Exception ex) { ReportLoadFailure(name, instance.GetType().FullName, null, ex); exit = 1; }
         }
         UIApplication.Current = previousUi;
         TaskDialog.Output = previousOutput;
         return exit;
     }
 
-    private static string ResolveAssemblyPath(string path, string manifestPath, string addinDir)
-    {
-        if (string.IsNullOrEmpty(path) || Path.IsPathRooted(path)) return path;
-        var baseDir = addinDir ?? Path.GetDirectoryName(Path.GetFullPath(manifestPath));
-        return Path.GetFullPath(Path.Combine(baseDir, path));
-    }
-
     private static void PrintRibbon(TextWriter output, UIControlledApplication uiCtl)
     {
-        foreach (var tab in uiCtl.RibbonTabs.Prepend("Add-Ins"))
+        foreach (var tab in uiCtl.RibbonTabs)
         {
-            var panels = uiCtl.GetRibbonPanels(tab);
-            if (tab == "Add-Ins" && panels.Count == 0) continue;
             output.WriteLine($"[Ribbon] Tab '{tab}'");
-            foreach (var panel in panels)
+            foreach (var panel in uiCtl.RibbonPanels.Where(p => p.TabName == tab))
             {
                 output.WriteLine($"[Ribbon]   Panel '{panel.Name}'");
-                foreach (var item in panel.Items)
-                    output.WriteLine(item == null ? "[Ribbon]     ---" : $"[Ribbon]     {Describe(item)}");
+                foreach (var b in panel.Items.Cast<PushButton>())
+                    output.WriteLine($"[Ribbon]     Button '{b.Name}' \"{b.ItemText}\" -> {b.ClassName}");
             }
         }
     }
 
-    private static string Describe(RibbonItem item) => item switch
-    {
-        PushButton b => $"Button '{b.Name}' \"{b.ItemText}\" -> {b.ClassName}",
-        PulldownButton p => $"{p.GetType().Name} '{p.Name}' \"{p.ItemText}\": " +
-                            string.Join(", ", p.Buttons.Select(b => $"'{b.Name}' -> {b.ClassName}")),
-        _ => $"{item.GetType().Name} '{item.Name}'",
-    };
-
-    private static IEnumerable<PushButton> AllButtons(UIControlledApplication uiCtl) =>
-        uiCtl.RibbonPanels.SelectMany(p => p.Items).SelectMany(i => i switch
-        {
-            PushButton b => new[] { b },
-            PulldownButton p => p.Buttons.AsEnumerable(),
-            _ => Array.Empty<PushButton>(),
-        });
-
     /// <summary>Runs the IExternalCommand behind a button, as a click in Revit does.</summary>
-    public static Result Press(TextWriter output, UIControlledApplication uiCtl, UIApplication uiApp, string buttonName)
+    private static Result Press(TextWriter output, UIControlledApplication uiCtl, UIApplication uiApp, string buttonName)
     {
-        var button = AllButtons(uiCtl).FirstOrDefault(b => b.Name == buttonName || b.ItemText == buttonName);
+        var button = uiCtl.RibbonPanels.SelectMany(p => p.Items).Cast<PushButton>()
+            .FirstOrDefault(b => b.Name == buttonName || b.ItemText == buttonName);
         if (button == null)
         {
             output.WriteLine($"[Revit] No button named '{buttonName}' on the ribbon.");
@@ -176,7 +143,6 @@ public static class Program
             var command = (IExternalCommand)Activator.CreateInstance(asm.GetType(button.ClassName, throwOnError: true));
             string message = "";
             var result = command.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
-            ExternalEvent.RunPending(uiApp);
             output.WriteLine($"[Revit] {button.Name} -> {result}" + (string.IsNullOrEmpty(message) ? "" : ": " + message));
             if (result == Result.Failed && !string.IsNullOrEmpty(message))
                 TaskDialog.Show("Error - cannot be ignored", message);
@@ -196,7 +162,7 @@ public static class Program
     }
 
     /// <summary>Revit's report of an add-in that failed to load or to start.</summary>
-    private static void ReportLoadFailure(TextWriter output, string name, string className, string asmPath, Exception ex)
+    private static void ReportLoadFailure(string name, string className, string asmPath, Exception ex)
     {
         var inner = ex is TargetInvocationException { InnerException: { } ie } ? ie : ex;
         new TaskDialog("External Tools - Failed to Initialize")
@@ -206,11 +172,5 @@ public static class Program
         }.Show();
     }
 
-    private static string Summarize(Exception ex)
-    {
-        var s = ex.GetType().FullName + ": " + ex.Message;
-        // A WPF type reached on a machine without WPF: name the assembly Revit would have loaded.
-        if (ex is FileNotFoundException fnf && fnf.FileName != null) s += "\n(assembly not available here: " + fnf.FileName + ")";
-        return s;
-    }
+    private static string Summarize(Exception ex) => ex.GetType().FullName + ": " + ex.Message;
 }

@@ -57,10 +57,10 @@ namespace Lordador.UI.Authentication
         /// <summary>Abandons the pending submission (e.g. a browser sign-in never completed).</summary>
         public ICommand CancelCommand => _cancel;
 
-        public AuthMode Mode
+        private AuthMode Mode
         {
             get => _mode;
-            private set
+            set
             {
                 if (!Set(ref _mode, value)) return;
                 OnPropertyChanged(nameof(IsSignInMode));
@@ -99,9 +99,6 @@ namespace Lordador.UI.Authentication
         }
 
         public bool HasError => !string.IsNullOrEmpty(ErrorMessage);
-
-        /// <summary>True once a submission succeeded.</summary>
-        public bool Succeeded { get; private set; }
 
         private bool CanSubmit =>
             !IsBusy && !string.IsNullOrWhiteSpace(Email) && !string.IsNullOrEmpty(Password);
@@ -148,10 +145,7 @@ namespace Lordador.UI.Authentication
             {
                 AuthOutcome outcome = await _authenticator(result, cts.Token);
                 if (outcome != null && outcome.Success)
-                {
-                    Succeeded = true;
                     SignedIn?.Invoke(this, EventArgs.Empty);
-                }
                 else
                 {
                     ErrorMessage = outcome?.ErrorMessage ?? LocalizationService.GetString(

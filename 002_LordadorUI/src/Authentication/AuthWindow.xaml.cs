@@ -18,7 +18,7 @@ namespace Lordador.UI.Authentication
         public AuthWindow(AuthViewModel viewModel)
         {
             InitializeComponent();
-            _vm = viewModel ?? new AuthViewModel();
+            _vm = viewModel;
             DataContext = _vm;
             _vm.SignedIn += OnSignedIn;
             Closed += (_, _) => _vm.SignedIn -= OnSignedIn;
@@ -27,11 +27,7 @@ namespace Lordador.UI.Authentication
         private void OnSignedIn(object sender, EventArgs e)
         {
             // The authenticator may finish off the UI thread.
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                try { DialogResult = true; }
-                catch (InvalidOperationException) { Close(); } // shown non-modally
-            }));
+            Dispatcher.BeginInvoke(new Action(() => DialogResult = true));
         }
 
         private void PasswordInput_PasswordChanged(object sender, RoutedEventArgs e) =>

@@ -14,7 +14,5 @@ namespace Lordador.UI.Helpers
 
         /// <summary>Name of the language in that language, e.g. "Français".</summary>
         public string DisplayName { get; }
-
-        public override string ToString() => DisplayName;
     }
 }

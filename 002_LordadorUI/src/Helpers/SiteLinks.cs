@@ -4,7 +4,7 @@ namespace Lordador.UI.Helpers
     public static class SiteLinks
     {
         /// <summary>Root of the web site, without a trailing slash.</summary>
-        public const string Root = "https://app.lordador.example";
+        private const string Root = "https://app.lordador.example";
 
         /// <summary>Pricing page of the Library module.</summary>
         public static string LibraryPricing => For("/pricing#library");

@@ -28,14 +28,6 @@ namespace Lordador.UI.Windows
             ThemeManager.Register(this);
         }
 
-        /// <summary>Shows the dialog modally; without an owner it opens centred on the screen.</summary>
-        public new bool? ShowDialog()
-        {
-            if (Owner == null && WindowStartupLocation == WindowStartupLocation.CenterOwner)
-                WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            return base.ShowDialog();
-        }
-
         /// <summary>Header MouseLeftButtonDown handler: moves the dialog while the left button is held.</summary>
         protected void BeginDrag(object sender, MouseButtonEventArgs e)
         {

@@ -7,7 +7,8 @@ namespace Lordador.Tests.Host;
 
 /// <summary>The start as Revit does it: the stand-in Revit program reads Lordador.addin, loads
 /// Lordador.Host.dll, calls OnStartup, raises ApplicationInitialized, prints the ribbon and calls
-/// OnShutdown. Each of the three modules must have started and put its buttons on the tab. With
+/// OnShutdown. Each of the three modules must have started and put its buttons on the tab, and the
+/// duplicate-install check armed at startup must report a second (App Store) install. With
 /// LORDADOR_CLOUD_URL pointing at the cloud stand-in, every request the start sends (its background
 /// update check included) goes to that stand-in and to no other host.</summary>
 [Collection("Cloud")]
@@ -25,10 +26,13 @@ public class StartTests
         try
         {
             var manifest = Path.Combine(AppContext.BaseDirectory, "Lordador.addin");
+            // The App Store bundle of a second install, in the user's application data.
+            var bundle = Directory.CreateDirectory(Path.Combine(scratch, "Autodesk", "ApplicationPlugins", "Lordador.bundle"));
+            File.WriteAllText(Path.Combine(bundle.FullName, "PackageContents.xml"), "");
             var output = new StringWriter();
             int shownBefore = TaskDialog.Shown.Count;
 
-            int exit = RevitHost.Program.Run(manifest, null, null, "Project1", output);
+            int exit = RevitHost.Program.Run(manifest, null, output);
 
             var text = output.ToString();
             Assert.Equal(0, exit);
@@ -37,6 +41,8 @@ public class StartTests
             foreach (var module in new[] { "SmartBrowse", "SynthesisCockpit", "Production" })
                 Assert.Contains($" -> {module}.Commands.", text);
             Assert.DoesNotContain(TaskDialog.Shown.Skip(shownBefore), d => d.MainInstruction.Contains("could not start"));
+            if (!OperatingSystem.IsWindows())   // XDG_CONFIG_HOME is the application data folder on Linux only
+                Assert.Contains(TaskDialog.Shown.Skip(shownBefore), d => d.MainInstruction == "Lordador is installed twice");
             Assert.Contains("Lordador.OnShutdown -> Succeeded", text);
 
             // The Library's update check runs in the background after the start returns.

@@ -31,7 +31,6 @@ public sealed class AuthViewModelTests
         await vm.SignInWithSsoAsync("google");
 
         Assert.Equal(3, signedIn);
-        Assert.True(vm.Succeeded);
         Assert.Equal((AuthMode.SignIn, "ana@example.com", "secret"), (seen[0].Mode, seen[0].Email, seen[0].Password));
         Assert.Equal((AuthMode.Register, "Ana Lima", "Lyon", "Architect"), (seen[1].Mode, seen[1].FullName, seen[1].Office, seen[1].Role));
         Assert.Equal((AuthMode.Sso, "google"), (seen[2].Mode, seen[2].SsoProvider));
@@ -60,6 +59,8 @@ public sealed class AuthViewModelTests
     public async Task Cancelling_a_pending_sign_in_returns_to_the_form_without_an_error()
     {
         var vm = new AuthViewModel();
+        bool signedIn = false;
+        vm.SignedIn += (_, _) => signedIn = true;
         vm.UseAuthenticator(async (r, ct) =>
         {
             await Task.Delay(Timeout.Infinite, ct);   // a browser sign-in that never completes
@@ -74,6 +75,6 @@ public sealed class AuthViewModelTests
 
         Assert.False(vm.IsBusy);
         Assert.False(vm.HasError);
-        Assert.False(vm.Succeeded);
+        Assert.False(signedIn);
     }
 }

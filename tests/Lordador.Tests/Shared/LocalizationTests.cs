@@ -85,11 +85,11 @@ public sealed class LocalizationTests : IDisposable
     }
 
     [Theory]
-    [InlineData("French", "fr")]
-    [InlineData("English_USA", "en")]
-    [InlineData("fr-FR", "fr")]
+    [InlineData("English_USA", "en")]   // Revit's LanguageType name
+    [InlineData("fr-FR", "fr")]         // a culture code
     public void Initialize_maps_Revit_language_names_when_the_user_saved_no_choice(string revitLanguage, string expected)
     {
+        LocalizationService.Apply(expected == "en" ? "fr" : "en");
         UiSettingsStore.Set("language", "");
         LocalizationService.Initialize(revitLanguage);
         Assert.Equal(expected, LocalizationService.GetCurrentCode());

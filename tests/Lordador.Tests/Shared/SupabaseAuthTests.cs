@@ -1,7 +1,6 @@
 using System;
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,8 +8,9 @@ using Lordador.Auth.Supabase;
 
 namespace Lordador.Tests.Shared;
 
-/// <summary>Email/password sign-in and token refresh against a GoTrue-shaped server on 127.0.0.1.</summary>
-public sealed class SupabaseAuthTests : IDisposable
+/// <summary>Sign-in against a server that sends expires_in but no expires_at (the backend stand-in always
+/// sends both, see CloudStandIn/AuthJobsTests).</summary>
+public sealed class SupabaseAuthTests
 {
     private sealed class MemoryStore : ISessionStore
     {
@@ -20,75 +20,27 @@ public sealed class SupabaseAuthTests : IDisposable
         public void Clear() => Saved = null;
     }
 
-    private readonly HttpListener _listener = new();
-    private readonly string _url;
-    private int _refreshes;
-
-    public SupabaseAuthTests()
+    private sealed class NoExpiresAtServer : HttpMessageHandler
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _url = "http://127.0.0.1:" + port + "/";
-        _listener.Prefixes.Add(_url);
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    public void Dispose() => _listener.Close();
-
-    private async Task ServeAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            string body = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-            string query = ctx.Request.Url!.Query;
-            int status = 200;
-            string reply;
-            if (query.Contains("grant_type=password") && body.Contains("\"right\""))
-                // No expires_at, and an expiry inside the client's 60 s refresh margin.
-                reply = "{\"access_token\":\"at-1\",\"refresh_token\":\"rt-1\",\"expires_in\":30,\"user\":{\"id\":\"7d1f1c2e-0000-4000-8000-000000000001\",\"email\":\"ana@example.com\"}}";
-            else if (query.Contains("grant_type=refresh_token") && body.Contains("rt-1"))
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
             {
-                Interlocked.Increment(ref _refreshes);
-                reply = "{\"access_token\":\"at-2\",\"refresh_token\":\"rt-2\",\"expires_in\":3600,\"user\":{\"id\":\"7d1f1c2e-0000-4000-8000-000000000001\",\"email\":\"ana@example.com\"}}";
-            }
-            else
-            {
-                status = 400;
-                reply = "{\"error_code\":\"invalid_credentials\",\"msg\":\"Invalid login credentials\"}";
-            }
-            byte[] bytes = Encoding.UTF8.GetBytes(reply);
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json";
-            await ctx.Response.OutputStream.WriteAsync(bytes);
-            ctx.Response.Close();
-        }
+                Content = new StringContent("{\"access_token\":\"at-1\",\"refresh_token\":\"rt-1\",\"expires_in\":3600," +
+                    "\"user\":{\"id\":\"7d1f1c2e-0000-4000-8000-000000000001\",\"email\":\"ana@example.com\"}}",
+                    Encoding.UTF8, "application/json")
+            });
     }
 
     [Fact]
-    public async Task Sign_in_stores_the_session_and_a_near_expiry_token_is_refreshed_once()
+    public async Task A_session_without_expires_at_has_its_expiry_fixed_when_it_arrives()
     {
         var store = new MemoryStore();
-        var auth = new SupabaseAuthService(
-            new SupabaseAuthClient(new SupabaseAuthOptions { Url = _url, PublishableKey = "test-key" }), store);
+        var client = new SupabaseAuthClient(new SupabaseAuthOptions { Url = "http://127.0.0.1:9", PublishableKey = "test-key" },
+            new HttpClient(new NoExpiresAtServer()));
 
-        var bad = await Assert.ThrowsAsync<SupabaseAuthException>(() => auth.SignInAsync("ana@example.com", "wrong"));
-        Assert.True(bad.IsInvalidCredentials);
-        Assert.False(auth.IsAuthenticated);
+        await new SupabaseAuthService(client, store).SignInAsync("ana@example.com", "secret");
 
-        await auth.SignInAsync("ana@example.com", "right");
-        Assert.True(auth.IsAuthenticated);
-        Assert.Equal("ana@example.com", auth.CurrentUser!.Email);
-        // The expiry is pinned when the session arrives, not recomputed on every read.
-        Assert.InRange(store.Saved.ExpiresAt - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 25, 31);
-
-        Assert.Equal("at-2", await auth.GetAccessTokenAsync());
-        Assert.Equal("at-2", await auth.GetAccessTokenAsync());
-        Assert.Equal(1, _refreshes);
-        Assert.Equal("rt-2", store.Saved.RefreshToken);
+        // Pinned once, so the stored session expires; not recomputed as now + expires_in on every read.
+        Assert.InRange(store.Saved.ExpiresAt - DateTimeOffset.UtcNow.ToUnixTimeSeconds(), 3590, 3600);
     }
 }
