@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
     {
         private readonly Dictionary<Guid, Entity> _entities = new();
         private Parameter _partition;
+        private readonly Dictionary<string, Parameter> _named = new(StringComparer.Ordinal);
         private string _name = "";
 
         public Document Document { get; internal set; }
@@ -39,16 +40,28 @@ namespace Autodesk.Revit.DB
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public Location Location { get; set; }
+        /// <summary>Stand-in: the element's extent in model coordinates (Revit works it out from the geometry).</summary>
+        public BoundingBoxXYZ Extent { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ElementId GetTypeId() => TypeId;
-        /// <summary>Stand-in: an element carries one parameter, its workset (ELEM_PARTITION_PARAM);
-        /// setting it moves the element to that workset.</summary>
-        public Parameter LookupParameter(string name) => null;
+        /// <summary>The named parameter of this element: an instance carries those its family defines.</summary>
+        public Parameter LookupParameter(string name)
+        {
+            if (name == null) return null;
+            if (_named.TryGetValue(name, out var found)) return found;
+            var defined = (this as FamilyInstance)?.Symbol?.Family?.InstanceParameters;
+            return defined != null && defined.TryGetValue(name, out var type) ? _named[name] = new Parameter(this, name, type) : null;
+        }
+        /// <summary>Stand-in: of the built-in parameters an element carries one, its workset
+        /// (ELEM_PARTITION_PARAM); setting it moves the element to that workset.</summary>
         public Parameter get_Parameter(BuiltInParameter parameter) => parameter == BuiltInParameter.ELEM_PARTITION_PARAM
             ? _partition ??= new Parameter(this, parameter.ToString(), StorageType.Integer) : null;
-        /// <summary>Stand-in: elements have no geometry.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view) => null;
+        /// <summary>The element's box in the model (the view is not used): its extent, else the point
+        /// it is located at; null for an element with neither.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) =>
+            Extent != null ? new BoundingBoxXYZ { Min = Extent.Min, Max = Extent.Max, Transform = Extent.Transform }
+            : Location is LocationPoint lp ? new BoundingBoxXYZ { Min = lp.Point, Max = lp.Point } : null;
         public Entity GetEntity(Schema schema) =>
             schema != null && _entities.TryGetValue(schema.GUID, out var e) ? e : new Entity();
         public void SetEntity(Entity entity)
@@ -69,6 +82,9 @@ namespace Autodesk.Revit.DB
         public Category FamilyCategory { get; set; }
         /// <summary>Stand-in: the file the family document was made from.</summary>
         public string SourcePath { get; set; }
+        /// <summary>Stand-in: the instance parameters the family defines (name and storage), as its
+        /// family document's FamilyManager would list them; each instance holds its own values.</summary>
+        public IDictionary<string, StorageType> InstanceParameters { get; } = new Dictionary<string, StorageType>(StringComparer.Ordinal);
         public ISet<ElementId> GetFamilySymbolIds() => new HashSet<ElementId>(_symbols);
         internal void AddSymbolId(ElementId id) { if (!_symbols.Contains(id)) _symbols.Add(id); }
         internal void RemoveSymbolId(ElementId id) => _symbols.Remove(id);
