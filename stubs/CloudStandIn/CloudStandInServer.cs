@@ -8,6 +8,9 @@
 //   /storage/v1/object/   the presigned upload (PUT) and download (GET) URLs it hands out;
 //   license-activate, license-validate, org-entitlement: the licensing backend. As a licence
 //                         server's stand-in it ALWAYS refuses and never mints an entitlement token.
+// Organisations, their members and Production's per-organisation entitlement (a billing record that
+// starts absent, so Production answers unpaid) are never written by the suite: a test sets them up
+// in-process on CloudState (Join, EntitleProduction); REST refuses writes to the entitlement.
 // Every store is in memory and starts empty: what one call writes, the next one reads.
 // There is no moderator and no outside identity provider: a submitted contribution is approved at
 // once, and the browser sign-in (authorize) signs in the account named by `email` (or one per provider).

@@ -1,5 +1,7 @@
 // In-memory store of the cloud stand-in (see CloudStandInServer.cs): accounts and sign-in sessions,
-// generic tables of JSON rows, and uploaded blobs. One lock guards all of it.
+// generic tables of JSON rows, and uploaded blobs. One lock guards all of it. Organisations, their
+// members and Production's entitlement are never created by the suite itself: a test sets them up
+// in-process (Join, EntitleProduction); the entitlement cannot be written over REST.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -84,4 +86,31 @@ public sealed class CloudState
 
     public IEnumerable<JsonObject> Where(string table, string column, string? value)
         => Table(table).Where(r => J.Str(r[column]) == value);
+
+    /// <summary>Production's billing record: one row per organisation that bought it (status active or pending_init).</summary>
+    public const string EntitlementTable = "sqm_org_entitlement";
+
+    /// <summary>Adds a member to the named organisation of the Library (created on first use); returns the organisation's id.</summary>
+    public string Join(string orgName, string userId, string role, bool pending = false)
+    {
+        lock (Gate)
+        {
+            var org = Where("organizations", "name", orgName).FirstOrDefault()
+                      ?? Insert("organizations", new JsonObject { ["name"] = orgName, ["slug"] = orgName.ToLowerInvariant().Replace(' ', '-'), ["plan"] = "team" });
+            Insert("org_members", new JsonObject { ["orgId"] = J.Clone(org["id"]), ["userId"] = userId, ["role"] = role, ["pending"] = pending });
+            return J.Str(org["id"])!;
+        }
+    }
+
+    /// <summary>Sells Production to an organisation (named here when the store has no row for it yet);
+    /// a pending one is bought but not set up yet.</summary>
+    public void EntitleProduction(string orgId, string name, bool pendingSetup = false)
+    {
+        lock (Gate)
+        {
+            if (Find("organizations", orgId) is null) Insert("organizations", new JsonObject { ["id"] = orgId, ["name"] = name });
+            Table(EntitlementTable).RemoveAll(r => J.Str(r["org_id"]) == orgId);
+            Insert(EntitlementTable, new JsonObject { ["org_id"] = orgId, ["status"] = pendingSetup ? "pending_init" : "active" });
+        }
+    }
 }

@@ -44,6 +44,7 @@ public static class Functions
         Handlers["license-validate"] = _ => J.Error(403, "license_not_found");
         Handlers["org-entitlement"] = _ => J.Error(403, "no_org");
         LibraryFunctions.Register(Handlers);
+        OrgLibraryFunctions.Register(Handlers);
         SynthesisFunctions.Register(Handlers);
         ProductionFunctions.Register(Handlers);
     }

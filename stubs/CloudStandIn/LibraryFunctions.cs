@@ -1,6 +1,8 @@
 // Edge functions of 003 Library (SmartBrowse) in the cloud stand-in (see CloudStandInServer.cs):
-// publishing, browsing, detail, social, download, contributions, creators, notifications, config.
+// publishing, browsing, detail, social, download, contributions, creators, notifications, account, config.
+// The organisation library's own calls and figures are in OrgLibraryFunctions.cs.
 // Family rows are kept in the shape the client parses (CloudJson.ParseFamilyRow); "_" fields are internal.
+using System.Globalization;
 using System.Text.Json.Nodes;
 
 namespace CloudStandIn;
@@ -20,7 +22,7 @@ public static class LibraryFunctions
         h["manufacturer-notifications"] = Notifications;
         h["community-contributions"] = Contributions;
         h["creator-profiles"] = Creators;
-        h["account-overview"] = _ => J.Json(new JsonObject { ["reportAccess"] = false, ["products"] = new JsonArray() });
+        h["account-overview"] = AccountOverview;
         h["app-config"] = c => c.S.Where("app_config", "key", c.Str("key")).FirstOrDefault() is { } row
             ? J.Json(J.Public(row))
             : J.Error(404, "not_found");
@@ -31,7 +33,9 @@ public static class LibraryFunctions
     private static IEnumerable<JsonObject> Families(Call c) => c.S.Table("families").Where(f => f["deletedAt"] is null);
 
     private static bool Visible(Call c, JsonObject f)
-        => J.Str(f["ownerId"]) == c.Me.Id || (J.Str(f["status"]) == "published" && J.Str(f["scope"]) != "organization");
+        => J.Str(f["ownerId"]) == c.Me.Id || (J.Str(f["scope"]) == "organization"
+            ? J.Str(f["status"]) != "draft" && OrgLibraryFunctions.IsMemberOf(c, J.Str(f["orgId"]))
+            : J.Str(f["status"]) == "published");
 
     // ------------------------------------------------------------------ family rows
 
@@ -68,6 +72,7 @@ public static class LibraryFunctions
             ["revitVersion"] = c.Str("revitVersion"), ["minRevitVersion"] = c.Str("revitVersion"),
             ["description"] = c.Str("description"), ["about"] = c.Str("description"), ["sourceUrl"] = c.Str("sourceUrl"),
             ["manufacturerId"] = c.Str("manufacturerId"), ["folderId"] = c.Str("folderId"),
+            ["orgId"] = c.Str("scope") == "organization" ? J.Clone(OrgLibraryFunctions.Membership(c)?["orgId"]) : null,
             ["tags"] = J.Clone(c.B["tags"]) ?? new JsonArray(), ["status"] = status, ["license"] = "standard",
             ["ownerId"] = c.Me.Id, ["ownerName"] = c.Me.DisplayName, ["ownerHandle"] = c.Me.Handle,
             ["createdAt"] = now, ["updatedAt"] = now, ["latestVersionNumber"] = 0, ["downloads7d"] = 0,
@@ -93,6 +98,14 @@ public static class LibraryFunctions
     private static IResult Publish(Call c)
     {
         if (c.Str("name") is null) return J.Error(400, "name_required");
+        if (c.Str("scope") == "organization")
+        {
+            var member = OrgLibraryFunctions.Membership(c);
+            if (!OrgLibraryFunctions.MayOrganise(member)) return J.Error(403, member is null ? "not_a_member" : "forbidden_role");
+            if (c.Str("folderId") is { } folderId && c.S.Find("org_folders", folderId) is var folder
+                && (folder is null || folder["deletedAt"] != null || J.Str(folder["orgId"]) != J.Str(member!["orgId"])))
+                return J.Error(404, "folder_not_found");
+        }
         if (c.Str("flow") == "staged")
         {
             var staged = NewFamily(c, "draft");
@@ -106,6 +119,7 @@ public static class LibraryFunctions
         var uploads = new JsonObject { ["rfa"] = new JsonObject { ["url"] = c.Url(root + "v1/" + rfaName, true) } };
         if (c.B["thumb"] is JsonObject) { f["_thumbKey"] = root + "thumb.png"; uploads["thumb"] = new JsonObject { ["url"] = c.Url(root + "thumb.png", true) }; }
         if (c.B["pdf"] is JsonObject) { f["_pdfKey"] = root + "datasheet.pdf"; uploads["pdf"] = new JsonObject { ["url"] = c.Url(root + "datasheet.pdf", true) }; }
+        OrgLibraryFunctions.Bump(c, J.Str(f["orgId"]));
         return J.Json(new JsonObject { ["familyId"] = J.Clone(f["id"]), ["uploads"] = uploads });
     }
 
@@ -114,28 +128,20 @@ public static class LibraryFunctions
     private static IResult Browse(Call c)
     {
         if (c.Action == "brands")
-            return J.Json(new JsonObject { ["brands"] = J.Arr(c.S.Table("manufacturers").Select(J.Public)) });
+            return J.Json(new JsonObject { ["brands"] = new JsonArray(c.S.Table("manufacturers").Select(m => (JsonNode)Brand(c, m)).ToArray()) });
         string scope = c.Str("scope") ?? "community";
         bool trash = c.Str("view") == "trash";
+        var member = OrgLibraryFunctions.Membership(c);
+        if (scope == "private" && member is null) return J.Error(403, "not_a_member");
         var rows = scope switch
         {
-            "private" => c.S.Table("families").Where(f => J.Str(f["scope"]) == "organization" && J.Str(f["ownerId"]) == c.Me.Id
-                                                       && (f["deletedAt"] is null) != trash),
+            "private" => OrgLibraryFunctions.OrgFamilies(c, J.Str(member!["orgId"])).Where(f => (f["deletedAt"] is null) != trash),
             "manufacturer" => Families(c).Where(f => f["manufacturerId"] != null && Visible(c, f) && J.Str(f["status"]) == "published"),
             _ => Families(c).Where(f => J.Str(f["scope"]) == "community" && J.Str(f["status"]) == "published"),
         };
         var (page, next) = J.Page(rows.OrderByDescending(f => J.Str(f["createdAt"])).ToList(), c.Str("cursor"), 200);
         var o = new JsonObject { ["families"] = new JsonArray(page.Select(f => (JsonNode)Row(c, f)).ToArray()), ["nextCursor"] = next };
-        if (scope == "private")
-        {
-            o["folders"] = new JsonArray();
-            o["stats"] = new JsonObject
-            {
-                ["orgFamilyCount"] = rows.Count(), ["myFamilyCount"] = rows.Count(),
-                ["storageUsedBytes"] = c.S.Blobs.Where(b => b.Key.StartsWith("families/")).Sum(b => (long)b.Value.Bytes.Length),
-                ["storageQuotaBytes"] = 1L << 30, ["libraryVersion"] = 1, ["myRole"] = "owner",
-            };
-        }
+        if (scope == "private") OrgLibraryFunctions.AddLibrary(c, o, member!, trash);
         if (scope == "manufacturer") o["collections"] = new JsonArray();
         return J.Json(o);
     }
@@ -265,7 +271,7 @@ public static class LibraryFunctions
         if (stars is < 1 or > 5) return J.Error(400, "invalid_stars");
         var rows = c.S.Table("family_ratings");
         rows.RemoveAll(r => J.Str(r["familyId"]) == J.Str(f["id"]) && J.Str(r["userId"]) == c.Me.Id);
-        rows.Add(new JsonObject { ["familyId"] = J.Clone(f["id"]), ["userId"] = c.Me.Id, ["stars"] = stars });
+        rows.Add(new JsonObject { ["familyId"] = J.Clone(f["id"]), ["userId"] = c.Me.Id, ["stars"] = stars, ["at"] = c.S.Now() });
         var row = Row(c, f);
         return J.Json(new JsonObject { ["ratingAverage"] = J.Clone(row["ratingAverage"]), ["ratingCount"] = J.Clone(row["ratingCount"]) });
     }
@@ -286,6 +292,46 @@ public static class LibraryFunctions
         if (version is null || !c.S.Blobs.ContainsKey(J.Str(version["_key"])!)) return J.Error(404, "version_not_found");
         c.S.Insert("family_downloads", new JsonObject { ["familyId"] = J.Clone(f["id"]), ["userId"] = c.Me.Id, ["at"] = c.S.Now() });
         return J.Json(new JsonObject { ["downloadUrl"] = c.Url(J.Str(version["_key"])!, false) });
+    }
+
+    /// <summary>A stored manufacturer with its figures: follows, and the downloads and ratings of its published families.</summary>
+    private static JsonObject Brand(Call c, JsonObject m)
+    {
+        var o = J.Public(m);
+        var follows = c.S.Where("manufacturer_follows", "manufacturerId", J.Str(m["id"])).ToList();
+        var ids = Families(c).Where(f => J.Str(f["manufacturerId"]) == J.Str(m["id"]) && J.Str(f["status"]) == "published").Select(f => J.Str(f["id"])).ToHashSet();
+        var stars = c.S.Table("family_ratings").Where(r => ids.Contains(J.Str(r["familyId"]))).Select(r => J.Num(r["stars"]) ?? 0).ToList();
+        o["followerCount"] = follows.Count;
+        o["following"] = follows.Any(r => J.Str(r["userId"]) == c.Me.Id);
+        o["downloadsTotal"] = c.S.Table("family_downloads").Count(r => ids.Contains(J.Str(r["familyId"])));
+        o["ratingAverage"] = stars.Count == 0 ? 0 : Math.Round(stars.Average(), 2);
+        o["ratingCount"] = stars.Count;
+        return o;
+    }
+
+    /// <summary>The caller's organisations per product: the Library's (org_members) and Production's
+    /// (sqm_org_member). Access comes from entitlements alone: the licence functions grant none, and
+    /// Production's is the billing record a test sets.</summary>
+    private static IResult AccountOverview(Call c)
+    {
+        JsonObject Product(string product, string? orgId, string? role, List<(string? User, string? Role, bool Pending)> members, bool access)
+        {
+            var org = c.S.Find("organizations", orgId);
+            return new JsonObject
+            {
+                ["product"] = product, ["org"] = new JsonObject { ["id"] = orgId, ["name"] = J.Clone(org?["name"]), ["logoUrl"] = J.Clone(org?["logoUrl"]) },
+                ["myRole"] = role, ["canManage"] = role is "owner" or "admin", ["access"] = access, ["memberCount"] = members.Count,
+                ["members"] = new JsonArray(members.Select(m => (JsonNode)OrgLibraryFunctions.Person(c, m.User, m.Role, m.Pending)).ToArray()),
+            };
+        }
+        var products = new JsonArray();
+        foreach (var m in c.S.Where("org_members", "userId", c.Me.Id).ToList())
+            products.Add(Product("smart-browse", J.Str(m["orgId"]), J.Str(m["role"]), c.S.Where("org_members", "orgId", J.Str(m["orgId"]))
+                .Select(x => (J.Str(x["userId"]), J.Str(x["role"]), J.Bool(x["pending"]))).ToList(), false));
+        foreach (var m in c.S.Where("sqm_org_member", "user_id", c.Me.Id).DistinctBy(m => J.Str(m["org_id"])).ToList())
+            products.Add(Product("squad-manager", J.Str(m["org_id"]), J.Str(m["role"]), c.S.Where("sqm_org_member", "org_id", J.Str(m["org_id"]))
+                .DistinctBy(x => J.Str(x["user_id"])).Select(x => (J.Str(x["user_id"]), J.Str(x["role"]), false)).ToList(), ProductionRpc.Entitled(c.S, J.Str(m["org_id"]), "active")));
+        return J.Json(new JsonObject { ["reportAccess"] = false, ["products"] = products });
     }
 
     private static IResult FollowManufacturer(Call c)
@@ -388,6 +434,7 @@ public static class LibraryFunctions
                     if (J.Str(copy["docKind"]) == "datasheet") f["_pdfKey"] = J.Clone(copy["_key"]);
                 }
                 Notify(c, c.Me.Id, J.Str(sub["kind"]) == "new" ? "submission_approved" : "update_approved", f, submissionId: J.Str(sub["id"]));
+                OrgLibraryFunctions.Bump(c, J.Str(f["orgId"]));
                 return Ok(new JsonObject { ["status"] = "approved" });
             case "cancelSubmission":
                 if (sub is null || !Open(sub)) return J.Error(409, "submission_not_editable");
@@ -427,31 +474,75 @@ public static class LibraryFunctions
         return row;
     }
 
+    /// <summary>The contributor dashboard: this period's figures against the previous one, downloads per day
+    /// (per month for 12m), and the ratings and comments others left on the caller's families.</summary>
     private static IResult Stats(Call c)
     {
         var mine = Families(c).Where(f => J.Str(f["ownerId"]) == c.Me.Id && (c.Str("familyId") is null || J.Str(f["id"]) == c.Str("familyId"))).Select(f => Row(c, f)).ToList();
+        var names = mine.ToDictionary(r => J.Str(r["id"])!, r => J.Str(r["name"]));
         int Sum(string k) => mine.Sum(r => (int)(J.Num(r[k]) ?? 0));
         int ratingCount = Sum("ratingCount");
         double ratingAverage = ratingCount == 0 ? 0 : mine.Sum(r => (J.Num(r["ratingAverage"]) ?? 0) * (J.Num(r["ratingCount"]) ?? 0)) / ratingCount;
+        string period = c.Str("period") is "7d" or "12m" ? c.Str("period")! : "30d";
+        bool monthly = period == "12m";
+        var today = DateTime.UtcNow.Date;
+        var from = monthly ? new DateTime(today.Year, today.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(-11) : today.AddDays(period == "7d" ? -6 : -29);
+        var prevFrom = monthly ? from.AddMonths(-12) : from.AddDays(-(today - from).Days - 1);
+        DateTime Step(DateTime d, int n) => monthly ? d.AddMonths(n) : d.AddDays(n);
+        IEnumerable<JsonObject> Of(string table) => c.S.Table(table).Where(r => names.ContainsKey(J.Str(r["familyId"]) ?? ""));
+        int Count(string table, string at, DateTime a, DateTime b, string? familyId = null)
+            => Of(table).Count(r => (familyId is null || J.Str(r["familyId"]) == familyId) && When(r[at]) is { } t && t >= a && t < b);
+        var end = DateTime.MaxValue;
+        var comments = Of("family_comments").Where(r => !J.Bool(r["deleted"])).ToList();
+        var unanswered = comments.Where(r => r["parentId"] is null && J.Str(r["userId"]) != c.Me.Id
+                && !comments.Any(x => J.Str(x["parentId"]) == J.Str(r["id"]) && J.Str(x["userId"]) == c.Me.Id))
+            .OrderByDescending(r => J.Str(r["createdAt"])).ToList();
+        var feedback = Of("family_ratings").Where(r => J.Str(r["userId"]) != c.Me.Id).Select(r => new JsonObject
+            {
+                ["type"] = "rating", ["familyId"] = J.Clone(r["familyId"]), ["familyName"] = names[J.Str(r["familyId"])!],
+                ["stars"] = J.Clone(r["stars"]), ["createdAt"] = J.Clone(r["at"]),
+            })
+            .Concat(comments.Where(r => J.Str(r["userId"]) != c.Me.Id).Select(r => new JsonObject
+            {
+                ["type"] = "comment", ["familyId"] = J.Clone(r["familyId"]), ["familyName"] = names[J.Str(r["familyId"])!],
+                ["commentId"] = J.Clone(r["id"]), ["body"] = J.Clone(r["body"]), ["createdAt"] = J.Clone(r["createdAt"]),
+                ["authorName"] = J.Clone(c.Actor(J.Str(r["userId"]))["name"]), ["authorAvatarUrl"] = J.Clone(c.Actor(J.Str(r["userId"]))["avatarUrl"]),
+            }))
+            .OrderByDescending(r => J.Str(r["createdAt"])).Take(10);
         return J.Json(new JsonObject
         {
-            ["period"] = c.Str("period") ?? "30d", ["bucket"] = "day", ["from"] = null, ["to"] = c.S.Now(),
+            ["period"] = period, ["bucket"] = monthly ? "month" : "day", ["from"] = from.ToString("yyyy-MM-dd"), ["to"] = c.S.Now(),
             ["kpis"] = new JsonObject
             {
-                ["downloads"] = Sum("downloads"), ["downloadsPrev"] = 0, ["likes"] = Sum("likesCount"), ["likesPrev"] = 0,
-                ["saves"] = mine.Sum(r => c.S.Where("family_saves", "familyId", J.Str(r["id"])).Count()), ["savesPrev"] = 0,
+                ["downloads"] = Count("family_downloads", "at", from, end), ["downloadsPrev"] = Count("family_downloads", "at", prevFrom, from),
+                ["likes"] = Count("family_likes", "createdAt", from, end), ["likesPrev"] = Count("family_likes", "createdAt", prevFrom, from),
+                ["saves"] = Count("family_saves", "createdAt", from, end), ["savesPrev"] = Count("family_saves", "createdAt", prevFrom, from),
                 ["ratingAverage"] = Math.Round(ratingAverage, 2), ["ratingCount"] = ratingCount,
             },
-            ["series"] = new JsonArray(), ["myByRevitVersion"] = new JsonArray(), ["communityByRevitVersion"] = new JsonArray(),
+            ["series"] = new JsonArray(Enumerable.Range(0, monthly ? 12 : (today - from).Days + 1).Select(i => (JsonNode)new JsonObject
+                { ["date"] = Step(from, i).ToString("yyyy-MM-dd"), ["count"] = Count("family_downloads", "at", Step(from, i), Step(from, i + 1)) }).ToArray()),
+            ["myByRevitVersion"] = new JsonArray(), ["communityByRevitVersion"] = new JsonArray(),
             ["families"] = new JsonArray(mine.Select(r => (JsonNode)new JsonObject
             {
                 ["id"] = J.Clone(r["id"]), ["name"] = J.Clone(r["name"]), ["revitVersion"] = J.Clone(r["revitVersion"]),
-                ["downloadsPeriod"] = J.Clone(r["downloads"]), ["downloadsTotal"] = J.Clone(r["downloads"]),
+                ["downloadsPeriod"] = Count("family_downloads", "at", from, end, J.Str(r["id"])), ["downloadsTotal"] = J.Clone(r["downloads"]),
                 ["ratingAverage"] = J.Clone(r["ratingAverage"]), ["ratingCount"] = J.Clone(r["ratingCount"]),
             }).ToArray()),
-            ["recentFeedback"] = new JsonArray(), ["unanswered"] = new JsonObject { ["count"] = 0, ["items"] = new JsonArray() },
+            ["recentFeedback"] = new JsonArray(feedback.Select(r => (JsonNode)r).ToArray()),
+            ["unanswered"] = new JsonObject
+            {
+                ["count"] = unanswered.Count,
+                ["items"] = new JsonArray(unanswered.Take(10).Select(r => (JsonNode)new JsonObject
+                {
+                    ["familyId"] = J.Clone(r["familyId"]), ["familyName"] = names[J.Str(r["familyId"])!],
+                    ["commentId"] = J.Clone(r["id"]), ["body"] = J.Clone(r["body"]), ["createdAt"] = J.Clone(r["createdAt"]),
+                }).ToArray()),
+            },
         });
     }
+
+    private static DateTime? When(JsonNode? n)
+        => DateTime.TryParse(J.Str(n), CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out var d) ? d : null;
 
     // ------------------------------------------------------------------ creators
 

@@ -1,6 +1,7 @@
 // /rest/v1 of the cloud stand-in (see CloudStandInServer.cs): PostgREST-style access to any table
 // of the in-memory store (filters col=op.value, select= with embeds, order=, limit/offset or Range,
-// Prefer: return=representation / count=exact), and the RPCs 006 Production calls.
+// Prefer: return=representation / count=exact), and the RPCs 006 Production calls. Production's
+// entitlement record is read-only here: only the stand-in's own state (a test's call) sets it.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -23,10 +24,12 @@ public static class RestEndpoints
                 var me = AuthEndpoints.Caller(s, ctx);
                 if (me is null || !ctx.Request.Headers.ContainsKey("apikey"))
                     return PgError(401, "PGRST301", "JWT expired");
+                if (table == CloudState.EntitlementTable && ctx.Request.Method != "GET")
+                    return PgError(403, "42501", $"permission denied for table {table}");
                 return ctx.Request.Method switch
                 {
                     "GET" => Select(s, ctx, table, Filtered(s, ctx, table).ToList()),
-                    "POST" => Insert(s, ctx, table, body),
+                    "POST" => Insert(s, ctx, me, table, body),
                     "PATCH" => Update(s, ctx, table, body as JsonObject),
                     _ => Delete(s, ctx, table),
                 };
@@ -228,7 +231,7 @@ public static class RestEndpoints
         return J.Json(new JsonArray(rows.Select(r => (JsonNode)Shape(s, ctx, table, r, sel)).ToArray()), status);
     }
 
-    private static IResult Insert(CloudState s, HttpContext ctx, string table, JsonNode? body)
+    private static IResult Insert(CloudState s, HttpContext ctx, Account me, string table, JsonNode? body)
     {
         var incoming = body is JsonArray arr ? arr.OfType<JsonObject>().ToList() : body is JsonObject one ? [one] : [];
         if (incoming.Count == 0) return PgError(400, "PGRST102", "Empty or invalid json");
@@ -261,6 +264,7 @@ public static class RestEndpoints
             written.Add(row);
         }
         rows.AddRange(pending);
+        foreach (var row in pending) ProductionRpc.Inserted(s, me, table, row);
         return Written(s, ctx, table, written, 201);
     }
 

@@ -358,15 +358,17 @@ public static class SynthesisFunctions
             return J.Json(new JsonObject
                 { ["downloadUrl"] = c.Url(J.Str(version["_key"])!, false), ["sizeBytes"] = blob.Bytes.Length, ["versionNo"] = J.Clone(version["versionNo"]), ["name"] = J.Clone(version["name"]) });
         }
-        var models = c.S.Where("sc_models", "project_id", projectId).Select(m =>
-        {
-            var o = J.Public(m);
-            o["versions"] = J.Arr(c.S.Where("sc_model_versions", "modelId", J.Str(m["id"])).Select(J.Public));
-            return o;
-        });
+        var models = c.S.Where("sc_models", "project_id", projectId).ToList();
+        var versions = models.SelectMany(m => c.S.Where("sc_model_versions", "modelId", J.Str(m["id"]))).ToList();
         return J.Json(new JsonObject
         {
-            ["models"] = J.Arr(models), ["changes"] = new JsonArray(), ["actors"] = new JsonObject(), ["defaultLot"] = J.Clone(me!["lot_code"]),
+            ["models"] = J.Arr(models.Select(m =>
+            {
+                var o = J.Public(m);
+                o["versions"] = J.Arr(versions.Where(v => J.Str(v["modelId"]) == J.Str(m["id"])).Select(J.Public));
+                return o;
+            })),
+            ["changes"] = new JsonArray(), ["actors"] = ActorMap(c, versions.Select(v => J.Str(v["uploadedBy"]))), ["defaultLot"] = J.Clone(me!["lot_code"]),
             ["usedBytes"] = c.S.Blobs.Where(b => b.Key.StartsWith($"sc/{projectId}/")).Sum(b => (long)b.Value.Bytes.Length), ["quotaBytes"] = 10L << 30,
         });
     }

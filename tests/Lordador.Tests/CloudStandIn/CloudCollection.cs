@@ -30,11 +30,11 @@ internal sealed class CloudScope : IAsyncDisposable
 
     public static async Task<CloudScope> StartAsync() => new(await CloudStandInServer.StartAsync());
 
-    /// <summary>A new account, signed in through 007's service (its session kept in memory).</summary>
-    public async Task<ISupabaseAuthService> SignUpAsync()
+    /// <summary>A new account, signed in through 007's service (its session kept in memory), with a display name when given.</summary>
+    public async Task<ISupabaseAuthService> SignUpAsync(string? name = null)
     {
         var (_, auth, _) = AuthJobsTests.Connect(Server.BaseUrl);
-        await auth.SignUpAsync(AuthJobsTests.NewEmail(), "secret-1");
+        await auth.SignUpAsync(AuthJobsTests.NewEmail(), "secret-1", name is null ? null : new Dictionary<string, object?> { ["full_name"] = name });
         return auth;
     }
 
