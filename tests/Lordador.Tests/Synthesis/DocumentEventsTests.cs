@@ -66,10 +66,14 @@ namespace Lordador.Tests.Synthesis
         [InlineData("SYN", "SYN", true)]
         [InlineData("STR", "STR", false)]
         [InlineData("STR", "CVC", true)]
+        // No membership (a local project whose .opn names no one): the role in the project file decides.
+        [InlineData("STR", null, false)]
+        [InlineData("BE", null, true)]
         public void Sync_with_central_is_cancelled_unless_the_user_writes_the_opn_or_is_a_BE(string configRole, string membershipRole, bool synced)
         {
             var doc = OpenCentral(configRole);
-            SessionContext.ApplyProjectMembership(new UserProfile { Id = "u1", Name = "J F", Role = membershipRole, Lot = membershipRole });
+            if (membershipRole != null)
+                SessionContext.ApplyProjectMembership(new UserProfile { Id = "u1", Name = "J F", Role = membershipRole, Lot = membershipRole });
 
             Assert.Equal(synced, _revit.SynchronizeWithCentral(doc));
         }

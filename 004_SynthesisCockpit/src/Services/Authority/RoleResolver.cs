@@ -1,13 +1,15 @@
 using System;
 using SynthesisCockpit.Models;
 using SynthesisCockpit.Services.Cloud;
+using SynthesisCockpit.Services.Permissions;
 
 namespace SynthesisCockpit.Services.Authority;
 
 /// <summary>
 /// The current user's project role, lot and id. A cloud project answers from its membership
-/// (<see cref="CloudSession"/>); otherwise the session's role, then the permission profile.
-/// Roles outside SYN and STR (a lot code, "BE", "CET", or none known) are BE.
+/// (<see cref="CloudSession"/>); otherwise the session's role, then the permission profile, then the
+/// Revit user's role in the project file (.eltelor-project.json, as the permission facade's authority
+/// reads it). Roles outside SYN and STR (a lot code, "BE", "CET", or none known) are BE.
 /// </summary>
 public static class RoleResolver
 {
@@ -18,6 +20,8 @@ public static class RoleResolver
         var role = SessionContext.CurrentUser?.Role;
         if (string.IsNullOrEmpty(role) || string.Equals(role, "UNKNOWN", StringComparison.OrdinalIgnoreCase))
             role = PermissionService.CurrentUser?.Role;
+        if (string.IsNullOrEmpty(role) || string.Equals(role, "UNKNOWN", StringComparison.OrdinalIgnoreCase))
+            role = PermissionServiceFacade.Instance?.Authority.GetCurrentUserRole();
         return Map(role);
     }
 

@@ -40,6 +40,9 @@ public class PermissionServiceFacade : IPermissionService
 
     public static PermissionServiceFacade? Instance { get; private set; }
 
+    /// <summary>The authority this facade decides with (for a local project, its .eltelor-project.json).</summary>
+    internal IAuthorityService Authority => _authority;
+
     /// <summary>
     /// Sets the Revit Document for the current action. Pass null to clear it.
     /// </summary>

@@ -84,8 +84,8 @@ internal static class ProductionServices
         // Called as a static extension method, this registers the facade as the singleton
         // ISupabaseAuthService.
         ServiceCollectionServiceExtensions.AddSingleton<ISupabaseAuthService, LazySharedAuthService>(services);
-        // Both the backend address and the key are fixed here, so changing environment means
-        // editing this registration.
+        // The backend address comes from the backend setting (ProductionBackend.Url, read through
+        // LORDADOR_CLOUD_URL); the publishable key is the one ProductionBackend holds.
         services.AddSingleton<Services.Data.Supabase.SqmRestClient>(sp =>
             new Services.Data.Supabase.SqmRestClient(
                 sp.GetRequiredService<ISupabaseAuthService>(),

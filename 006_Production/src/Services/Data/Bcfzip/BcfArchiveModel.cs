@@ -238,9 +238,10 @@ public enum MappingOrigin { Exact, Synonym, Fallback, User }
 
 public enum ImportPhase { Planning, Ready, Running, Stopping, Finished, Failed, ClosedUnknown }
 
+/// <summary>Why a run stopped. <see cref="None"/> and <see cref="Completed"/> are one value: the run was not stopped.</summary>
 public enum ImportStopReason
 {
-    None, Completed, Cancelled, Offline, Forbidden, OrgNotAllowed, AccountChanged, BatchRefused, AnswerUnreadable, LocalError,
+    None, Completed = None, Cancelled, Offline, Forbidden, OrgNotAllowed, AccountChanged, BatchRefused, AnswerUnreadable, LocalError,
 }
 
 public enum ImportFailureKind { Topic, Viewpoint, Comment, Image }
