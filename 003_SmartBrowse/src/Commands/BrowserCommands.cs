@@ -7,6 +7,7 @@ using Serilog;
 using SmartBrowse.Infrastructure;
 using SmartBrowse.Infrastructure.DI;
 using SmartBrowse.Services.Licensing;
+using SmartBrowse.UI.Upgrade;
 using SmartBrowse.UI.ViewModels.AssetBrowser;
 using SmartBrowse.UI.ViewModels.InternalFamilies;
 using SmartBrowse.UI.ViewModels.ManufacturerBrowse;
@@ -89,7 +90,16 @@ public sealed class OpenInternalFamiliesCommand : IExternalCommand
 public sealed class OpenAssetBrowserCommand : IExternalCommand
 {
     public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements) =>
-        CommandRunner.Run("Asset Browser", () => Show(ServiceLocator.GetService<AssetBrowserWindowViewModel>()), ref message);
+        CommandRunner.Run("Asset Browser", Open, ref message);
+
+    /// <summary>Gated as Community is: a locked browser shows its upgrade window instead.</summary>
+    private static void Open()
+    {
+        if (ServiceLocator.GetServiceOrDefault<BrowserAccessService>()?.IsLocked(BrowserId.AssetBrowser) == true)
+            ShowUpgrade(new UpgradeOverlayViewModel(BrowserId.AssetBrowser, null));
+        else
+            Show(ServiceLocator.GetService<AssetBrowserWindowViewModel>());
+    }
 
     /// <summary>Kept apart so the view model is resolved before any window type is loaded.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -98,6 +108,15 @@ public sealed class OpenAssetBrowserCommand : IExternalCommand
         var window = new AssetBrowserWindow(vm);
         BrowserWindowManager.Register(window);
         window.Show();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void ShowUpgrade(UpgradeOverlayViewModel pitch)
+    {
+        var upgrade = new UpgradeWindow(pitch);
+        // Registered so CloseAll also closes the upgrade window.
+        BrowserWindowManager.Register(upgrade);
+        upgrade.Show();
     }
 }
 

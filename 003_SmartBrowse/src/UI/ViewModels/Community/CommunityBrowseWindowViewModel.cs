@@ -205,6 +205,8 @@ public sealed partial class CommunityBrowseWindowViewModel : ShellViewModelBase
             runningYear: () => RevitYear.Normalize(Infrastructure.RevitContext.VersionNumber));
         // Rating: same endpoint as Browse, but no local mirror here.
         Browse.Detail.RateHandler = RateAsync;
+        // Reporting a family another user published: the report dialog's choice goes to report-family.
+        Browse.Detail.ReportHandler = (familyId, reportType, description) => api.ReportFamilyAsync(familyId, reportType, description);
         // Notifications is replaced after the base ctor has already built the empty one. The
         // explicit OnPropertyChanged below makes bindings pick up the new instance.
         Notifications = new CloudNotificationsViewModel(

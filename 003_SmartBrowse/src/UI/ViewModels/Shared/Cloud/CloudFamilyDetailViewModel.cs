@@ -10,6 +10,7 @@ using SmartBrowse.Models.Cloud;
 using SmartBrowse.Services.Cloud;
 using SmartBrowse.Services.DalrebexBrowse;
 using SmartBrowse.UI.Logic.Cloud;
+using SmartBrowse.UI.Views.Shared;
 using Serilog;
 
 namespace SmartBrowse.UI.ViewModels.Shared.Cloud
@@ -100,6 +101,12 @@ namespace SmartBrowse.UI.ViewModels.Shared.Cloud
         /// would do nothing is worse than not offering one.
         /// </summary>
         public Action<string>? ManageHandler { get; set; }
+
+        /// <summary>
+        /// Sends a report on a family, as <c>ReportHandler(familyId, reportType, description)</c>.
+        /// Null hides the affordance, as for <see cref="ManageHandler"/>.
+        /// </summary>
+        public Func<string, string, string, Task>? ReportHandler { get; set; }
 
         /// <summary>
         /// Invoked as <c>PublisherProfileHandler(ownerId, ownerHandle)</c>.
@@ -284,6 +291,31 @@ namespace SmartBrowse.UI.ViewModels.Shared.Cloud
             if (item == null || !CanManage) return;
             try { ManageHandler!(item.Id); }
             catch (Exception ex) { Log.Error(ex, "Detail: manage failed for {Id}", item.Id); }
+        }
+
+        public bool CanReport => ReportHandler != null;
+
+        /// <summary>
+        /// Asks the reason and description in the report dialog, then sends them for the family
+        /// on screen; cancelling sends nothing.
+        /// </summary>
+        [RelayCommand]
+        private async Task Report()
+        {
+            var item = Item;
+            if (item == null || ReportHandler == null) return;
+            var dialog = new ReportFamilyDialog(item.Name);
+            if (dialog.ShowDialog() != true) return;
+            try
+            {
+                SocialErrorText = string.Empty;
+                await ReportHandler(item.Id, dialog.ReportType, dialog.Description);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Detail: report failed for {Id}", item.Id);
+                if (ReferenceEquals(item, Item)) SocialErrorText = CloudText.ErrorMessage("network");
+            }
         }
 
         /// <summary>
