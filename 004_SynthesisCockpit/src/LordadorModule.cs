@@ -725,9 +725,13 @@ public sealed class LordadorModule
         panel.AddItem(openBtnData);
 
         // The two administrative commands: project initialisation and legacy reservation migration.
-        panel.AddItem(new PushButtonData("InitializeProject", "Initialiser le projet",
+        string initText = LocalizationService.GetString("Ribbon_Btn_InitializeProject");
+        if (string.IsNullOrEmpty(initText) || initText == "Ribbon_Btn_InitializeProject") initText = "Initialiser le projet";
+        string migrateText = LocalizationService.GetString("Ribbon_Btn_MigrateReservations");
+        if (string.IsNullOrEmpty(migrateText) || migrateText == "Ribbon_Btn_MigrateReservations") migrateText = "Migrer les réservations";
+        panel.AddItem(new PushButtonData("InitializeProject", initText,
             System.Reflection.Assembly.GetExecutingAssembly().Location, typeof(InitializeProjectCommand).FullName));
-        panel.AddItem(new PushButtonData("MigrateLegacyReservations", "Migrer les réservations",
+        panel.AddItem(new PushButtonData("MigrateLegacyReservations", migrateText,
             System.Reflection.Assembly.GetExecutingAssembly().Location, typeof(MigrateLegacyReservationsCommand).FullName));
     }
 
