@@ -14,30 +14,8 @@ namespace Lordador.Tests.Synthesis
 {
     /// <summary>The module's Revit document events, raised by the stand-in host on a workshared model.</summary>
     [Collection("Synthesis")]
-    public class DocumentEventsTests : IDisposable
+    public class DocumentEventsTests : SynthesisModuleScope
     {
-        private readonly TempFolder _dir = new TempFolder();
-        private readonly Application _revit = new Application { Username = "jferrand" };
-        private readonly UIControlledApplication _app;
-        private readonly LordadorModule _module = new LordadorModule();
-
-        public DocumentEventsTests()
-        {
-            CloudSession.Clear();
-            SessionContext.ClearAll();
-            _app = new UIControlledApplication(new UIApplication(_revit));
-            _module.Initialize(_app);
-        }
-
-        public void Dispose()
-        {
-            _module.Shutdown(_app);
-            OpnService.DetachCurrent();
-            OpnService.DisableWriteProtection();
-            SessionContext.ClearAll();
-            _dir.Dispose();
-        }
-
         /// <summary>A workshared central with its project config (the Revit user's role) and its .opn.</summary>
         private Document OpenCentral(string role)
         {

@@ -15,24 +15,13 @@ namespace Lordador.Tests.Synthesis
     /// <summary>An ELTELOR opening read and written by name through the module's own services, on a
     /// stand-in opening family that defines the parameters as the bundled families do.</summary>
     [Collection("Synthesis")]
-    public class OpeningParametersTests : IDisposable
+    public class OpeningParametersTests : SynthesisModuleScope
     {
-        private readonly TempFolder _dir = new TempFolder();
-        private readonly Application _revit = new Application { Username = "jferrand" };
-        private readonly UIApplication _ui;
-        private readonly UIControlledApplication _app;
-        private readonly LordadorModule _module = new LordadorModule();
         private readonly Document _doc;
         private readonly FamilyInstance _opening;
 
         public OpeningParametersTests()
         {
-            CloudSession.Clear();
-            SessionContext.ClearAll();
-            _ui = new UIApplication(_revit);
-            _app = new UIControlledApplication(_ui);
-            _module.Initialize(_app);
-
             // A workshared central whose project config makes the Revit user the synthesis (SYN).
             var rvt = _dir.File("tour.rvt");
             File.WriteAllText(rvt, "");
@@ -70,16 +59,6 @@ namespace Lordador.Tests.Synthesis
             _opening.LookupParameter(RevitParameters.OpeningWidth).Set(1.0);
             _opening.LookupParameter(RevitParameters.OpeningHeight).Set(0.5);
             t.Commit();
-        }
-
-        public void Dispose()
-        {
-            _module.Shutdown(_app);
-            UIApplication.Current = null;
-            OpnService.DetachCurrent();
-            OpnService.DisableWriteProtection();
-            SessionContext.ClearAll();
-            _dir.Dispose();
         }
 
         [Fact]

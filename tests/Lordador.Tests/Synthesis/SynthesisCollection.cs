@@ -1,5 +1,10 @@
 using System;
 using System.IO;
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.UI;
+using SynthesisCockpit;
+using SynthesisCockpit.Services;
+using SynthesisCockpit.Services.Cloud;
 
 namespace Lordador.Tests.Synthesis
 {
@@ -14,5 +19,35 @@ namespace Lordador.Tests.Synthesis
         public TempFolder() => Directory.CreateDirectory(Path);
         public string File(string name) => System.IO.Path.Combine(Path, name);
         public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+    }
+
+    /// <summary>The module started on a stand-in Revit whose user is "jferrand", with a scratch folder; shut
+    /// down afterwards with its static state (session, .opn service, active UI application) cleared.</summary>
+    public abstract class SynthesisModuleScope : IDisposable
+    {
+        protected readonly TempFolder _dir = new TempFolder();
+        protected readonly Application _revit = new Application { Username = "jferrand" };
+        protected readonly UIApplication _ui;
+        protected readonly UIControlledApplication _app;
+        protected readonly LordadorModule _module = new LordadorModule();
+
+        protected SynthesisModuleScope()
+        {
+            CloudSession.Clear();
+            SessionContext.ClearAll();
+            _ui = new UIApplication(_revit);
+            _app = new UIControlledApplication(_ui);
+            _module.Initialize(_app);
+        }
+
+        public void Dispose()
+        {
+            _module.Shutdown(_app);
+            UIApplication.Current = null;
+            OpnService.DetachCurrent();
+            OpnService.DisableWriteProtection();
+            SessionContext.ClearAll();
+            _dir.Dispose();
+        }
     }
 }
