@@ -25,6 +25,9 @@ namespace Lordador.UI.Helpers
         /// </summary>
         private static readonly object _gate = new object();
 
+        /// <summary>True when the last Load could not read an existing file. Guarded by _gate.</summary>
+        private static bool _lastLoadFailed;
+
         /// <summary>Name of the system-wide mutex bracketing every write.</summary>
         private const string MutexName = "Lordador.UiSettingsStore.v1";
 
@@ -68,6 +71,7 @@ namespace Lordador.UI.Helpers
                 WithSystemMutex(() =>
                 {
                     var map = Load();
+                    if (_lastLoadFailed) return;
                     // A null value is stored as an empty string, so a later Get returns "" rather
                     // than null.
                     map[key] = value ?? string.Empty;
@@ -82,6 +86,7 @@ namespace Lordador.UI.Helpers
         {
             // Keys ignore case. If keys clash by case, the last match in the file wins.
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            _lastLoadFailed = false;
             try
             {
                 if (File.Exists(SettingsPath))
@@ -95,6 +100,7 @@ namespace Lordador.UI.Helpers
             }
             catch (Exception ex)
             {
+                _lastLoadFailed = true;
                 System.Diagnostics.Trace.WriteLine($"[Lordador.UI] UiSettingsStore.Load failed: {ex}");
             }
             return map;
