@@ -44,9 +44,10 @@ public sealed class AssetLibrarySource : IAssetLibrarySource
         // Seeding runs before any read so the first listing already includes the default library
         // when one exists.
         EnsureDefaultLibrary();
-        foreach (var s in Sources)
+        var sources = Sources;
+        foreach (var s in sources)
             s.IsOnline = SafeExists(s.RootPath);
-        return Task.FromResult<IReadOnlyList<LibrarySource>>(Sources.ToList());
+        return Task.FromResult<IReadOnlyList<LibrarySource>>(sources.ToList());
     }
 
     public Task<IReadOnlyList<AssetRecord>> GetAssetsAsync(CancellationToken ct = default)
