@@ -35,8 +35,8 @@ public static class CancelSubmissionWording
 
     public static CancelSubmissionOutcome Resolve(CommunityContribution? c)
     {
-        // A pending update always keeps the live version, whatever else the record holds.
-        if (string.Equals(c?.ActiveSubmission?.Kind, "update", StringComparison.Ordinal))
+        // A pending update keeps the live version when another submission survives the withdrawal.
+        if (string.Equals(c?.ActiveSubmission?.Kind, "update", StringComparison.Ordinal) && !DeletesFamily(c))
             return CancelSubmissionOutcome.KeepsLiveVersion;
         return DeletesFamily(c)
             ? CancelSubmissionOutcome.DeletesFamily
