@@ -167,9 +167,9 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             catch (Exception ex) { Log.Warning(ex, "Community Manage: refusal-opened notification failed"); }
         }
 
-        // Only a published primary state starts a resume check. In every other state
+        // Only an interrupted upload starts a resume check. In every other state
         // ResumeCheckResult stays at the Ok value set above.
-        if (view?.Primary == ContributionState.Published)
+        if (view?.Primary == ContributionState.UploadInterrupted)
             _ = RefreshResumeCheckAsync(generation);
     }
 
