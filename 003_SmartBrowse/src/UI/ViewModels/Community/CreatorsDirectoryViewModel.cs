@@ -201,7 +201,7 @@ public sealed partial class CreatorsDirectoryViewModel : ObservableObject
     /// Invalidates pending fetches and the debounce without clearing items, so a detached view
     /// stops receiving results.
     /// </summary>
-    public void Detach() { _gen++; _searchDebounce?.Stop(); }
+    public void Detach() { _gen++; _searchDebounce?.Stop(); IsLoading = false; IsLoadingMore = false; }
 
     /// <summary>Language flip: re-raise every card's localized text.</summary>
     public void RaiseLocalized()
