@@ -286,6 +286,9 @@ public sealed partial class FollowingPageViewModel : ObservableObject
     {
         _gen++;
         _pipe.Cancel();
+        if (IsLoading) _stale = true;
+        IsLoadingMore = false;
+        IsLoading = false;
     }
 
     public void RaiseLocalized()
