@@ -20,7 +20,7 @@ public partial class CloudFamilyCardViewModel : ObservableObject, IRatableFamily
     [ObservableProperty] private bool _isVisible = true;
     /// <summary>
     /// Only RateAsync sets this, and only after the invoker returns a result; CurrentUserStars
-    /// reads it but raises no change notice of its own.
+    /// reads it, and RateAsync raises its change notice.
     /// </summary>
     [ObservableProperty] private int _myStars;
 
@@ -209,6 +209,7 @@ public partial class CloudFamilyCardViewModel : ObservableObject, IRatableFamily
         Model.RatingAverage = result.Value.Average;
         Model.RatingCount = result.Value.Count;
         MyStars = stars;
+        OnPropertyChanged(nameof(CurrentUserStars));
         RefreshRating();
     }
 }
