@@ -1337,7 +1337,13 @@ public partial class OrganisationScopeViewModel : ObservableObject
 
         // Only .rfa files are collected, recursively; an empty tree returns before any import
         // state is set, so IsImporting and ImportStatus stay untouched.
-        var files = System.IO.Directory.GetFiles(root, "*.rfa", System.IO.SearchOption.AllDirectories);
+        var files = System.IO.Directory.GetFiles(root, "*.rfa", new System.IO.EnumerationOptions
+        {
+            RecurseSubdirectories = true,
+            IgnoreInaccessible = true,
+            AttributesToSkip = 0,
+            MatchType = System.IO.MatchType.Win32,
+        });
         if (files.Length == 0) return;
         if (files.Length > ImportConfirmThreshold &&
             !ConfirmDialog.Confirm(
@@ -1583,6 +1589,7 @@ public partial class OrganisationScopeViewModel : ObservableObject
     /// </summary>
     private void SeedCacheFromTree(Dictionary<string, string> cache)
     {
+        cache.TryGetValue(string.Empty, out var selId);
         foreach (var kvp in _byId)
         {
             var id = kvp.Key;
@@ -1592,16 +1599,18 @@ public partial class OrganisationScopeViewModel : ObservableObject
             if (string.IsNullOrEmpty(id)) continue; // root is mapped through the selection instead
             var parts = new List<string>();
             OrgFolderNodeViewModel? cur = node;
+            bool underTarget = string.IsNullOrEmpty(selId);
             while (cur is not null && !cur.IsRoot)
             {
+                if (!string.IsNullOrEmpty(selId) && cur.Id == selId) { underTarget = true; break; }
                 parts.Add(cur.Name);
                 _byId.TryGetValue(cur.ParentId ?? string.Empty, out cur);
             }
+            if (!underTarget || parts.Count == 0) continue;
             parts.Reverse();
             var rel = string.Join(System.IO.Path.DirectorySeparatorChar.ToString(), parts);
-            // Seeded keys are paths from the library root, while import keys start from the picked
-            // folder's name. They only coincide when the import target is the root; a folder
-            // already cached keeps its first id.
+            // Seeded keys are paths from the import target, matching import keys that start from
+            // the picked folder's name; a folder already cached keeps its first id.
             if (!cache.ContainsKey(rel)) cache[rel] = id;
         }
     }
