@@ -633,8 +633,15 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             {
                 foreach (var p in _registeredProjects)
                 {
-                    RvtThumbnailService.Invalidate(p.Path);
-                    await _source.GetFamiliesAsync(p.Path, true);
+                    try
+                    {
+                        RvtThumbnailService.Invalidate(p.Path);
+                        await _source.GetFamiliesAsync(p.Path, true);
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Warning(ex, "Project Families: rescan of {Path} failed", p.Path);
+                    }
                 }
             }).ConfigureAwait(true);
 
