@@ -232,6 +232,7 @@ public static class OpnService
 
                 apply(fresh);
                 WriteAtomic(path, fresh);
+                _loadedFileHash = ComputeFileHash(path);
                 LogService.Info("OPN sauvegardé (ciblé, post-conflit): {Path}", path);
                 return true;
             }
@@ -371,7 +372,8 @@ public static class OpnService
         {
             string content = File.ReadAllText(lockPath);
             var parts = content.Split('|');
-            if (parts.Length >= 5 && int.TryParse(parts[4], out int pid))
+            if (parts.Length >= 5 && int.TryParse(parts[4], out int pid)
+                && string.Equals(parts[3], Environment.MachineName, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
