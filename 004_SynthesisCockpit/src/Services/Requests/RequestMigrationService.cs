@@ -41,7 +41,12 @@ public class RequestMigrationService
 
                 // Checkout comes before the workset change because moving the element needs it
                 // owned by this user in a workshared model.
-                WorksharingUtils.CheckoutElements(doc, new List<ElementId> { elemId });
+                var checkedOut = WorksharingUtils.CheckoutElements(doc, new List<ElementId> { elemId });
+                if (checkedOut == null || !checkedOut.Contains(elemId))
+                {
+                    LogService.Warning("RequestMigrationService.Approve: checkout impossible — uid={Uid}", request.Uid);
+                    return;
+                }
 
                 var worksetId = GetWorksetId(doc, ReservationsWorkset);
                 // If the target workset is missing, the request stays unchanged: no status change,
@@ -61,7 +66,11 @@ public class RequestMigrationService
                     // element or parameter is skipped silently, yet the request is still converted
                     // afterwards.
                     param?.Set(worksetId.IntegerValue);
-                    tx.Commit();
+                    if (tx.Commit() != TransactionStatus.Committed)
+                    {
+                        LogService.Warning("RequestMigrationService.Approve: transaction non validée — uid={Uid}", request.Uid);
+                        return;
+                    }
                 }
 
                 RevitContextService.WpfDispatch.BeginInvoke(() =>
