@@ -124,6 +124,8 @@ namespace SynthesisCockpit.Services
                         if (string.IsNullOrEmpty(existing.RevitUniqueId))
                             existing.RevitUniqueId = lv.RevitUniqueId;
 
+                        if (existing.SynDeleted)
+                            existing.SetCoordStatus("active");
                         MergeFromRevit(existing, lv, model);
                     }
                     else
@@ -225,7 +227,12 @@ namespace SynthesisCockpit.Services
                     // Added entries are not put in the dirty set; only changes in step 3 are
                     // reported.
                     if (!knownIds.Add(e.RevitElementId))
+                    {
+                        var restored = model.Reservations.FirstOrDefault(r => r.RevitElementId == e.RevitElementId && r.SynDeleted);
+                        if (restored != null)
+                            restored.SetCoordStatus("active");
                         continue;
+                    }
 
                     e.SetSynStatus("added");
                     model.Reservations.Add(e);
