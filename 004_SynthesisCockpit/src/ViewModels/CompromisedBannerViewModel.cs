@@ -62,6 +62,8 @@ namespace SynthesisCockpit.ViewModels
                     OnPropertyChanged(nameof(CanQuarantine));
                     OnPropertyChanged(nameof(CanQuarantineNow));
                     OnPropertyChanged(nameof(HasOrphans));
+                    OnPropertyChanged(nameof(Title));
+                    OnPropertyChanged(nameof(CanDismiss));
                 }
             }
         }
