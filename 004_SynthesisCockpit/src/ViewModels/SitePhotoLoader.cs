@@ -292,27 +292,40 @@ namespace SynthesisCockpit.ViewModels
             }
             if (string.IsNullOrEmpty(projectId) || !CloudServices.IsInitialized) return null;
 
-            var urls = await ResolveUrlsAsync(projectId, new[] { photo.OriginalKey }, ct).ConfigureAwait(false);
-            if (!urls.TryGetValue(photo.OriginalKey, out var url)) return null;
-
-            await _downloadGate.WaitAsync(ct).ConfigureAwait(false);
-            ImageSource img;
             try
             {
-                ct.ThrowIfCancellationRequested();
-                var bytes = await DownloadBytesAsync(url, ct).ConfigureAwait(false);
-                ct.ThrowIfCancellationRequested();
-                img = DecodeImage(bytes, OriginalDecodeWidth, applyOrientation: true);
+                var urls = await ResolveUrlsAsync(projectId, new[] { photo.OriginalKey }, ct).ConfigureAwait(false);
+                if (!urls.TryGetValue(photo.OriginalKey, out var url)) return null;
+
+                await _downloadGate.WaitAsync(ct).ConfigureAwait(false);
+                ImageSource img;
+                try
+                {
+                    ct.ThrowIfCancellationRequested();
+                    var bytes = await DownloadBytesAsync(url, ct).ConfigureAwait(false);
+                    ct.ThrowIfCancellationRequested();
+                    img = DecodeImage(bytes, OriginalDecodeWidth, applyOrientation: true);
+                }
+                finally
+                {
+                    _downloadGate.Release();
+                }
+
+                if (ct.IsCancellationRequested) return null;
+
+                lock (_cacheLock) RememberOriginal(cacheKey, img);
+                return img;
             }
-            finally
+            catch (OperationCanceledException)
             {
-                _downloadGate.Release();
+                return null;
             }
-
-            if (ct.IsCancellationRequested) return null;
-
-            lock (_cacheLock) RememberOriginal(cacheKey, img);
-            return img;
+            catch (Exception ex)
+            {
+                LogService.Warning("SitePhotoLoader: original download failed for {Key}: {Message}",
+                    photo.OriginalKey, ex.Message);
+                return null;
+            }
         }
 
         /// <summary>
