@@ -35,7 +35,7 @@ namespace SynthesisCockpit.ViewModels
             get => _step;
             // IsPreflight, IsRunning and IsReport are derived from the step, so they are raised
             // here or bound panels would not switch.
-            private set { Set(ref _step, value); OnPropertyChanged(nameof(IsPreflight)); OnPropertyChanged(nameof(IsRunning)); OnPropertyChanged(nameof(IsReport)); }
+            private set { Set(ref _step, value); OnPropertyChanged(nameof(IsPreflight)); OnPropertyChanged(nameof(IsRunning)); OnPropertyChanged(nameof(IsReport)); OnPropertyChanged(nameof(ShowCloseButton)); }
         }
         public bool IsPreflight => _step == MigrationDialogStep.Preflight;
         public bool IsRunning => _step == MigrationDialogStep.Running;
