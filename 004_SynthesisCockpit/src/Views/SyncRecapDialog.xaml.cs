@@ -50,12 +50,11 @@ namespace SynthesisCockpit.Views
             else TxtReference.Visibility = LblReference.Visibility;
             SetCounter(TxtDeleted, report.Deleted);
             SetCounter(TxtAlreadyExisted, report.AlreadyExisted);
-            // This reads Rejected.Count directly, before the null fallback further down, so a null
-            // Rejected list throws here; the same holds for ExcludedBadFamily and AlteredFamily on
-            // the next two lines.
-            SetCounter(TxtRejected, report.Rejected.Count, danger: true);
-            SetCounter(TxtExcluded, report.ExcludedBadFamily.Count);
-            SetCounter(TxtAltered, report.AlteredFamily.Count);
+            // A null Rejected list counts as zero here; the same holds for ExcludedBadFamily and
+            // AlteredFamily on the next two lines.
+            SetCounter(TxtRejected, report.Rejected?.Count ?? 0, danger: true);
+            SetCounter(TxtExcluded, report.ExcludedBadFamily?.Count ?? 0);
+            SetCounter(TxtAltered, report.AlteredFamily?.Count ?? 0);
 
             // Blocked by duplicates: the counters card is replaced by the list of duplicate lines,
             // while notes and family lists below still fill in.
