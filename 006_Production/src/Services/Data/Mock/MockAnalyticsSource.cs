@@ -106,7 +106,7 @@ namespace Production.Services.Data.Mock
             var createdThisWeek = topics.Count(t => (now - t.CreatedAt).TotalDays <= 7);
 
             DateTime? nextReview = _data.Sessions
-                .Where(s => scopeIds.Contains(s.ProjectId) && s.ReviewDate.HasValue)
+                .Where(s => scopeIds.Contains(s.ProjectId) && s.ReviewDate.HasValue && s.ReviewDate.Value >= now.Date)
                 .Select(s => s.ReviewDate!.Value)
                 .OrderBy(d => d)
                 .Cast<DateTime?>()
