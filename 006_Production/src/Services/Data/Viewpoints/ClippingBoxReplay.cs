@@ -31,14 +31,14 @@ public enum ClippingBoxOutcome
 public static class ClippingBoxReplay
 {
     /// <summary>
-    /// Boîte-sonde (mètres, ± 1 000 000 m) servant seulement à distinguer
+    /// Boîte-sonde (mètres, ± double.MaxValue / 2) servant seulement à distinguer
     /// « ce n'est pas une forme boîte » de « c'en est une mais aucun extent
     /// n'est disponible ». Le résultat n'est jamais calculé sur elle.
     /// </summary>
     private static readonly SectionBoxExtent ShapeProbe = new()
     {
-        Min = new[] { -1_000_000d, -1_000_000d, -1_000_000d },
-        Max = new[] { 1_000_000d, 1_000_000d, 1_000_000d },
+        Min = new[] { -double.MaxValue / 2, -double.MaxValue / 2, -double.MaxValue / 2 },
+        Max = new[] { double.MaxValue / 2, double.MaxValue / 2, double.MaxValue / 2 },
     };
 
     /// <summary>
