@@ -17,11 +17,11 @@ public static class ViewportGeometry
     {
         if (!Is3(forward) || !Is3(up)) return null;
 
-        // This is up × forward, which equals forward × up negated, so the sign gives a
-        // right-handed right axis for the camera's forward and up.
-        double rx = up[1] * forward[2] - up[2] * forward[1];
-        double ry = up[2] * forward[0] - up[0] * forward[2];
-        double rz = up[0] * forward[1] - up[1] * forward[0];
+        // This is forward × up, which gives a right-handed right axis for the camera's
+        // forward and up.
+        double rx = forward[1] * up[2] - forward[2] * up[1];
+        double ry = forward[2] * up[0] - forward[0] * up[2];
+        double rz = forward[0] * up[1] - forward[1] * up[0];
         // Normalise returns null when up and forward are parallel (the cross product has length at
         // most 1e-12) or when either input is zero.
         return Normalise(new[] { rx, ry, rz });
@@ -118,7 +118,8 @@ public static class ViewportGeometry
 
     /// <summary>
     /// Corners for a rectangle of the given half-extents on the plane through
-    /// <paramref name="centre"/> with the given in-plane axes, ordered min/max.
+    /// <paramref name="centre"/> with the given in-plane axes: two opposite corners,
+    /// ordered min/max on every axis when one diagonal allows it.
     /// </summary>
     public static void RectangleCorners(
         double[] centre, double[] forward, double[] up,
