@@ -49,6 +49,9 @@ namespace Production.UI.Controls
 
         private double[] _heights = [];
 
+        // Set when the last measure forced every child full width.
+        private bool _measuredUnconstrained;
+
         protected override Size MeasureOverride(Size availableSize)
         {
             var count = InternalChildren.Count;
@@ -59,9 +62,10 @@ namespace Production.UI.Controls
             }
 
             var width = availableSize.Width;
+            _measuredUnconstrained = double.IsInfinity(width) || double.IsNaN(width);
             // An infinite width cannot be split into columns, so the widest child's desired width
             // sets it.
-            if (double.IsInfinity(width) || double.IsNaN(width))
+            if (_measuredUnconstrained)
             {
                 // Unconstrained: measure against the widest child so the panel can still
                 // report a finite desired size.
@@ -103,7 +107,7 @@ namespace Production.UI.Controls
             var fullWidth = new bool[count];
             for (var i = 0; i < count; i++)
             {
-                fullWidth[i] = GetIsFullWidth(InternalChildren[i]);
+                fullWidth[i] = _measuredUnconstrained || GetIsFullWidth(InternalChildren[i]);
             }
 
             // Columns are rebuilt for the final width, which can differ from the width measured
