@@ -257,6 +257,8 @@ public sealed partial class BcfViewModel : SectionViewModelBase
         OnPropertyChanged(nameof(CanCreateIssue));
         CreateIssueCommand.NotifyCanExecuteChanged();
         RaiseImportState();
+        // A new session drops every topic load still in flight for the previous one.
+        _topicsGen++;
         _loadTask = LoadTopicsAsync();
     }
 
@@ -503,7 +505,7 @@ public sealed partial class BcfViewModel : SectionViewModelBase
     {
         if (_session is null) return;
         // Captured before any await so the callbacks below can tell whether an account reset
-        // happened while the reads were in flight.
+        // or a session change happened while the reads were in flight.
         var gen = _topicsGen;
         // Read before the awaits so the roster is tagged with the account that started this load,
         // not whoever is signed in when the results land.
@@ -550,9 +552,9 @@ public sealed partial class BcfViewModel : SectionViewModelBase
             // properties.
             Marshal(() =>
             {
-                // The generation was captured before the awaits and is bumped only by the account
-                // reset, so a load that started for the previous account is dropped here instead
-                // of repainting the list with its rows.
+                // The generation was captured before the awaits and is bumped by the account
+                // reset and by a session change, so a load that started for the previous account
+                // or session is dropped here instead of repainting the list with its rows.
                 if (gen != Volatile.Read(ref _topicsGen)) return;
                 _all = read;
                 _projectMembers = projectMembers;
