@@ -180,7 +180,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// The footer sentence being null is what enables send, so every blocking reason flows through
     /// MissingSentence.
     /// </summary>
-    public bool CanSubmit => !IsSending && !Submitted && MissingSentence() == null;
+    public bool CanSubmit => !IsSending && !IsBusy && !Submitted && MissingSentence() == null;
 
     public bool IsWorking => IsBusy || IsSending;
 
