@@ -65,9 +65,19 @@ internal static class SnapshotRasterizer
         switch (shape.Kind)
         {
             case AnnotationShapeKind.Rectangle:
+                if (shape.Points.Length < 4)
+                {
+                    break;
+                }
+
                 dc.DrawRectangle(null, pen, RectOf(shape.Points));
                 break;
             case AnnotationShapeKind.Ellipse:
+                if (shape.Points.Length < 4)
+                {
+                    break;
+                }
+
                 var ellipse = RectOf(shape.Points);
                 dc.DrawEllipse(null, pen, new Point(ellipse.X + ellipse.Width / 2, ellipse.Y + ellipse.Height / 2), ellipse.Width / 2, ellipse.Height / 2);
                 break;
