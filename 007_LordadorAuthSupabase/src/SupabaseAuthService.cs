@@ -150,12 +150,22 @@ namespace Lordador.Auth.Supabase
 
         public async Task SignOutAsync(CancellationToken ct = default)
         {
-            // Taken before clearing so the server can still be asked to revoke it.
-            string? token = _session?.AccessToken;
+            // Waits for any refresh in flight, so it cannot restore the session after clearing.
+            await _gate.WaitAsync().ConfigureAwait(false);
+            string? token;
+            try
+            {
+                // Taken before clearing so the server can still be asked to revoke it.
+                token = _session?.AccessToken;
 
-            // Drop local state first: sign-out must never leave the user "stuck" authenticated.
-            _session = null;
-            _store.Clear();
+                // Drop local state first: sign-out must never leave the user "stuck" authenticated.
+                _session = null;
+                _store.Clear();
+            }
+            finally
+            {
+                _gate.Release();
+            }
             RaiseChanged();
 
             if (!string.IsNullOrEmpty(token))
