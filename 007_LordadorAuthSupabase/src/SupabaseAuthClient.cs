@@ -168,7 +168,7 @@ namespace Lordador.Auth.Supabase
                     if (session is null || !session.HasTokens)
                         throw new SupabaseAuthException("Auth response did not contain tokens.", resp.StatusCode);
                     // Without expires_at, the expiry is fixed now from expires_in (ExpiresAtUtc
-                    // would otherwise move forward on every read and never expire).
+                    // would otherwise start again from each load of the stored session).
                     if (session.ExpiresAt <= 0 && session.ExpiresIn > 0)
                         session.ExpiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + session.ExpiresIn;
                     return session;

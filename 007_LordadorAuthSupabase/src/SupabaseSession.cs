@@ -26,10 +26,13 @@ namespace Lordador.Auth.Supabase
         public SupabaseUser? User { get; set; }
 
         [JsonIgnore]
+        private readonly DateTimeOffset _createdUtc = DateTimeOffset.UtcNow;
+
+        [JsonIgnore]
         public DateTimeOffset ExpiresAtUtc =>
             ExpiresAt > 0
                 ? DateTimeOffset.FromUnixTimeSeconds(ExpiresAt)
-                : DateTimeOffset.UtcNow.AddSeconds(ExpiresIn);
+                : _createdUtc.AddSeconds(ExpiresIn);
 
         [JsonIgnore]
         public bool HasTokens => !string.IsNullOrEmpty(AccessToken) && !string.IsNullOrEmpty(RefreshToken);
