@@ -388,7 +388,7 @@ public sealed class AssetLibrarySource : IAssetLibrarySource
         try
         {
             return Directory
-                .EnumerateFiles(folderPath, "*.rfa", SearchOption.AllDirectories)
+                .EnumerateFiles(folderPath, "*.rfa", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })
                 .Where(p => !Path.GetFileName(p).StartsWith("~", StringComparison.Ordinal))
                 .ToList();
         }

@@ -108,7 +108,7 @@ public static class AutodeskLibraryLocator
         try
         {
             return Directory
-                .EnumerateFiles(folderPath, "*.rfa", SearchOption.AllDirectories)
+                .EnumerateFiles(folderPath, "*.rfa", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })
                 .Any(p => !Path.GetFileName(p).StartsWith("~", StringComparison.Ordinal));
         }
         catch (Exception ex)
