@@ -664,13 +664,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         var submissionId = _view.Model.ActiveSubmission!.Id;
         try
         {
-            var confirmed = MessageDialog.ConfirmDefaultNo(
-                CloudText.L("Comm_Manage_Confirm_CancelUpdateBody"),
-                CloudText.L("Comm_Manage_Confirm_CancelUpdateTitle"),
-                affirmativeText: CloudText.L("Comm_Manage_Action_CancelUpdate"),
-                negativeText: CloudText.L("Dialog_No"),
-                severity: MessageSeverity.Warning);
-            if (!confirmed) return;
+            // The shared confirmation keeps the update wording only when the live version survives.
+            if (!CancelSubmissionConfirmation.Ask(_view.Model, _view.Model.Name)) return;
             if (!IsSubmissionStillDisplayed(submissionId))
                 return;
 
