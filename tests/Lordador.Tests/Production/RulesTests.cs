@@ -98,6 +98,31 @@ public class ViewpointGeometryTests
         Assert.Equal(ClippingBoxOutcome.NotABox, ClippingBoxReplay.Resolve(slanted, () => box, out _));
     }
 
+    [Fact]
+    public void AFarOutPlaneIsClosedByTheModelExtent()
+    {
+        // A cut in projected coordinates (Lambert-93 northing), millions of metres from the origin.
+        var plane = new[] { new ClippingPlane { Location = new[] { 655_000d, 6_865_000, 50 }, Direction = new[] { 0d, -1, 0 } } };
+        var model = new SectionBoxExtent { Min = new[] { 650_000d, 6_860_000, 0 }, Max = new[] { 660_000d, 6_870_000, 100 } };
+
+        Assert.Equal(ClippingBoxOutcome.Built, ClippingBoxReplay.Resolve(plane, () => model, out var box));
+        Assert.Equal(new[] { 6_865_000d, 6_870_000 }, new[] { box!.Min[1], box.Max[1] });
+    }
+
+    [Fact]
+    public void TheCameraRightAxisIsForwardCrossUpAndTheZoomCornersStayOpposite()
+    {
+        // Looking down with north up, right is east.
+        Assert.Equal(new[] { 1d, 0, 0 }, ViewportGeometry.Right(new[] { 0d, 0, -1 }, new[] { 0d, 1, 0 }));
+        // A rotated plan where neither diagonal is ordered on every axis: the corners still span
+        // the full rectangle across the view (2 wide, 4 high).
+        double[] up = { -0.6, 0.8, 0 };
+        ViewportGeometry.RectangleCorners(new[] { 0d, 0, 0 }, new[] { 0d, 0, -1 }, up, 1, 2, out var min, out var max);
+        double[] d = { max[0] - min[0], max[1] - min[1], max[2] - min[2] };
+        Assert.Equal(2, Math.Abs(d[0] * 0.8 + d[1] * 0.6), 9);
+        Assert.Equal(4, Math.Abs(d[0] * up[0] + d[1] * up[1]), 9);
+    }
+
     [Theory]
     [InlineData("ffffffff-ffff-ffff-ffff-ffffffffffff", "3$$$$$$$$$$$$$$$$$$$$$")]
     [InlineData("00000000-0000-0000-0000-000000000041", "0000000000000000000011")]

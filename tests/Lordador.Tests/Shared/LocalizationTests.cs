@@ -106,6 +106,17 @@ public sealed class LocalizationTests : IDisposable
         Assert.Equal("fr", LocalizationService.GetCurrentCode());
     }
 
+    [Fact]
+    public void Set_while_the_settings_file_cannot_be_read_keeps_the_other_settings()
+    {
+        UiSettingsStore.Set("theme", "light");
+        string path = Path.Combine(_scratch, "Lordador", "ui-settings.json");
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))   // another process holds it
+            UiSettingsStore.Set("language", "fr");
+
+        Assert.Equal("light", UiSettingsStore.Get("theme"));
+    }
+
     /// <summary>The keys that go to FileDialog.Filter, which throws on a text without "description|pattern" pairs.</summary>
     private static readonly string[] FilterKeys =
     {

@@ -78,6 +78,15 @@ public class FlowTests
         Assert.Equal(CancelSubmissionOutcome.DeletesFamily, CancelSubmissionWording.Resolve(first));
     }
 
+    [Fact]
+    public void Cancel_wording_warns_of_deletion_for_an_update_with_no_surviving_submission()
+    {
+        var update = new CommunityContribution { Status = "approved", ActiveSubmission = Sub("u", "update", "pending") };
+        update.Submissions = new[] { update.ActiveSubmission };
+
+        Assert.Equal(CancelSubmissionOutcome.DeletesFamily, CancelSubmissionWording.Resolve(update));
+    }
+
     [Theory]
     [InlineData(false, true, false, OrgEntitlementVerdict.Granted, OrgEntryAction.OpenWindow, null)]
     [InlineData(false, false, false, OrgEntitlementVerdict.Granted, OrgEntryAction.SignInThenOpen, null)]

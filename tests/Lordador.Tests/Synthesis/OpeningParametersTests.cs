@@ -77,6 +77,33 @@ namespace Lordador.Tests.Synthesis
         }
 
         [Fact]
+        public void An_opening_marked_deleted_that_is_back_in_the_model_is_active_again_after_a_full_sync()
+        {
+            var model = new OpeningModel();
+            var rsv = Assert.Single(ReservationSyncService.FullSync(_doc, model));
+            rsv.SetSynStatus("deleted");
+
+            ReservationSyncService.FullSync(_doc, model);
+
+            Assert.False(rsv.SynDeleted);
+            Assert.Equal("active", rsv.CoordStatus);
+        }
+
+        [Fact]
+        public void An_opening_deleted_then_restored_by_undo_is_active_again()
+        {
+            var model = new OpeningModel();
+            var rsv = Assert.Single(ReservationSyncService.FullSync(_doc, model));
+            ReservationSyncService.ApplyDelta(model, new(), new(), new() { rsv.RevitElementId });
+
+            ReservationSyncService.ApplyDelta(model, RevitReadService.ScanDocument(_doc), new(), new());
+
+            Assert.Same(rsv, Assert.Single(model.Reservations));
+            Assert.False(rsv.SynDeleted);
+            Assert.Equal("active", rsv.CoordStatus);
+        }
+
+        [Fact]
         public void An_edit_in_the_cockpit_is_written_to_the_opening_parameter()
         {
             var rsv = RevitReadService.ScanDocument(_doc).Single();

@@ -78,6 +78,15 @@ namespace Lordador.Tests.Synthesis
         }
 
         [Fact]
+        public void A_live_lock_from_another_machine_is_held_even_when_its_pid_is_not_running_here()
+        {
+            var path = WriteSignedOpn(_dir.File("tour.opn"));
+            File.WriteAllText(path + ".lock", $"u2|Marc|{DateTime.UtcNow:o}|OTHER-PC-{Guid.NewGuid():N}|{int.MaxValue}");
+
+            Assert.True(OpnService.IsLocked(path));
+        }
+
+        [Fact]
         public void New_model_carries_project_indice_and_creation_entry()
         {
             var model = OpnService.CreateNew(new ProjectBlock { Name = "Tour A", Code = "TA", CurrentIndice = "B" }, licenseKey: null);
