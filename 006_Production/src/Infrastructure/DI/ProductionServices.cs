@@ -48,11 +48,10 @@ internal static class ProductionServices
             new R2ViewpointBlobStore(SharedAuth.Service)));
         services.AddSingleton<IBcfTopicSource>(sp =>
         {
-            var real = new SupabaseBcfTopicSource(
+            return new SupabaseBcfTopicSource(
                 sp.GetRequiredService<SupabaseBcfClient>(),
                 sp.GetRequiredService<IBcfDefinitionsSource>(),
                 sp.GetRequiredService<IViewpointBlobStore>());
-            return real;
         });
         // ViewpointArtefactWriter is registered further down; order does not matter because
         // factories only run on first resolve.

@@ -222,7 +222,7 @@ internal sealed class BcfImportRunner
             }
 
             // The unit is a handful of topics with their own viewpoints and comments, so a failure only costs that much.
-            foreach (var unit in ImportBatching.Units(_plan.Topics, 25))
+            foreach (var unit in ImportBatching.Units(_plan.Topics, ImportBatching.TopicsPerUnit))
             {
                 if (StopAsked())
                 {
@@ -282,7 +282,7 @@ internal sealed class BcfImportRunner
                 topicRows.Add(new Item(ImportWriteBodies.TopicRow(topic, org, _target.BcfId, _me), topic, topic.Id, topic.Guid));
             }
 
-            await InsertRowsAsync(ImportTable.Topic, topicRows, 25).ConfigureAwait(false);
+            await InsertRowsAsync(ImportTable.Topic, topicRows, ImportBatching.TopicRowsPerRequest).ConfigureAwait(false);
             if (_stop != ImportStopReason.Completed)
             {
                 return;
@@ -412,7 +412,7 @@ internal sealed class BcfImportRunner
                 }
             }
 
-            await InsertRowsAsync(ImportTable.Viewpoint, viewpointRows, 25).ConfigureAwait(false);
+            await InsertRowsAsync(ImportTable.Viewpoint, viewpointRows, ImportBatching.ViewpointRowsPerRequest).ConfigureAwait(false);
             if (_stop != ImportStopReason.Completed)
             {
                 return;
@@ -454,7 +454,7 @@ internal sealed class BcfImportRunner
                 }
             }
 
-            await InsertRowsAsync(ImportTable.Comment, commentRows, 100).ConfigureAwait(false);
+            await InsertRowsAsync(ImportTable.Comment, commentRows, ImportBatching.CommentRowsPerRequest).ConfigureAwait(false);
         }
 
         /// <summary>Leaves a viewpoint whose picture could not be written for the rerun instead of dropping the markup. True.</summary>

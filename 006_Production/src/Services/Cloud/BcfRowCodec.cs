@@ -239,8 +239,8 @@ internal static class BcfRowCodec
                 // A DateTime with no kind is taken as already UTC rather than local time; any
                 // other kind is converted to UTC. Example: an unspecified 10:00 renders as
                 // "…T10:00:00.000000+00:00".
-                var kind = dt.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(dt, DateTimeKind.Utc) : dt.ToUniversalTime();
-                return kind.ToString("yyyy-MM-ddTHH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture) + "+00:00";
+                var utc = dt.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(dt, DateTimeKind.Utc) : dt.ToUniversalTime();
+                return utc.ToString("yyyy-MM-ddTHH:mm:ss.ffffff", System.Globalization.CultureInfo.InvariantCulture) + "+00:00";
             }
             if (v.Value is DateTimeOffset dto)
             {
@@ -667,10 +667,10 @@ internal static class BcfRowCodec
             {
                 // An unspecified kind is pinned to UTC so the DateTimeOffset constructor does not
                 // apply the machine's local offset; a Local or Utc kind keeps its own offset.
-                var kind = date.Kind == DateTimeKind.Unspecified
+                var pinned = date.Kind == DateTimeKind.Unspecified
                     ? DateTime.SpecifyKind(date, DateTimeKind.Utc)
                     : date;
-                return new DateTimeOffset(kind);
+                return new DateTimeOffset(pinned);
             }
         }
 

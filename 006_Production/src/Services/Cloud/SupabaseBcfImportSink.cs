@@ -59,7 +59,7 @@ namespace Production.Services.Cloud
                     foreach (var column in new[] { "sqm_bcf_viewpoint", "sqm_bcf_comment" })
                     {
                         if (row[column] is JArray embedded &&
-                            PostgrestPaging.LooksTruncated(1000, embedded.Count))
+                            PostgrestPaging.LooksTruncated(PostgrestPaging.PageSize, embedded.Count))
                         {
                             Log.Warning(
                                 "Import: topic {Topic} embeds {Count} {Embed} rows - the list may be truncated",

@@ -130,7 +130,7 @@ namespace Production.Services.Cloud
             foreach (var row in rows)
             {
                 if (!(row["sqm_bcf_participant"] is JArray participants)) continue;
-                if (!PostgrestPaging.LooksTruncated(1000, participants.Count)) continue;
+                if (!PostgrestPaging.LooksTruncated(PostgrestPaging.PageSize, participants.Count)) continue;
                 Log.Warning(
                     "SupabaseBcfSessionSource: la liste de participants de la session {SessionId} atteint {Count} lignes embarquées — peut-être tronquée.",
                     BcfRowCodec.GuidOf(row, "id"), participants.Count);

@@ -502,7 +502,7 @@ public sealed class SupabaseBcfTopicSource : IBcfTopicSource
         if (row[embedKey] is not JArray lines) return Array.Empty<JObject>();
         // Le plafond de PostgREST s'applique à chaque ressource embarquée : la troncature se lit
         // ici, par tableau embarqué.
-        if (PostgrestPaging.LooksTruncated(1000, lines.Count))
+        if (PostgrestPaging.LooksTruncated(PostgrestPaging.PageSize, lines.Count))
             Log.Warning("{What}: {Count} lignes embarquées — peut-être tronqué.", what, lines.Count);
         // Non-object entries in the array are skipped silently.
         return lines.OfType<JObject>().ToList();
@@ -516,7 +516,7 @@ public sealed class SupabaseBcfTopicSource : IBcfTopicSource
         foreach (var row in rows)
             foreach (var embed in CardImageEmbeds)
                 if (row[embed] is JArray lines
-                    && PostgrestPaging.LooksTruncated(1000, lines.Count))
+                    && PostgrestPaging.LooksTruncated(PostgrestPaging.PageSize, lines.Count))
                     Log.Warning(
                         "SupabaseBcfTopicSource.GetTopicsAsync: {Count} lignes {Embed} embarquées pour le sujet {TopicId} (session {BcfId}) — peut-être tronqué.",
                         lines.Count, embed, BcfRowCodec.GuidOf(row, "id"), bcfId);

@@ -6,7 +6,7 @@ using Production.Models;
 namespace Production.Services.Data;
 
 /// <summary>
-/// The pure half of the per-organisation Espace workspace (VEC-141). No I/O, no
+/// The pure half of the per-organisation Espace workspace. No I/O, no
 /// state: the ordering, the containment predicate the scope switch filters the
 /// Projects read source by, and the badge counts.
 ///
@@ -54,7 +54,7 @@ public static class EspaceFilter
             .Where(p => p.ParentId is null && !p.Archived && InEspace(p, companyId)).ToList();
 
     /// <summary>
-    /// The active-project count a catalogue mat tile carries (VEC-143), under the
+    /// The active-project count a catalogue mat tile carries, under the
     /// same definition as the screen's Active tab.
     /// </summary>
     public static int CountActiveRoots(IEnumerable<SqmProject>? projects, Guid? companyId) =>

@@ -11,7 +11,7 @@ namespace Production.Services.Data;
 /// </summary>
 public static class HoursInput
 {
-    /// <summary>Hub's own cap (SetUserTimeAsync, VEC-87).</summary>
+    /// <summary>Hub's own cap (SetUserTimeAsync).</summary>
     public const double Max = 24;
 
     private const double StepSize = 0.5;

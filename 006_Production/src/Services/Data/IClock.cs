@@ -4,7 +4,7 @@ namespace Production.Services.Data;
 
 /// <summary>
 /// The clock abstraction the timesaving services read "now" and "today" through,
-/// so they are testable under a fixed clock (VEC-90). Production wires
+/// so they are testable under a fixed clock. Production wires
 /// <see cref="SystemClock"/>.
 /// </summary>
 public interface IClock

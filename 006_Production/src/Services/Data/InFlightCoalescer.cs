@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 namespace Production.Services.Data;
 
 /// <summary>
-/// Coalesces concurrent calls that want the same thing (VEC-150). When a call for
+/// Coalesces concurrent calls that want the same thing. When a call for
 /// <typeparamref name="TKey"/> is already in flight, a second <see cref="GetOrStart"/>
 /// joins that exact <see cref="Task"/> instead of starting another — so two callers
 /// surfacing together pay for one network round trip, not two.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Production.Services.Data;
 
 /// <summary>
-/// A small, bounded, thread-safe map with least-recently-used eviction (VEC-151).
+/// A small, bounded, thread-safe map with least-recently-used eviction.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -49,7 +49,7 @@ public sealed class MonthCell
 /// <summary>
 /// Grid geometry for the date picker's month view. Pure and framework-free (no WPF, no Revit, no I/O) precisely so the boundary cases — month start on
 /// each weekday, leap February, year rollover — are testable without a window, and so the limits on which days may be chosen are supplied by the caller
-/// instead of baked into the control. DAL VEC-165
+/// instead of baked into the control.
 /// </summary>
 public static class MonthGrid
 {
@@ -65,7 +65,7 @@ public static class MonthGrid
         return ((int)first.DayOfWeek - (int)firstDayOfWeek + 7) % 7;
     }
 
-    /// <summary>Today and Future, with no floor — the pre-limits overload, kept so any existing caller compiles unchanged and behaves exactly as it did. DAL VEC-172</summary>
+    /// <summary>Today and Future, with no floor — the pre-limits overload, kept so any existing caller compiles unchanged and behaves exactly as it did.</summary>
     public static IReadOnlyList<MonthCell> Build(int year, int month, DateTime today, DateTime? selected, DayOfWeek firstDayOfWeek)
         => Build(year, month, today, selected, firstDayOfWeek, allowFuture: false, maxPastDays: null);
 
@@ -76,8 +76,8 @@ public static class MonthGrid
     /// <param name="today">The clock's date.</param>
     /// <param name="selected">The worker's choice, if any.</param>
     /// <param name="firstDayOfWeek">The culture's first day of the week, so week rows line up with <see cref="WeekdayLabels"/>.</param>
-    /// <param name="allowFuture">Whether days after today may be chosen. False keeps the pre-limits behaviour. DAL VEC-172</param>
-    /// <param name="maxPastDays">How far before today is reachable, if there is a limit. <c>null</c> keeps the pre-limits behaviour. DAL VEC-172</param>
+    /// <param name="allowFuture">Whether days after today may be chosen. False keeps the pre-limits behaviour.</param>
+    /// <param name="maxPastDays">How far before today is reachable, if there is a limit. <c>null</c> keeps the pre-limits behaviour.</param>
     public static IReadOnlyList<MonthCell> Build(int year, int month, DateTime today, DateTime? selected, DayOfWeek firstDayOfWeek, bool allowFuture, int? maxPastDays)
     {
         // The largest case is 6 leading blanks plus 31 days, which is 37 cells and fits in the

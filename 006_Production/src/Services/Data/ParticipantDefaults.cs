@@ -8,7 +8,7 @@ using Production.Models;
 namespace Production.Services.Data;
 
 /// <summary>
-/// Project-defined participants — VEC-149.
+/// Project-defined participants.
 ///
 /// <para>The default is the project's own team: every member already allocated
 /// to it, plus the org's managers and admins — who lead and step in across

@@ -3,7 +3,7 @@ using System;
 namespace Production.Services.Data;
 
 /// <summary>
-/// Named rules for Production per-account preferences (VEC-158) — the parse,
+/// Named rules for Production per-account preferences — the parse,
 /// write and validation choices stored as <c>key_value_data</c> pairs.
 /// </summary>
 /// <remarks>

@@ -9,9 +9,9 @@ using Serilog;
 namespace Production.Services.Data;
 
 /// <summary>
-/// One pass of the organisation overview's data (VEC-72 (C2)): the project set,
+/// One pass of the organisation overview's data: the project set,
 /// the Espace rows, the status catalogue, the org's sessions, and the org roster
-/// with the current member (DAL VEC-104).
+/// with the current member.
 ///
 /// <para>A pure static seam (same shape as <see cref="EspaceFilter"/>) so the
 /// failure modes the screen lives by are testable against a fake source without
@@ -61,7 +61,7 @@ public static class ProjectsOrgLoad
 
         var statusDefs = await statusTask.ConfigureAwait(false);
 
-        // Roster and identity are one read (DAL VEC-104). A failure leaves the
+        // Roster and identity are one read. A failure leaves the
         // roster empty; the projects never fail on it.
         var (roster, rosterReadFailed) = await rosterTask.ConfigureAwait(false);
 
@@ -99,7 +99,7 @@ public static class ProjectsOrgLoad
     }
 
     /// <summary>
-    /// The org's status catalogue, tolerating its failure (VEC-72 C3): on failure the
+    /// The org's status catalogue, tolerating its failure: on failure the
     /// rows show no status rather than the list being lost.
     /// </summary>
     private static async Task<IReadOnlyList<SqmStatusDef>> ReadStatusDefsAsync(

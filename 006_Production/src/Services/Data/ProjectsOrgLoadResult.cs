@@ -17,7 +17,7 @@ public sealed class ProjectsOrgLoadResult
     public DatedRead<BcfSession> Sessions { get; init; } = DatedRead.Live<BcfSession>(Array.Empty<BcfSession>());
 
     /// <summary>
-    /// The org's roster, read together with the caller's own membership (DAL VEC-104).
+    /// The org's roster, read together with the caller's own membership.
     /// <see cref="CurrentMember"/> is the caller's row. Both are <c>null</c> when the
     /// roster read failed or returned nothing.
     /// </summary>

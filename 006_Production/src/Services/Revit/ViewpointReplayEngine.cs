@@ -434,12 +434,10 @@ namespace Production.Services.Revit
 
                 // The order sets the preference: the name "{3D}", then any orthogonal view, then
                 // any 3D view at all.
-                var pick = all.FirstOrDefault(v =>
+                return all.FirstOrDefault(v =>
                     string.Equals(v.Name, "{3D}", System.StringComparison.Ordinal))
                     ?? all.FirstOrDefault(v => !v.IsPerspective)
                     ?? all.FirstOrDefault();
-
-                return pick;
             }
             catch (ApplicationException ex)
             {

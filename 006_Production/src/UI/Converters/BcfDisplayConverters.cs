@@ -662,7 +662,7 @@ public sealed class CountToVisibilityConverter : IValueConverter
     public object? Convert(object? value, Type t, object? p, CultureInfo c)
         => value is int count && count > 0
             ? Visibility.Visible
-            : (object)Visibility.Collapsed;
+            : Visibility.Collapsed;
     public object? ConvertBack(object? value, Type t, object? p, CultureInfo c) => throw new NotSupportedException();
 }
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace Production.Services.Data.Bcfzip
 {
     /// <summary>
-    /// The resource keys of the BCF import workbench -- the one place they exist as literals (design §16.3, §15.4).
-    /// <see cref="All"/> is what the resource test walks against the resource files (§20.5).
+    /// The resource keys of the BCF import workbench -- the one place they exist as literals.
+    /// <see cref="All"/> is what the resource test walks against the resource files.
     /// </summary>
     public static class ImportKeys
     {
@@ -56,7 +56,7 @@ namespace Production.Services.Data.Bcfzip
         public const string ErrNoOpenStatus = "Import_ErrNoOpenStatus";
         public const string ErrContext = "Import_ErrContext";
 
-        // -- the preview: counts, and the named lines the upload would not carry (§9.4) ----------
+        // -- the preview: counts, and the named lines the upload would not carry ------------------
         public const string PreviewTitle = "Import_PreviewTitle";
         /// <summary>
         /// Shown when the file states no version and the reader assumes one.
@@ -121,7 +121,7 @@ namespace Production.Services.Data.Bcfzip
         /// </summary>
         public const string NothingNew = "Import_NothingNew";
 
-        // -- the run, and the report (§16.4) -----------------------------------------------------
+        // -- the run, and the report --------------------------------------------------------------
         public const string Progress = "Import_Progress";
         /// <summary>
         /// StopRun asks the run to end, and Stopping stays on screen until it has.
@@ -166,7 +166,7 @@ namespace Production.Services.Data.Bcfzip
         public const string StopRefused = "Import_StopRefused";
         public const string StopAccount = "Import_StopAccount";
 
-        // -- the report footer (design §16.4) -----------------------------------------------------
+        // -- the report footer ---------------------------------------------------------------------
         public const string Replay = "Import_Replay";
         /// <summary>
         /// Only one of SessionRemoved and SessionKept closes the report, depending on whether the
@@ -218,8 +218,8 @@ namespace Production.Services.Data.Bcfzip
         public const string FailBadValue = "Import_FailBadValue";
         public const string FailOther = "Import_FailOther";
 
-        // -- the runner's own failure modes, and the record the run writes (§16.2, §16.6, §16.7) ---
-        // A run is already going when another is asked for -- the runner keeps one at a time (§16.6).
+        // -- the runner's own failure modes, and the record the run writes ----------------------------
+        // A run is already going when another is asked for -- the runner keeps one at a time.
         public const string Running = "Import_Running";
         /// <summary>
         /// The session has to be empty for the run to go into it.
@@ -234,7 +234,7 @@ namespace Production.Services.Data.Bcfzip
         public const string FailImageOrphan = "Import_FailImageOrphan";
         public const string FailImagePixels = "Import_FailImagePixels";
         public const string FailLineKind = "Import_FailLineKind";
-        // A report line's noun, so one kind of thing reads one way everywhere (§16.4).
+        // A report line's noun, so one kind of thing reads one way everywhere.
         public const string KindTopic = "Import_KindTopic";
         public const string KindViewpoint = "Import_KindViewpoint";
         public const string KindComment = "Import_KindComment";
@@ -250,7 +250,7 @@ namespace Production.Services.Data.Bcfzip
         public const string SessionRemovedNotice = "Import_SessionRemovedNotice";
         public const string StopUnreadable = "Import_StopUnreadable";
 
-        /// <summary>Every key the workbench reads -- what the resource test walks (design §20.5, §15.4).</summary>
+        /// <summary>Every key the workbench reads -- what the resource test walks.</summary>
         public static readonly IReadOnlyList<string> All =
         [
             DropTitle, DropHint, Browse, FileFilter, FileChosen, RemoveFile,

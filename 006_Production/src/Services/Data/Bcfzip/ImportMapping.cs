@@ -17,12 +17,12 @@ namespace Production.Services.Data.Bcfzip
         /// <summary>How many file topics carry the label.</summary>
         public int Occurrences { get; init; }
 
-        /// <summary>A row naming a fall-back is the one the screen highlights (§16.3).</summary>
+        /// <summary>A row naming a fall-back is the one the screen highlights.</summary>
         public bool IsHighlighted => Origin == MappingOrigin.Fallback;
     }
 
     /// <summary>
-    /// Maps a file's status, priority and type onto this database's own keys (design §16.3, §16.6): the preview's
+    /// Maps a file's status, priority and type onto this database's own keys: the preview's
     /// mapping is the run's, so the two cannot drift apart. Everything here is pure.
     /// </summary>
     public static class ImportMapping
@@ -78,7 +78,7 @@ namespace Production.Services.Data.Bcfzip
                 .ToList();
         }
 
-        /// <summary>An exact label first; then a synonym; then the database's first open-category status (§16.3).</summary>
+        /// <summary>An exact label first; then a synonym; then the database's first open-category status.</summary>
         private static MappingRow StatusRow(string label, int n, ImportCatalogue c)
         {
             string? key = null;
@@ -112,7 +112,7 @@ namespace Production.Services.Data.Bcfzip
             };
         }
 
-        /// <summary>An exact definition first; then the same word at whatever rank this database gave it (§16.3).</summary>
+        /// <summary>An exact definition first; then the same word at whatever rank this database gave it.</summary>
         private static MappingRow PriorityRow(string label, int n, ImportCatalogue c)
         {
             string? key = null;
@@ -144,7 +144,7 @@ namespace Production.Services.Data.Bcfzip
             };
         }
 
-        /// <summary>A type maps only onto a label the database already carries -- no category to fall back to (§16.3).</summary>
+        /// <summary>A type maps only onto a label the database already carries -- no category to fall back to.</summary>
         private static MappingRow TypeRow(string label, int n, ImportCatalogue c)
         {
             // Type has no order to break ties. The first matching entry in the catalogue's list

@@ -5,7 +5,7 @@ using System.Linq;
 namespace Production.Services.Data.Bcfzip
 {
     /// <summary>
-    /// What <see cref="ImportMapping"/> proposes, with the user's corrections laid over it (design §16.3, §11.3).
+    /// What <see cref="ImportMapping"/> proposes, with the user's corrections laid over it.
     /// It is the whole of what the preview shows and the run reads: the run receives this object – either the
     /// program's proposal, or this with <see cref="With"/> applied.
     /// </summary>
@@ -42,14 +42,14 @@ namespace Production.Services.Data.Bcfzip
             return row is null ? _firstOpen : row.TargetKey;
         }
 
-        /// <summary>The priority a file topic files under, or <c>null</c> where nothing maps (§16.3).</summary>
+        /// <summary>The priority a file topic files under, or <c>null</c> where nothing maps.</summary>
         public string? PriorityKeyFor(string? fileLabel) => fileLabel is null ? null : Find(MappingField.Priority, fileLabel)?.TargetKey;
 
-        /// <summary>The type a file topic files under, or <c>null</c> where nothing maps (§16.3).</summary>
+        /// <summary>The type a file topic files under, or <c>null</c> where nothing maps.</summary>
         public string? TypeFor(string? fileLabel) => fileLabel is null ? null : Find(MappingField.Type, fileLabel)?.TargetKey;
 
         /// <summary>
-        /// This table with one row remapped (design §16.3). A status must name a definition this database gives a
+        /// This table with one row remapped. A status must name a definition this database gives a
         /// category; a priority must name one of its ranked definitions, a type one of its types --
         /// anything else leaves the table as it was.
         /// </summary>

@@ -221,7 +221,7 @@ public static class ImportPreviewRules
         if (clean.Count == 0) return UiLine.Bounded(count);
 
         var shown = string.Join(", ",
-            clean.Take(NamesShown).Select(n => ImportTextLimits.Shown(n, 80)));
+            clean.Take(NamesShown).Select(n => ImportTextLimits.Shown(n, ImportTextLimits.ListedName)));
         // For example, five distinct names show three of them, then "… +2".
         var rest = clean.Count - NamesShown;
         if (rest > 0)

@@ -263,7 +263,7 @@ public static class ImportReportRules
     }
 
     /// <summary>A name within the report's line budget.</summary>
-    private static string Name(string text) => ImportTextLimits.Shown(text, 80);
+    private static string Name(string text) => ImportTextLimits.Shown(text, ImportTextLimits.ListedName);
 
     /// <summary>
     /// A failed row's name within its line budget. When the BCF file's name is attached to the

@@ -7,9 +7,8 @@ namespace Production.Services.Data.Bcfzip;
 /// <summary>
 /// The import window's decisions, kept free of the window so that the button states, what
 /// the footer wants to say, how far a run has come, which value each import field may
-/// settle on and the size and order of the lists beside are judged by tests (1230-12-H and
-/// the options list of decision 1211) instead of being arrived at in the XAML
-/// (1230-10-F1).
+/// settle on and the size and order of the lists beside are judged by tests
+/// instead of being arrived at in the XAML.
 /// </summary>
 public static class ImportRunRules
 {
@@ -22,7 +21,7 @@ public static class ImportRunRules
 
     /// <summary>
     /// What the phase allows: the start button must be on every phase a mapping change can be
-    /// checked in (1230-13-F) — refusing it somewhere else than on the phase it belongs to —
+    /// checked in — refusing it somewhere else than on the phase it belongs to —
     /// and enabled only when the import <em>would</em> start.
     /// </summary>
     public static ImportControls Controls(ImportPhase phase, ImportMappingTable mapping, BcfImportPlan plan)
@@ -42,12 +41,12 @@ public static class ImportRunRules
             }
 
             case ImportPhase.Planning:
-                // The settings must stay in reach while the read runs (1230-13-F).
+                // The settings must stay in reach while the read runs.
                 return new ImportControls { CanEditMapping = true, ShowsChoice = true, MayClose = true };
 
             case ImportPhase.Failed:
                 // Fixing the thing that made the check fail must still be possible in the window. The
-                // refusal is kept in view (5984-7).
+                // refusal is kept in view.
                 return new ImportControls { StartRefusalKey = "Import_ErrLocal", CanEditMapping = true, ShowsChoice = true, MayClose = true };
 
             case ImportPhase.Running:
@@ -67,7 +66,7 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// What the footer line says for a phase and a progress figure (1230-12-H): the refusal
+    /// What the footer line says for a phase and a progress figure: the refusal
     /// shows on the Ready and Failed phases, the rest belong to the phase, and a run that has
     /// not got a single figure yet counts from the plan's own sizes. Null means no line at all.
     /// </summary>
@@ -99,7 +98,7 @@ public static class ImportRunRules
 
             case ImportPhase.Stopping: return new UiLine("Import_Stopping");
 
-            // The refusal belongs to the Ready and Failed pages (5984-11).
+            // The refusal belongs to the Ready and Failed pages.
             case ImportPhase.Ready:
             case ImportPhase.Failed:
             {
@@ -115,7 +114,7 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// The progress bar along the bottom of the dialog (1230-12-H): a run's topics done plus
+    /// The progress bar along the bottom of the dialog: a run's topics done plus
     /// its images done over its two totals, zero before the first figure, and null outside
     /// a run.
     /// </summary>
@@ -166,7 +165,7 @@ public static class ImportRunRules
     /// <summary>
     /// The options a table field's dropdown offers: None first where a field can be left
     /// alone, then the target's own definitions in their own order — and for the enumerated
-    /// kinds never a word of the file (1230-4, 7).
+    /// kinds never a word of the file.
     /// </summary>
     public static IReadOnlyList<MappingChoice> Choices(MappingField field,
         ImportCatalogue catalogue, Func<string, string> localize)
@@ -177,7 +176,7 @@ public static class ImportRunRules
         {
             // Status offers no None entry: a status must always settle on a key.
             case MappingField.Status:
-                // The list carries each key once (5784-C).
+                // The list carries each key once.
                 foreach (var k in catalogue.Statuses.Where(s => s is not null)
                     .OrderBy(s => s.SortOrder).ThenBy(s => s.Key, StringComparer.Ordinal))
                 {
@@ -191,7 +190,7 @@ public static class ImportRunRules
                 break;
 
             case MappingField.Priority:
-                // Listed by rank (5783-N1).
+                // Listed by rank.
                 choices.Add(new MappingChoice(null, localize("Import_MapNone")));
                 foreach (var p in catalogue.Priorities.Where(p => p is not null)
                     .OrderBy(p => p.Rank).ThenBy(p => p.SortOrder).ThenBy(p => p.Key, StringComparer.Ordinal))
@@ -208,7 +207,7 @@ public static class ImportRunRules
                 // Types keep the catalogue's own order; only empty or repeated names are dropped.
                 foreach (var type in catalogue.Types)
                 {
-                    // The set holds the types and the service orders them (5783-N2).
+                    // The set holds the types and the service orders them.
                     if (!string.IsNullOrEmpty(type) && seen.Add(type))
                     {
                         choices.Add(new MappingChoice(type, type));
@@ -222,14 +221,14 @@ public static class ImportRunRules
 
     /// <summary>
     /// The entry whose value the combo shows for a target — null when the value is none, or is
-    /// one no current entry carries (5784-J): the combo then shows nothing instead of leaving
+    /// one no current entry carries: the combo then shows nothing instead of leaving
     /// the last load's choice behind.
     /// </summary>
     public static MappingChoice Chosen(IReadOnlyList<MappingChoice> choices, string targetKey)
         => choices.FirstOrDefault(c => string.Equals(c.Key, targetKey, StringComparison.Ordinal));
 
     /// <summary>
-    /// The guids the archive's <em>topics</em> carry (5984-8) — valid and deduplicated, in
+    /// The guids the archive's <em>topics</em> carry — valid and deduplicated, in
     /// the order the archive names them in. A name that is not a valid identifier is skipped.
     /// </summary>
     public static IReadOnlyList<Guid> TopicGuids(BcfArchive archive)
@@ -252,20 +251,19 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// The value of a successful result; any other result settles nothing and gives null
-    /// (1230-13-A).
+    /// The value of a successful result; any other result settles nothing and gives null.
     /// </summary>
     public static T Fresh<T>(DataResult<T> result) where T : class
         => result is DataResult<T>.Ok ok ? ok.Value : null;
 
     /// <summary>
-    /// Whether removing the new section takes the session's abandoned path (5984-3): only
+    /// Whether removing the new section takes the session's abandoned path: only
     /// for a new session whose run never started.
     /// </summary>
     public static bool RemovesAbandonedSession(bool isNewSession, bool runStarted) => isNewSession && !runStarted;
 
     /// <summary>
-    /// The review link's label (1230-11), carrying the count of differences.
+    /// The review link's label, carrying the count of differences.
     /// </summary>
     public static UiLine ReviewLabel(int differences) => new("Import_ReviewOpen", differences);
 
@@ -290,7 +288,7 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// Whether the before-check has something to say against removing the session (5984-F):
+    /// Whether the before-check has something to say against removing the session:
     /// an unrecognisable reply, or any topic at all. Null means nothing blocks the removal.
     /// </summary>
     public static SessionRemoval? RemovalBlockedBy(DataResult<ImportSessionState> state)
@@ -306,7 +304,7 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// The refusal before a run starts (decision 5984-D) — the same reasons StopAfterException
+    /// The refusal before a run starts — the same reasons StopAfterException
     /// keeps, so that a refusal before the run and a check that failed halfway say the same thing.
     /// </summary>
     public static ImportStopReason StartRefusal(bool orgWritable, Guid judgedFor, Guid signedIn)
@@ -328,7 +326,7 @@ public static class ImportRunRules
     }
 
     /// <summary>
-    /// Whether a new session's label may still be removed (5984-D): only when nothing would
+    /// Whether a new session's label may still be removed: only when nothing would
     /// refuse a start and the run did not stop on a changed account.
     /// </summary>
     public static bool MayRemoveNewSession(bool orgWritable, Guid judgedFor, Guid signedIn, ImportStopReason stop)
@@ -337,7 +335,7 @@ public static class ImportRunRules
 
     /// <summary>
     /// What an exception that is none of the run's own reasons becomes — a stop already recorded
-    /// always wins, whatever it says, and a local error is what is left (5984-7).
+    /// always wins, whatever it says, and a local error is what is left.
     /// </summary>
     public static ImportStopReason StopAfterException(ImportStopReason current) => current == ImportStopReason.None ? ImportStopReason.LocalError : current;
 }

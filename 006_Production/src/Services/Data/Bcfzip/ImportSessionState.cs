@@ -4,12 +4,12 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// One existing topic, as much of its database row as matching an imported file needs
-/// (5984-3). Built from the database, never from the file.
+/// One existing topic, as much of its database row as matching an imported file needs.
+/// Built from the database, never from the file.
 /// </summary>
 public sealed class ImportKnownTopic
 {
-    /// <summary>The record's own row identifier (decision 5812).</summary>
+    /// <summary>The record's own row identifier.</summary>
     public Guid Id { get; init; }
 
     /// <summary>The id the import matches records by — the archive's own, not the row's.</summary>
@@ -23,7 +23,7 @@ public sealed class ImportKnownTopic
     /// </summary>
     public string StatusKey { get; init; } = "";
 
-    /// <summary>The recorded priority key; none when the topic has no priority (1230-7).</summary>
+    /// <summary>The recorded priority key; none when the topic has no priority.</summary>
     public string PriorityKey { get; init; }
 
     /// <summary>The id of the member the topic is assigned to, if any.</summary>
@@ -46,7 +46,7 @@ public sealed class ImportKnownTopic
 
 /// <summary>
 /// One existing viewpoint: <see cref="Guid"/> is the id the import matches it by,
-/// kept apart from the row's own identifier (5857-C).
+/// kept apart from the row's own identifier.
 /// </summary>
 public sealed class ImportKnownViewpoint
 {
@@ -60,8 +60,8 @@ public sealed class ImportKnownViewpoint
 }
 
 /// <summary>
-/// What the preview needs to know about the database before the import writes anything
-/// (5984-3): the organisation and BCF the rows would belong to, the topics already there,
+/// What the preview needs to know about the database before the import writes anything:
+/// the organisation and BCF the rows would belong to, the topics already there,
 /// and the guids held elsewhere.
 /// </summary>
 public sealed class ImportSessionState

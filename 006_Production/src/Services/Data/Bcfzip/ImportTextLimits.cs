@@ -76,7 +76,7 @@ public static class ImportTextLimits
 }
 
 /// <summary>
-/// The study's table over the report's word list (decision 5857). A label is compacted the
+/// The study's table over the report's word list. A label is compacted the
 /// same deterministic way the core's import uses — lower case, accents, whitespace and the
 /// marks _ - . / ' ’ stripped, compared ordinally — so 'In review' and 'in-review' name the
 /// same status.
@@ -108,7 +108,7 @@ public static class ImportSynonyms
                 // first use of the type rather than silently picking one value.
                 if (map.ContainsKey(label))
                 {
-                    // Reaching this means the table itself lists one label under two values (5857-3).
+                    // Reaching this means the table itself lists one label under two values.
                     throw new InvalidOperationException("Synonym listed twice: " + label);
                 }
 
@@ -119,7 +119,7 @@ public static class ImportSynonyms
         return map;
     }
 
-    // The report's word list (decisions 5857 and 5868-9).
+    // The report's word list.
     private static readonly Dictionary<string, string> Status = Build<string>(new (string, string[])[]
     {
         ("open", new[] { "active", "open", "opened", "new", "reopened", "assigned", "todo",
@@ -168,10 +168,10 @@ public static class LabelCompaction
             return "";
         }
 
-        // Lower case before the accents are folded (5803-8).
+        // Lower case before the accents are folded.
         var lower = label.Trim().ToLowerInvariant().Replace("ß", "ss");
 
-        // A text that cannot be normalised stands as it was written (5857-5).
+        // A text that cannot be normalised stands as it was written.
         string decomposed;
         try
         {

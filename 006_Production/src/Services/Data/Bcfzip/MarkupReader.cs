@@ -106,11 +106,11 @@ internal static class MarkupReader
             comments.Add(new BcfArchiveComment
             {
                 RawGuid = GuidAttr(c),
-                Body = caps.Of(Text(Child(c, "Comment")), 100000),
+                Body = caps.Of(Text(Child(c, "Comment")), ImportTextLimits.LongText),
                 Author = caps.Of(Text(Child(c, "Author")), 200),
                 Date = caps.Of(Text(Child(c, "Date")), 200),
                 ViewpointRawGuid = Attr(Child(c, "Viewpoint"), "Guid"),
-                VerbalStatus = caps.Of(Text(Child(c, "VerbalStatus")), 200),
+                VerbalStatus = caps.Of(Text(Child(c, "VerbalStatus")), ImportTextLimits.Label),
             });
             if (!unstoredComment) foreach (var name in BcfUnstored.CommentElements)
             {
@@ -120,7 +120,7 @@ internal static class MarkupReader
 
         // VerbalStatus rides only on the comment: take it only when the topic has no status,
         // and then from the last comment with one, ordered by its own Date.
-        string status = caps.Of(Attr(topic, "TopicStatus"), 200);
+        string status = caps.Of(Attr(topic, "TopicStatus"), ImportTextLimits.Label);
         if (status == null)
         {
             // Comments with an unparsable Date sort first, so any dated status outranks them.
@@ -225,11 +225,11 @@ internal static class MarkupReader
         {
             Folder = folder,
             RawGuid = GuidAttr(topic),
-            Title = caps.Of(Text(Child(topic, "Title")), 500),
-            Description = caps.Of(Text(Child(topic, "Description")), 100000),
-            TopicType = caps.Of(Attr(topic, "TopicType"), 200),
+            Title = caps.Of(Text(Child(topic, "Title")), ImportTextLimits.Title),
+            Description = caps.Of(Text(Child(topic, "Description")), ImportTextLimits.LongText),
+            TopicType = caps.Of(Attr(topic, "TopicType"), ImportTextLimits.Label),
             TopicStatus = status,
-            Priority = caps.Of(Text(Child(topic, "Priority")), 200),
+            Priority = caps.Of(Text(Child(topic, "Priority")), ImportTextLimits.Label),
             CreationDate = caps.Of(Text(Child(topic, "CreationDate")), 200),
             CreationAuthor = caps.Of(Text(Child(topic, "CreationAuthor")), 200),
             ModifiedDate = caps.Of(Text(Child(topic, "ModifiedDate")), 200),

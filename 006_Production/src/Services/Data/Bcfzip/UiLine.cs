@@ -88,7 +88,7 @@ public sealed class UiLine
         // file.
         if (argument is System.IFormattable fmt) return fmt.ToString(null, CultureInfo.InvariantCulture);
         // Any other value, such as file text, is limited to 300 shown characters.
-        return ImportTextLimits.Shown(argument.ToString(), 300);
+        return ImportTextLimits.Shown(argument.ToString(), ImportTextLimits.LineArgument);
     }
 
     public override string ToString()

@@ -9,7 +9,7 @@ namespace Production.Services.Data.CheckInSchema;
 /// <summary>
 /// A last-known-good schema per check-in target, kept on disk so a transient fetch
 /// failure — or a restart — still fills the form. It is a cache, never the schema of
-/// record: every Studio holds its own copy (SPEC §4.10, §4.13), so without this cache a
+/// record: every Studio holds its own copy, so without this cache a
 /// throttled fetch would leave the drawer open with nothing in it.
 ///
 /// <para><b>Location.</b> %APPDATA%\Lordador\Production\checkin-schema\ — the
@@ -27,11 +27,10 @@ namespace Production.Services.Data.CheckInSchema;
 /// projects must serve both from cache with no fetch — one small file per target id.</para>
 ///
 /// <para><b>Discard rather than guess.</b> A cache that cannot be parsed — truncated,
-/// hand-edited, schema-invalid — is DISCARDED and reported as a miss (SPEC §4.13's
-/// discard discipline), never repaired: a miss costs one fetch, a wrong schema shows the
+/// hand-edited, schema-invalid — is DISCARDED and reported as a miss, never repaired: a miss costs one fetch, a wrong schema shows the
 /// wrong fields.</para>
 ///
-/// <para>Teaches: a cache is not config. Domain: SPEC §4.13.</para>
+/// <para>Teaches: a cache is not config.</para>
 /// </summary>
 public sealed class CheckInSchemaCache
 {

@@ -3,12 +3,12 @@ namespace Production.Services.Data.CheckInSchema;
 /// <summary>
 /// The day-one schema every check-in runs: THE EXISTING LOG FIELDS and nothing more,
 /// kept <b>structurally identical</b> to the hard-coded <c>CheckInDrawer</c> form it
-/// replaces (SPEC §4.3, §6.1 step 15) — with <c>progress</c> folded in per the owner's
-/// direction, as an optional (empty) slider, and <c>shots</c> (the evidence #images
-/// strip, images not files) added since the v1.3.3 evidence wave. Zero extra fields.
+/// replaces — with <c>progress</c> folded in per the owner's
+/// direction, as an optional (empty) slider, and <c>shots</c> (the evidence
+/// strip, images not files) added since v1.3.3. Zero extra fields.
 ///
 /// <para><b>Deliberately NOT the hardware standard</b> (container / seal / gps / temp /
-/// serial): that schema "is curated, not shipped by default" (SPEC §4.2). Two unrelated
+/// serial): that schema "is curated, not shipped by default". Two unrelated
 /// constants — <c>Defaults/StandardCheckInSchema_v1.json</c> in
 /// <c>Lordador.Auth.Supabase</c>, which seeds the welding context's forms, is NOT this
 /// one (the regression guard in <c>DefaultCheckInSchemaTests</c> pins that distinction).
@@ -31,7 +31,7 @@ public static class DefaultCheckInSchema
     /// <c>Guid.NewGuid()</c> per launch).</summary>
     public static readonly Guid SchemaId = new("00000000-0000-0000-0000-000000000001");
 
-    /// <summary>The kind field's key — story 62's nomination criterion reads it.</summary>
+    /// <summary>The kind field's key — the nomination criterion reads it.</summary>
     public const string KeyWorkKind = "work_kind";
 
     /// <summary>The work date field's key.</summary>
@@ -47,7 +47,7 @@ public static class DefaultCheckInSchema
     /// <summary>The free-text note's key.</summary>
     public const string KeyNote = "f_note";
 
-    /// <summary>The evidence-shots strip's key (#images: images, not files).</summary>
+    /// <summary>The evidence-shots strip's key (images, not files).</summary>
     public const string KeyShots = "f_shots";
 
     /// <summary>

@@ -1,9 +1,9 @@
 namespace Production.Services.Data.CheckInSchema;
 
-/// <summary>One field of a resolved check-in schema (SPEC §4.13 / intelligent-data-terminal
-/// "Field definitions (a versioned JSON schema)"). Immutable: a customization is a
+/// <summary>One field of a resolved check-in schema (a versioned JSON
+/// schema). Immutable: a customization is a
 /// NEW version, never a mutation of this one — a retired Studio's values must survive
-/// verbatim (§4.13, forms-e-paper "Values outlive their context").
+/// verbatim.
 ///
 /// <para><b>Identity is the KEY, independent of position</b>: re-ordering changes only
 /// <see cref="Order"/>, so a stored answer is never orphaned by a rearrangement.</para>
@@ -12,13 +12,12 @@ namespace Production.Services.Data.CheckInSchema;
 /// server's open <c>type</c> text; the raw text is always kept in <see cref="RawType"/>
 /// AND the data stays with the field when the type is unknown — the row still renders
 /// (as a visible unsupported row, <see cref="FieldType.Unknown"/>) and is never
-/// dropped (forms-e-paper "Unknown types render, never drop" / "data stays with the
-/// field"; owner override #5).</para>
+/// dropped.</para>
 ///
 /// <para><b>System fields</b> (<see cref="IsSystem"/>, true on the day-one kind, date,
 /// hours and progress fields; false for an owner-created field): the field cannot be
-/// removed, and the xlsx answer-key sentence is hard-wired regardless of label wording
-/// (forms-e-paper, owner rule 7). <see cref="Label"/> is an owner-chosen override;
+/// removed, and the xlsx answer-key sentence is hard-wired regardless of label wording.
+/// <see cref="Label"/> is an owner-chosen override;
 /// <see cref="LabelKey"/> is the WorkTemplatesManager resource key the built-in is
 /// seeded with (the next wave's override store may rename it).</para>
 /// </summary>
@@ -26,7 +25,7 @@ public sealed class FieldDefinition
 {
     /// <summary>The identity key — stable across orders and versions; an answer whose
     /// key is absent from a schema is an entry displaying a different/retired
-    /// form (intelligent-data-terminal: never deleted).</summary>
+    /// form (never deleted).</summary>
     public string Key { get; }
 
     /// <summary>The CLOSED canonical type.</summary>
@@ -48,11 +47,11 @@ public sealed class FieldDefinition
     public string? LabelKey { get; }
 
     /// <summary>Whether an answer is required to pass. <c>f_note</c>'s default is false
-    /// — an optional note must not block the work's save (SPEC §4.3).</summary>
+    /// — an optional note must not block the work's save.</summary>
     public bool IsRequired { get; }
 
     /// <summary>The resolved column width — the seed's declared width downgrades for a
-    /// type that cannot render it (forms-e-paper validation table); the declared
+    /// type that cannot render it; the declared
     /// value is still stored for a future wider surface.</summary>
     public FieldWidth Width { get; }
 

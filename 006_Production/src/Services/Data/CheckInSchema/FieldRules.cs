@@ -2,12 +2,11 @@ namespace Production.Services.Data.CheckInSchema;
 
 /// <summary>
 /// Per-field validation — PURE functions, no form state and no framework: the form
-/// surface (the repository layer's checkIn v2 form, SPEC §4.4/§4.13) runs them on
-/// Check-in and the Studio validator runs the SAME functions over a resolved schema
-/// (forms-e-paper: "the rules practices/forms specifies, implemented pure and tested
-/// without form state"). Each returns the stable <see cref="MissingReasonKind"/> of
+/// surface (the repository layer's checkIn v2 form) runs them on
+/// Check-in and the Studio validator runs the SAME functions over a resolved schema.
+/// Each returns the stable <see cref="MissingReasonKind"/> of
 /// its failure, or null when the value passes — the bucket is the invariant
-/// forms-e-paper pins across every validator; the sentence is resolved elsewhere.
+/// across every validator; the sentence is resolved elsewhere.
 ///
 /// <para>There is no silent coercion anywhere here. <c>null</c> in means "the field
 /// holds no answer".</para>
@@ -15,7 +14,7 @@ namespace Production.Services.Data.CheckInSchema;
 public static class FieldRules
 {
     /// <summary>text: a required field passes iff it holds non-whitespace text.
-    /// Whitespace-only fails as Required (forms-e-paper validation table).</summary>
+    /// Whitespace-only fails as Required.</summary>
     public static MissingReasonKind? TextMissingReason(bool isRequired, string? value)
     {
         // An optional field always passes, even when it holds text.
@@ -86,8 +85,7 @@ public static class FieldRules
     /// the closed <paramref name="settings"/> option codes — else
     /// <see cref="MissingReasonKind.EnumOption"/> (the same enum-not-in-set bucket
     /// the parser uses for a bad enum cell). An empty option set accepts ANY code:
-    /// the kind option-set is tenant config that is empty today (intelligent-data-
-    /// terminal "kind options stay tenant config").</summary>
+    /// the kind option-set is tenant config that is empty today.</summary>
     public static MissingReasonKind? EnumMissingReason(
         bool isRequired, string? code, EnumFieldSettings? settings)
     {
@@ -139,11 +137,11 @@ public static class FieldRules
         return MissingReasonKind.TooFewImages;
     }
 
-    /// <summary>unknown: an UNKNOWN type has no rule of its own (forms-e-paper "Unknown
-    /// types render, never drop"; owner override #5). A REQUIRED unknown field fails as
+    /// <summary>unknown: an UNKNOWN type has no rule of its own (unknown
+    /// types render, never drop). A REQUIRED unknown field fails as
     /// <see cref="MissingReasonKind.UnknownType"/> (the sentence still names the field);
     /// an optional one always passes. Its carried answer stays authoritative for export
-    /// regardless of any verdict (SPEC §4.10).</summary>
+    /// regardless of any verdict.</summary>
     public static MissingReasonKind? UnknownMissingReason(bool isRequired)
     {
         if (!isRequired)

@@ -4,12 +4,12 @@ namespace Production.Services.Data.Mock;
 
 /// <summary>
 /// <see cref="INotificationSource"/> over <see cref="MockData.Notifications"/>, seeded
-/// unread (PRODUCTION-DATABASE-SPEC §7.1.14).
+/// unread.
 /// <see cref="MarkReadAsync"/> freezes the marked rows into read copies; the next
 /// <c>GetAsync</c> returns them as read. Raises <see cref="Changed"/> after marking read, the
-/// mark-read equivalent of Realtime's <c>trg_notification_signal</c> (SPEC §7.1.14).
+/// mark-read equivalent of Realtime's <c>trg_notification_signal</c>.
 ///
-/// Teaches: the notification projection over a mock source. Domain: SPEC §7.1.13–14, §9.
+/// Teaches: the notification projection over a mock source.
 /// </summary>
 public sealed class MockNotificationSource : INotificationSource
 {

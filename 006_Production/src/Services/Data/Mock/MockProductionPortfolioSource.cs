@@ -5,12 +5,11 @@ namespace Production.Services.Data.Mock;
 
 /// <summary>
 /// <see cref="IProductionPortfolioSource"/> over <see cref="MockData"/> — the Studio's
-/// writing-free portfolio + identity reads (SPEC §7.1). Reads return copies; a source
+/// writing-free portfolio + identity reads. Reads return copies; a source
 /// never hands out the live mock seed for a caller to mutate. One source backs every
 /// seat — the same shared data the portfolio grid and the com seed both read.
 ///
-/// Teaches: shared mock seed — the portfolio source's loaders. Domain: PRODUCTION-
-/// DATABASE-SPEC §7.1.
+/// Teaches: shared mock seed — the portfolio source's loaders.
 /// </summary>
 public sealed class MockProductionPortfolioSource : IProductionPortfolioSource
 {
@@ -94,7 +93,7 @@ public sealed class MockProductionPortfolioSource : IProductionPortfolioSource
     {
         await MockLatency.WaitAsync(_latency, ct);
 
-        // The org's full roster — the create wizard's assignee pool, SPEC §3.2.
+        // The org's full roster — the create wizard's assignee pool.
         return new SqmOrgRoster
         {
             Members = _data.Members.Where(m => m.OrgId == orgId).ToList(),

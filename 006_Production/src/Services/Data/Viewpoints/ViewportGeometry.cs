@@ -254,7 +254,7 @@ public static class ViewStateReplayRules
 
         bool sameProjection = captureWasPerspective == targetIsPerspective;
 
-        var replay = new CropReplay
+        return new CropReplay
         {
             State = crop,
 
@@ -264,7 +264,6 @@ public static class ViewStateReplayRules
             Active = targetIsPerspective ? null : crop.Active,
             Visible = crop.Visible,
         };
-        return replay;
     }
 
     /// <summary>

@@ -34,7 +34,7 @@ public sealed class EventItemViewModel
 {
     public string Text          { get; init; } = string.Empty;
     public string TimeLabel     { get; init; } = string.Empty;
-    /// <summary>W3: SOT — один цвет на тип события.</summary>
+    /// <summary>SOT — один цвет на тип события.</summary>
     public string DotBrushKey   { get; init; } = "Sot.WarnBrush";
 }
 
@@ -134,7 +134,7 @@ public sealed partial class TopicCardViewModel(
     [ObservableProperty]
     private bool _isSelected;
 
-    /// <summary>W2: одно изображение на карточку. Null — плейсхолдер.</summary>
+    /// <summary>Одно изображение на карточку. Null — плейсхолдер.</summary>
     [ObservableProperty]
     private BitmapSource? _thumbnail;
     public bool HasThumbnail => Thumbnail is not null;
@@ -145,13 +145,13 @@ public sealed partial class TopicCardViewModel(
     /// </summary>
     partial void OnThumbnailChanged(BitmapSource? value) => OnPropertyChanged(nameof(HasThumbnail));
 
-    /// <summary>Ключ кэша W2 для этой карточки.</summary>
+    /// <summary>Ключ кэша для этой карточки.</summary>
     public string ThumbnailKey { get; } = thumbnailKey;
 
     /// <summary>Ключ источника превью; если не задан — совпадает с ThumbnailKey.</summary>
     public string ThumbnailSourceKey { get; } = string.IsNullOrEmpty(thumbnailSourceKey) ? thumbnailKey : thumbnailSourceKey;
 
-    /// <summary>W2: аватар assignee; null — аватара нет.</summary>
+    /// <summary>Аватар assignee; null — аватара нет.</summary>
     [ObservableProperty]
     private ImageSource? _assigneeImage;
     public bool HasAssigneeImage => AssigneeImage is not null;

@@ -51,7 +51,7 @@ public sealed partial class ConversationViewModel : ObservableObject
     private bool _rebuildingLocalizedContent;
 
     /// <summary>
-    /// Le fil affiché, reconstruit seulement quand ses données changent (NDA-421).
+    /// Le fil affiché, reconstruit seulement quand ses données changent.
     /// </summary>
     public ObservableCollection<object> Items { get; } = [];
 
@@ -89,7 +89,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(Draft) &&
         _topic != null;
 
-    /// <summary>Raison d'un envoi désactivé : pas de sujet, brouillon vide ou écriture en cours. NDA-426.</summary>
+    /// <summary>Raison d'un envoi désactivé : pas de sujet, brouillon vide ou écriture en cours.</summary>
     public string? SendTooltip => _topic == null
         ? Localizer.Instance["Bcf_NoTopicTip"]
         : string.IsNullOrWhiteSpace(Draft)
@@ -101,19 +101,19 @@ public sealed partial class ConversationViewModel : ObservableObject
     /// <summary>Id de la pièce jointe qui part avec l'envoi en cours.</summary>
     private Guid? SendingViewpointId => _sending?.Id;
 
-    /// <summary>Id de la pièce jointe en cours d'enregistrement pour le fil affiché — NDA-459.</summary>
+    /// <summary>Id de la pièce jointe en cours d'enregistrement pour le fil affiché.</summary>
     private Guid? _pendingViewpointId => _pending?.Id;
 
-    /// <summary>Id actuel de la pièce jointe en cours d'enregistrement pour ce fil. NDA-459.</summary>
+    /// <summary>Id actuel de la pièce jointe en cours d'enregistrement pour ce fil.</summary>
     public Guid? PendingViewpointId => _pendingViewpointId;
 
-    /// <summary>Clé de l'instantané lié à la pièce jointe en cours d'enregistrement pour ce fil. NDA-459.</summary>
+    /// <summary>Clé de l'instantané lié à la pièce jointe en cours d'enregistrement pour ce fil.</summary>
     public string? PendingSnapshotKey => _pending?.SnapshotKey;
 
-    /// <summary>Vrai s'il y a une pièce jointe vue en cours d'enregistrement pour ce fil, avant l'envoi du message. NDA-426.</summary>
+    /// <summary>Vrai s'il y a une pièce jointe vue en cours d'enregistrement pour ce fil, avant l'envoi du message.</summary>
     public bool HasPendingViewpoint => _pending != null;
 
-    /// <summary>La pièce jointe en attente peut être retirée tant qu'aucun envoi n'est en cours. NDA-426.</summary>
+    /// <summary>La pièce jointe en attente peut être retirée tant qu'aucun envoi n'est en cours.</summary>
     public bool CanRemovePendingCapture => _pending != null && !IsSending;
 
     public string RemovePendingCaptureTooltip => IsSending
@@ -124,7 +124,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         ? null
         : Localizer.Instance[PendingAttachmentRules.PendingLabelKey(_pendingOrigin)];
 
-    /// <summary>PJ en attente, en <see cref="AttachmentItemViewModel"/> — vignette incluse. NDA-427.</summary>
+    /// <summary>PJ en attente, en <see cref="AttachmentItemViewModel"/> — vignette incluse.</summary>
     public AttachmentItemViewModel? PendingAttachment { get; private set; }
 
     /// <summary>
@@ -143,10 +143,10 @@ public sealed partial class ConversationViewModel : ObservableObject
         }
         : null;
 
-    /// <summary>Import possible sur un sujet chargé, hors écriture en cours. NDA-426.</summary>
+    /// <summary>Import possible sur un sujet chargé, hors écriture en cours.</summary>
     public bool CanAttachFile => _topic != null && !Busy;
 
-    /// <summary>Raison d'un bouton d'import désactivé. NDA-426.</summary>
+    /// <summary>Raison d'un bouton d'import désactivé.</summary>
     public string AttachFileTooltip => _topic == null
         ? Localizer.Instance["Bcf_NoTopicTip"]
         : !Busy
@@ -160,7 +160,7 @@ public sealed partial class ConversationViewModel : ObservableObject
     public bool CanUseRevitActions => _revit.HasActiveDocument && !Busy;
 
     /// <summary>
-    /// Écriture en cours sur ce module — envoi ou pièce jointe. NDA-426.
+    /// Écriture en cours sur ce module — envoi ou pièce jointe.
     /// </summary>
     private bool Busy => IsSending || (_viewpointPanel?.IsBusy ?? false);
 
@@ -173,7 +173,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 
     public event EventHandler? CommentAdded;
 
-    /// <summary>Demande la descente en fond de fil. NDA-459.</summary>
+    /// <summary>Demande la descente en fond de fil.</summary>
     public event EventHandler? ScrollToEndRequested;
 
     /// <summary>
@@ -192,7 +192,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         _files = files;
         if (_viewpointPanel != null)
         {
-            // L'état occupé du panneau verrouille aussi l'envoi (NDA-352, NDA-438).
+            // L'état occupé du panneau verrouille aussi l'envoi.
             _viewpointPanel.PropertyChanged += OnPanelPropertyChanged;
         }
         LocalizationService.CultureChanged += OnCultureChanged;
@@ -205,7 +205,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         _comments.Clear();
         _attachments.Clear();
         // Invalidates thumbnails still loading for the thread that is being cleared.
-        _fileGen++; // les vignettes en chargement ne valent plus pour ce fil — NDA-430
+        _fileGen++; // les vignettes en chargement ne valent plus pour ce fil
         Items.Clear();
         Draft = string.Empty;
         _scrollOnNextLoad = false;
@@ -213,7 +213,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         RaiseSendState();
     }
 
-    /// <summary>Changement de compte : rien du fil précédent ne doit survivre. NDA-431.</summary>
+    /// <summary>Changement de compte : rien du fil précédent ne doit survivre.</summary>
     public void ResetForAccountChange()
     {
         // A failure while purging is logged and not rethrown, so the account change itself goes
@@ -225,7 +225,7 @@ public sealed partial class ConversationViewModel : ObservableObject
             _viewpoints = [];
             _me = null;
             // Portraits still on their way for the previous account are dropped when they arrive.
-            _messageAvatarGen++; // les portraits en route ne valent plus — NDA-431
+            _messageAvatarGen++; // les portraits en route ne valent plus
             _fileThumbs.Clear();
             _openingFiles.Clear();
             _fileGen++;
@@ -254,7 +254,7 @@ public sealed partial class ConversationViewModel : ObservableObject
             ? new List<BcfComment>()
             : comments.OrderBy(c => c.CreatedAt).ToList();
 
-        // NDA-367 : pièces jointes du sujet, triées par date puis par id.
+        // Pièces jointes du sujet, triées par date puis par id.
         var topicFiles = attachments == null
             ? new List<BcfAttachment>()
             : attachments
@@ -271,7 +271,7 @@ public sealed partial class ConversationViewModel : ObservableObject
             (sameTopic && _scrollOnNextLoad);
         _scrollOnNextLoad = false;
 
-        // NDA-367 : Send() fait recharger le fil au retour du serveur ; si les données sont
+        // Send() fait recharger le fil au retour du serveur ; si les données sont
         // rigoureusement identiques, le fil n'est pas reconstruit.
         bool unchanged = sameTopic &&
             _topic!.CreatedBy == topic!.CreatedBy && _topic.CreatedAt == topic.CreatedAt &&
@@ -287,7 +287,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         if (!sameTopic && !IsSending)
         {
             Draft = string.Empty;
-            DiscardPendingCapture(); // la PJ appartient au fil dans lequel on l'a saisie — NDA-429
+            DiscardPendingCapture(); // la PJ appartient au fil dans lequel on l'a saisie
         }
 
         _topic = topic;
@@ -301,7 +301,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         _attachments.Clear();
         _attachments.AddRange(topicFiles);
 
-        // NDA-366 : le portail sert ces pièces jointes dans `topic`. Le module ne les affiche
+        // Le portail sert ces pièces jointes dans `topic`. Le module ne les affiche
         // pas — compte visible pour qu'un écart ne reste pas muet après livraison.
         int topicLevelFiles = BcfAttachmentRules.TopicLevelCount(topicFiles);
         // Logged only when the data changed, so identical reloads do not repeat the message.
@@ -339,7 +339,7 @@ public sealed partial class ConversationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Envoie le brouillon, avec la pièce jointe en attente s'il y en a une (NDA-334, NDA-330).
+    /// Envoie le brouillon, avec la pièce jointe en attente s'il y en a une.
     /// </summary>
     [RelayCommand(CanExecute = nameof(CanSend))]
     private async Task Send()
@@ -457,7 +457,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 
     /// <summary>
     /// Oublie la pièce jointe en attente et la supprime côté serveur, sauf si elle part avec
-    /// l'envoi en cours (NDA-402). Appelé par toute opération qui n'adopte pas aussitôt une
+    /// l'envoi en cours. Appelé par toute opération qui n'adopte pas aussitôt une
     /// pièce prête : changement de sujet, nouvelle pièce jointe — sinon la vue partirait au mauvais fil.
     /// </summary>
     public void DiscardPendingCapture()
@@ -474,7 +474,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         // delete is not awaited.
         ClearPendingViewpoint();
 
-        // Suppression côté serveur, puis rafraîchissement des vignettes du panneau — NDA-434.
+        // Suppression côté serveur, puis rafraîchissement des vignettes du panneau.
         if (_viewpointPanel == null) return;
         _ = DiscardAsync(p!, orgId);
     }
@@ -531,7 +531,6 @@ public sealed partial class ConversationViewModel : ObservableObject
         RaisePendingState();
     }
 
-    /// <summary>NDA-427</summary>
     private void RaisePendingState()
     {
         PendingAttachment = BuildPendingAttachment();
@@ -555,7 +554,7 @@ public sealed partial class ConversationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reconstruit le fil à partir des données chargées. NDA-459.
+    /// Reconstruit le fil à partir des données chargées.
     /// </summary>
     private void Rebuild()
     {
@@ -570,9 +569,9 @@ public sealed partial class ConversationViewModel : ObservableObject
             DotBrushKey = "BcfOpenBrush",
         });
 
-        // NDA-367 : les pièces jointes d'un commentaire sont rendues juste après lui, toutes et
-        // dans l'ordre. NDA-427 : chaque image jointe porte sa propre vignette.
-        // NDA-470 : les portraits encore en route pour un fil précédent ne s'appliquent plus.
+        // Les pièces jointes d'un commentaire sont rendues juste après lui, toutes et
+        // dans l'ordre. Chaque image jointe porte sa propre vignette.
+        // Les portraits encore en route pour un fil précédent ne s'appliquent plus.
         int gen = ++_fileGen;
         int avatarGen = ++_messageAvatarGen;
         var attachmentsByComment = BcfAttachmentRules.ByComment(_attachments);
@@ -656,7 +655,7 @@ public sealed partial class ConversationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Vignette d'une image jointe : téléchargement et décodage hors UI (NDA-330), adoptée
+    /// Vignette d'une image jointe : téléchargement et décodage hors UI, adoptée
     /// seulement si le fil n'a pas été reconstruit entre-temps.
     /// </summary>
     private void LoadFileThumbnail(FileAttachmentItemViewModel item, int gen)
@@ -664,7 +663,7 @@ public sealed partial class ConversationViewModel : ObservableObject
         if (_files == null || item?.Attachment == null) return;
         if (_fileThumbs.TryGet(item.Attachment!.Id, out var cached))
         {
-            // Différée, jamais d'adoption synchrone pendant un chargement — NDA-430.
+            // Différée, jamais d'adoption synchrone pendant un chargement.
             _ui.BeginInvoke(() => { if (gen == _fileGen) item.Thumbnail = cached; });
             return;
         }
@@ -683,7 +682,7 @@ public sealed partial class ConversationViewModel : ObservableObject
                 .ConfigureAwait(false);
             if (!fetch.Succeeded) return;
 
-            // Une image sans codec ne se décode pas : DecodeFile rend alors null — NDA-353.
+            // Une image sans codec ne se décode pas : DecodeFile rend alors null.
             var image = await Task.Run(() => DecodeFile(fetch.Path!, ThumbDecodeWidth)).ConfigureAwait(false);
             if (image == null) return;
 
@@ -722,7 +721,7 @@ public sealed partial class ConversationViewModel : ObservableObject
             ex is NotSupportedException or ArgumentException or IOException
                or UnauthorizedAccessException or InvalidOperationException)
         {
-            // Une image illisible n'est pas une erreur de l'application : niveau Debug — NDA-353.
+            // Une image illisible n'est pas une erreur de l'application : niveau Debug.
             Log.Debug(ex, "Conversation: image de pièce jointe illisible ({Path})", path);
             return null;
         }
@@ -730,7 +729,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 
     /// <summary>
     /// Ouvrir la pièce jointe : une image s'affiche dans la fenêtre d'annotation en lecture seule,
-    /// un autre fichier passe à Windows (NDA-356).
+    /// un autre fichier passe à Windows.
     /// AllowConcurrentExecutions : un second clic sur la même pièce pendant son ouverture est
     /// simplement ignoré.
     /// </summary>
@@ -826,7 +825,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 
     /// <summary>
     /// Relit vignettes et droits d'annotation des vues jointes ; reconstruit le fil si l'un
-    /// d'eux a changé — NDA-327.
+    /// d'eux a changé.
     /// </summary>
     public void RefreshAttachments()
     {
@@ -886,7 +885,7 @@ public sealed partial class ConversationViewModel : ObservableObject
 
     private void OnPanelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Seul l'état occupé du panneau (ou un changement global) touche l'envoi — NDA-352.
+        // Seul l'état occupé du panneau (ou un changement global) touche l'envoi.
         if (e == null || string.IsNullOrEmpty(e.PropertyName) ||
             string.Equals(e.PropertyName, nameof(ViewpointPanelViewModel.IsBusy), StringComparison.Ordinal))
         {

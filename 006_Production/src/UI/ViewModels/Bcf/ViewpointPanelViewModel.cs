@@ -39,7 +39,7 @@ public sealed partial class ViewpointPanelViewModel : ObservableObject
     private const int ThumbDecodeWidth = 96;
     private const int PlateDecodeWidth = 1024;
 
-    private const long MaxAttachmentBytes = 20L * 1024 * 1024;
+    private const long MaxAttachmentBytes = BcfAttachmentLimits.MaxAttachmentBytes;
 
     private readonly IBcfTopicSource _topics;
     private readonly IRevitViewpointService _revit;

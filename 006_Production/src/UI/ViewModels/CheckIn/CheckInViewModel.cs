@@ -1,4 +1,4 @@
-// Check-in form state machine (PRD §3.3, §5.1).
+// Check-in form state machine.
 //
 // A page-local gen counter guards the async completions: if Load() is re-entered
 // while awaits are in flight, the older context's results must not overwrite the
@@ -41,8 +41,7 @@ using Serilog;
 namespace Production.UI.ViewModels.CheckIn;
 
 /// <summary>
-/// The "cover the day" surface. It lets a member complete the day's work in one screen
-/// (PRD §3.3, §5.1).
+/// The "cover the day" surface. It lets a member complete the day's work in one screen.
 ///
 /// <para>
 /// Touched fields are never dropped without asking through <see cref="ConfirmDiscard"/>,
@@ -96,7 +95,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// <summary>
     /// A fresh id per opening. Every shot of an unsubmitted form lives under
     /// <c>check-ins/{orgId}/{draftId}/</c> in blob storage, and the close seam sweeps
-    /// that folder. PRD §10.2.
+    /// that folder.
     /// </summary>
     private readonly Guid _draftId = Guid.NewGuid();
 
@@ -194,7 +193,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     private string _todaySummary = string.Empty;
 
     /// <summary>Drives the "Revit view" grabber's disabled/tooltip state. Refreshed when an
-    /// image cell's menu opens (PRD §10).</summary>
+    /// image cell's menu opens.</summary>
     [ObservableProperty]
     private bool _hasActiveDocument;
 
@@ -223,7 +222,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// </summary>
     public Func<Window> DialogOwner { get; set; } = () => null;
 
-    /// <summary>The month calendar opened from a date field's inline button (PRD §5.1).</summary>
+    /// <summary>The month calendar opened from a date field's inline button.</summary>
     public MonthPickerViewModel Calendar { get; }
 
     /// <summary>True while the form holds unsent work.</summary>
@@ -231,7 +230,7 @@ public sealed partial class CheckInViewModel : ObservableObject
 
     /// <summary>
     /// Asks the member before anything of theirs is lost. Defaults to a confirmation dialog;
-    /// when set to null, the loss goes ahead without asking (PRD §7.5, §10.5).
+    /// when set to null, the loss goes ahead without asking.
     /// </summary>
     public Func<string, bool> ConfirmDiscard { get; set; }
 
@@ -244,7 +243,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// <summary>True once a check-in has landed; the form is locked until the page closes.</summary>
     public bool Submitted { get; private set; }
 
-    /// <summary>Missing/error text for the footer, or null when send is allowed (PRD §5.1).</summary>
+    /// <summary>Missing/error text for the footer, or null when send is allowed.</summary>
     [ObservableProperty]
     private string _missingText;
 
@@ -277,7 +276,7 @@ public sealed partial class CheckInViewModel : ObservableObject
 
     /// <param name="checkIns">Check-in reads/writes.</param>
     /// <param name="portfolio">Org / projects / espaces / roster.</param>
-    /// <param name="clock">Local date — Revit date rule (PRD §6.8).</param>
+    /// <param name="clock">Local date — Revit date rule.</param>
     /// <param name="prefs">UI preferences; never synced.</param>
     /// <param name="revit">Active-doc grab. Null off-Revit.</param>
     /// <param name="blobs">Shot blob store (the check-in feature's own bucket).</param>
@@ -480,7 +479,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Loads the schema of the selected project and rebuilds the *document* zone (PRD §5.1).
+    /// Loads the schema of the selected project and rebuilds the *document* zone.
     /// A switch is rejected while work is kept and will be lost.
     /// </summary>
     private async Task LoadSchemaAsync(Guid projectId, PickerOptionViewModel previous, int schemaGen, int contextGen)
@@ -668,7 +667,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Wires the image cells, seeds the date and progress controls (PRD §6.8) and the
+    /// Wires the image cells, seeds the date and progress controls and the
     /// remembered work kind.
     /// </summary>
     private void WireFields()
@@ -716,7 +715,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Resolves every control's caption and hint (PRD §4.5.18) into its bindable
+    /// Resolves every control's caption and hint into its bindable
     /// properties. Runs again whenever the UI language changes.
     /// </summary>
     private void RefreshFieldChrome()
@@ -847,7 +846,7 @@ public sealed partial class CheckInViewModel : ObservableObject
         }
     }
 
-    /// <summary>Whether the cell can take one more shot right now (PRD §3.3, §5.1).</summary>
+    /// <summary>Whether the cell can take one more shot right now.</summary>
     public bool CanAddShot(ImageFieldVm field)
     {
         // A null field cannot take a shot. Sending and busy block every cell, not just the one in
@@ -858,7 +857,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// <summary>
     /// Whether the "Capture Revit view" target can produce a viewpoint image. It renders the
     /// active document only, so it is disabled without <see cref="HasActiveDocument"/>
-    /// and shares the budget with file adds (PRD §10 Acceptance).
+    /// and shares the budget with file adds.
     /// </summary>
     public bool CanCapture(ImageFieldVm field)
     {
@@ -884,7 +883,7 @@ public sealed partial class CheckInViewModel : ObservableObject
 
     /// <summary>
     /// Refreshes <see cref="HasActiveDocument"/> from the Revit surface. Cheap and
-    /// idempotent (PRD §10).
+    /// idempotent.
     /// </summary>
     public void RefreshDocumentState()
     {
@@ -901,8 +900,8 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Captures the active view and stages the snapshot for the given image cell
-    /// (PRD §3.3, §5.1). Bails up front when the cell is full or busy — never starts Revit
+    /// Captures the active view and stages the snapshot for the given image cell.
+    /// Bails up front when the cell is full or busy — never starts Revit
     /// work that would then be discarded. Failures surface one human sentence on the banner.
     /// </summary>
     public async Task CaptureViewAsync(ImageFieldVm field)
@@ -966,7 +965,7 @@ public sealed partial class CheckInViewModel : ObservableObject
 
     /// <summary>
     /// Opens the image picker and stages the chosen file(s) for the cell. Multi-select is
-    /// capped by free budget, not by the picker (PRD §5.1); files past the image budget are
+    /// capped by free budget, not by the picker; files past the image budget are
     /// refused with the limit hint.
     /// </summary>
     public async Task AttachImageAsync(ImageFieldVm field)
@@ -1006,7 +1005,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The single upload mechanism for image cells (PRD §3.3, §5.1). Every file is
+    /// The single upload mechanism for image cells. Every file is
     /// checked, read and put through <see cref="AddShotAsync"/>;
     /// a refused file (not an image, too large) does not stop the batch.
     /// </summary>
@@ -1368,7 +1367,7 @@ public sealed partial class CheckInViewModel : ObservableObject
 
     /// <summary>
     /// The sentence for a put the store refused. <paramref name="failureCode"/> is the
-    /// store's stable code (PRD §4.3).
+    /// store's stable code.
     /// </summary>
     private string StoreSentence(string failureCode, string label, long byteCount) => failureCode switch
     {
@@ -1383,7 +1382,7 @@ public sealed partial class CheckInViewModel : ObservableObject
         BcfAttachmentLimits.ToMebibytes(byteCount).ToString("0.##", CultureInfo.CurrentCulture);
 
     /// <summary>The per-image ceiling as mebibytes, for the limit-hint sentences.</summary>
-    private static string MaxMib() => Mib(20L * 1024 * 1024);
+    private static string MaxMib() => Mib(BcfAttachmentLimits.MaxAttachmentBytes);
 
     /// <summary>
     /// The member-facing name of a file: what the banner may print. Falls back to the
@@ -1552,7 +1551,7 @@ public sealed partial class CheckInViewModel : ObservableObject
         }
 
         // A schema change rejects the day on this send (bad_schema); the form is
-        // re-read then. PRD §5.1.
+        // re-read then.
         var sent = false;
         var schemaChanged = false;
 
@@ -1637,7 +1636,7 @@ public sealed partial class CheckInViewModel : ObservableObject
             IsSending = false;
         }
 
-        // After the finally: the read returns the *current* schema. PRD §5.1.
+        // After the finally: the read returns the *current* schema.
         if (schemaChanged && !_closed && ReferenceEquals(SelectedProject?.Model, project))
             _ = LoadSchemaAsync(project.Id, SelectedProject, ++_schemaGen, _contextGen);
 
@@ -1668,7 +1667,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The sentence for an <i>image</i> refusal: the stable store code (PRD §4.3) attributed
+    /// The sentence for an <i>image</i> refusal: the stable store code attributed
     /// to the shot whose key it carries, so the member is told which image is not
     /// storable rather than handed a backend code. Null when the refusal is not image-shaped.
     /// </summary>
@@ -1779,7 +1778,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     /// <summary>
     /// Reads the org's projects, its espaces and the signed-in member, then lands the
     /// form on the remembered espace and project — or on the first one the member is
-    /// allowed to charge to. The espace read degrades (PRD §7.1): when it fails every
+    /// allowed to charge to. The espace read degrades: when it fails every
     /// project is offered.
     /// </summary>
     private async Task LoadForOrgAsync(Guid orgId, int gen)
@@ -1856,7 +1855,7 @@ public sealed partial class CheckInViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The org's espaces, ordered for display, plus whether reading them failed (PRD §7.1).
+    /// The org's espaces, ordered for display, plus whether reading them failed.
     /// </summary>
     private async Task<(IReadOnlyList<SqmCompany> List, bool Failed)> ReadCompaniesAsync(Guid orgId)
     {
@@ -2205,12 +2204,11 @@ public sealed partial class CheckInViewModel : ObservableObject
             if (IsSending)
             {
                 // The session closed under a live send. Its completion does the sweep.
-                // PRD §10.2.
                 _sweepAfterSend = true;
             }
             else
             {
-                // Hard sweep (PRD §10.2): delete the draft folder. Cleanup page-lifetime,
+                // Hard sweep: delete the draft folder. Cleanup page-lifetime,
                 // not control-lifetime.
                 SweepAllDraftFolders();
             }

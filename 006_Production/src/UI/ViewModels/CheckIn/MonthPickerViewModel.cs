@@ -50,16 +50,16 @@ namespace Production.UI.ViewModels.CheckIn
         public event EventHandler<DateTime> DateChosen;
 
         /// <summary>
-        /// Whether "Today" lies inside this host's own bound (FN-5). When
+        /// Whether "Today" lies inside this host's own bound. When
         /// blocked it holds the explaining sentence the button shows as its
-        /// tooltip (BQ-1) — and in no other state.
+        /// tooltip — and in no other state.
         /// </summary>
         [ObservableProperty] private string _todayBlockedTooltip;
 
         public bool IsTodayAvailable => TodayBlockedTooltip == null;
 
         /// <summary>
-        /// Whether "Yesterday" lies inside this host's own bound (FN-5.1) — the
+        /// Whether "Yesterday" lies inside this host's own bound — the
         /// same shape as <see cref="TodayBlockedTooltip"/>.
         /// </summary>
         [ObservableProperty] private string _yesterdayBlockedTooltip;
@@ -140,7 +140,7 @@ namespace Production.UI.ViewModels.CheckIn
 
             MonthLabel = _displayedMonth.ToString(culture.DateTimeFormat.YearMonthPattern, culture);
 
-            // Month-day only, per BQ-1.
+            // Month-day only.
             SelectedLabel = SelectedDate.HasValue
                 ? SelectedDate.Value.ToString(culture.DateTimeFormat.MonthDayPattern, culture)
                 : string.Empty;

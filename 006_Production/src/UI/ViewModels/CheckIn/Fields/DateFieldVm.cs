@@ -42,7 +42,7 @@ namespace Production.UI.ViewModels.CheckIn.Fields
         /// <see cref="DisplayText"/> is the only binding that reads the
         /// culture, and nothing on <see cref="Value"/> changes with it — so
         /// without this the date kept the previous language until the user
-        /// happened to pick again (BQ-7).
+        /// happened to pick again.
         /// </summary>
         public void NotifyCultureChanged()
         {

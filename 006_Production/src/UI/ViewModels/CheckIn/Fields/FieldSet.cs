@@ -39,7 +39,7 @@ namespace Production.UI.ViewModels.CheckIn.Fields
             return null;
         }
 
-        /// <summary>How many required fields are still missing — the LH-7 count.</summary>
+        /// <summary>How many required fields are still missing.</summary>
         public static int MissingCount(IEnumerable<FieldViewModel> fields)
         {
             if (fields == null) return 0;

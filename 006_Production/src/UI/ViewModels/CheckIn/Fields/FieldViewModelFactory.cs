@@ -83,8 +83,7 @@ public static class FieldViewModelFactory
             // not reported as dropped. An empty stored value carries over fine.
             if (vm is EnumFieldVm enumVm)
             {
-                var currentValue = match.CurrentValue;
-                if (currentValue is string raw
+                if (match.CurrentValue is string raw
                     && !string.IsNullOrEmpty(raw)
                     && enumVm.Options.Count > 0
                     && !System.Linq.Enumerable.Any(enumVm.Options,
