@@ -24,7 +24,7 @@ public sealed class DisciplineToLabelConverter : IValueConverter
                 Discipline.All          => "ALL",
                 _                       => "?",
             }
-            : (object)"?";
+            : "?";
 
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => Binding.DoNothing;
 }

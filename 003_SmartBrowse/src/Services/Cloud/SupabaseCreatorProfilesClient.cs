@@ -12,7 +12,7 @@ using ILogger = Serilog.ILogger;
 
 namespace SmartBrowse.Services.Cloud
 {
-    /// <summary>C3.8: creator-profiles edge function client. Same injected-auth pattern as the other
+    /// <summary>Creator-profiles edge function client. Same injected-auth pattern as the other
     /// discovery clients; profile and follow graph read/write through one function, list/feed paginate
     /// like family lists. Calls go through CloudCall.</summary>
     public sealed class SupabaseCreatorProfilesClient : ICreatorProfilesClient

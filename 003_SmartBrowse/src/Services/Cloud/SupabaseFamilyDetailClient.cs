@@ -11,7 +11,7 @@ using ILogger = Serilog.ILogger;
 
 namespace SmartBrowse.Services.Cloud
 {
-    /// <summary>C3.3f: detail + comments reads via the family-detail edge function. Same injected-auth
+    /// <summary>Detail + comments reads via the family-detail edge function. Same injected-auth
     /// pattern as SupabaseFamilyCatalogClient; calls go through CloudCall like the other clients.</summary>
     public sealed class SupabaseFamilyDetailClient : IFamilyDetailClient
     {

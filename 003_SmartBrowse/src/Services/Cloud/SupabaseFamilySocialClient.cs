@@ -11,7 +11,7 @@ using ILogger = Serilog.ILogger;
 
 namespace SmartBrowse.Services.Cloud
 {
-    /// <summary>C3.3g: like / save / comment writes via the family-social edge function. The auth service
+    /// <summary>Like / save / comment writes via the family-social edge function. The auth service
     /// is injected so the composition root supplies the one shared instance; a held client must always
     /// use THAT instance — a fresh client would be signed out and every write would 401. Calls go
     /// through CloudCall like the other clients.</summary>

@@ -34,7 +34,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		// only.
 		families = families ?? System.Array.Empty<LoadedFamilyRecord>();
 		using XLWorkbook wb = new XLWorkbook();
-		wb.Style.Font.FontName = "Inter";
+		wb.Style.Font.FontName = FontName;
 		wb.Style.Font.FontSize = 11.0;
 		// The dashboard is built before any other sheet so that, when it exists, it becomes the
 		// first tab. With no chart renderer it adds nothing, and the inventory sheet comes first.
@@ -47,7 +47,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange range = ws.Range(1, 1, 1, 4);
 		range.Style.Font.Bold = true;
 		range.Style.Font.FontColor = XLColor.White;
-		range.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		range.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		range.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws.Row(1).Height = 22.0;
 		List<LoadedFamilyRecord> sorted = families
@@ -109,7 +109,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange h2 = ws2.Range(1, 1, 1, 4);
 		h2.Style.Font.Bold = true;
 		h2.Style.Font.FontColor = XLColor.White;
-		h2.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		h2.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		h2.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws2.Row(1).Height = 22.0;
 		List<(string Category, string Family, string Type, int InstanceCount)> typeRows = families
@@ -156,7 +156,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		dash.Cell(1, 1).Style.Font.Bold = true;
 		dash.Cell(1, 1).Style.Font.FontColor = XLColor.White;
 		dash.Cell(1, 1).Style.Font.FontSize = 14.0;
-		dash.Cell(1, 1).Style.Fill.BackgroundColor = XLColor.FromHtml("#1A1A2E");
+		dash.Cell(1, 1).Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderHex);
 		dash.Cell(1, 1).Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		dash.Row(1).Height = 34.0;
 		int total = families.Count;
@@ -216,7 +216,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		dash.Cell(1, 1).Style.Font.Bold = true;
 		dash.Cell(1, 1).Style.Font.FontColor = XLColor.White;
 		dash.Cell(1, 1).Style.Font.FontSize = 14.0;
-		dash.Cell(1, 1).Style.Fill.BackgroundColor = XLColor.FromHtml("#1A1A2E");
+		dash.Cell(1, 1).Style.Fill.BackgroundColor = XLColor.FromHtml(HeaderHex);
 		dash.Cell(1, 1).Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		dash.Row(1).Height = 34.0;
 		int total = assets.Count;
@@ -233,7 +233,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		dash.Cell(3, 2).Value = ((totalMb >= 1024.0) ? ((totalMb / 1024.0).ToString("0.0") + " " + L("Unit_GB")) : (totalMb.ToString("0") + " " + L("Unit_MB")));
 		dash.Cell(3, 2).Style.Font.Bold = true;
 		dash.Cell(3, 2).Style.Font.FontSize = 20.0;
-		dash.Cell(3, 2).Style.Font.FontColor = XLColor.FromHtml("#00C9A7");
+		dash.Cell(3, 2).Style.Font.FontColor = XLColor.FromHtml(TealHex);
 		dash.Cell(4, 2).Value = L("Dash_KPI_TotalSize");
 		dash.Cell(4, 2).Style.Font.FontColor = XLColor.Gray;
 		List<ChartSlice> sourceSlices = assets.Where((AssetRecord a) => !string.IsNullOrWhiteSpace(a.SourceName)).GroupBy((AssetRecord a) => a.SourceName, System.StringComparer.CurrentCultureIgnoreCase).OrderByDescending((IGrouping<string, AssetRecord> g) => g.Count()).Take(8)
@@ -274,7 +274,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		ws.Cell(row, col).Value = value;
 		ws.Cell(row, col).Style.Font.Bold = true;
 		ws.Cell(row, col).Style.Font.FontSize = 20.0;
-		ws.Cell(row, col).Style.Font.FontColor = XLColor.FromHtml("#00C9A7");
+		ws.Cell(row, col).Style.Font.FontColor = XLColor.FromHtml(TealHex);
 		ws.Cell(row + 1, col).Value = label;
 		ws.Cell(row + 1, col).Style.Font.FontColor = XLColor.Gray;
 	}
@@ -298,7 +298,7 @@ public sealed class InventoryExportService : IInventoryExportService
 	{
 		assets = assets ?? System.Array.Empty<AssetRecord>();
 		using XLWorkbook wb = new XLWorkbook();
-		wb.Style.Font.FontName = "Inter";
+		wb.Style.Font.FontName = FontName;
 		wb.Style.Font.FontSize = 11.0;
 		BuildAssetDashboard(wb, assets);
 		IXLWorksheet ws = wb.AddWorksheet(L("Inv_SheetFamilies"));
@@ -310,7 +310,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange range = ws.Range(1, 1, 1, 5);
 		range.Style.Font.Bold = true;
 		range.Style.Font.FontColor = XLColor.White;
-		range.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		range.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		range.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws.Row(1).Height = 22.0;
 		int r = 2;
@@ -343,7 +343,7 @@ public sealed class InventoryExportService : IInventoryExportService
 	{
 		families = families ?? System.Array.Empty<ProjectFamilyRecord>();
 		using XLWorkbook wb = new XLWorkbook();
-		wb.Style.Font.FontName = "Inter";
+		wb.Style.Font.FontName = FontName;
 		wb.Style.Font.FontSize = 11.0;
 		IXLWorksheet ws = wb.AddWorksheet(L("Inv_SheetName"));
 		ws.Cell(1, 1).Value = L("Inv_Project");
@@ -353,7 +353,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange range = ws.Range(1, 1, 1, 4);
 		range.Style.Font.Bold = true;
 		range.Style.Font.FontColor = XLColor.White;
-		range.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		range.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		range.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws.Row(1).Height = 22.0;
 		// ProjectName is computed the same way for sorting and for display, so the rows group by
@@ -388,7 +388,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange h2 = ws2.Range(1, 1, 1, 4);
 		h2.Style.Font.Bold = true;
 		h2.Style.Font.FontColor = XLColor.White;
-		h2.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		h2.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		h2.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws2.Row(1).Height = 22.0;
 		List<(string Project, string Category, string Family, string Type)> typeRows = families
@@ -422,7 +422,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		summary = summary ?? System.Array.Empty<ManufacturerDownloadStat>();
 		entries = entries ?? System.Array.Empty<ManufacturerDownloadRecord>();
 		using XLWorkbook wb = new XLWorkbook();
-		wb.Style.Font.FontName = "Inter";
+		wb.Style.Font.FontName = FontName;
 		wb.Style.Font.FontSize = 11.0;
 		IXLWorksheet ws = wb.AddWorksheet(L("MfgExport_SheetSummary"));
 		ws.Cell(1, 1).Value = L("MfgExport_Manufacturer");
@@ -432,7 +432,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange range = ws.Range(1, 1, 1, 4);
 		range.Style.Font.Bold = true;
 		range.Style.Font.FontColor = XLColor.White;
-		range.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		range.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		range.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws.Row(1).Height = 22.0;
 		int r = 2;
@@ -456,8 +456,7 @@ public sealed class InventoryExportService : IInventoryExportService
 			}
 			else
 			{
-				System.DateTime dateTime = item.LastDownloadedAt;
-				value = dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+				value = item.LastDownloadedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
 			}
 			cell.Value = value;
 			r++;
@@ -477,7 +476,7 @@ public sealed class InventoryExportService : IInventoryExportService
 		IXLRange h2 = ws2.Range(1, 1, 1, 3);
 		h2.Style.Font.Bold = true;
 		h2.Style.Font.FontColor = XLColor.White;
-		h2.Style.Fill.BackgroundColor = XLColor.FromHtml("#00C9A7");
+		h2.Style.Fill.BackgroundColor = XLColor.FromHtml(TealHex);
 		h2.Style.Alignment.Vertical = XLAlignmentVerticalValues.Center;
 		ws2.Row(1).Height = 22.0;
 		int r2 = 2;
@@ -497,8 +496,7 @@ public sealed class InventoryExportService : IInventoryExportService
 			}
 			else
 			{
-				System.DateTime dateTime = evt.DownloadedAt;
-				value2 = dateTime.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
+				value2 = evt.DownloadedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm");
 			}
 			cell2.Value = value2;
 			r2++;
