@@ -24,7 +24,7 @@ public class OpeningModel
     [JsonProperty("signature")]
     public string Signature { get; set; }
 
-    // ── Cloud binding (V22+) ────────────────────────────────────
+    // ── Cloud binding ────────────────────────────────────
     // Si CloudProjectId != null : le store persiste cloud-only (pas de fichier
     // local .opn). Le LicenseKey permet de retrouver le projet via Supabase.
     [JsonProperty("license_key")]
@@ -72,14 +72,14 @@ public class OpeningModel
     public CompromisedState Compromised { get; set; } = new();
 
     /// <summary>
-    /// V20.7.6 — Bilan dernière migration source (SOCLE / Adaptative).
+    /// Bilan dernière migration source (SOCLE / Adaptative).
     /// null = aucune migration de ce type effectuée.
     /// </summary>
     [JsonProperty("migration")]
     public MigrationRecord Migration { get; set; }
 
     /// <summary>
-    /// V20.7.6 — Baseline snapshot pour vérification lecture pure post-switch.
+    /// Baseline snapshot pour vérification lecture pure post-switch.
     /// </summary>
     [JsonProperty("integrity_baseline")]
     public IntegrityBaseline IntegrityBaseline { get; set; }
@@ -131,7 +131,7 @@ public class ProjectBlock
     public string RevitFilename { get; set; }
 
     /// <summary>
-    /// V13 — Document.GetHashCode() : identifiant runtime unique d'un document
+    /// Document.GetHashCode() : identifiant runtime unique d'un document
     /// Revit ouvert. Stabilise le tuple (GUID, filename, uniqueId) pour détecter
     /// un mismatch avec le document actuel même quand le fileName/GUID est vide
     /// ou identique (cas template/SAVE AS / projet non sauvegardé).
@@ -140,7 +140,7 @@ public class ProjectBlock
     public string RevitDocumentUniqueId { get; set; }
 
     /// <summary>
-    /// V16 — Document.Title au moment de l'export (label cosmétique RemPalette).
+    /// Document.Title au moment de l'export (label cosmétique RemPalette).
     /// </summary>
     [JsonProperty("revit_document_title")]
     public string RevitDocumentTitle { get; set; }

@@ -101,13 +101,13 @@ public static class MockDataFactory
             // example, n=1 gives 1.5, n=4 gives 2.4 and n=5 wraps back to 1.2.
             double elev = 1.2 + (n % 5) * 0.3;
             // A cylinder takes half its diameter from millimetres, so 200 mm gives 0.1 m. Any
-            // other shape takes half its height from centimetres, so 60 cm gives 0.3 m. Despite
-            // the name, the result is in metres. It is null when the needed dimension is missing.
-            double? rMm = shape == "cylinder" && diam.HasValue ? diam.Value / 1000.0 / 2 :
+            // other shape takes half its height from centimetres, so 60 cm gives 0.3 m. The
+            // result is in metres. It is null when the needed dimension is missing.
+            double? halfSizeM = shape == "cylinder" && diam.HasValue ? diam.Value / 1000.0 / 2 :
                           h.HasValue ? h.Value / 100.0 / 2 : null;
             // The bottom of the opening is the elevation minus the half-size, rounded to four
             // places. For n=1 with h=60 that is 1.5 − 0.3 = 1.2.
-            double? aiSol = rMm.HasValue ? Math.Round(elev - rMm.Value, 4) : null;
+            double? aiSol = halfSizeM.HasValue ? Math.Round(elev - halfSizeM.Value, 4) : null;
 
             // A structural rejection always wins. Otherwise, newly added openings stay pending,
             // and the rest alternate by sequence number: every third one is validated and the

@@ -94,7 +94,7 @@ namespace SynthesisCockpit.Services
             _writeHandler = null;
         }
 
-        // ── V1 actions ────────────────────────────────────────
+        // ── Actions ────────────────────────────────────────
 
         public static void SelectAndZoom(long elementId, ReservationEntry? entry = null)
         {

@@ -232,7 +232,7 @@ public class DashboardViewModel : ViewModelBase
 		{
 			return 0.0;
 		}
-		return (double)count / (double)KpiTotal;
+		return (double)count / KpiTotal;
 	}
 
 	/// <summary>
@@ -262,7 +262,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiNew / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiNew / KpiTotal * 100.0);
 		}
 	}
 
@@ -274,7 +274,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiActive / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiActive / KpiTotal * 100.0);
 		}
 	}
 
@@ -286,7 +286,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiModified / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiModified / KpiTotal * 100.0);
 		}
 	}
 
@@ -298,7 +298,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiValidated / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiValidated / KpiTotal * 100.0);
 		}
 	}
 
@@ -310,7 +310,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiRefused / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiRefused / KpiTotal * 100.0);
 		}
 	}
 
@@ -322,7 +322,7 @@ public class DashboardViewModel : ViewModelBase
 			{
 				return 0;
 			}
-			return (int)Math.Round((double)KpiDeleted / (double)KpiTotal * 100.0);
+			return (int)Math.Round((double)KpiDeleted / KpiTotal * 100.0);
 		}
 	}
 
@@ -355,60 +355,59 @@ public class DashboardViewModel : ViewModelBase
 			}
 			// Level match is exact and case-sensitive here, while the level list removes
 			// duplicates ignoring case.
-			List<ReservationEntry> list = (IsAllLevels ? _model.Reservations : _model.Reservations.Where((ReservationEntry r) => r.Level == _selectedLevel).ToList());
+			List<ReservationEntry> levelRows = (IsAllLevels ? _model.Reservations : _model.Reservations.Where((ReservationEntry r) => r.Level == _selectedLevel).ToList());
 			// Approval, trade, host and quality figures use live rows only; the status counts
 			// above include deleted ones.
-			List<ReservationEntry> live = list.Where((ReservationEntry r) => !IsDeleted(r)).ToList();
-			KpiTotal = list.Count;
-			KpiNew = list.Count((ReservationEntry r) => StatSourceFor(r) == "new");
-			KpiActive = list.Count((ReservationEntry r) => StatSourceFor(r) == "active");
-			KpiModified = list.Count((ReservationEntry r) => StatSourceFor(r) == "modified");
-			KpiValidated = list.Count((ReservationEntry r) => StatSourceFor(r) == "validated");
-			KpiRefused = list.Count((ReservationEntry r) => StatSourceFor(r) == "refused");
-			KpiDeleted = list.Count((ReservationEntry r) => StatSourceFor(r) == "deleted");
+			List<ReservationEntry> live = levelRows.Where((ReservationEntry r) => !IsDeleted(r)).ToList();
+			KpiTotal = levelRows.Count;
+			KpiNew = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "new");
+			KpiActive = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "active");
+			KpiModified = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "modified");
+			KpiValidated = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "validated");
+			KpiRefused = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "refused");
+			KpiDeleted = levelRows.Count((ReservationEntry r) => StatSourceFor(r) == "deleted");
 			_drillSets.Clear();
 			KpiLiveTotal = live.Count;
-			List<ReservationEntry> list2 = live.Where((ReservationEntry r) => ValidationSourceFor(r) == "pending").ToList();
-			List<ReservationEntry> list3 = live.Where((ReservationEntry r) => ValidationSourceFor(r) == ValidatedStrCode).ToList();
-			List<ReservationEntry> list4 = live.Where((ReservationEntry r) => ValidationSourceFor(r) == "rejected").ToList();
-			KpiPendingStr = list2.Count;
-			KpiValidatedStr = list3.Count;
-			KpiRejected = list4.Count;
+			List<ReservationEntry> pending = live.Where((ReservationEntry r) => ValidationSourceFor(r) == "pending").ToList();
+			List<ReservationEntry> validated = live.Where((ReservationEntry r) => ValidationSourceFor(r) == ValidatedStrCode).ToList();
+			List<ReservationEntry> rejected = live.Where((ReservationEntry r) => ValidationSourceFor(r) == "rejected").ToList();
+			KpiPendingStr = pending.Count;
+			KpiValidatedStr = validated.Count;
+			KpiRejected = rejected.Count;
 			// Rounded to a whole percent against live rows, not all rows.
-			PctValidStr = ((KpiLiveTotal > 0) ? Math.Round((double)KpiValidatedStr / (double)KpiLiveTotal * 100.0) : 0.0);
-			_drillSets["str:pending"] = UidsOf(list2);
-			_drillSets["str:validated"] = UidsOf(list3);
-			_drillSets["str:rejected"] = UidsOf(list4);
+			PctValidStr = ((KpiLiveTotal > 0) ? Math.Round((double)KpiValidatedStr / KpiLiveTotal * 100.0) : 0.0);
+			_drillSets["str:pending"] = UidsOf(pending);
+			_drillSets["str:validated"] = UidsOf(validated);
+			_drillSets["str:rejected"] = UidsOf(rejected);
 			// The waiting figure is computed only when it applies to the current role; otherwise
 			// its drill set is empty.
 			ShowWaitingForMe = WaitingForMe.AppliesToCurrentRole;
-			List<ReservationEntry> list5 = (ShowWaitingForMe ? live.Where(WaitingForMe.IsAwaitingMe).ToList() : new List<ReservationEntry>());
-			KpiWaitingForMe = list5.Count;
-			_drillSets["waiting"] = UidsOf(list5);
+			List<ReservationEntry> waiting = (ShowWaitingForMe ? live.Where(WaitingForMe.IsAwaitingMe).ToList() : new List<ReservationEntry>());
+			KpiWaitingForMe = waiting.Count;
+			_drillSets["waiting"] = UidsOf(waiting);
 			ByLot.Clear();
-			IEnumerable<LotEntry> lots = _model.Lots;
-			foreach (LotEntry item in lots ?? Enumerable.Empty<LotEntry>())
+			foreach (LotEntry lot in _model.Lots ?? Enumerable.Empty<LotEntry>())
 			{
 				// Colors with no value fall back to a default blue; an 8-digit value is taken as
 				// alpha first and the alpha is dropped.
-				string text = item.ColorHex?.TrimStart('#') ?? "4A9EFF";
-				if (text.Length == 8)
+				string colorHex = lot.ColorHex?.TrimStart('#') ?? "4A9EFF";
+				if (colorHex.Length == 8)
 				{
-					text = text.Substring(2);
+					colorHex = colorHex.Substring(2);
 				}
 				ByLot.Add(new BarChartItem
 				{
-					Label = (item.Code ?? item.Label),
-					Count = live.Count((ReservationEntry r) => r.Lot == item.Code),
-					Color = ("#" + text),
-					Percent = PercentOfLive(live.Count((ReservationEntry r) => r.Lot == item.Code))
+					Label = (lot.Code ?? lot.Label),
+					Count = live.Count((ReservationEntry r) => r.Lot == lot.Code),
+					Color = ("#" + colorHex),
+					Percent = PercentOfLive(live.Count((ReservationEntry r) => r.Lot == lot.Code))
 				});
 			}
 			ByHost.Clear();
-			int num = 0;
+			int hostIndex = 0;
 			// Blank host types are grouped under a null key, shown as "not set"; groups are sorted
 			// largest first.
-			foreach (IGrouping<string, ReservationEntry> item2 in from g in live.GroupBy(delegate(ReservationEntry r)
+			foreach (IGrouping<string, ReservationEntry> hostGroup in from g in live.GroupBy(delegate(ReservationEntry r)
 				{
 					if (!string.IsNullOrWhiteSpace(r.HostType))
 					{
@@ -421,22 +420,22 @@ public class DashboardViewModel : ViewModelBase
 			{
 				ByHost.Add(new BarChartItem
 				{
-					Label = ((item2.Key == null) ? LocalizationService.GetString("Dash_HostNotSet") : HostTypeLabelConverter.Label(item2.Key)),
-					Count = item2.Count(),
-					BrushKey = _hostPalette[num++ % _hostPalette.Length],
-					Percent = PercentOfLive(item2.Count())
+					Label = ((hostGroup.Key == null) ? LocalizationService.GetString("Dash_HostNotSet") : HostTypeLabelConverter.Label(hostGroup.Key)),
+					Count = hostGroup.Count(),
+					BrushKey = _hostPalette[hostIndex++ % _hostPalette.Length],
+					Percent = PercentOfLive(hostGroup.Count())
 				});
 			}
 			RefreshQa(live);
 			// Names of every computed property; a new computed property must be added here or
 			// bindings will not update.
-			string[] array = new string[30]
+			string[] computedProperties = new string[30]
 			{
 				"IsEmpty", "KpiTotal", "KpiNew", "KpiActive", "KpiModified", "KpiValidated", "KpiRefused", "KpiDeleted", "KpiLiveTotal", "KpiLiveTotalText",
 				"KpiPendingStr", "KpiValidatedStr", "KpiRejected", "PctValidStr", "PctValidStrText", "ShowWaitingForMe", "KpiWaitingForMe", "DonutPathNew", "DonutPathActive", "DonutPathModified",
 				"DonutPathValidated", "DonutPathRefused", "DonutPathDeleted", "PctNew", "PctActive", "PctModified", "PctValidated", "PctRefused", "PctDeleted", "TopbarSubtitle"
 			};
-			foreach (string propertyName in array)
+			foreach (string propertyName in computedProperties)
 			{
 				OnPropertyChanged(propertyName);
 			}
@@ -457,10 +456,10 @@ public class DashboardViewModel : ViewModelBase
 			}
 			// Null level means no level filter in the drill-down.
 			string level = (IsAllLevels ? null : _selectedLevel);
-			DashboardDrillDown obj;
+			DashboardDrillDown drillDown;
 			if (code == "total")
 			{
-				obj = new DashboardDrillDown
+				drillDown = new DashboardDrillDown
 				{
 					Level = level
 				};
@@ -469,30 +468,30 @@ public class DashboardViewModel : ViewModelBase
 			{
 				// Status drill-downs pass the status code and not a Uid set, so the receiver
 				// filters by status itself.
-				string str = code.Substring(5);
-				obj = new DashboardDrillDown
+				string stat = code.Substring(5);
+				drillDown = new DashboardDrillDown
 				{
-					Stat = str,
+					Stat = stat,
 					Level = level,
-					LabelKey = StatusLabelKey(str)
+					LabelKey = StatusLabelKey(stat)
 				};
 			}
 			else
 			{
 				// Codes not built by the last Refresh are logged and ignored.
-				if (!_drillSets.TryGetValue(code, out var value))
+				if (!_drillSets.TryGetValue(code, out var uids))
 				{
 					LogService.Warning("DashboardViewModel.DrillDown: unknown target '{Code}'", code);
 					return;
 				}
-				obj = new DashboardDrillDown
+				drillDown = new DashboardDrillDown
 				{
-					Uids = value,
+					Uids = uids,
 					Level = level,
 					LabelKey = DrillLabelKey(code)
 				};
 			}
-			DrillDownRequested(obj);
+			DrillDownRequested(drillDown);
 		}
 		catch (Exception exception)
 		{
@@ -536,7 +535,7 @@ public class DashboardViewModel : ViewModelBase
 		{
 			return 0;
 		}
-		return (int)Math.Round((double)count / (double)KpiLiveTotal * 100.0);
+		return (int)Math.Round((double)count / KpiLiveTotal * 100.0);
 	}
 
 	/// <summary>
@@ -574,12 +573,12 @@ public class DashboardViewModel : ViewModelBase
 			double[] originXyz = withXyz[i].OriginXyz;
 			for (int j = i + 1; j < withXyz.Count; j++)
 			{
-				double[] originXyz2 = withXyz[j].OriginXyz;
-				double num = originXyz[0] - originXyz2[0];
-				double num2 = originXyz[1] - originXyz2[1];
-				double num3 = originXyz[2] - originXyz2[2];
+				double[] otherXyz = withXyz[j].OriginXyz;
+				double dx = originXyz[0] - otherXyz[0];
+				double dy = originXyz[1] - otherXyz[1];
+				double dz = originXyz[2] - otherXyz[2];
 				// Compares the squared distance, avoiding a square root.
-				if (num * num + num2 * num2 + num3 * num3 < 0.0269091216)
+				if (dx * dx + dy * dy + dz * dz < 0.0269091216)
 				{
 					flagged.Add(i);
 					flagged.Add(j);
@@ -652,16 +651,16 @@ public class DashboardViewModel : ViewModelBase
 		}
 		// Invariant culture keeps the decimal point a dot whatever the UI language.
 		CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-		double num = startDeg * Math.PI / 180.0;
-		double num2 = endDeg * Math.PI / 180.0;
-		double num3 = 60.0 + 45.0 * Math.Cos(num);
-		double num4 = 60.0 + 45.0 * Math.Sin(num);
-		double num5 = 60.0 + 45.0 * Math.Cos(num2);
-		double num6 = 60.0 + 45.0 * Math.Sin(num2);
+		double startRad = startDeg * Math.PI / 180.0;
+		double endRad = endDeg * Math.PI / 180.0;
+		double startX = _donutCx + _donutR * Math.Cos(startRad);
+		double startY = _donutCy + _donutR * Math.Sin(startRad);
+		double endX = _donutCx + _donutR * Math.Cos(endRad);
+		double endY = _donutCy + _donutR * Math.Sin(endRad);
 		// Large-arc flag for spans over 180 degrees; sweep flag 1 draws clockwise in screen
 		// coordinates.
-		int num7 = ((endDeg - startDeg > 180.0) ? 1 : 0);
-		return string.Format(invariantCulture, "M {0:F2},{1:F2} A {2},{2} 0 {3},1 {4:F2},{5:F2}", new object[6] { num3, num4, 45, num7, num5, num6 });
+		int largeArc = ((endDeg - startDeg > 180.0) ? 1 : 0);
+		return string.Format(invariantCulture, "M {0:F2},{1:F2} A {2},{2} 0 {3},1 {4:F2},{5:F2}", new object[6] { startX, startY, _donutR, largeArc, endX, endY });
 	}
 }
 /// <summary>

@@ -17,7 +17,7 @@ using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 namespace SynthesisCockpit.ViewModels
 {
     /// <summary>
-    /// Логбук целиком — страница проекта, НЕ среза опенинга [T-20260717-0955].
+    /// Логбук целиком — страница проекта, НЕ среза опенинга.
     /// Это лента подписанных действий в обратном хронологическом порядке,
     /// сгруппированных по календарному дню. Фильтры — тип, участник, период и вход.
     ///
@@ -66,8 +66,8 @@ namespace SynthesisCockpit.ViewModels
         public Action<string> OpenReservationRequested { get; set; }
 
         /// <summary>
-        /// Текстовые поля «С/по» [T-20260717-0955]: открытие календаря по ▾, пустой
-        /// выбор (×) [T-20260728-1027]. У каждой стороны свой календарь
+        /// Текстовые поля «С/по»: открытие календаря по ▾, пустой
+        /// выбор (×). У каждой стороны свой календарь
         /// (<see cref="JournalCalendarViewModel"/>); при открытии он показывает месяц
         /// выбранной даты. Открытие одного календаря всегда закрывает другой.
         /// </summary>
@@ -154,7 +154,7 @@ namespace SynthesisCockpit.ViewModels
 
         private DateTime? _sinceDate;
         /// <summary>
-        /// «С». Меняет ПРИМЕНЁННЫЙ запрос → сразу перезагрузка с курсора в 0 [T-20260717-0955].
+        /// «С». Меняет ПРИМЕНЁННЫЙ запрос → сразу перезагрузка с курсора в 0.
         /// Без Enter и без «Применить». Хранится только день.
         /// </summary>
         public DateTime? SinceDate
@@ -167,8 +167,7 @@ namespace SynthesisCockpit.ViewModels
 
         private DateTime? _untilDate;
         /// <summary>
-        /// «по». Меняет ПРИМЕНЁННЫЙ запрос → сразу перезагрузка с курсора в 0
-        /// [T-20260717-0955].
+        /// «по». Меняет ПРИМЕНЁННЫЙ запрос → сразу перезагрузка с курсора в 0.
         /// </summary>
         public DateTime? UntilDate
         {
@@ -178,7 +177,7 @@ namespace SynthesisCockpit.ViewModels
 
         public bool HasAnyFilter { get { return BuildQuery().HasAnyFilter; } }
 
-        /// <summary>Открыт ли КАЛЕНДАРЬ «С»/«по» [T-20260717-0955].</summary>
+        /// <summary>Открыт ли КАЛЕНДАРЬ «С»/«по».</summary>
         private bool _isSinceOpen;
         public bool IsSinceOpen
         {
@@ -201,7 +200,7 @@ namespace SynthesisCockpit.ViewModels
         public bool IsAnyCalendarOpen { get { return _isSinceOpen || _isUntilOpen; } }
 
         /// <summary>
-        /// Подпись поля: без даты — «любая дата» (ключ «Jnl_AnyDate») [T-20260728-1027],
+        /// Подпись поля: без даты — «любая дата» (ключ «Jnl_AnyDate»),
         /// иначе короткая дата текущей культуры.
         /// </summary>
         public string SinceText

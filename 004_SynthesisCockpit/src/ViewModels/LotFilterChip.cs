@@ -4,7 +4,7 @@ using ViewModelBase = Lordador.UI.Helpers.ViewModelBase;
 
 namespace SynthesisCockpit.ViewModels
 {
-    /// <summary>Chip de filtre par lot (mission §2.4).</summary>
+    /// <summary>Chip de filtre par lot.</summary>
     public sealed class LotFilterChip : ViewModelBase
     {
         public string Code { get; set; }

@@ -92,9 +92,9 @@ namespace SynthesisCockpit.ViewModels
             try
             {
                 var uid = row?.Uid;
-                // Case-insensitive so a uid differing only by case counts as the same lot and does
+                // Case-insensitive so a uid differing only by case counts as the same reservation and does
                 // not force a photo reload.
-                bool lotChanged = !string.Equals(uid, _uid, StringComparison.OrdinalIgnoreCase);
+                bool reservationChanged = !string.Equals(uid, _uid, StringComparison.OrdinalIgnoreCase);
                 _uid = uid;
                 // Liste peut-être jamais chargée : déclencher le fetch idempotent — le
                 // ChecksChanged qui suit notifie la section avec l'état final.
@@ -104,7 +104,7 @@ namespace SynthesisCockpit.ViewModels
                     // ChecksChanged event redraws the section with the final state.
                     _source.EnsureLoaded();
                 }
-                Refresh(forceReloadPhotos: lotChanged);
+                Refresh(forceReloadPhotos: reservationChanged);
             }
             catch (Exception ex) { LogService.Error(ex, "ReservationSiteCheckViewModel.Show failed"); }
         }

@@ -38,7 +38,7 @@ namespace SynthesisCockpit.ViewModels
         public bool HasPreview => _preview != null;
 
         // Miroir de IsLoadedInDocument (chip rouge sur la galerie) — true tant
-        // que n'a pas été prouvé absent (mission : fail open sans maquette).
+        // que n'a pas été prouvé absent (fail open sans maquette).
         private bool _isLoadedInDocument = true;
         public bool IsLoadedInDocument { get => _isLoadedInDocument; set { if (Set(ref _isLoadedInDocument, value)) OnPropertyChanged(nameof(IsAbsent)); } }
         public bool IsAbsent => !_isLoadedInDocument;
@@ -49,7 +49,7 @@ namespace SynthesisCockpit.ViewModels
     public class SettingsViewModel : ViewModelBase
     {
         /// <summary>Onglet courant de la rail d'ancres : "project" | "lots" |
-        /// "families" | "appearance" | "about" (spec §10.1). Navigation pure —
+        /// "families" | "appearance" | "about". Navigation pure —
         /// défaut project (entrée depuis la carte Projet de l'Accueil).</summary>
         public const string AnchorProject = "project";
         public const string AnchorLots = "lots";
@@ -113,7 +113,7 @@ namespace SynthesisCockpit.ViewModels
         public static string WebSettingsUrl(string projectId)
             => string.IsNullOrEmpty(projectId) ? null : $"https://lordador.com/app/synthesis/{projectId}/settings";
 
-        // v9.3 (spec §10.1) : « gérer sur le web » cohérent partout — même bouton
+        // « gérer sur le web » cohérent partout — même bouton
         // sur tout onglet, même cible : l'URL ci-dessus via Process.Start UseShellExecute.
         private void OpenWebSettings()
         {
@@ -316,7 +316,7 @@ namespace SynthesisCockpit.ViewModels
                             message = LocalizationService.GetString("Sync_ReadOnly");
                         }
                         else if (doc == null) message = LocalizationService.GetString("Sync_NoDocument");
-                        // v8.6 — doc <> projet actif (ex. autre fenêtre Revit) → refus net.
+                        // doc <> projet actif (ex. autre fenêtre Revit) → refus net.
                         else if (!ProjectBindingService.TryGetProjectId(doc, out var boundUuid)
                                  || !string.Equals(boundUuid, expectedProjectId, StringComparison.OrdinalIgnoreCase))
                         {

@@ -31,7 +31,7 @@ namespace SynthesisCockpit.Views
             SetCounter(TxtUpdated, report.Updated);
             SetCounter(TxtIdentity, report.IdentityUpdated);
             // "id. non mises à jour": le détail vit dans le journal —
-            // on ne liste pas chaque modèle dans la pop-up (§1.7).
+            // on ne liste pas chaque modèle dans la pop-up.
             SetCounter(TxtReference, report.ReferenceUpdated);
             // The reference line shows only when the count is above zero; the truncated branch
             // below overrides this.
@@ -40,7 +40,7 @@ namespace SynthesisCockpit.Views
             // is hidden, so the number is not shown twice.
             if (report.ReferenceTruncated)
             {
-                // Le rappel porte le chiffre réel (§4.9), pas un plafond de l'UI.
+                // Le rappel porte le chiffre réel, pas un plafond de l'UI.
                 LblReference.Text = string.Format(
                     Lordador.UI.Helpers.LocalizationService.GetString("Sync_Recap_ReferenceTruncated"),
                     report.ReferenceUpdated);
@@ -93,12 +93,12 @@ namespace SynthesisCockpit.Views
                 && DocumentOwnershipService.ActiveDecision.AllowsPluginWrites
                     ? Visibility.Visible : Visibility.Collapsed;
 
-            // Dernière étape du portail incluse (§4.9) : Revit ne s'enregistre
+            // Dernière étape du portail incluse : Revit ne s'enregistre
             // pas seul, ses Types/Instances créés doivent pouvoir être sauvés
             // depuis la pop-up — le plugin n'enregistre jamais sans geste.
             SaveModelBtn.Visibility = report.DocumentModified
                 ? Visibility.Visible : Visibility.Collapsed;
-            // La pop-up de bilan du cockpit affiche le rappel de fin (§4.7).
+            // La pop-up de bilan du cockpit affiche le rappel de fin.
             ShowModelReminder(report);
         }
 

@@ -16,7 +16,7 @@ namespace SynthesisCockpit.Services.Cloud
 {
     /// <summary>
     /// Who owns the active Revit document within a cloud project — the single answer every Revit
-    /// entry point asks (CONTRACT.md §1, VR‑2). It resolves from three places, in order:
+    /// entry point asks. It resolves from three places, in order:
     /// (1) the in‑document owner registry (<see cref="DocumentOwnerRegistry"/>); (2) an
     /// <i>inference</i> from the opening model the server has shipped — a document written by a
     /// lot's own plugin almost always carries the uids of that lot's reservations, so an element
@@ -31,7 +31,7 @@ namespace SynthesisCockpit.Services.Cloud
     /// to <i>Unknown</i>, and only ever <i>lowers</i> to Mine when the registry is absent.
     ///
     /// Every read and write of the registry goes through this service. Callers never touch the
-    /// DataStorage element directly (VR‑8).
+    /// DataStorage element directly.
     /// </summary>
     internal static class DocumentOwnershipService
     {
@@ -41,7 +41,7 @@ namespace SynthesisCockpit.Services.Cloud
         /// </summary>
         private static readonly object Gate = new object();
 
-        // Only the session‑owning entry points (RESOLUTION_SITES.md) write this, and every
+        // Only the session‑owning entry points write this, and every
         // ExternalEvent handler that does so self‑resolves first, so the Document property getter
         // stays free of WPF dispatch and blocking file I/O.
         private static readonly Dictionary<string, OwnershipDecision> Cache =
@@ -58,7 +58,7 @@ namespace SynthesisCockpit.Services.Cloud
         // authority entirely, lowers the answer again.
         private static readonly HashSet<string> JustBound = new HashSet<string>(StringComparer.Ordinal);
 
-        // WS‑E.3 — the journal entry has at most one send in flight per document: a takeover or
+        // The journal entry has at most one send in flight per document: a takeover or
         // re‑declaration racing the previous send must not queue two of them.
         private static readonly HashSet<string> JournalInFlight = new HashSet<string>(StringComparer.Ordinal);
         /// <summary>
@@ -111,7 +111,7 @@ namespace SynthesisCockpit.Services.Cloud
         }
 
         /// <summary>
-        /// The concurrent‑upsert guard (P05 E2). Read‑only while a question to the document's
+        /// The concurrent‑upsert guard. Read‑only while a question to the document's
         /// owner is open AND, through <see cref="DocumentOwnershipPolicy.Decide"/>, while a
         /// declared owner is not the connected user. Not connected ⇒ false.
         /// </summary>
@@ -130,9 +130,9 @@ namespace SynthesisCockpit.Services.Cloud
             }
         }
 
-        // ---- Per‑site blocking (CONTRACT.md §1, VR‑3, S11) ---------------------------------
+        // ---- Per‑site blocking ---------------------------------
         // The single place that decides WHETHER a site is blocked. Every entry point calls this;
-        // none re-derives it from the decision. Parameter‑first, transitional (CONTRACT §7) while
+        // none re-derives it from the decision. Parameter‑first, transitional while
         // the 46 call sites are migrated one by one.
 
         /// <summary>
@@ -170,7 +170,7 @@ namespace SynthesisCockpit.Services.Cloud
             }
         }
 
-        // ---- Refusal wording by cause (CONTRACT.md §4.11) ----------------------------------
+        // ---- Refusal wording by cause ----------------------------------
         // One string key per Access on each site. Key‑only: resolved where the string is
         // displayed — the caption in WPF, the tooltip in ribbon.cs — never from a .NET‑locale
         // HResult (CultureManager.Format). Centralised so the stocktake banner, the gating
@@ -185,7 +185,7 @@ namespace SynthesisCockpit.Services.Cloud
                 case DocumentAccess.Declined:   return "Own_Banner_Declined";
                 case DocumentAccess.NotMember:  return "Banner_ReadOnlyNotMember";
                 case DocumentAccess.NotBound:   return "Sync_DocumentMismatch";
-                // transient, NOT a ban, never says Non lié (S11).
+                // transient, NOT a ban, never says Non lié.
                 default:                        return "Own_Banner_Unknown";
             }
         }
@@ -205,7 +205,7 @@ namespace SynthesisCockpit.Services.Cloud
 
         /// <summary>
         /// Tooltip text for the active document, or null when it is not blocked — derived from
-        /// <see cref="BlockedTooltipKey"/>, the same source the S11 refusals use, so the wording
+        /// <see cref="BlockedTooltipKey"/>, the same source the refusals use, so the wording
         /// cannot drift apart.
         /// </summary>
         public static string ActiveBlockedTooltip
@@ -219,7 +219,7 @@ namespace SynthesisCockpit.Services.Cloud
 
         /// <summary>
         /// Asks the document's owner for authorisation, or — when the owner is declared gone
-        /// (CONTRACT.md §1, VR‑5, WS‑E.2) — takes ownership. <paramref name="onDone"/> runs on the
+        /// — takes ownership. <paramref name="onDone"/> runs on the
         /// WPF thread with <c>true</c> when the connected user ends up allowed to write; a write
         /// succeeded does not require the elevation to still be in effect.
         ///
@@ -589,7 +589,7 @@ namespace SynthesisCockpit.Services.Cloud
                     return;
                 }
 
-                // WS‑E.2: `declared` is only sent when the owner is still declared — the resolve
+                // `declared` is only sent when the owner is still declared — the resolve
                 // above re‑read it. Otherwise the write is a takeover and the source says so.
                 if (decision.CanClaim)
                     previousOwner = now.OwnerLot;   // what the registry says at write time, not what the dialog assumed
@@ -654,7 +654,7 @@ namespace SynthesisCockpit.Services.Cloud
             if (docKey == null) return NotBoundDecision;
             // The project id is read once here, so the cache key and the resolution below agree on
             // it.
-            string projectId = CloudSession.CurrentProjectId;   // one read per answer — S13: never stored in the document
+            string projectId = CloudSession.CurrentProjectId;   // one read per answer — never stored in the document
             string cacheKey = CacheKey(docKey, projectId);
             // lock held only around dictionary access — never around the blocking registry read
             // or the document write that follows. A registry scan inside this lock froze the whole
@@ -694,7 +694,7 @@ namespace SynthesisCockpit.Services.Cloud
         /// Forgets everything this session had learned — caches, refusals and pending journal
         /// sends. Called when cloud mode is left, or the next project opened in the same session
         /// would inherit the previous project's refusals, and one which already journalled must
-        /// not suppress the send when this project has the document waiting (P#12).
+        /// not suppress the send when this project has the document waiting.
         /// </summary>
         public static void Reset()
         {
@@ -719,7 +719,7 @@ namespace SynthesisCockpit.Services.Cloud
         {
             // WS‑B.4: when the project's binding is not indexable in this session, the right
             // answer is transient — not a ban, not a bind prompt, no dialogs from a panel
-            // refresh (S11).
+            // refresh.
             bool haveBinding = !string.IsNullOrEmpty(projectId)
                 && ProjectBindingService.TryGetProjectId(doc, out var boundId)
                 && string.Equals(boundId, projectId, StringComparison.OrdinalIgnoreCase);
@@ -730,7 +730,7 @@ namespace SynthesisCockpit.Services.Cloud
             bool readable = true;
             // Only worth reading the document when the registry is absent — a declared owner
             // settles the decision on its own, and an all‑uid collector over a large model is not
-            // free. (P08b·F4)
+            // free.
             string inferred = haveBinding && record == null
                 ? InferFromDocument(doc, model, projectId, out readable) : null;
 
@@ -757,7 +757,7 @@ namespace SynthesisCockpit.Services.Cloud
             }
             else if (decision.AllowsPluginWrites && record != null && record.JournalPending)
             {
-                // Signed but never journalled — WS‑E.3, best effort, never blocks the resolution.
+                // Signed but never journalled — best effort, never blocks the resolution.
                 SendJournal(doc, projectId, record.Source,
                     string.IsNullOrWhiteSpace(record.PreviousOwner) ? null : record.PreviousOwner);
             }
@@ -780,7 +780,7 @@ namespace SynthesisCockpit.Services.Cloud
         /// </summary>
         private static string InferFromDocument(Document doc, OpeningModel model, string projectId, out bool readable)
         {
-            // VR‑1 / T‑7: no inference across projects — it keys on uids.
+            // No inference across projects — it keys on uids.
             readable = true;
             try
             {
@@ -882,7 +882,7 @@ namespace SynthesisCockpit.Services.Cloud
         }
 
         /// <summary>
-        /// WS‑E.3 — `document_owner_set` (CONTRACT.md §4.4). Never blocks the caller and never
+        /// `document_owner_set`. Never blocks the caller and never
         /// fails the decision that triggered it: a journal that cannot be sent now is retried on a
         /// later resolution. The registry write therefore stands on its own first — it is what
         /// gates writes.

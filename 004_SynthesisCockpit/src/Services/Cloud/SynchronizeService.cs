@@ -504,12 +504,11 @@ namespace SynthesisCockpit.Services.Cloud
                     .Select(l => l?.Code)
                     .Where(c => !string.IsNullOrWhiteSpace(c)),
                 StringComparer.OrdinalIgnoreCase);
-            // Despite its name, this list collects the labels of foreign-author rows whose
-            // geometry changed, for the note shown further down.
-            var unlottedSeenUids = new List<string>();
+            // Labels of foreign-author rows whose geometry changed, for the note shown further down.
+            var foreignGeometryLabels = new List<string>();
             int reconciliationJobCount = 0;
             int foreignLotSkipped = 0;
-            int foreignBecheLotCount = 0;
+            int foreignIdentitySkipped = 0;
 
             foreach (var k in liveOk)
             {
@@ -580,7 +579,7 @@ namespace SynthesisCockpit.Services.Cloud
                 if (!sameAuthor && geometryChanged)
                 {
                     LogService.Debug("Synchronize: géométrie de {Uid} ignorée — document auteur {Author} ≠ {Mine}", row.Uid, srv.AuthorDocId, docId);
-                    unlottedSeenUids.Add(Label(row));
+                    foreignGeometryLabels.Add(Label(row));
                 }
                 if (sameAuthor && geometryChanged)
                 {
@@ -602,7 +601,7 @@ namespace SynthesisCockpit.Services.Cloud
                         Action = ScActions.UpdateIdentity(row.Number, row.Level, row.HostType, null, docId)
                     });
                 }
-                else if (!sameAuthor && identityChanged) foreignBecheLotCount++;
+                else if (!sameAuthor && identityChanged) foreignIdentitySkipped++;
 
                 if (!CloudSession.IsStr)
                 {
@@ -648,13 +647,13 @@ namespace SynthesisCockpit.Services.Cloud
             }
             if (foreignLotSkipped > 0)
                 LogService.Info("Synchronize: {Count} réservation(s) d'un autre lot ignorée(s) (membre BE du lot {Lot})", foreignLotSkipped, CloudSession.MyLotCode);
-            if (foreignBecheLotCount > 0)
-                LogService.Info("Synchronize: {Count} changement(s) d'identité (N°/Hôte) ignoré(s) — réservation(s) d'une autre maquette auteur", foreignBecheLotCount);
-            if (unlottedSeenUids.Count > 0)
+            if (foreignIdentitySkipped > 0)
+                LogService.Info("Synchronize: {Count} changement(s) d'identité (N°/Hôte) ignoré(s) — réservation(s) d'une autre maquette auteur", foreignIdentitySkipped);
+            if (foreignGeometryLabels.Count > 0)
             {
-                LogService.Warning("Synchronize: {Count} géométrie(s) non envoyée(s) — réservation(s) d'une autre maquette auteur", unlottedSeenUids.Count);
+                LogService.Warning("Synchronize: {Count} géométrie(s) non envoyée(s) — réservation(s) d'une autre maquette auteur", foreignGeometryLabels.Count);
                 report.Notes.Add(string.Format(LocalizationService.GetString("Sync_Note_GeometryForeignAuthor"),
-                    unlottedSeenUids.Count, string.Join(", ", unlottedSeenUids.Take(5)) + (unlottedSeenUids.Count > 5 ? "…" : string.Empty)));
+                    foreignGeometryLabels.Count, string.Join(", ", foreignGeometryLabels.Take(5)) + (foreignGeometryLabels.Count > 5 ? "…" : string.Empty)));
             }
 
             // Every scanned uid counts as present, including rows excluded as bad families, so an

@@ -230,7 +230,7 @@ namespace SynthesisCockpit.Services.Integrity
             bool isCloud = CloudSession.IsCloudProject || model.IsCloud;
 
             // Incidents persistés sur la réservation (Amber/Coral/Red) uniquement — Green n'est pas une faute.
-            var writableIncidents = incidents.Where(i => (int)i.Severity >= 2 && i.Rsv != null).ToList();
+            var writableIncidents = incidents.Where(i => i.Severity >= SentinelSeverity.Amber && i.Rsv != null).ToList();
 
             // Promotion statut : un "Green" est la cible de promotion, pas un incident à persister.
             var promotions = incidents.Where(i => i.Severity == SentinelSeverity.Green && i.Rsv != null).ToList();
@@ -339,9 +339,9 @@ namespace SynthesisCockpit.Services.Integrity
                 // because the caller checks the count.
                 var maxSeverity = incidents.Max(i => i.Severity);
                 // Une réservation verrouillée touchée donne au moins une alerte Amber.
-                if (!string.IsNullOrEmpty(lockedNames) && (int)maxSeverity < 2)
+                if (!string.IsNullOrEmpty(lockedNames) && maxSeverity < SentinelSeverity.Amber)
                     maxSeverity = SentinelSeverity.Amber;
-                if ((int)maxSeverity >= 2)
+                if (maxSeverity >= SentinelSeverity.Amber)
                 {
                     var alertDetail = string.Join(" · ", writableIncidents.Select(i => i.Detail));
                     SentinelAlerts.Raise(maxSeverity, BuildAlertMessage(maxSeverity, writableIncidents.Count), Append(alertDetail, lockedNames));
