@@ -26,9 +26,9 @@ namespace Lordador.Host
 
             // Scope the lookup to the host assembly's own directory. Never add a
             // folder-enumeration fallback here.
-            var libDir = Path.GetDirectoryName(typeof(AssemblyResolver).Assembly.Location);
+            var hostDir = Path.GetDirectoryName(typeof(AssemblyResolver).Assembly.Location);
             // Stays null when the host location has no directory; ProbePath then resolves nothing.
-            _libDir = libDir == null ? null : Path.Combine(libDir, "lib");
+            _libDir = hostDir == null ? null : Path.Combine(hostDir, "lib");
 
             AppDomain.CurrentDomain.AssemblyResolve += OnAppDomainResolve;
 

@@ -164,8 +164,7 @@ namespace Lordador.UI.Helpers
 
             // Culture codes: "fr", "fr-FR", "en_US".
             string twoLetter = s.Replace('_', '-').Split('-')[0];
-            var match = _languages.FirstOrDefault(l => string.Equals(l.Code, twoLetter, StringComparison.OrdinalIgnoreCase));
-            return match?.Code;
+            return _languages.FirstOrDefault(l => string.Equals(l.Code, twoLetter, StringComparison.OrdinalIgnoreCase))?.Code;
         }
 
         private static IReadOnlyDictionary<string, string> TableFor(string code)

@@ -115,14 +115,14 @@ namespace Lordador.UI.Helpers
 
                 var sb = new StringBuilder();
                 sb.Append("{\n");
-                int floor = 0;
+                int written = 0;
                 foreach (var kv in map)
                 {
                     sb.Append("  \"").Append(Escape(kv.Key)).Append("\": \"")
                       .Append(Escape(kv.Value)).Append('"');
                     // A comma goes after every pair but the last. For example, with 2 entries,
-                    // floor becomes 1 (comma), then 2 (newline).
-                    sb.Append(++floor < map.Count ? ",\n" : "\n");
+                    // written becomes 1 (comma), then 2 (newline).
+                    sb.Append(++written < map.Count ? ",\n" : "\n");
                 }
                 sb.Append("}\n");
 
