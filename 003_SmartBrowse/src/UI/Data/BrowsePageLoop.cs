@@ -34,22 +34,22 @@ internal static class BrowsePageLoop
             // partial catalogue from a mid-loop failure.
             if (json == null) return null;
 
-            var page_ = JObject.Parse(json);
+            var pageJson = JObject.Parse(json);
             if (merged == null)
             {
                 // The first page becomes the result, so its folders, total, brands and stats are
                 // the ones kept; later pages only contribute families.
-                merged = page_;
+                merged = pageJson;
             }
             else
             {
                 // If the first page had no families array, later pages' families are dropped
                 // rather than creating one.
                 if (merged["families"] is JArray acc)
-                    foreach (var f in page_["families"] as JArray ?? new JArray()) acc.Add(f);
+                    foreach (var f in pageJson["families"] as JArray ?? new JArray()) acc.Add(f);
             }
 
-            cursor = (string?)page_["nextCursor"];
+            cursor = (string?)pageJson["nextCursor"];
             // A missing, null or empty nextCursor ends the loop; an empty string counts as the
             // last page.
             if (string.IsNullOrEmpty(cursor)) return merged;

@@ -7,14 +7,14 @@ using SmartBrowse.UI.Logic.Cloud;
 namespace SmartBrowse.UI.Data.Cloud;
 
 /// <summary>
-/// Parsing tolérant du JSON <b>catalogue</b> du CDC v3 §6.3 (B8 lot B Phase 3 — story 3.3).
+/// Parsing tolérant du JSON <b>catalogue</b>.
 /// Un champ absent, <c>null</c>, mal typé ou une URL inconnue ne casse <b>jamais</b> le parse :
 /// valeurs neutres (chaîne vide / 0 / false / liste vide).
 /// </summary>
 public static class CloudJson
 {
     /// <summary>
-    /// Palette fixe de couleurs de repli du logo fabricant (pure, testable : FR14).
+    /// Palette fixe de couleurs de repli du logo fabricant (pure, testable).
     /// </summary>
     private static readonly string[] Palette =
         ["#8B1E2D", "#0E5AA7", "#1A1A1A", "#0F4C81", "#D2051E", "#003A70", "#0B6FB8", "#1F2A44"];
@@ -73,7 +73,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// B.4 <c>families[].gallery[]</c> : miniatures supplémentaires embarquées sur la ligne de
+    /// <c>families[].gallery[]</c> : miniatures supplémentaires embarquées sur la ligne de
     /// famille (utilisées par la fiche fabricant du flux inline). Tolérant.
     /// </summary>
     private static List<GalleryImage> ParseRowGallery(JToken? t)
@@ -97,7 +97,7 @@ public static class CloudJson
         return gal;
     }
     /// <summary>
-    /// B.4 flux inline — groupe les lignes plates par <c>manufacturerId</c> pour peupler :
+    /// Flux inline — groupe les lignes plates par <c>manufacturerId</c> pour peupler :
     /// fiches fabricant (nom, initiales, couleur, stats…) + collections + familles
     /// (<c>CollectionName</c> résolu). Logique pure (aucun appel HTTP), donc testable.
     /// </summary>
@@ -195,13 +195,13 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// Brand Directory — fusionne la LISTE INTÉGRALE des marques (B.7a <c>brands[]</c>) avec
-    /// les fiches/collections/familles matérialisées par le B.4 (<paramref name="fromRows"/>,
+    /// Brand Directory — fusionne la LISTE INTÉGRALE des marques (<c>brands[]</c>) avec
+    /// les fiches/collections/familles matérialisées par le flux inline (<paramref name="fromRows"/>,
     /// depuis <see cref="GroupManufacturers"/>).
     /// <list type="bullet">
     ///   <item>1 carte par marque du tableau (entrées sans id ou en double ignorées), triées
     ///   par nombre de familles puis par nom.</item>
-    ///   <item>Marque sans lignes B.4 (aucune famille publiée) → carte VIDE :
+    ///   <item>Marque sans lignes (aucune famille publiée) → carte VIDE :
     ///   <c>Families = []</c>.</item>
     ///   <item>Marque sans logoUrl/coverUrl → champs à <c>string.Empty</c>.</item>
     ///   <item>Stats (followers, téléchargements, note) lues telles quelles du tableau
@@ -218,7 +218,7 @@ public static class CloudJson
         {
             return fromRows;
         }
-        // Familles/collections/tags = données B.4 ; l'identité + les stats portées
+        // Familles/collections/tags = données des lignes ; l'identité + les stats portées
         // par `brands[]` priment.
         Dictionary<string, CloudManufacturer> byId = new(StringComparer.Ordinal);
         foreach (CloudManufacturer m in fromRows)
@@ -268,7 +268,7 @@ public static class CloudJson
                 Verified = Bool(t["verified"]),
                 Description = Str(t["description"]),
                 Website = Str(t["websiteUrl"]),
-                // Contact du B.7a s'il est présent, sinon celui de la fiche B.4.
+                // Contact de `brands[]` s'il est présent, sinon celui de la fiche des lignes.
                 Contact = hasContact ? Str(t["contact"]) : row?.Contact ?? string.Empty,
                 LogoUrl = Str(t["logoUrl"]),
                 CoverUrl = Str(t["coverUrl"]),
@@ -296,7 +296,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// <c>GET /functions/v1/family?id=</c> (CDC v3 §6.3 — dossier famille, schémas.json) →
+    /// <c>GET /functions/v1/family?id=</c> (dossier famille) →
     /// <see cref="FamilyDetail"/>. Parse tolérant : champs absents ⇒ valeurs neutres.
     /// </summary>
     public static FamilyDetail ParseFamilyDetail(JObject? o)
@@ -377,8 +377,8 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// T3.5b vague 2 — page de commentaires d'une famille (<c>comments</c> +
-    /// <c>actors</c>, CDC §6.3). Parse tolérant : un commentaire sans id est ignoré.
+    /// Page de commentaires d'une famille (<c>comments</c> +
+    /// <c>actors</c>). Parse tolérant : un commentaire sans id est ignoré.
     /// <paramref name="commentsNode"/> accepte aussi la forme brute de l'edge fonction
     /// ({ comments, actors }) ; dans ce cas ses <c>actors</c> servent de repli si
     /// <paramref name="actorsNode"/> n'en porte pas.
@@ -504,7 +504,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// Cloche A.10.2 — notifications (CDC §6.3) → feed trié plus récent d'abord. Forme
+    /// Cloche — notifications → feed trié plus récent d'abord. Forme
     /// <c>events[]</c> si présente, sinon repli sur <c>items[]</c> (une entrée
     /// « nouvelles familles » par fabricant).
     /// </summary>
@@ -594,8 +594,8 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// Page réduite des créateurs (<c>GET /functions/v1/creators</c> — CDC v3 §6.3bis,
-    /// creators.json v1.0.1 : <c>creators[]</c> + <c>nextCursor</c> + <c>hasMore</c>) →
+    /// Page réduite des créateurs (<c>GET /functions/v1/creators</c> —
+    /// <c>creators[]</c> + <c>nextCursor</c> + <c>hasMore</c>) →
     /// <see cref="CreatorPage"/>. <c>nextCursor</c> absent, vide ou <c>hasMore</c> à false
     /// ⇒ pas de page suivante ; entrées non-objet ignorées.
     /// </summary>
@@ -620,7 +620,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// Fiche créateur embarquée (CDC §6.3bis) → <see cref="CreatorProfile"/>. Les attributs
+    /// Fiche créateur embarquée → <see cref="CreatorProfile"/>. Les attributs
     /// facultatifs absents restent à leur valeur neutre ; badge absent ⇒ <c>"none"</c>
     /// (pas de badge). Sans userId ⇒ null (ligne écartée).
     /// </summary>
@@ -674,7 +674,7 @@ public static class CloudJson
 
     /// <summary>
     /// Page « Ses familles » d'un créateur (<c>GET /functions/v1/creator-families</c> —
-    /// items plats publiés, CDC §6.3bis) → <see cref="CreatorFamilyPage"/>. Chaque entrée
+    /// items plats publiés) → <see cref="CreatorFamilyPage"/>. Chaque entrée
     /// produit une ligne via <see cref="ParseFamilyRow"/> ; ligne sans id écartée.
     /// <c>nextCursor</c> absent/vide ou <c>hasMore</c> à false ⇒ pas de page suivante.
     /// Parse tolérant (champs absents ⇒ valeurs neutres).
@@ -721,7 +721,7 @@ public static class CloudJson
 
     /// <summary>
     /// Préférences de notifications créateur (<c>favorites</c> —
-    /// <c>get_creator_notif_prefs</c> ; les trois clés, CDC §6.3-ter) →
+    /// <c>get_creator_notif_prefs</c> ; les trois clés) →
     /// <see cref="CreatorNotifPrefs"/>. Clé absente ou non booléenne ⇒ cochée ;
     /// objet absent ⇒ TOUT coché.
     /// </summary>
@@ -744,7 +744,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// T11.4 — <c>favorites/my_contributions</c> (CDC §6.3-quater) :
+    /// <c>favorites/my_contributions</c> :
     /// <c>{ families:[ { …, "withdrawnAt": ±, "license": ± }, … ] }</c>.
     /// Parse tolérant : champ manquant/null ⇒ valeur neutre, jamais
     /// d'exception ; élément non-objet ignoré.
@@ -835,7 +835,7 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// T11.DEV.data-agg — <c>GET /functions/v1/community/stats</c> (CDC §6.3-nonies) → agrégat
+    /// <c>GET /functions/v1/community/stats</c> → agrégat
     /// consolidé du dashboard. Parse tolérant : clé absente/null ⇒ valeur neutre, jamais
     /// d'exception ; élements non-objet du feed ignorés. <c>data_build_version</c> n'est pas une
     /// donnée d'affichage : ignoré.
@@ -1060,8 +1060,8 @@ public static class CloudJson
     }
 
     /// <summary>
-    /// Travail post-fiabilité-compte — A.8d. TAILLE : <c>bigint</c> dans
-    /// <c>schema_legacy.json</c> (CDC §6.3) ⇒ lue en <c>long?</c> pour ne jamais
+    /// TAILLE : <c>bigint</c> dans
+    /// <c>schema_legacy.json</c> ⇒ lue en <c>long?</c> pour ne jamais
     /// tronquer les familles/projets > 2,1 GB en <c>int</c>.
     /// </summary>
     internal static long? NullableLong(JToken? t)

@@ -1,7 +1,7 @@
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>The fail-soft image read contract of <c>GET /v1/image</c> (§4.2), hoisted out of
-/// <c>CloudApi.FetchImageBytesAsync</c> for EVP-20: the hard 8 MiB cap, rejecting an oversize body
+/// <summary>The fail-soft image read contract of <c>GET /v1/image</c>, hoisted out of
+/// <c>CloudApi.FetchImageBytesAsync</c>: the hard 8 MiB cap, rejecting an oversize body
 /// whatever the producer declared. Image loading is the background surface that repaints the card
 /// grids — an absent image must cost one placeholder glyph, never the rest of the page.</summary>
 public static class BoundedImageRead
@@ -11,7 +11,7 @@ public static class BoundedImageRead
     public const long MaxImageBytes = 8L * 1024 * 1024;
 
     /// <summary>True when the producer's stated size already exceeds the cap — the declared
-    /// length(s) are checked before any body byte is read (EVP-20 VESUVIUS-S7 §3).</summary>
+    /// length(s) are checked before any body byte is read.</summary>
     public static bool DeclaredTooLarge(long? contentLength, long cap = MaxImageBytes) =>
         contentLength.HasValue && contentLength.Value > cap;
 

@@ -2,7 +2,7 @@ using SmartBrowse.Models.Cloud;
 
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>Which copy the cancel confirmation shows and what the action leaves behind (SB-124).</summary>
+/// <summary>Which copy the cancel confirmation shows and what the action leaves behind.</summary>
 public enum CancelSubmissionOutcome
 {
     /// <summary>Withdraws a pending <c>initial</c> submission — the family itself is deleted.</summary>
@@ -10,7 +10,7 @@ public enum CancelSubmissionOutcome
     /// <summary>Withdraws a pending update — the approved version keeps serving.</summary>
     KeepsLiveVersion,
     /// <summary>A manufacturer withdrawing a rejected <c>initial</c> returns it to the rejected
-    /// workflow (<c>SB_CLOUD_SERVER</c> <c>SB-117</c>): family and actual file stay on the record.</summary>
+    /// workflow: family and actual file stay on the record.</summary>
     RevertsToRejected,
 }
 
@@ -19,7 +19,7 @@ public static class CancelSubmissionWording
     /// <summary>True when cancelling deletes the family record. Decided by what would survive the
     /// withdrawal, not by the submission's own kind: a family withdrawn while still carrying an
     /// explicitly empty <c>kinds</c> list (legacy or server-patched record) has an
-    /// <c>active_submission</c> of kind <c>update</c> yet is — by server §7.3 — not a family with an
+    /// <c>active_submission</c> of kind <c>update</c> yet is not a family with an
     /// approved version, so no copy may claim its approved version keeps serving.</summary>
     public static bool DeletesFamily(CommunityContribution? c)
     {

@@ -5,7 +5,7 @@ namespace SmartBrowse.UI.Logic.Cloud;
 /// batches, each batch scheduled one <see cref="_postBackground"/> call after the previous one
 /// completes — so every batch's decode work runs at Background priority and user input
 /// (dispatched at Input) is never displaced by a long synchronous run of thumbnail decodes (Revit
-/// halts outright on a message gap, VESUVIUS-S3 §G.8). The grid shows a page at a time; more pages
+/// halts outright on a message gap). The grid shows a page at a time; more pages
 /// load on demand via <see cref="ShowMore"/>.
 /// </summary>
 public sealed class CardRenderPipeline<T> where T : class

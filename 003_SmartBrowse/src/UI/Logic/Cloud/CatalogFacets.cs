@@ -2,14 +2,14 @@ using SmartBrowse.Models.Cloud;
 
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>Pure aggregations behind the VESUVIUS-S10 redesign: the browse chip counts and
-/// dominant-category chips, the manufacturer header stats, and the manufacturer list sorts
-/// (S11 §3). Everything is computed client-side from the loaded catalogue and editorial list, so
+/// <summary>Pure aggregations: the browse chip counts and
+/// dominant-category chips, the manufacturer header stats, and the manufacturer list sorts.
+/// Everything is computed client-side from the loaded catalogue and editorial list, so
 /// the counts are exact against the loaded data rather than approximated.</summary>
 public static class CatalogFacets
 {
     /// <summary>Exact per-category family counts over the vocabulary. Every vocabulary entry is
-    /// present — new server categories appear the moment they exist, zeroes included (§3.1 U2).
+    /// present — new server categories appear the moment they exist, zeroes included.
     /// Categories outside the vocabulary are ignored entirely.</summary>
     public static Dictionary<string, int> CategoryCounts(
         IEnumerable<CloudFamilyItem>? families, IReadOnlyList<string> vocabulary)
@@ -42,9 +42,9 @@ public static class CatalogFacets
     }
 
     /// <summary>Per-category manufacturer counts from the server's exact <c>DominantCategory</c>
-    /// tallies (§3.1/U3) — not a client-side derivation: a status=approved&amp;q= fetch only ever
+    /// tallies — not a client-side derivation: a status=approved&amp;q= fetch only ever
     /// contains approved families of the searched manufacturer, while the server tally covers every
-    /// public family (same predicate as the manufacturer catalogue page, §6.6/N3). Only non-zero
+    /// public family (same predicate as the manufacturer catalogue page). Only non-zero
     /// categories in vocabulary order, for the header's egg strip / category chips.</summary>
     public static List<KeyValuePair<string, int>> ManufacturerChips(
         IEnumerable<CloudManufacturer>? manufacturers, IReadOnlyList<string> vocabulary)
@@ -65,7 +65,7 @@ public static class CatalogFacets
     }
 
     /// <summary>Top distinct tags by family frequency (case-insensitive merge, first display
-    /// spelling wins), for the free-text search's tag suggestions (§3.1).</summary>
+    /// spelling wins), for the free-text search's tag suggestions.</summary>
     public static List<string> TopTags(IEnumerable<CloudFamilyItem>? families, int max)
     {
         var totals = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
@@ -91,9 +91,9 @@ public static class CatalogFacets
             .ToList();
     }
 
-    /// <summary>Order the manufacturer tiles by the chosen popularity metric (S11 §3).
+    /// <summary>Order the manufacturer tiles by the chosen popularity metric.
     /// FollowersCount defaults to 0 on the wire, so the pre-field default lands every tile's
-    /// count at 0 and the order becomes exactly the former name order (A–Z) (§3.2).</summary>
+    /// count at 0 and the order becomes exactly the former name order (A–Z).</summary>
     public static List<CloudManufacturer> SortManufacturers(
         IEnumerable<CloudManufacturer>? manufacturers, ManufacturerSort sort)
     {
@@ -116,7 +116,7 @@ public static class CatalogFacets
     }
 
     /// <summary>Manufacturer average and count: RatingCount-weighted mean of the rated families,
-    /// rounded to one decimal; count = summed RatingCount. Zero/zero when nothing is rated (S11 §3).</summary>
+    /// rounded to one decimal; count = summed RatingCount. Zero/zero when nothing is rated.</summary>
     public static void WeightedRating(IEnumerable<CloudFamilyItem>? families, out double average, out int count)
     {
         var rated = (families ?? Enumerable.Empty<CloudFamilyItem>())

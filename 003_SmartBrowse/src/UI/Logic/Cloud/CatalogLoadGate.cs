@@ -1,7 +1,7 @@
 namespace SmartBrowse.UI.Logic.Cloud;
 
 /// <summary>Latest-generation-wins coordination for catalogue loads: a step's results commit only
-/// while their generation is still the newest (SB-124).</summary>
+/// while their generation is still the newest.</summary>
 public sealed class CatalogLoadGate
 {
     private int _generation;
@@ -13,7 +13,7 @@ public sealed class CatalogLoadGate
     public bool IsPending => _pending;
 
     /// <summary>The catalogue's content changed — a fetch landed, the sign-in switched, the tab
-    /// unloaded. Results in flight are superseded and any pending step is dropped (SB-124).</summary>
+    /// unloaded. Results in flight are superseded and any pending step is dropped.</summary>
     public void Invalidate()
     {
         _generation++;

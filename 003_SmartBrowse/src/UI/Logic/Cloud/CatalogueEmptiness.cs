@@ -1,6 +1,6 @@
 namespace SmartBrowse.UI.Logic.Cloud;
 
-/// <summary>The States panel's amber "temporarily empty" read on the Browse catalogue (SB-124):
+/// <summary>The States panel's amber "temporarily empty" read on the Browse catalogue:
 /// a catalogue that loaded fine but holds nothing displayable.</summary>
 public static class CatalogueEmptiness
 {

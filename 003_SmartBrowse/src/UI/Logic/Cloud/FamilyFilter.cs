@@ -10,7 +10,7 @@ public sealed class FamilyFilter
     /// when <see cref="Categories"/> is null this single value is the filter.</summary>
     public string? Category { get; set; }
 
-    /// <summary>IE-325b multi-select categories (SB-112): when non-null this replaces
+    /// <summary>Multi-select categories: when non-null this replaces
     /// <see cref="Category"/>; empty = all. A family matches when its category is in the set.
     /// Additive and defaulted, so no existing caller is affected.</summary>
     public IReadOnlyCollection<string>? Categories { get; set; }
@@ -22,8 +22,8 @@ public sealed class FamilyFilter
     /// would match far too much; a single simple term behaves exactly as before.</summary>
     public string? Search { get; set; }
 
-    /// <summary>When set, only families whose supported Revit versions include this year (SB-112
-    /// detail-strip year → server <c>?compatible_year=</c> predicate).</summary>
+    /// <summary>When set, only families whose supported Revit versions include this year
+    /// (detail-strip year → server <c>?compatible_year=</c> predicate).</summary>
     public string? CompatibleYear { get; set; }
 
     /// <summary>When true, only families with a computed 4.5★ rating average.</summary>
@@ -33,10 +33,10 @@ public sealed class FamilyFilter
     public string? ManufacturerId { get; set; }
 
     /// <summary>When set, only families carried by this editorial collection — the authoritative
-    /// family-picker predicate (VESUVIUS-S13 §8; the noun's server contract is S16 §5.4).</summary>
+    /// family-picker predicate.</summary>
     public string? CollectionId { get; set; }
 
-    /// <summary>Toggleable "max compatible version below the viewer's Revit version" (SB-112).
+    /// <summary>Toggleable "max compatible version below the viewer's Revit version".
     /// Applied server-side as <c>?max_revit_version=</c> by the browser; this flag marks the
     /// intent on the typed filter so chrome/state can round-trip it.</summary>
     public bool UseMinRevitVersion { get; set; }

@@ -52,7 +52,7 @@ public sealed class CommunityCreatorsViewModel : ObservableObject
         Action<Action> toUi = a => dispatcher.InvokeAsync(a, System.Windows.Threading.DispatcherPriority.Background);
 
         Directory = new(
-            (sort, query, cursor) => _client.ListAsync(sort, query, cursor, 30, default),
+            (sort, query, cursor) => _client.ListAsync(sort, query, cursor, CreatorsDirectoryViewModel.PageSize, default),
             CardFor,
             dispatcher);
 

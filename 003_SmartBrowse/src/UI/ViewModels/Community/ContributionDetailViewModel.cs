@@ -19,7 +19,7 @@ namespace SmartBrowse.UI.ViewModels.Community;
 /// with Save, the moderation note, the full ApprovedVersions history
 /// and the lifecycle actions. The server moves the row or refuses.
 /// Actions are async; success raises ActionCompleted (the host reloads).
-/// All text is resolved at each render (docs/localization.md).</summary>
+/// All text is resolved at each render.</summary>
 public sealed partial class ContributionDetailViewModel : ObservableObject
 {
     private readonly ICommunityContributionsClient _client;
@@ -43,17 +43,16 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     public event Action? ActionCompleted;
 
     /// <summary>Raised when a refused submission's rejection is opened and
-    /// should be acknowledged, with the rejected submission's id
-    /// (docs/community.md §Manage).</summary>
+    /// should be acknowledged, with the rejected submission's id.</summary>
     public event Action<string>? RefusalOpened;
 
     /// <summary>Raised when the user asks for a new version of the
-    /// live model — the panel opens Contribute on it (docs/community.md §Manage).</summary>
+    /// live model — the panel opens Contribute on it.</summary>
     public event Action<CommunityContribution>? NewVersionRequested;
 
     /// <summary>Raised when the user fixes and resends a refused
     /// submission — the panel opens Contribute onto that submission's
-    /// contribution and names it (docs/community.md §Manage).</summary>
+    /// contribution and names it.</summary>
     public event Action<CommunityContribution, CommunitySubmission>? CorrectedVersionRequested;
 
     /// <summary>Raised when the user resumes an interrupted upload — the
@@ -62,19 +61,18 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     public event Action<CommunityContribution>? ResumeUploadRequested;
 
     /// <summary>Raised with the selected family's id when the user wants to
-    /// see the selected model in the Community (docs/community.md §Manage).</summary>
+    /// see the selected model in the Community.</summary>
     public event Action<string>? ViewInCommunityRequested;
 
     /// <summary>True while a model is selected in the list.</summary>
     public bool HasSelection => _view?.Model is not null;
 
     /// <summary>The selected family's id — the key the detail surface's
-    /// lifecycle actions operate on; empty when nothing is selected
-    /// (docs/community.md §Manage).</summary>
+    /// lifecycle actions operate on; empty when nothing is selected.</summary>
     public string FamilyId => _view?.Model?.Id ?? string.Empty;
 
     /// <summary>The selected model's preview image URL; null when there
-    /// is nothing to show (docs/community.md §Manage).</summary>
+    /// is nothing to show.</summary>
     public string? ThumbnailUrl => _view?.Model?.ThumbnailUrl;
 
     /// <summary>The selected model's preview image; cleared on each load.</summary>
@@ -88,8 +86,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
 
     /// <summary>The manufacturer categories, plus an unlisted current
     /// value put first so it still shows — rebuilt when the selected row
-    /// changes, not per keystroke
-    /// (docs/community.md §ManufacturerCategories).</summary>
+    /// changes, not per keystroke.</summary>
     public IReadOnlyList<string> Categories
     {
         get
@@ -107,14 +104,14 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         }
     }
 
-    /// <summary>Shows a model, or nothing (the placeholder) when null
-    /// (docs/community.md §Manage). Loading a selection RESETS the
+    /// <summary>Shows a model, or nothing (the placeholder) when null.
+    /// Loading a selection RESETS the
     /// panel, so the previous family's contents — an unsaved edit, a
     /// busy flag, or an error — never show for the new one.
     /// Only a USER-initiated load acknowledges an open refusal: the
     /// host reloads after every lifecycle action, and acknowledging
     /// there would clear the very submission whose new state the reload
-    /// is about to show (docs/community.md §Manage).</summary>
+    /// is about to show.</summary>
     public void Load(ContributionView? view, bool userInitiated = true)
     {
         // Each Load takes a new generation number before anything else, so a resume check started
@@ -173,8 +170,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             _ = RefreshResumeCheckAsync(generation);
     }
 
-    /// <summary>Shows nothing — called when a reload empties the list
-    /// (docs/community.md §Manage).</summary>
+    /// <summary>Shows nothing — called when a reload empties the list.</summary>
     public void Clear() => Load(null, userInitiated: false);
 
     /// <summary>
@@ -253,17 +249,17 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         OnPropertyChanged(nameof(HasChanges));
     }
 
-    /// <summary>True while the name field carries an inline message (docs/controls.md).</summary>
+    /// <summary>True while the name field carries an inline message.</summary>
     public bool HasNameError => NameError.Length > 0;
-    /// <summary>True while the category field carries an inline message (docs/controls.md).</summary>
+    /// <summary>True while the category field carries an inline message.</summary>
     public bool HasCategoryError => CategoryError.Length > 0;
 
-    /// <summary>Refreshes HasNameError when NameError changes (docs/controls.md).</summary>
+    /// <summary>Refreshes HasNameError when NameError changes.</summary>
     partial void OnNameErrorChanged(string value) => OnPropertyChanged(nameof(HasNameError));
-    /// <summary>Refreshes HasCategoryError when CategoryError changes (docs/controls.md).</summary>
+    /// <summary>Refreshes HasCategoryError when CategoryError changes.</summary>
     partial void OnCategoryErrorChanged(string value) => OnPropertyChanged(nameof(HasCategoryError));
 
-    /// <summary>Refreshes HasErrorMessage when ErrorMessage changes (docs/controls.md).</summary>
+    /// <summary>Refreshes HasErrorMessage when ErrorMessage changes.</summary>
     partial void OnErrorMessageChanged(string value) => OnPropertyChanged(nameof(HasErrorMessage));
 
     /// <summary>Resolves the unavailable-resume text for the new result and refreshes the
@@ -278,8 +274,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     }
 
     /// <summary>Whether the carried fields differ from what the
-    /// selection arrived with — Save sends exactly the difference
-    /// (docs/community.md §Edits).</summary>
+    /// selection arrived with — Save sends exactly the difference.</summary>
     public bool HasChanges => HasSelection && BuildPatch() is not null;
 
     [RelayCommand]
@@ -423,7 +418,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
 
     /// <summary>The edit hint for the selected model — the online wording
     /// when there is no selection or the model is online, the offline
-    /// wording otherwise (docs/community.md §Publish).</summary>
+    /// wording otherwise.</summary>
     public string LiveEditHint => !HasSelection || ContributionClassifier.IsOnline(_view!.Model)
         ? CloudText.L("Comm_Manage_LiveEditHint")
         : CloudText.L("Comm_Manage_LiveEditHintOffline");
@@ -472,7 +467,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         var submission = _view?.RejectedSubmission;
         if (submission is null) return string.Empty;
         // The closed-vocabulary reason resolves into the preset phrase, the
-        // optional free-text follows it (docs/community.md §Manage).
+        // optional free-text follows it.
         var reason = CloudText.L(RejectionReasons.KeyFor(submission.ReasonCode));
         // A whitespace-only moderator note counts as no note, so only the preset reason is shown.
         // HasModeratorNote uses the same test.
@@ -481,8 +476,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
             : reason + " — " + submission.ReasonNote;
     }
 
-    /// <summary>True when the rejection carries a moderator note to show
-    /// (docs/community.md §Manage).</summary>
+    /// <summary>True when the rejection carries a moderator note to show.</summary>
     public bool HasModeratorNote => !string.IsNullOrWhiteSpace(_view?.RejectedSubmission?.ReasonNote);
 
     /// <summary>Byline shown above the note — empty when there is no note.</summary>
@@ -579,7 +573,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     }
 
     /// <summary>Deletes the selected family after its own "delete permanently"
-    /// confirmation (docs/community.md §Withdraw, delete and republish).</summary>
+    /// confirmation.</summary>
     [RelayCommand]
     private async Task DeletePermanently()
     {
@@ -678,8 +672,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
 
     /// <summary>True while the detail still shows the loaded family — a
     /// confirmation is modal, so the user may pick another model while it is
-    /// up, and the guard keeps any reload targeted at the recorded family
-    /// (docs/community.md §Manage).</summary>
+    /// up, and the guard keeps any reload targeted at the recorded family.</summary>
     private bool IsFamilyStillDisplayed(string familyId) =>
         string.Equals(FamilyId, familyId, StringComparison.Ordinal);
 
@@ -690,8 +683,8 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         && string.Equals(_view?.Model?.ActiveSubmission?.Id, submissionId, StringComparison.Ordinal);
 
     /// <summary>Discards an interrupted upload: confirms, deletes the server-side submission through the
-    /// existing cancel action, and removes the local manifest only on success
-    /// (docs/performance.md §TransferShape). A failed delete keeps the manifest.</summary>
+    /// existing cancel action, and removes the local manifest only on success.
+    /// A failed delete keeps the manifest.</summary>
     [RelayCommand]
     private async Task CancelInterruptedUpload()
     {
@@ -727,10 +720,10 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
 
     /// <summary>True when a resume was checked for the selected interrupted
     /// upload and came back not-ok — the unavailable explanation shows in
-    /// place of the Resume button, never both (docs/performance.md §TransferShape).</summary>
+    /// place of the Resume button, never both.</summary>
     public bool HasResumeUnavailableReason => ShowUploadInterrupted && ResumeCheckResult != ResumeCheck.Ok;
 
-    /// <summary>The not-ok reason as a display key (docs/localization.md), resolved when the
+    /// <summary>The not-ok reason as a display key, resolved when the
     /// result changes.</summary>
     private static string ResumeReasonKey(ResumeCheck check) => check switch
     {
@@ -742,7 +735,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     };
 
     /// <summary>Checks whether the selected model's upload can be resumed from its local
-    /// manifest for the current user (docs/performance.md §TransferShape) and stores the
+    /// manifest for the current user and stores the
     /// result in ResumeCheckResult. generation discards a check whose Load was superseded.</summary>
     private Task RefreshResumeCheckAsync(int generation)
     {
@@ -775,7 +768,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     }
 
     /// <summary>Requests a resume of the selected interrupted upload — the panel opens Contribute
-    /// on it through ResumeUploadRequested (docs/community.md §Manage). Honors CanResumeUpload.</summary>
+    /// on it through ResumeUploadRequested. Honors CanResumeUpload.</summary>
     [RelayCommand]
     private void ResumeUpload()
     {
@@ -800,10 +793,10 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         : ApprovedVersionHistory.Build(_view!.Model).Select(ApprovedVersionRow.From).ToList();
 
     /// <summary>True when there is at least one published version — the list shows its own empty line
-    /// when false (docs/community.md §Manage).</summary>
+    /// when false.</summary>
     public bool HasApprovedVersions => ApprovedVersions.Count > 0;
 
-    /// <summary>True while an inline error message shows (docs/controls.md).</summary>
+    /// <summary>True while an inline error message shows.</summary>
     public bool HasErrorMessage => ErrorMessage.Length > 0;
 
     // --------------------------------------------------------------- action runner
@@ -846,15 +839,14 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
         }
     }
 
-    /// <summary>Resolves a server error code against the local vocabulary (docs/community.md §Manage,
-    /// docs/localization.md). This handler's own codes are resolved here; "suspended" goes through
+    /// <summary>Resolves a server error code against the local vocabulary.
+    /// This handler's own codes are resolved here; "suspended" goes through
     /// CommunityPublishFlow.ErrorKey and every other code through the shared resolver.</summary>
     private static string TranslateError(string code)
     {
         // A null code is matched as empty and so falls through to the shared resolver, which
         // receives the original value.
-        var raw = code ?? string.Empty;
-        return raw switch
+        return (code ?? string.Empty) switch
         {
             "not_withdrawn" => CloudText.L("Comm_Manage_Err_NotWithdrawn"),
             "submission_active" => CloudText.L("Comm_Manage_Err_SubmissionActive"),
@@ -868,7 +860,7 @@ public sealed partial class ContributionDetailViewModel : ObservableObject
     // --------------------------------------------------------------- localization
 
     /// <summary>Refreshes the properties that carry resolved text, on a
-    /// cultural change (docs/localization.md); a not-ok resume result has
+    /// cultural change; a not-ok resume result has
     /// its unavailable text resolved again.</summary>
     public void RaiseLocalized()
     {

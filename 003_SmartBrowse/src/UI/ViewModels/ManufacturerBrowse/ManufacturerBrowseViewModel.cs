@@ -738,8 +738,7 @@ namespace SmartBrowse.UI.ViewModels.ManufacturerBrowse
                 }
                 // A null catalogue is treated as an empty one, which still marks the catalogue as
                 // loaded and so shows the onboarding empty state rather than the skeleton.
-                var normalized = catalog ?? new List<CloudManufacturer>();
-                ApplyCatalog(normalized);
+                ApplyCatalog(catalog ?? new List<CloudManufacturer>());
             }
             catch (System.Exception ex)
             {

@@ -28,7 +28,7 @@ public partial class OrgTrashViewModel : ObservableObject
     public bool CanPurge => _canPurgeGetter?.Invoke() ?? false;
 
     /// <summary>
-    /// UI.4.f1 : re-notifie la propriété calculée <see cref="CanPurge"/> après
+    /// Re-notifie la propriété calculée <see cref="CanPurge"/> après
     /// un reload de permissions (<c>OrganisationScopeViewModel.PermissionsSyncedAsync</c>) —
     /// sinon l'état figé au chargement initial reste affiché tant qu'on ne
     /// reload pas la corbeille.

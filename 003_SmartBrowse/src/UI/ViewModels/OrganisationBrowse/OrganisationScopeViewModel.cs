@@ -1214,16 +1214,16 @@ public partial class OrganisationScopeViewModel : ObservableObject
             var up = newParentId;
             // The walk stops at the first id missing from _byId, so a stale tree may let a cycle
             // through; the server's rejection is then caught below.
-            while (!string.IsNullOrEmpty(up) && _byId.TryGetValue(up!, out var nAnc))
+            while (!string.IsNullOrEmpty(up) && _byId.TryGetValue(up!, out var ancestor))
             {
-                if (nAnc.Id == folderId)
+                if (ancestor.Id == folderId)
                 {
                     Log.Warning("MoveFolderToFolderAsync: cycle rejected (target {Target} is inside source {Source})", newParentId, folderId);
                     ErrorDialog.ShowMessage(LocalizationService.GetString("Org_MoveInvalidTitle"),
                         LocalizationService.GetString("Org_MoveInvalidMsg"));
                     return;
                 }
-                up = nAnc.ParentId;
+                up = ancestor.ParentId;
             }
         }
         try

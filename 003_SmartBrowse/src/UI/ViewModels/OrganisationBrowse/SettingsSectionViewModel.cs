@@ -4,10 +4,10 @@ using SmartBrowse.Infrastructure;
 namespace SmartBrowse.UI.ViewModels.OrganisationBrowse;
 
 /// <summary>
-/// view-model des préférences connectées (UI.5.c — panneau réglages bureau). Lit/écrit les
+/// view-model des préférences connectées (panneau réglages bureau). Lit/écrit les
 /// préférences existantes via les persisteurs locaux du plugin (`PlacementPreferences`
-/// pose Revit-famille — NE PAS refondre, spec UI.5 Q10 ; `OrganisationPreferences`
-/// option UI.5.a). Trois préférences.
+/// pose Revit-famille — NE PAS refondre ; `OrganisationPreferences`
+/// option). Trois préférences.
 /// </summary>
 public partial class SettingsSectionViewModel : ObservableObject
 {
@@ -23,7 +23,7 @@ public partial class SettingsSectionViewModel : ObservableObject
         => _browse = browse;
 
     /// <summary>
-    /// Toggle « charger dans le projet après Télécharger » (Q10). Lié côté XAML à Mode=TwoWay.
+    /// Toggle « charger dans le projet après Télécharger ». Lié côté XAML à Mode=TwoWay.
     /// Écriture immédiate sur le persisteur local.
     /// </summary>
     public bool PlaceAfterDownload
@@ -41,7 +41,7 @@ public partial class SettingsSectionViewModel : ObservableObject
         }
     }
 
-    /// <summary>Confirmation avant suppression d'un dossier Organisation (UI.5.a Q).</summary>
+    /// <summary>Confirmation avant suppression d'un dossier Organisation.</summary>
     public bool ConfirmBeforeDeleteFolder
     {
         get => OrganisationPreferences.ConfirmBeforeDeleteFolder;

@@ -419,10 +419,10 @@ namespace SmartBrowse.UI.ViewModels.Publish
         }
 
         public string ChangelogCounter =>
-            (Changelog ?? string.Empty).Trim().Length.ToString(CultureInfo.InvariantCulture) + " / " + 500.ToString(CultureInfo.InvariantCulture);
+            (Changelog ?? string.Empty).Trim().Length.ToString(CultureInfo.InvariantCulture) + " / " + CommunityPublishRules.ChangelogMaxChars.ToString(CultureInfo.InvariantCulture);
 
-        public bool CanAddImage => Images.Count < 6;
-        public bool CanAddDocument => Documents.Count < 5;
+        public bool CanAddImage => Images.Count < CommunityPublishRules.MaxImages;
+        public bool CanAddDocument => Documents.Count < CommunityPublishRules.MaxDocuments;
         public bool HasImages => Images.Count > 0;
         public bool HasDocuments => Documents.Count > 0;
         public bool CanUsePreviewAsImage => ShowImagesZone && HasFamilyPreview && Images.Count == 0;
@@ -1028,7 +1028,7 @@ namespace SmartBrowse.UI.ViewModels.Publish
 
             if (form.HasRfa)
             {
-                bool sizeOk = form.RfaBytes > 0 && form.RfaBytes <= 52428800L;
+                bool sizeOk = form.RfaBytes > 0 && form.RfaBytes <= CommunityPublishRules.RfaMaxBytes;
                 items.Add(new PublishCheckItem
                 {
                     IsOk = sizeOk,
@@ -1456,7 +1456,7 @@ namespace SmartBrowse.UI.ViewModels.Publish
             }
 
             var fi = new FileInfo(path);
-            if (fi.Length <= 1024 * 1024)
+            if (fi.Length <= CommunityPublishRules.ThumbMaxBytes)
             {
                 return (path, "image/png");
             }

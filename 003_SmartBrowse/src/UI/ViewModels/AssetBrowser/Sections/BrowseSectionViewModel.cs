@@ -301,7 +301,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
         if (card == null) return;
         try
         {
-            // Extraction lazy (IS-01) — le .rfa d'une vignette rattrapée n'est pas encore local.
+            // Extraction lazy — le .rfa d'une vignette rattrapée n'est pas encore local.
             if (!card.Model.IsExtracted)
                 await _library.ExtractFileAsync(card.Model);
 
@@ -327,7 +327,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
         catch (Exception ex) { Log.Error(ex, "Asset: load family failed"); }
     }
 
-    /// <summary>Edit family — ouvre la famille dans un document Revit séparé (D3).</summary>
+    /// <summary>Edit family — ouvre la famille dans un document Revit séparé.</summary>
     [RelayCommand]
     private async Task EditFamily()
     {
@@ -372,7 +372,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
     [RelayCommand]
     private async Task Reindex()
     {
-        // Per-source reindex is the SRC-05 gear ; here, refresh all sources.
+        // Per-source reindex is the gear ; here, refresh all sources.
         try
         {
             var sources = await _library.GetSourcesAsync();
@@ -452,7 +452,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             // BDD-per-source read path: the library is already loaded by source ; filter
             // is the key guard against a stray file from another source (PM).
             var files = _allAssets.Where(a => a.SourceId == src.Id).ToList();
-            // Icon follows source type, not online state (SRC-05): online vs offline
+            // Icon follows source type, not online state: online vs offline
             // is the tree background tint; an offline network volume keeps the server glyph.
             var srcRoot = new FolderNode(src.Name, string.Empty, src.Id, isSourceRoot: true)
             {
@@ -525,7 +525,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
         public string SourceId { get; }
         public bool IsSourceRoot { get; }
         public bool IsOnlineSource { get; set; } = true;
-        public string IconKey { get; set; } = "Icon.Book"; // source type icon (SRC-05)
+        public string IconKey { get; set; } = "Icon.Book"; // source type icon
 
         /// <summary>Assets of this branch (own + sub-folders, cumulative — displayed count).</summary>
         [ObservableProperty]
@@ -544,7 +544,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
         [ObservableProperty]
         private bool _isSelected;
 
-        /// <summary>Source sous pilotage (SD-03) : son arbre permanent est affiché.</summary>
+        /// <summary>Source sous pilotage : son arbre permanent est affiché.</summary>
         [ObservableProperty]
         private bool _isActiveSource;
 

@@ -140,8 +140,7 @@ public class DashboardSectionViewModel : LocalizedSectionViewModel
                             .ToList();
         // With no source ever indexed, a dash is shown instead of a date.
         if (dates.Count == 0) return "—";
-        var last = dates.Max();
-        return last.ToString("dd/MM HH:mm", CultureInfo.CurrentCulture);
+        return dates.Max().ToString("dd/MM HH:mm", CultureInfo.CurrentCulture);
     }
 
     private static IReadOnlyList<DonutSegment> BuildSourceSegments(

@@ -73,7 +73,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
 
     private object? _selCategoryKey;
 
-    // TAB-01: categories rail initially shows only the top 15; "Show more" expands it (sticky until the next project change).
+    // Categories rail initially shows only the top 15; "Show more" expands it (sticky until the next project change).
     private bool _categoriesExpanded;
     private const int TopCategoryCount = 15;
 
@@ -305,7 +305,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
 
     public event EventHandler? DataLoaded;
 
-    /// <summary>Workbench→Library (CAD-02): staged .rfa path for the parent's publish confirm.</summary>
+    /// <summary>Workbench→Library: staged .rfa path for the parent's publish confirm.</summary>
     public string? PublishStagedRfaPath { get; private set; }
 
     /// <summary>Raised when "Share to Dalrebex Browse" wants the Workbench→Library form open; the parent finishes via <see cref="PublishStagedRfaPath"/>.</summary>
@@ -523,7 +523,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
     [RelayCommand(CanExecute = nameof(CanToLibrary))]
     private async Task ToLibrary()
     {
-        // TAB-03: pick a folder directly, save the .rfa into it, and offer to register it as an
+        // Pick a folder directly, save the .rfa into it, and offer to register it as an
         // Asset Browser source so the family is findable there immediately.
         var model = SelectedFamily?.Model;
         if (model is null)
@@ -1364,7 +1364,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
                 // needed. Category filter and expansion reset because the category set changes.
                 _allProjects = true;
                 _selCategoryKey = null;
-                _categoriesExpanded = false; // TAB-01
+                _categoriesExpanded = false;
                 RaiseModeChanged();
                 BuildFilters();
                 Render();
@@ -1379,7 +1379,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             _allProjects = false;
             _selProjectKey = path;
             _selCategoryKey = null;
-            _categoriesExpanded = false; // TAB-01: secondary filter resets on project change
+            _categoriesExpanded = false; // Secondary filter resets on project change
             if (wasAll) RaiseModeChanged();
             await LoadSelectedAsync(forceRescan: false);
         }
@@ -1392,7 +1392,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
     [RelayCommand]
     private void SelectCategory(FilterItem? item)
     {
-        // TAB-01: only 15 categories are initially rendered; the expand row flips
+        // Only 15 categories are initially rendered; the expand row flips
         // _categoriesExpanded, which re-sections via BuildFilters.
         if (ReferenceEquals(item?.Key, ExpandCategoriesMarker))
         {
@@ -1440,7 +1440,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             if (string.IsNullOrWhiteSpace(path))
                 return;
 
-            // ADD-01: read once BEFORE registering so a too-new .rvt never lands in the registry.
+            // Read once BEFORE registering so a too-new .rvt never lands in the registry.
             var open = await _source.AddProjectAsync(path);
             switch (open.Status)
             {
@@ -1464,7 +1464,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             // A newly added project becomes the selection and leaves the All-projects scope.
             _selProjectKey = path;
             _selCategoryKey = null;
-            _categoriesExpanded = false; // TAB-01
+            _categoriesExpanded = false;
             if (wasAll) RaiseModeChanged();
             await LoadSelectedAsync(forceRescan: false);
         }
@@ -1499,7 +1499,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
             {
                 _selProjectKey = _registeredProjects.FirstOrDefault()?.Path;
                 _selCategoryKey = null;
-                _categoriesExpanded = false; // TAB-01
+                _categoriesExpanded = false;
             }
 
             // The reload runs even if another project was removed, so the rails and counts drop
