@@ -167,7 +167,7 @@ public partial class BrowseSectionViewModel : LocalizedSectionViewModel
     }
 
     /// <summary>
-    /// ACTION-01: user-initiated fast scan. Rebuilds the cache entry for every
+    /// User-initiated fast scan. Rebuilds the cache entry for every
     /// registered project whose cached data is NotScanned or Stale (file changed since last cache),
     /// showing a busy state while it works. Fresh (mtime-matched) paths are skipped.
     /// Then refreshes the active view.
