@@ -383,12 +383,16 @@ public sealed class AssetLibrarySource : IAssetLibrarySource
         }
     }
 
+    /// <summary>Every folder below the root, skipping those that cannot be read, with the
+    /// attributes and name matching of <see cref="SearchOption.AllDirectories"/>.</summary>
+    internal static readonly EnumerationOptions RfaTree = new() { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 };
+
     private static List<string> SafeEnumerateRfa(string folderPath)
     {
         try
         {
             return Directory
-                .EnumerateFiles(folderPath, "*.rfa", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })
+                .EnumerateFiles(folderPath, "*.rfa", RfaTree)
                 .Where(p => !Path.GetFileName(p).StartsWith("~", StringComparison.Ordinal))
                 .ToList();
         }

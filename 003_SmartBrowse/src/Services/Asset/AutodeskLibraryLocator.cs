@@ -108,7 +108,7 @@ public static class AutodeskLibraryLocator
         try
         {
             return Directory
-                .EnumerateFiles(folderPath, "*.rfa", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 })
+                .EnumerateFiles(folderPath, "*.rfa", AssetLibrarySource.RfaTree)
                 .Any(p => !Path.GetFileName(p).StartsWith("~", StringComparison.Ordinal));
         }
         catch (Exception ex)

@@ -1337,13 +1337,7 @@ public partial class OrganisationScopeViewModel : ObservableObject
 
         // Only .rfa files are collected, recursively; an empty tree returns before any import
         // state is set, so IsImporting and ImportStatus stay untouched.
-        var files = System.IO.Directory.GetFiles(root, "*.rfa", new System.IO.EnumerationOptions
-        {
-            RecurseSubdirectories = true,
-            IgnoreInaccessible = true,
-            AttributesToSkip = 0,
-            MatchType = System.IO.MatchType.Win32,
-        });
+        var files = System.IO.Directory.GetFiles(root, "*.rfa", SmartBrowse.Services.Asset.AssetLibrarySource.RfaTree);
         if (files.Length == 0) return;
         if (files.Length > ImportConfirmThreshold &&
             !ConfirmDialog.Confirm(
