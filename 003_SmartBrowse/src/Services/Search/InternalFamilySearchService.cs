@@ -10,8 +10,8 @@ namespace SmartBrowse.Services.Search
     /// Pure in-memory filter service.  Operates on the supplied snapshot; never calls Revit or returns Revit types.
     ///
     /// Rules:
-    /// • Empty query returns all items that match other filters.
-    /// • Name + category both checked for query match.
+    /// • The query ranks and never filters: every item that matches the other filters is returned.
+    /// • Name + category both checked for the query's words.
     /// • Discipline == Unknown is treated as "no filter".
     /// </summary>
     public sealed class InternalFamilySearchService : IInternalFamilySearchService
@@ -28,14 +28,16 @@ namespace SmartBrowse.Services.Search
         {
             IEnumerable<LoadedFamilyRecord> result = source.AsEnumerable();
 
-            // ── Text filter ───────────────────────────────────────────────────
+            // ── Text ranking ──────────────────────────────────────────────────
             if (!string.IsNullOrWhiteSpace(query))
             {
-                // A substring match ignoring case: query "door" matches a name "Single Door" or a
-                // category "Doors". A whitespace-only query is treated as empty.
-                result = result.Where(f =>
-                    f.Name.IndexOf(query,     StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    f.Category.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+                // Ranks, never filters: families whose name or category holds more of the query's
+                // words (ignoring case) come first, ties keep their order, and none is dropped. A
+                // whitespace-only query is treated as empty.
+                var words = query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+                result = result.OrderByDescending(f => words.Count(w =>
+                    f.Name.IndexOf(w,     StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    f.Category.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0));
             }
 
             // ── Discipline filter ─────────────────────────────────────────────

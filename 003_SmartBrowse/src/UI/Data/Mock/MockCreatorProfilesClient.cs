@@ -20,7 +20,7 @@ public sealed class MockCreatorProfilesClient : ICreatorProfilesClient
     /// Display name of the current user; a profile with this owner name is flagged IsMe and can
     /// never report IFollow.
     /// </summary>
-    private const string MeName = "Alex M.";
+    private const string MeName = "Alex D.";
 
     /// <summary>
     /// Strips spaces and dots and lower-cases, so "Alex M." becomes "alexm"; null yields an empty

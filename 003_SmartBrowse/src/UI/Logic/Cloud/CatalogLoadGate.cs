@@ -50,8 +50,9 @@ public sealed class CatalogLoadGate
     /// so a later step can run. The generation stays as it is.</summary>
     public void Abort()
     {
-        // Pending is cleared as well, so an abort never chains into another step.
+        // An abort never chains into another step itself, but a pending request stays recorded:
+        // Invalidate already dropped any made for stale content, so it is for the current content
+        // and the caller runs it once the slot is free (see IsPending).
         _running = false;
-        _pending = false;
     }
 }

@@ -312,10 +312,11 @@ public sealed partial class CommunityDashboardViewModel : ObservableObject
         catch (Exception ex)
         {
             // Releases the gate after an unexpected failure so later RequestLoad calls can start a
-            // new loop instead of being treated as queued.
+            // new loop instead of being treated as queued; a request made meanwhile runs now.
             _loadGate.Abort();
             IsLoading = false;
             Serilog.Log.Error(ex, "Community Dashboard: load loop failed");
+            if (_loadGate.IsPending) RequestLoad();
         }
     }
 

@@ -325,10 +325,11 @@ public sealed partial class CommunityManageViewModel : ObservableObject
         {
             // Aborting the gate lets a later RequestLoad begin again; without it an unexpected
             // fault would leave the gate stuck "in flight" and every request would only set
-            // IsLoading.
+            // IsLoading. A request made meanwhile runs now.
             _loadGate.Abort();
             IsLoading = false;
             Log.Error(ex, "Community Manage: load loop failed");
+            if (_loadGate.IsPending) RequestLoad();
         }
     }
 

@@ -710,10 +710,11 @@ namespace SmartBrowse.UI.ViewModels.ManufacturerBrowse
             catch (System.Exception ex)
             {
                 // Releases the gate after an unexpected failure so a later RequestLoad can start
-                // again.
+                // again; a request made meanwhile runs now.
                 _loadGate.Abort();
                 IsLoading = false;
                 Serilog.Log.Error(ex, "Manufacturers v2: catalogue load loop failed");
+                if (_loadGate.IsPending) RequestLoad();
             }
         }
 

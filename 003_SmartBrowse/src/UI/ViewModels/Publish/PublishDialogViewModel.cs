@@ -2469,6 +2469,14 @@ namespace SmartBrowse.UI.ViewModels.Publish
                     return;
                 }
 
+                // A failed publish keeps its message until the form is edited (OnFormEdited).
+                if (_sendError != null)
+                {
+                    FooterMessage = _sendError;
+                    FooterMessageIsOk = false;
+                    return;
+                }
+
                 FooterMessage = !hasImage
                     ? MsgNoImage
                     : !hasYear
@@ -2596,7 +2604,8 @@ namespace SmartBrowse.UI.ViewModels.Publish
             catch (PublishQuotaExceededException quotaEx)
             {
                 Serilog.Log.Warning(quotaEx, "PublishDialog: publish rejected — org storage quota exceeded");
-                FooterMessage = L("Publish_QuotaTitle");
+                _sendError = L("Publish_QuotaTitle");
+                FooterMessage = _sendError;
                 FooterMessageIsOk = false;
                 var upgrade = new UpgradeWindow(new UpgradeOverlayViewModel(UpgradeTopic.Quota));
                 var owner = Application.Current?.Windows
@@ -2613,7 +2622,8 @@ namespace SmartBrowse.UI.ViewModels.Publish
             catch (Exception ex)
             {
                 Serilog.Log.Error(ex, "PublishDialog: publish failed");
-                FooterMessage = string.Format(L("Publish_MsgFailed"), ex.Message);
+                _sendError = string.Format(L("Publish_MsgFailed"), ex.Message);
+                FooterMessage = _sendError;
                 FooterMessageIsOk = false;
             }
             finally
