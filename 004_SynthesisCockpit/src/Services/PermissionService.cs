@@ -48,8 +48,8 @@ public static class PermissionService
 
     public static bool CanConfigSettings()
     {
-        // Paramètres Horloge : Cloud → EXE / chef de projet. Local → SYN.
-        if (CloudSession.IsCloudProject) return true;
+        // Paramètres Horloge : Cloud → chef de projet (rôle cloud SYN). Local → SYN.
+        if (CloudSession.IsCloudProject) return CloudSession.IsSyn;
         return _current?.Role == "SYN";
     }
 

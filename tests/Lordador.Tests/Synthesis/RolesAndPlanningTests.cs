@@ -28,6 +28,8 @@ namespace Lordador.Tests.Synthesis
 
             Assert.Equal(expected, RoleResolver.Resolve());
             Assert.Equal(lot, RoleResolver.ResolveLot());
+            // The clock settings are the project lead's (SYN) alone.
+            Assert.Equal(expected == ProjectRole.SYN, PermissionService.CanConfigSettings());
         }
 
         [Fact]
