@@ -73,6 +73,18 @@ public class CheckInAndImportViewModelTests
     }
 
     [Fact]
+    public void The_default_schemas_required_work_kind_can_be_answered()
+    {
+        var fields = FieldViewModelFactory.Build(DefaultCheckInSchema.Build(), new Clock());
+        var kind = Assert.IsType<EnumFieldVm>(fields.Single(f => f.Key == DefaultCheckInSchema.KeyWorkKind));
+        Assert.Equal(MissingReasonKind.Required, kind.MissingReason);
+
+        kind.ChooseCommand.Execute(Assert.Single(kind.Options, o => o.Code == "welding"));
+
+        Assert.Null(kind.MissingReason);
+    }
+
+    [Fact]
     public void A_review_line_is_untickable_once_applied_and_a_lost_connection_lets_it_be_ticked_again()
     {
         var ticks = 0;

@@ -1,3 +1,5 @@
+using Lordador.UI.Helpers;
+
 namespace Production.Services.Data.CheckInSchema;
 
 /// <summary>
@@ -62,7 +64,11 @@ public static class DefaultCheckInSchema
             new FieldDefinition(KeyWorkKind, FieldType.Enum, "enum",
                 isSystem: true, label: null, labelKey: "Pointage_Kind",
                 isRequired: true, width: FieldWidth.Full, order: 10,
-                new EnumFieldSettings(System.Array.Empty<EnumFieldOption>(), display: "chips")),
+                new EnumFieldSettings(new[]
+                {
+                    new EnumFieldOption("welding", LocalizationService.GetString("Pointage_Kind_Welding")),
+                    new EnumFieldOption("sandblast", LocalizationService.GetString("Pointage_Kind_Sandblast")),
+                }, display: "chips")),
             new FieldDefinition(KeyWorkDate, FieldType.Date, "date",
                 isSystem: true, label: null, labelKey: "Pointage_Date",
                 isRequired: true, width: FieldWidth.Half, order: 20,

@@ -85,7 +85,7 @@ public static class FieldRules
     /// the closed <paramref name="settings"/> option codes — else
     /// <see cref="MissingReasonKind.EnumOption"/> (the same enum-not-in-set bucket
     /// the parser uses for a bad enum cell). An empty option set accepts ANY code:
-    /// the kind option-set is tenant config that is empty today.</summary>
+    /// a tenant's kind option-set may be empty.</summary>
     public static MissingReasonKind? EnumMissingReason(
         bool isRequired, string? code, EnumFieldSettings? settings)
     {
@@ -104,8 +104,8 @@ public static class FieldRules
             return isRequired ? MissingReasonKind.Required : null;
         }
 
-        // An empty option set accepts any non-blank code, so the day-one kind field takes whatever
-        // is picked.
+        // An empty option set accepts any non-blank code, so a kind field with no options takes
+        // whatever is picked.
         if (options is null || options.Count == 0)
         {
             return null;
